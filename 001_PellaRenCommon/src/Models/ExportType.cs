@@ -1,0 +1,11 @@
+namespace PellaRen.Common.Models
+{
+    /// <summary>
+    /// File formats offered for export; declaration order sets the underlying values.
+    /// </summary>
+    public enum ExportType
+    {
+        Xml,
+        Csv
+    }
+}

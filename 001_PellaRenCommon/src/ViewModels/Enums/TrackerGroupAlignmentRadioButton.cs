@@ -1,0 +1,11 @@
+namespace PellaRen.Common.ViewModels.Enums
+{
+    /// <summary>
+    /// Selected alignment radio button; unlike the reference variant, it has no tracker choice.
+    /// </summary>
+    public enum TrackerGroupAlignmentRadioButton
+    {
+        Coordinates,
+        Offset
+    }
+}
