@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-using SMR.Driver;
+using VALMEVIO.Driver;
 
 namespace PellaRen.Common
 {

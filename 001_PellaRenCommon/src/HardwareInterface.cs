@@ -1,6 +1,6 @@
 using PellaRen.Common.Models;
 using PellaRen.Common.Utilites;
-using CalvoMex.Debugging;
+using EZMetrology.Debugging;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -6,16 +6,11 @@ using System.Collections.Generic;
 using System.Linq;
 using DevExpress.Xpf.Core;
 using PellaRen.Common.Managers;
-using VALMEVIO.EZMetrology.EZM;
-using VALMEVIOAcquisition.SubPixel;
+using EZMetrology.EZM;
+using SMR.CV;
 using IO.MotionCommLib;
-using VALMEVIO.EZMetrology.Calculation;
-using CVNet;
-using IOSettings = PellaRen.Common.Models.ZoneOff.IOSettings;
-using PellaRen.Common.IO.Zone;
-using Coaxlink.Connectors;
-using VALMEVIO.EZMetrology.Calibration;
-using VALMEVIO.CV;
+using EZMetrology.Calculation;
+using EZMetrology.Calibration;
 using EZMetrology.Debugging;
 
 namespace PellaRen.Common.Models

@@ -1,13 +1,12 @@
 using DevExpress.Printing.Core;
 using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Core.Serialization;
-using CalvoMex.Debugging;
+using EZMetrology.Debugging;
 using CalvoMex.DRM;
 using PellaRen.Common.Interfaces;
 using PellaRen.Common.Managers;
 using PellaRen.Common.Utilities;
 using PellaRen.Common.ViewModels;
-using PellaRen.Common.Views;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Xml;
-using CalvoMex.MVVM;
+using EZMetrology.MVVM;
 using VALMEVIO.Driver;
 
 namespace PellaRen.Common.Models

@@ -1,4 +1,3 @@
-using IO.Devices;
 
 namespace PellaRen.Common.Models
 {

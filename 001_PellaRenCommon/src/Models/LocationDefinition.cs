@@ -12,7 +12,7 @@ using System.Collections;
 using System.Windows.Shapes;
 
 
-using CVNet;
+using SMR.CV;
 
 
 using PellaRen.Common;
@@ -20,10 +20,8 @@ using PellaRen.Common;
 using EZMetrology.TrackersMeasurements;
 using EZMetrology;
 
-using PellaRen.Common.TrackersMeasurements;
 using EZMetrology.Alignment;
 using EZMetrology.Commands;
-using PellaRen.Common.Commands;
 using Math = EZNumerics.Graphics.Math;
 using CommonConstants = PellaRen.Common.Constants;
 using System.Windows.Controls;

@@ -5,7 +5,6 @@ using EZMetrology.Machine.ActiveFrame;
 using EZMetrology.Procedures;
 using EZMetrology.Recording;
 using PellaRen.Common.Managers;
-using PellaRen.Common.Models.ComponentModels;
 using SMR.CV;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.IO;
 using SMR.CV;
 using PellaRen.Common.Managers;
-using CalvoMex.Debugging;
+using EZMetrology.Debugging;
 using System.Numerics;
 using System.Runtime.Serialization;
 

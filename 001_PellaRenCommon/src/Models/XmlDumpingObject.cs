@@ -5,7 +5,7 @@ using System.Runtime.Serialization;
 using System.Windows;
 using System.Windows.Documents;
 using System.Xml;
-using CalvoMex.MVVM;
+using EZMetrology.MVVM;
 using PellaRen;
 using PellaRen.Common;
 using PellaRen.Common.Utilities;

@@ -1,4 +1,4 @@
-using CalvoMex.Debugging;
+using EZMetrology.Debugging;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

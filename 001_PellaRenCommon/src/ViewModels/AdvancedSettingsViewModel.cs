@@ -1,13 +1,11 @@
 using DevExpress.Mvvm.Native;
-using CalvoMex.MVVM;
+using EZMetrology.MVVM;
 using CalvoMex.UI.Windows;
 using PellaRen.Common.Models;
 using PellaRen.Common.Services;
 using PellaRen.Common.Utilities;
 using PellaRen.Common.Validation;
 using PellaRen.Common.ViewModels.WheelSetup;
-using PellaRen.Common.Views;
-using PellaRen.Common.Views.AdvancedSettings;
 using GalaSoft.MvvmLight.Command;
 using System;
 using System.Linq;

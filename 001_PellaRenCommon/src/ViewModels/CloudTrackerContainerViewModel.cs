@@ -10,7 +10,6 @@ using SMR.CV;
 using EZMetrology.MVVM;
 using GalaSoft.MvvmLight.CommandWpf;
 using PellaRen.Common.ViewModels.Enums;
-using PellaRen.Common.ViewModels.Setup;
 using PellaRen.Common.ViewModels;
 
 namespace PellaRen.Common.ViewModels

@@ -7,7 +7,6 @@ using PellaRen.Common.Extensions;
 using PellaRen.Common.Models;
 using PellaRen.Common.Utilities;
 using EZMetrology.MVVM;
-using PellaRen.Common.ViewModels.Dialogs;
 using PellaRen.Common.ViewModels.Enums;
 using GalaSoft.MvvmLight.CommandWpf;
 

@@ -1,4 +1,3 @@
-using PellaRen.Common.CustomControls;
 using PellaRen.Common.Models;
 using System;
 using System.Linq;

@@ -6,7 +6,6 @@ using System.Text;
 using System.Windows;
 using PellaRen.Common.Models;
 using PellaRen.Common.Abstract;
-using PellaRen.Common.Controllers;
 using PellaRen.Common.Utilities;
 using PellaRen.Common.Extensions;
 using GalaSoft.MvvmLight.CommandWpf;

@@ -1,9 +1,5 @@
-using Coax.TestAppModules;
 using EZMetrology.ControlsUtilities;
 using PellaRen.Common.Abstract;
-using PellaRen.Common.Controllers;
-using PellaRen.Common.Devices;
-using PellaRen.Common.Forms;
 using PellaRen.Common.Models;
 using PellaRen.Common.Utilities;
 using System;

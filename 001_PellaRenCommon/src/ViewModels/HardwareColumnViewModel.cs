@@ -3,16 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Collections.ObjectModel;
 using GalaSoft.MvvmLight;
-using PellaRen.Common.MVVM;
 using DevExpress.Xpf.Core;
 using PellaRen.Common.Utilities;
 using EZMetrology.Framework;
 using System.Windows;
 
 using Message = PellaRen.Common.Utilities.Message;
-using MotionControllerLib;
 using EZMetrology.Data;
-using Coaxlink.Imaging.NetAPI;
 using PellaRen.Common.Models;
 
 using PellaRen.Common;
@@ -22,7 +19,6 @@ using Microsoft.Win32;
 using System.Drawing.Imaging;
 using System.Windows.Media;
 using DevExpress.Mvvm.Native;
-using IODevice;
 using GalaSoft.MvvmLight.Command;
 using EZMetrology.MVVM;
 

@@ -1,8 +1,6 @@
 using System.Numerics;
 using DevExpress.XtraReports.UI;
 using PellaRen.Common.Models;
-using PellaRen.Common.Models.Reports;
-using PellaRen.Common.ViewModels.Weld;
 using EZMetrology.MVVM;
 using GalaSoft.MvvmLight.CommandWpf;
 

@@ -6,7 +6,7 @@ using System.Numerics;
 using System.Threading.Tasks;
 using System.Windows;
 using DevExpress.Xpf.Core;
-using CalvoMex.MVVM;
+using EZMetrology.MVVM;
 using PellaRen.Common.Extensions;
 using PellaRen.Common.Models;
 using PellaRen.Common.Utilities;

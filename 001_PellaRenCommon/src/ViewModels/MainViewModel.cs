@@ -1,7 +1,5 @@
 using DevExpress.Xpf.Core;
 using PellaRen.Common.Models;
-using PellaRen.Common.Models.DisplayData.GraphTool;
-using PellaRen.Common.Models.HardwareCommands;
 using PellaRen.Common.Properties;
 using PellaRen.Common.Validation;
 using PellaRen.Common.Utilities;
@@ -13,7 +11,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using PellaRen.Common.Noise;
 
 namespace PellaRen.Common.ViewModels
 {

@@ -5,10 +5,8 @@ using System.Linq;
 using System.Threading.Tasks;
 
 using GalaSoft.MvvmLight.CommandWpf;
-using CoaXPress;
 using PellaRen.Common.Models;
 using PellaRen.Common.Utilities;
-using PellaRen.Common.CameraManagement;
 using PellaRen.Common.Managers;
 
 using EZMetrology.MVVM;

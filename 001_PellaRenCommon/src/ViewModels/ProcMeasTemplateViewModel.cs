@@ -1,6 +1,5 @@
 using EZMetrology.MVVM;
 using PellaRen.Common.Models;
-using PellaRen.Common.Models.Attributes;
 
 namespace PellaRen.Common.ViewModels
 {

@@ -13,7 +13,6 @@ using PellaRen.Common.Utilities;
 using DevExpress.Xpf.Core;
 using EZMetrology.Extensions;
 using Microsoft.Win32;
-using PellaRen.Common.Models.Attributes;
 
 namespace PellaRen.Common.ViewModels
 {

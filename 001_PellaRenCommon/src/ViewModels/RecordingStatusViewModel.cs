@@ -1,5 +1,4 @@
 using EZMetrology.MVVM;
-using PellaRen.Common.ContentServer;
 using GalaSoft.MvvmLight.CommandWpf;
 
 namespace PellaRen.Common.ViewModels

@@ -1,6 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Linq;
-using CalvoMex.MVVM;
+using EZMetrology.MVVM;
 using PellaRen.Common.Models;
 using PellaRen.Common.ViewModels.Wrappers;
 

@@ -1,4 +1,4 @@
-using CalvoMex.MVVM;
+using EZMetrology.MVVM;
 
 namespace PellaRen.Common.ViewModels
 {

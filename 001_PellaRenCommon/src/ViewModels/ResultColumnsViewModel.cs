@@ -1,4 +1,4 @@
-using CalvoMex.MVVM;
+using EZMetrology.MVVM;
 using System;
 using System.Linq;
 using PellaRen.Common.Models;

@@ -1,4 +1,4 @@
-using CalvoMex.MVVM;
+using EZMetrology.MVVM;
 using System.Collections.Generic;
 using System.Linq;
 using PellaRen.Common.Models;
@@ -8,7 +8,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using DevExpress.Xpf.Core;
-using CalvoMex.Debugging;
+using EZMetrology.Debugging;
 using PellaRen.Common.Managers;
 using PellaRen.Common.Utilities;
 using GalaSoft.MvvmLight.CommandWpf;

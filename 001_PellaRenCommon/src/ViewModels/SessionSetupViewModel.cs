@@ -5,7 +5,6 @@ using EZMetrology.MeasurementHeader.View;
 using EZMetrology.MVVM;
 using PellaRen.Common.Models;
 using PellaRen.Common.Utilities;
-using PellaRen.Common.Views;
 using GalaSoft.MvvmLight.Command;
 using System;
 using System.Collections.Generic;

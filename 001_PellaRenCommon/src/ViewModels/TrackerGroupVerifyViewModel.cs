@@ -1,6 +1,5 @@
 using DevExpress.Xpf.Core;
 using EZMetrology.MVVM;
-using PellaRen.Common.Convergence.Models;
 using PellaRen.Common.Extensions;
 using PellaRen.Common.Models;
 using PellaRen.Common.Utilities;

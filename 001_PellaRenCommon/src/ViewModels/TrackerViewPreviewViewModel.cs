@@ -15,9 +15,7 @@ using System.Numerics;
 using System.Threading.Tasks;
 using System.Timers;
 using static PellaRen.Common.Models.StaticEnums;
-using PellaRen.Common.Annotations;
 using PellaRen.Common.Extensions;
-using PellaRen.Common.Models.Triangulator;
 
 namespace PellaRen.Common.ViewModels
 {

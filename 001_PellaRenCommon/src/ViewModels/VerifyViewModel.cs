@@ -5,14 +5,8 @@ using System.Linq;
 using System.Timers;
 using EZMetrology.MVVM;
 using System.Windows;
-using PellaRen.Common.ViewModels.Structures;
-using PellaRen.Common.ViewModels.Structures.Feedback;
-using PellaRen.Common.ViewModels.Structures.Interface;
-using PellaRen.Common.ViewModels.Structures.Utility;
-using MotionCommLib.Enums;
 using PellaRen.Common.ViewModels.Enums;
 using PellaRen.Common.Models;
-using PellaRen.Common.Models.ALBF;
 using SMR.CV;
 
 namespace PellaRen.Common.ViewModels

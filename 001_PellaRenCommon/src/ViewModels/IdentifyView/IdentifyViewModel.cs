@@ -1,5 +1,4 @@
 using PellaRen.Common.Models;
-using PellaRen.Common.Views.IdentifyView;
 using GalaSoft.MvvmLight.CommandWpf;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using EZMetrology.MVVM;
-using PellaRen.Common.Collections;
 using PellaRen.Common.Models;
 using System;
 using System.Collections.Generic;

@@ -1,9 +1,6 @@
-using Coaxlink.NET.API;
 using EZMetrology.MVVM;
-using PellaRen.Common.Collections;
 using PellaRen.Common.Models;
 using PellaRen.Common.Services;
-using IO.MotionCommLib.Lynx;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Double;
 using System;

@@ -10,7 +10,6 @@ using EZMetrology.MVVM;
 using PellaRen.Common.Models;
 using PellaRen.Common.Extensions;
 using System.Threading;
-using PellaRen.Common.Views;
 using GalaSoft.MvvmLight.CommandWpf;
 
 namespace PellaRen.Common.ViewModels.WheelSetup

@@ -7,8 +7,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using DevExpress.Mvvm;
 using DevExpress.Xpf.Core;
-using PellaRen.Common.MVVM;
-using PellaRen.Common.Settings;
 using PellaRen.Common.ViewModels;
 using Microsoft.Win32;
 

@@ -3,12 +3,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 
-using PellaRen.Common.Config;
 using PellaRen.Common.ViewModels;
 using PellaRen.Common.ViewModels.WheelSetup;
-using PellaRen.Common.Resources;
 using PellaRen.Properties;
-using PellaRen.Common.Helpers;
 
 using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Charts;
