@@ -1,6 +1,4 @@
-using DevExpress.Printing.Core;
 using DevExpress.Xpf.Core;
-using DevExpress.Xpf.Core.Serialization;
 using EZMetrology.Debugging;
 using CalvoMex.DRM;
 using PellaRen.Common.Interfaces;

@@ -1,5 +1,4 @@
 using DevExpress.Xpf.Core;
-using DevExpress.XtraPrinting.Native;
 using EZMetrology.MVVM;
 using PellaRen.Common.Extensions;
 using PellaRen.Common.Models;

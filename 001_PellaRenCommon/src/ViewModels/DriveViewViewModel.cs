@@ -1,5 +1,4 @@
 using DevExpress.Xpf.Core;
-using DevExpress.Xpf.Editors;
 using EZMetrology.DataManager;
 using EZMetrology.DataManager.DataItems;
 using EZMetrology.Extensions;

@@ -1,4 +1,3 @@
-using DevExpress.Data.Utils;
 using PellaRen.Common.Models;
 using PellaRen.Common.Utilities;
 using EZMetrology.MVVM;
@@ -7,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Interop;
-using DevExpress.Xpf.Grid;
 using PellaRen.Common.ViewModels.Wrappers;
 using PellaRen.Common.Extensions;
 using PellaRen.Common.Services;

@@ -9,7 +9,6 @@ using System.Collections.ObjectModel;
 using GalaSoft.MvvmLight.Command;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using DevExpress.Xpf.Grid;
 using System.Security.RightsManagement;
 using DevExpress.Xpf.Core;
 using SMR.MathCore;

@@ -8,7 +8,6 @@ using PellaRen.Common.Models;
 using SMR.CV;
 using System.Windows.Controls;
 using DevExpress.Xpf.Core;
-using DevExpress.Xpf.Grid;
 
 namespace PellaRen.Common.ViewModels
 {

@@ -7,7 +7,6 @@ using PellaRen.Common.Models;
 using PellaRen.Common.Reports;
 using PellaRen.Common.Services;
 using DevExpress.Xpf.Core.FilteringUI;
-using DevExpress.Utils.Extensions;
 using DevExpress.XtraReports.UI;
 using DevExpress.Xpf.Core;
 using System.Windows;

@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using DevExpress.Xpf.Editors;
-using DevExpress.Xpf.Editors.Settings;
 using PellaRen.Common.ViewModels;
 using PellaRen.Views.Measurement;
 
