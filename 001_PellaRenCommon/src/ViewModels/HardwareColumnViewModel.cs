@@ -8,7 +8,6 @@ using PellaRen.Common.Utilities;
 using EZMetrology.Framework;
 using System.Windows;
 
-using Message = PellaRen.Common.Utilities.Message;
 using EZMetrology.Data;
 using PellaRen.Common.Models;
 

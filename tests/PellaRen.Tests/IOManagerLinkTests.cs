@@ -1,0 +1,79 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using IO.MotionCommLib;
+using IO.MotionCommLib.Enum;
+using IO.MotionCommLib.Messaging;
+using IOManager;
+using PellaRen.Common;
+using PellaRen.Common.Managers;
+using PellaRen.Common.Models;
+using Xunit;
+
+namespace PellaRen.Tests
+{
+    public class IOManagerLinkTests
+    {
+        // The link as IOMessagingController.ToggleIOConnect builds it (its error path names
+        // MainViewModel, which Mono cannot load): server info from IOSettings, ports started, then
+        // connected. The stand-in asks for the setup on the main port, answers the controller's
+        // 5-second heartbeat there, and reads the tracking-lost abort.
+        [Fact]
+        public async Task ConnectsToTheStandInAndTradesMessages()
+        {
+            var settings = new IOSettings { IOManPortNum = FreeLoopbackPort() };
+            using (var server = new IOManagerServer())
+            {
+                server.Start(settings.IOManPortNum);
+                var tcp = new TCPManager();
+                var io = new IOMessagingController(tcp);
+                io.SetServerInfo(settings.IOManIPAddr, settings.IOManPortNum);
+                io.StartPorts();
+                Assert.Equal(PortStatus.Started, tcp.ServerPortConStatus);
+
+                await tcp.RequestConnectionAsync(CancellationToken.None);
+                Assert.Equal(PortStatus.Connected, tcp.ServerPortConStatus);
+                Assert.Equal(PortStatus.Connected, tcp.ServerSetupPortConStatus);
+
+                var parser = new MessageParser();
+                Assert.Equal(Command.CMD_SETUP, Receive(tcp, parser).Header.Command);
+                Assert.Equal(Command.CMD_HEARTBEAT, Receive(tcp, parser).Header.Command);
+
+                io.SendLostTrackingMessage();
+                Assert.True(SpinWait.SpinUntil(() => server.LastErrorCode == (short)ErrorCode.CMD_TRACKING_LOST, 5000));
+
+                tcp.CloseConnection();
+                Assert.Equal(PortStatus.Disconnected, tcp.ServerErrorPortConStatus);
+            }
+        }
+
+        private static int FreeLoopbackPort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        // Reads the main port one byte at a time into a cleared buffer, as TCPManager's listen loop
+        // frames it, until the parser finds one whole message.
+        private static MotionMessage Receive(TCPManager tcp, MessageParser parser)
+        {
+            var buffer = new byte[TCPManager.DATA_BUFFER_LEN];
+            tcp.Server.ReceiveTimeout = 10000;
+            Tuple<int, int> location;
+            int count = 0;
+            do
+            {
+                Assert.Equal(1, tcp.Server.GetStream().Read(buffer, count++, 1));
+                location = parser.MessageLocation(buffer);
+            }
+            while (location.Item2 < 0);
+            return parser.ParseMessage(buffer.Skip(location.Item1).Take(location.Item2 - location.Item1 + 1).ToArray());
+        }
+    }
+}
