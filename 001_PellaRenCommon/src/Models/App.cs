@@ -6,11 +6,8 @@ using System.Collections.Generic;
 using System.Linq;
 using DevExpress.Xpf.Core;
 using PellaRen.Common.Managers;
-using EZMetrology.EZM;
 using SMR.CV;
 using IO.MotionCommLib;
-using EZMetrology.Calculation;
-using EZMetrology.Calibration;
 using EZMetrology.Debugging;
 
 namespace PellaRen.Common.Models

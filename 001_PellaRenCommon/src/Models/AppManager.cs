@@ -189,7 +189,7 @@ namespace PellaRen.Common.Models
             }
             catch (Exception e)
             {
-                Logger.Log("Failed to create application directories", LogType.ERROR, e);
+                Logger.Log("Failed to create application directories", LogType.Error, e);
             }
         }
 
@@ -288,7 +288,7 @@ namespace PellaRen.Common.Models
             catch (Exception e)
             {
                 // Rethrown so start-up stops rather than running with settings only partly read.
-                Logger.Log("Failed to load app settings from file.", LogType.FATAL, e);
+                Logger.Log("Failed to load app settings from file.", LogType.Fatal, e);
                 throw e;
             }
         }
@@ -303,7 +303,7 @@ namespace PellaRen.Common.Models
             }
             catch (Exception e)
             {
-                Logger.Log("Failed to create app settings file.", LogType.FATAL, e);
+                Logger.Log("Failed to create app settings file.", LogType.Fatal, e);
                 throw e;
             }
         }
@@ -340,7 +340,7 @@ namespace PellaRen.Common.Models
             }
             catch (Exception e)
             {
-                Logger.Log(e.Message, LogType.ERROR, e);
+                Logger.Log(e.Message, LogType.Error, e);
             }
         }
 
@@ -365,7 +365,7 @@ namespace PellaRen.Common.Models
                     // afterwards.
                     WindowsBlurringEffects.Blurr();
                     _messageBoxService.ShowMessage("Camera Pair Failed To Load", "Camera pair directory with no settings.xml file: " + dir);
-                    Logger.Log("Camera pair directory with no settings.xml file: " + dir, LogType.WARNING);
+                    Logger.Log("Camera pair directory with no settings.xml file: " + dir, LogType.Warning);
                     WindowsBlurringEffects.UnBlurr();
                 }
             }
@@ -402,7 +402,7 @@ namespace PellaRen.Common.Models
                 {
                     // A session folder without its file is only logged, with no dialog, unlike a
                     // file that exists but fails to load.
-                    Logger.Log("Session Directory with no sessiondata.xml file: " + sess, LogType.WARNING);
+                    Logger.Log("Session Directory with no sessiondata.xml file: " + sess, LogType.Warning);
                 }
             }
 
@@ -447,7 +447,7 @@ namespace PellaRen.Common.Models
                 {
                     WindowsBlurringEffects.Blurr();
                     _messageBoxService.ShowMessage("Track Group Failed To Load", filePath + " is in an outdated format");
-                    Logger.Log("Tracker Group is under outdated format", LogType.ERROR, e);
+                    Logger.Log("Tracker Group is under outdated format", LogType.Error, e);
                     WindowsBlurringEffects.UnBlurr();
                 }
             }
@@ -472,7 +472,7 @@ namespace PellaRen.Common.Models
                 {
                     WindowsBlurringEffects.Blurr();
                     _messageBoxService.ShowMessage("Verification Tool Failed To Load", filePath + " is an outdated format");
-                    Logger.Log("Verification Tool is under outdated format", LogType.ERROR, e);
+                    Logger.Log("Verification Tool is under outdated format", LogType.Error, e);
                     WindowsBlurringEffects.UnBlurr();
                 }
             }

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.Serialization;
 using EZMetrology.MVVM;
-using EZMetrology.Settings;
 
 namespace PellaRen.Common.Models
 {

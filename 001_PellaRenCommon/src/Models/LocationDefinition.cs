@@ -17,16 +17,8 @@ using SMR.CV;
 
 using PellaRen.Common;
 
-using EZMetrology.TrackersMeasurements;
-using EZMetrology;
-
-using EZMetrology.Alignment;
-using EZMetrology.Commands;
-using Math = EZNumerics.Graphics.Math;
 using CommonConstants = PellaRen.Common.Constants;
 using System.Windows.Controls;
-
-using EZNumerics.Graphics;
 
 using Media = System.Windows.Media;
 

@@ -1,9 +1,4 @@
-using EZMetrology;
-using EZMetrology.CV;
 using EZMetrology.Debugging;
-using EZMetrology.Machine.ActiveFrame;
-using EZMetrology.Procedures;
-using EZMetrology.Recording;
 using PellaRen.Common.Managers;
 using SMR.CV;
 using System;

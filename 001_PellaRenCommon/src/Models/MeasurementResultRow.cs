@@ -1,14 +1,5 @@
 using System;
 
-using EZMetrology.Expressions;
-
-
-using Constants = EZMetrology.Constants;
-
-using EZMetrology;
-
-
-
 namespace PellaRen.Common.Models
 {
     /// <summary>

@@ -5,7 +5,6 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
-using EZMetrology;
 using EZMetrology.Debugging;
 using PellaRen.Common.Managers;
 

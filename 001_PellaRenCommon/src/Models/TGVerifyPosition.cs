@@ -1,29 +1,10 @@
-using EZMetrology.Alignment.DesignMeasurements.ViewModel;
-using EZMetrology.Commands;
 using EZMetrology.MVVM;
-using EZMetrology.TrackersMeasurements;
-using EZMetrology.TrackersMeasurements.ViewModel;
-using EZNumerics;
-using EZNumerics.Numerics;
-using EZNumerics.TrackersMeasurements;
-using EZNumerics.Tracking;
 using System;
 
 namespace PellaRen.Common.Models
 {
-    using DocumentLibrary = EZMetrology.DocumentManagement.DocumentLibrary;
-    using Matrix3 = EZNumerics.Matrix3;
-    using Matrix4 = EZNumerics.Matrix4;
-    using Plane = EZNumerics.Graphics.Plane;
-    using Vector3 = EZNumerics.Vector3;
-    using Ray = EZNumerics.Graphics.Ray;
-
-    using BipolarCoordinateSystem = EZMetrology.Alignment.CoordinateSystemType;
-    using DocumentDataLibrary = EZMetrology.DocumentManagement.DocumentDataLibrary;
-    using Math = EZNumerics.Graphics.Math;
     using CommonConstants = PellaRen.Common.Constants;
 
-    using Orientation = EZMetrology.Alignment.OrientationEnum;
     using Rectangle = System.Drawing.Rectangle;
     using System.Runtime.Serialization;
     using System.Numerics;

@@ -1,5 +1,4 @@
 using PellaRen.Common.Models;
-using EZMetrology;
 using EZMetrology.Extensions;
 using System;
 using System.Collections.Generic;

@@ -231,7 +231,7 @@ namespace PellaRen.Common.Models
             }
             catch (Exception ex)
             {
-                Logger.Log(ex.Message, CalvoMex.Debugging.LogType.Error, ex);
+                Logger.Log(ex.Message, EZMetrology.Debugging.LogType.Error, ex);
                 return false;
             }
 
@@ -251,7 +251,7 @@ namespace PellaRen.Common.Models
             }
             catch (Exception ex)
             {
-                Logger.Log(ex.Message, CalvoMex.Debugging.LogType.Error, ex);
+                Logger.Log(ex.Message, EZMetrology.Debugging.LogType.Error, ex);
                 return false;
             }
 

@@ -1,5 +1,3 @@
-using EZMetrology.Application;
-using EZMetrology.Coordinates;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

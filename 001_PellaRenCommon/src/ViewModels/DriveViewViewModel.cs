@@ -1,12 +1,7 @@
 using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Editors;
-using EZMetrology.DataManager;
-using EZMetrology.DataManager.DataItems;
 using EZMetrology.Extensions;
-using EZMetrology.Interfaces;
-using EZMetrology.LicenseManager;
 using EZMetrology.MVVM;
-using EZMetrology.Tools;
 using PellaRen.Common.Extensions;
 using PellaRen.Common.Managers;
 using PellaRen.Common.Models;

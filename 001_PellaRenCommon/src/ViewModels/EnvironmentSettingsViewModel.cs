@@ -1,4 +1,3 @@
-using EZMetrology.ControlsUtilities;
 using PellaRen.Common.Abstract;
 using PellaRen.Common.Models;
 using PellaRen.Common.Utilities;

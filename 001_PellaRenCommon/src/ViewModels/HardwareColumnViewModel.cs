@@ -5,11 +5,9 @@ using System.Collections.ObjectModel;
 using GalaSoft.MvvmLight;
 using DevExpress.Xpf.Core;
 using PellaRen.Common.Utilities;
-using EZMetrology.Framework;
 using System.Windows;
 
 using Message = PellaRen.Common.Utilities.Message;
-using EZMetrology.Data;
 using PellaRen.Common.Models;
 
 using PellaRen.Common;

@@ -1,6 +1,5 @@
 using System;
 
-using EZMetrology.Coordinate;
 using EZMetrology.MVVM;
 
 using PellaRen.Common.Models;

@@ -1,4 +1,3 @@
-using EZMetrology;
 using EZMetrology.Extensions;
 using EZMetrology.MeasurementHeader.Model;
 using EZMetrology.MeasurementHeader.View;

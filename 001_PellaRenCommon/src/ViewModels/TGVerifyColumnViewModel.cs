@@ -1,5 +1,4 @@
 using DevExpress.Mvvm.Native;
-using EZMetrology;
 using EZMetrology.MVVM;
 using PellaRen.Common.Models;
 using GalaSoft.MvvmLight.CommandWpf;

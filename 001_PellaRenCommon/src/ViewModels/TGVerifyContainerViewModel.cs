@@ -1,4 +1,3 @@
-using EZMetrology;
 using EZMetrology.MVVM;
 using PellaRen.Common.Models;
 using System;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using System.Threading.Tasks;
-using EZMetrology.AppearanceProviders;
-using EZMetrology.AppearanceProviders.Overlays;
 using PellaRen.Common.Models;
 using PellaRen.Common.Utilities;
 using PellaRen.Common.ViewModels.Enums;
@@ -18,7 +16,6 @@ using System.Windows;
 using System.Drawing;
 using EZMetrology.MVVM;
 using System.Timers;
-using EZMetrology.Filters.Sharpen;
 using ElapsedEventArgs = System.Timers.ElapsedEventArgs;
 
 namespace PellaRen.Common.ViewModels

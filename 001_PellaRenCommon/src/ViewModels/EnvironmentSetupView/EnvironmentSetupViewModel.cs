@@ -12,7 +12,6 @@ using DevExpress.XtraReports.UI;
 using DevExpress.Xpf.Core;
 using System.Windows;
 using PellaRen.Common.Managers;
-using EZMetrology.Geometry;
 
 namespace PellaRen.Common.ViewModels.EnvironmentSetupView
 {

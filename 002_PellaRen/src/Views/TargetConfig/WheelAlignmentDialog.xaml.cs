@@ -9,7 +9,6 @@ using PellaRen.Properties;
 
 using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Charts;
-using EZMetrology.EventHandling;
 using EZMetrology.MVVM;
 
 using System.ComponentModel;
