@@ -1,11 +1,6 @@
 using DevExpress.Xpf.Core;
-using EZMetrology.DataManager;
-using EZMetrology.DataManager.DataItems;
 using EZMetrology.Extensions;
-using EZMetrology.Interfaces;
-using EZMetrology.LicenseManager;
 using EZMetrology.MVVM;
-using EZMetrology.Tools;
 using PellaRen.Common.Extensions;
 using PellaRen.Common.Managers;
 using PellaRen.Common.Models;

@@ -5,10 +5,8 @@ using System.Collections.ObjectModel;
 using GalaSoft.MvvmLight;
 using DevExpress.Xpf.Core;
 using PellaRen.Common.Utilities;
-using EZMetrology.Framework;
 using System.Windows;
 
-using EZMetrology.Data;
 using PellaRen.Common.Models;
 
 using PellaRen.Common;
