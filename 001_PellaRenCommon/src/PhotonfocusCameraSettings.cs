@@ -59,6 +59,8 @@ namespace PellaRen.Common
 
         public Rectangle DefaultROI => _cameraSettings.DefaultROI;
 
+        public Rectangle MaxImageSize => _cameraSettings.DefaultROI;
+
         public int TargetGrayscale
         {
             get => _cameraSettings.TargetGrayscale;
@@ -94,6 +96,12 @@ namespace PellaRen.Common
             get => _cameraSettings.ExposureChangedTimeOut;
             set => _cameraSettings.ExposureChangedTimeOut = value;
         }
+
+        public int FramesUntilNextExposureChange { get; set; }
+
+        public Models.CircularArray<double> RecentLowPassGrayScales { get; set; } = new(8);
+        public Models.CircularArray<double> RecentMaxGrayScales { get; set; } = new(8);
+        public Models.CircularArray<double> RecentMinGrayScales { get; set; } = new(8);
 
         public void ResetMissedTriggerCount()
         {                     
