@@ -1,0 +1,260 @@
+// Stand-in for the SMR vision library's dot-target image processing (SMR.CV, outside library,
+// not available). The plain part is done for real on the 8-bit frame: the search region is
+// thresholded (the set threshold, else one midway between the dots last found and the region's
+// mean), bright blobs are labelled and their centroids taken, blobs outside the dot scales or in
+// forbidden regions are dropped, the Targets largest are kept, and they are put in grid order
+// (FoundMatrix) when the nominal grid fits them through their four corners. The original's
+// ellipse fitting and sub-pixel refinement are not rebuilt, nor its blob (cluster) scale:
+// LastScaleBlob stays NaN. The enums below are only named by the project, as known types.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
+
+namespace SMR.CV
+{
+    /// <summary>
+    /// ThresholdSearchMode is 0 when found with the set threshold (or the automatic one when none
+    /// is set), Doublethreshold when found only with the automatic one, and 4 when not found.
+    /// </summary>
+    public static class ThreasholdSearchMode
+    {
+        public const int Doublethreshold = 1;
+    }
+
+    public enum BitDepth
+    {
+    }
+
+    public enum ContourApproximation
+    {
+    }
+
+    public enum ContourHierarchy
+    {
+    }
+
+    public enum SphereApproxMethod
+    {
+    }
+
+    public enum ThresholdMode
+    {
+    }
+
+    [DataContract]
+    public class ImageProcessorSettings
+    {
+        [DataMember] public Rectangle ImageSize { get; set; }
+        [DataMember] public int ROIOffset { get; set; }
+        [DataMember] public int Threshold { get; set; }
+        [DataMember] public int ThresholdSearchMode { get; set; } = 4;
+        [DataMember] public int ThresholdAttempts { get; set; }
+        [DataMember] public int RegionOfInterestTolerance { get; set; }
+        [DataMember] public int Targets { get; set; }
+        [DataMember] public double DotDiameter { get; set; }
+        [DataMember] public double NominalDotDistance { get; set; }
+        [DataMember] public Size NominalSize { get; set; }
+        [DataMember] public double NominalRatio { get; set; }
+        [DataMember] public double NominalContour { get; set; }
+        [DataMember] public bool Uses1Nominal { get; set; }
+        [DataMember] public bool IsCalibration { get; set; }
+        [DataMember] public double ScaleDotMin { get; set; }
+        [DataMember] public double ScaleDotMax { get; set; }
+        [DataMember] public double ScaleBlobMin { get; set; }
+        [DataMember] public double ScaleBlobMax { get; set; }
+        [DataMember] public bool FixThreshold { get; set; }
+        [DataMember] public bool FixRoi { get; set; }
+        [DataMember] public bool FixExposure { get; set; }
+        [DataMember] public double CurrentRelevantRegionGrayscale { get; set; }
+        [DataMember] public double PreviousRelevantRegionGrayscale { get; set; }
+
+        /// <summary>
+        /// FoundMatrix[row][column] is 1 where a dot of the nominal grid was found; empty when the
+        /// dots could not be put on the grid.
+        /// </summary>
+        [DataMember] public List<List<int>> FoundMatrix { get; set; } = new List<List<int>>();
+    }
+
+    public class ImageProcessor : IDisposable
+    {
+        private List<Point2D> _thresholdPoints = new List<Point2D>();
+
+        public ImageProcessorSettings Settings { get; set; } = new ImageProcessorSettings();
+
+        public double LastScaleBlob { get; private set; } = double.NaN;
+
+        public double LastScaleDot { get; private set; } = double.NaN;
+
+        /// <summary>
+        /// Fills targets and corners (the lists are expected empty), the dots' average and the
+        /// regions. Not found, the search goes back to the whole image unless FixRoi is set.
+        /// </summary>
+        public bool FindTargets(IntPtr scan0, ref List<Point2D> targets, ref List<Point2D> corners, ref Rectangle searchRegion, ref Rectangle foundRegion,
+            ref Rectangle confirmedRegion, ref List<Rectangle> forbidden, ref Point2D average, int forbiddenCount, bool importing, bool predicted)
+        {
+            var s = Settings;
+            var image = new Rectangle(Point.Empty, s.ImageSize.Size);
+            var region = Rectangle.Intersect(searchRegion.IsEmpty ? image : searchRegion, image);
+            List<Point2D> found = null;
+            double scale = double.NaN;
+            int mode = 0;
+            if (scan0 != IntPtr.Zero && !region.IsEmpty)
+            {
+                byte[] gray = Read(scan0, s, region);
+                s.PreviousRelevantRegionGrayscale = s.CurrentRelevantRegionGrayscale;
+                s.CurrentRelevantRegionGrayscale = gray.Average(b => (double)b);
+                var skip = forbidden.Take(forbiddenCount).ToList();
+                found = s.Threshold > 0 ? Find(gray, region, s.Threshold, s, skip, out scale) : null;
+                if (found == null && !s.FixThreshold)
+                {
+                    var saved = _thresholdPoints.Where(p => region.Contains((int)p.X, (int)p.Y)).ToList();
+                    double bright = saved.Count > 0 ? saved.Average(p => (double)gray[((int)p.Y - region.Y) * region.Width + (int)p.X - region.X]) : gray.Max();
+                    found = Find(gray, region, (int)((bright + s.CurrentRelevantRegionGrayscale) / 2), s, skip, out scale);
+                    mode = s.Threshold > 0 ? ThreasholdSearchMode.Doublethreshold : 0;
+                }
+            }
+            if (found == null)
+            {
+                s.ThresholdSearchMode = 4;
+                s.ThresholdAttempts++;
+                if (!s.FixRoi)
+                {
+                    searchRegion = foundRegion = image;
+                }
+                return false;
+            }
+            s.ThresholdSearchMode = mode;
+            s.ThresholdAttempts = 0;
+            _thresholdPoints = found;
+            LastScaleDot = scale;
+            targets.AddRange(found);
+            corners.AddRange(Corners(found));
+            average = new Point2D(found.Average(p => p.X), found.Average(p => p.Y));
+            int pad = Math.Max((int)Math.Ceiling(s.DotDiameter), 1);
+            var bounds = Rectangle.FromLTRB((int)found.Min(p => p.X) - pad, (int)found.Min(p => p.Y) - pad, (int)found.Max(p => p.X) + pad + 1, (int)found.Max(p => p.Y) + pad + 1);
+            foundRegion = Rectangle.Intersect(bounds, image);
+            if (mode == 0)
+            {
+                confirmedRegion = foundRegion;
+            }
+            if (!s.FixRoi)
+            {
+                bounds.Inflate(s.RegionOfInterestTolerance, s.RegionOfInterestTolerance);
+                searchRegion = Rectangle.Intersect(bounds, image);
+            }
+            return true;
+        }
+
+        public void ResetSavedThreasholdPoints()
+        {
+            _thresholdPoints = new List<Point2D>();
+        }
+
+        public void Dispose()
+        {
+            ResetSavedThreasholdPoints();
+        }
+
+        /// <summary>
+        /// Rows are ImageSize.Width bytes, each preceded by ROIOffset bytes.
+        /// </summary>
+        internal static byte[] Read(IntPtr scan0, ImageProcessorSettings s, Rectangle region)
+        {
+            var gray = new byte[region.Width * region.Height];
+            for (int y = 0; y < region.Height; y++)
+            {
+                Marshal.Copy(scan0 + s.ROIOffset + (region.Y + y) * (s.ImageSize.Width + s.ROIOffset) + region.X, gray, y * region.Width, region.Width);
+            }
+            return gray;
+        }
+
+        /// <summary>
+        /// The centroids of the Targets largest blobs brighter than threshold, or null if there
+        /// are fewer; scale is their mean diameter over DotDiameter.
+        /// </summary>
+        internal static List<Point2D> Find(byte[] gray, Rectangle region, int threshold, ImageProcessorSettings s, List<Rectangle> skip, out double scale)
+        {
+            int w = region.Width, h = region.Height;
+            var seen = new bool[gray.Length];
+            var stack = new Stack<int>();
+            var dots = new List<(Point2D At, int Area, double Size)>();
+            for (int start = 0; start < gray.Length; start++)
+            {
+                if (seen[start] || gray[start] <= threshold)
+                {
+                    continue;
+                }
+                long sx = 0, sy = 0;
+                int area = 0;
+                seen[start] = true;
+                stack.Push(start);
+                while (stack.Count > 0)
+                {
+                    int i = stack.Pop(), x = i % w, y = i / w;
+                    sx += x;
+                    sy += y;
+                    area++;
+                    foreach (int n in new[] { x > 0 ? i - 1 : -1, x < w - 1 ? i + 1 : -1, y > 0 ? i - w : -1, y < h - 1 ? i + w : -1 })
+                    {
+                        if (n >= 0 && !seen[n] && gray[n] > threshold)
+                        {
+                            seen[n] = true;
+                            stack.Push(n);
+                        }
+                    }
+                }
+                var at = new Point2D(region.X + (double)sx / area, region.Y + (double)sy / area);
+                double size = s.DotDiameter > 0 ? 2 * Math.Sqrt(area / Math.PI) / s.DotDiameter : double.NaN;
+                if (!skip.Any(r => r.Contains((int)at.X, (int)at.Y)) && !(size < s.ScaleDotMin) && !(s.ScaleDotMax > 0 && size > s.ScaleDotMax))
+                {
+                    dots.Add((at, area, size));
+                }
+            }
+            int count = Math.Max(s.Targets, 1);
+            scale = double.NaN;
+            if (dots.Count < count)
+            {
+                return null;
+            }
+            var kept = dots.OrderByDescending(d => d.Area).Take(count).ToList();
+            scale = kept.Average(d => d.Size);
+            return InGridOrder(kept.Select(d => d.At).ToList(), s);
+        }
+
+        /// <summary>
+        /// Maps the four corner dots onto the corners of the NominalSize grid; when every dot then
+        /// falls on its own cell, the dots are returned row by row and FoundMatrix is set.
+        /// Otherwise they are sorted by Y, then X.
+        /// </summary>
+        private static List<Point2D> InGridOrder(List<Point2D> dots, ImageProcessorSettings s)
+        {
+            int cols = s.NominalSize.Width, rows = s.NominalSize.Height;
+            s.FoundMatrix = new List<List<int>>();
+            var sorted = dots.OrderBy(p => p.Y).ThenBy(p => p.X).ToList();
+            var corners = Corners(dots);
+            if (cols < 2 || rows < 2 || corners.Distinct().Count() < 4)
+            {
+                return sorted;
+            }
+            var grid = new Point2D[dots.Count];
+            var square = new[] { new Point2D(0, 0), new Point2D(cols - 1, 0), new Point2D(cols - 1, rows - 1), new Point2D(0, rows - 1) };
+            NETFunctionWrappers.PerspectiveTransform(dots.ToArray(), grid, NETFunctionWrappers.GetPerspectiveTransform(corners, square));
+            var cells = grid.Select(g => (Row: (int)Math.Round(g.Y), Col: (int)Math.Round(g.X))).ToList();
+            if (cells.Distinct().Count() < cells.Count || cells.Any(c => c.Row < 0 || c.Row >= rows || c.Col < 0 || c.Col >= cols))
+            {
+                return sorted;
+            }
+            s.FoundMatrix = Enumerable.Range(0, rows).Select(r => Enumerable.Range(0, cols).Select(c => cells.Contains((r, c)) ? 1 : 0).ToList()).ToList();
+            return dots.Select((p, i) => (p, cells[i])).OrderBy(t => t.Item2).Select(t => t.p).ToList();
+        }
+
+        // Top left, top right, bottom right, bottom left.
+        private static Point2D[] Corners(List<Point2D> p)
+        {
+            return new[] { p.OrderBy(q => q.X + q.Y).First(), p.OrderBy(q => q.Y - q.X).First(), p.OrderBy(q => -q.X - q.Y).First(), p.OrderBy(q => q.X - q.Y).First() };
+        }
+    }
+}
