@@ -12,6 +12,7 @@ using System.Xml.Serialization;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Factorization;
 using SMR.CV;
+using Point3D = SMR.CV.Point3D;
 
 namespace PellaRen.Common.Extensions
 {

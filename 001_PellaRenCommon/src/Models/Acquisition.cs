@@ -857,7 +857,7 @@ public class Acquisition : BindableBase
                                 dataPointSet[trackerGroup.Id][IOMessagingController.IODataPointValue.Z] = trackerGroup.FinalTransformation.Translation.Z;
                                 // Angles are sent in degrees, converted from intrinsic Euler
                                 // angles.
-                                VALMEVIO.CV.Point3D eulerAngles = trackerGroup.FinalTransformation.GetEulerAngles(AngleConvention.Intrinsic);
+                                SMR.CV.Point3D eulerAngles = trackerGroup.FinalTransformation.GetEulerAngles(AngleConvention.Intrinsic);
                                 dataPointSet[trackerGroup.Id][IOMessagingController.IODataPointValue.I] = AngleUtilities.RadiansToDegreeForOutput(eulerAngles.X);
                                 dataPointSet[trackerGroup.Id][IOMessagingController.IODataPointValue.J] = AngleUtilities.RadiansToDegreeForOutput(eulerAngles.Y);
                                 dataPointSet[trackerGroup.Id][IOMessagingController.IODataPointValue.K] = AngleUtilities.RadiansToDegreeForOutput(eulerAngles.Z);
@@ -1605,7 +1605,7 @@ public class Acquisition : BindableBase
                 }
         }
 
-        private void ApplyTransformAndDrawLargeROI(int ensembleNum, string clusterString, Cluster lostCluster, VALMEVIO.CV.Point3D lostNom, Matrix3x3 transform, int width, int height, bool logPredictive = false)
+        private void ApplyTransformAndDrawLargeROI(int ensembleNum, string clusterString, Cluster lostCluster, SMR.CV.Point3D lostNom, Matrix3x3 transform, int width, int height, bool logPredictive = false)
         {
                 Point2D[] array = new Point2D[1]
                 {
@@ -1682,30 +1682,30 @@ public class Acquisition : BindableBase
                 double midX = (wheelEndA.X + wheelEndB.X) / 2.0;
                 double midY = (wheelEndA.Y + wheelEndB.Y) / 2.0;
                 Point3D pnSensePoint = new Point3D(midX, midY, 0.0);
-                List<VALMEVIO.CV.Point3D> sensePointList = new List<VALMEVIO.CV.Point3D>();
-                sensePointList.Add(new VALMEVIO.CV.Point3D(pnSensePoint.X, pnSensePoint.Y, 0.0));
-                sensePointList.Add(new VALMEVIO.CV.Point3D(pnSensePoint.X, pnSensePoint.Y, 100.0));
-                sensePointList.Add(new VALMEVIO.CV.Point3D(wheelEndA.X, wheelEndA.Y, 0.0));
-                sensePointList.Add(new VALMEVIO.CV.Point3D(wheelEndB.X, wheelEndB.Y, 0.0));
+                List<SMR.CV.Point3D> sensePointList = new List<SMR.CV.Point3D>();
+                sensePointList.Add(new SMR.CV.Point3D(pnSensePoint.X, pnSensePoint.Y, 0.0));
+                sensePointList.Add(new SMR.CV.Point3D(pnSensePoint.X, pnSensePoint.Y, 100.0));
+                sensePointList.Add(new SMR.CV.Point3D(wheelEndA.X, wheelEndA.Y, 0.0));
+                sensePointList.Add(new SMR.CV.Point3D(wheelEndB.X, wheelEndB.Y, 0.0));
                 PointCollection namePnts = new PointCollection(sensePointList);
-                List<VALMEVIO.CV.Point3D> nominalPointList = new List<VALMEVIO.CV.Point3D>();
-                nominalPointList.Add(new VALMEVIO.CV.Point3D(0.0, 0.0, 0.0));
-                nominalPointList.Add(new VALMEVIO.CV.Point3D(0.0, 0.0, 100.0));
+                List<SMR.CV.Point3D> nominalPointList = new List<SMR.CV.Point3D>();
+                nominalPointList.Add(new SMR.CV.Point3D(0.0, 0.0, 0.0));
+                nominalPointList.Add(new SMR.CV.Point3D(0.0, 0.0, 100.0));
                 // The nominal frame puts the wheel axis along X with half-length on either side. A
                 // point 100 units up along Z adds the out-of-plane direction. The ±1 in Y fixes
                 // which end is which.
-                nominalPointList.Add(new VALMEVIO.CV.Point3D(wheelLength / 2.0, 1.0, 0.0));
-                nominalPointList.Add(new VALMEVIO.CV.Point3D((-1.0 * wheelLength) / 2.0, -1.0, 0.0));
+                nominalPointList.Add(new SMR.CV.Point3D(wheelLength / 2.0, 1.0, 0.0));
+                nominalPointList.Add(new SMR.CV.Point3D((-1.0 * wheelLength) / 2.0, -1.0, 0.0));
                 PointCollection pnts = new PointCollection(nominalPointList);
                 System.Numerics.Matrix4x4 mat = default(System.Numerics.Matrix4x4);
                 mat = mat.FindTransformation(pnts, namePnts, out var _);
                 PointCollection pointCollection = new PointCollection();
                 foreach (Point2D item in centerPoints)
                 {
-                        pointCollection.Add(new VALMEVIO.CV.Point3D(item.X, item.Y, 0.0));
+                        pointCollection.Add(new SMR.CV.Point3D(item.X, item.Y, 0.0));
                 }
                 PointCollection transformedPoints = mat.TransformPoints(pointCollection);
-                double averageY = transformedPoints.Average((VALMEVIO.CV.Point3D x) => x.Y);
+                double averageY = transformedPoints.Average((SMR.CV.Point3D x) => x.Y);
                 // If the targets lie mostly at negative Y in the wheel frame, the frame is turned
                 // 180 degrees about Z. The layout then always sits on the positive-Y side before
                 // angles are taken.
@@ -1717,12 +1717,12 @@ public class Acquisition : BindableBase
                                 double flippedX = transformedPoints[j].X * -1.0;
                                 double flippedY = transformedPoints[j].Y * -1.0;
                                 double z = transformedPoints[j].Z;
-                                VALMEVIO.CV.Point3D point3D = new VALMEVIO.CV.Point3D(flippedX, flippedY, z);
+                                SMR.CV.Point3D point3D = new SMR.CV.Point3D(flippedX, flippedY, z);
                                 flippedPoints.Add(point3D);
                         }
                         transformedPoints = flippedPoints;
                 }
-                Dictionary<VALMEVIO.CV.Point3D, double> dictionary = new Dictionary<VALMEVIO.CV.Point3D, double>();
+                Dictionary<SMR.CV.Point3D, double> dictionary = new Dictionary<SMR.CV.Point3D, double>();
                 for (int k = 0; k < transformedPoints.Count(); k++)
                 {
                         double radius = Math.Sqrt(Math.Pow(transformedPoints[k].X, 2.0) + Math.Pow(transformedPoints[k].Y, 2.0));
@@ -1765,8 +1765,8 @@ public class Acquisition : BindableBase
                 }
                 // The result lists the original indices ordered by increasing angle. Each index is
                 // found by matching X and Y back into transformedPoints.
-                return (from key in dictionary.OrderBy((KeyValuePair<VALMEVIO.CV.Point3D, double> key) => key.Value).ToDictionary((KeyValuePair<VALMEVIO.CV.Point3D, double> key) => key.Key, (KeyValuePair<VALMEVIO.CV.Point3D, double> item) => item.Value).Keys
-                        select transformedPoints.IndexOf(transformedPoints.FirstOrDefault((VALMEVIO.CV.Point3D p3d) => p3d.X == key.X && p3d.Y == key.Y && p3d.Y == key.Y))).ToList();
+                return (from key in dictionary.OrderBy((KeyValuePair<SMR.CV.Point3D, double> key) => key.Value).ToDictionary((KeyValuePair<SMR.CV.Point3D, double> key) => key.Key, (KeyValuePair<SMR.CV.Point3D, double> item) => item.Value).Keys
+                        select transformedPoints.IndexOf(transformedPoints.FirstOrDefault((SMR.CV.Point3D p3d) => p3d.X == key.X && p3d.Y == key.Y && p3d.Y == key.Y))).ToList();
         }
 
         private int FindOffPlaneCluster(List<Cluster> clusterList)
@@ -2009,7 +2009,7 @@ public class Acquisition : BindableBase
                                                 continue;
                                         }
                                         Point3D coordinate = trackerCoordinate.Coordinate;
-                                        VALMEVIO.CV.Point3D point3D = locationDefinition.ReferenceTransform.TransformPoint(new VALMEVIO.CV.Point3D(coordinate.X, coordinate.Y, coordinate.Z));
+                                        SMR.CV.Point3D point3D = locationDefinition.ReferenceTransform.TransformPoint(new SMR.CV.Point3D(coordinate.X, coordinate.Y, coordinate.Z));
                                         double deltaX = point3D.X - ensemble.CurrentPosition.Translation.X;
                                         double deltaY = point3D.Y - ensemble.CurrentPosition.Translation.Y;
                                         double deltaZ = point3D.Z - ensemble.CurrentPosition.Translation.Z;
@@ -2089,7 +2089,7 @@ public class Acquisition : BindableBase
                         foreach (Guid trackerID in tg.ListOfTrackerID)
                         {
                                 Tracker tracker = TrackerCollection.First((Tracker t) => t.Id == trackerID);
-                                measuredPoints.Add(new VALMEVIO.CV.Point3D(tracker.CurrentTransformation.Translation.X, tracker.CurrentTransformation.Translation.Y, tracker.CurrentTransformation.Translation.Z));
+                                measuredPoints.Add(new SMR.CV.Point3D(tracker.CurrentTransformation.Translation.X, tracker.CurrentTransformation.Translation.Y, tracker.CurrentTransformation.Translation.Z));
                         }
                 }
                 else
@@ -2123,7 +2123,7 @@ public class Acquisition : BindableBase
                                                 count++;
                                         }
                                 }
-                                measuredPoints[index] = new VALMEVIO.CV.Point3D(sumX / (double)count, sumY / (double)count, sumZ / (double)count);
+                                measuredPoints[index] = new SMR.CV.Point3D(sumX / (double)count, sumY / (double)count, sumZ / (double)count);
                         }
                 }
                 try
@@ -2150,7 +2150,7 @@ public class Acquisition : BindableBase
                 {
                         if (!ensemblesToRemove.Any((int x) => x == index))
                         {
-                                measuredPoints.Add(new VALMEVIO.CV.Point3D(tracker.CurrentTransformation.Translation.X, tracker.CurrentTransformation.Translation.Y, tracker.CurrentTransformation.Translation.Z));
+                                measuredPoints.Add(new SMR.CV.Point3D(tracker.CurrentTransformation.Translation.X, tracker.CurrentTransformation.Translation.Y, tracker.CurrentTransformation.Translation.Z));
                         }
                         index++;
                 }
@@ -2167,11 +2167,11 @@ public class Acquisition : BindableBase
                 {
                         PointCollection conePoints = new PointCollection();
                         index = 0;
-                        foreach (VALMEVIO.CV.Point3D conePoint in cone)
+                        foreach (SMR.CV.Point3D conePoint in cone)
                         {
                                 if (!ensemblesToRemove.Any((int x) => x == index))
                                 {
-                                        conePoints.Add(new VALMEVIO.CV.Point3D(conePoint.X, conePoint.Y, conePoint.Z));
+                                        conePoints.Add(new SMR.CV.Point3D(conePoint.X, conePoint.Y, conePoint.Z));
                                 }
                                 index++;
                         }
@@ -2243,7 +2243,7 @@ public class Acquisition : BindableBase
                                         PointCollection coneDefinition = coneDefinitions[k];
                                         for (int l = 0; l < measuredPoints.Count(); l++)
                                         {
-                                                VALMEVIO.CV.Point3D point3D = transforms[k].TransformPoint(coneDefinition[l]);
+                                                SMR.CV.Point3D point3D = transforms[k].TransformPoint(coneDefinition[l]);
                                                 double distance = Math.Sqrt(Math.Pow(point3D.X - measuredPoints[l].X, 2.0) + Math.Pow(point3D.Y - measuredPoints[l].Y, 2.0) + Math.Pow(point3D.Z - measuredPoints[l].Z, 2.0));
                                                 if (worstDistance < distance)
                                                 {
@@ -2290,7 +2290,7 @@ public class Acquisition : BindableBase
                 }
                 foreach (System.Numerics.Matrix4x4 transform in transforms)
                 {
-                        coneOrigins.Add(new VALMEVIO.CV.Point3D(transform.Translation.X, transform.Translation.Y, transform.Translation.Z));
+                        coneOrigins.Add(new SMR.CV.Point3D(transform.Translation.X, transform.Translation.Y, transform.Translation.Z));
                 }
                 PointCollection definitionPoints = new PointCollection();
                 if (!MainViewModel.Current.CameraRefContainerViewModel.SetupReferenceTab.ContentVM.ReferenceInProgress)
@@ -2306,14 +2306,14 @@ public class Acquisition : BindableBase
                                         point.X = 0.0 - point.X;
                                         point.Y = 0.0 - point.Y;
                                 }
-                                definitionPoints.Add(new VALMEVIO.CV.Point3D(point.X, point.Y, point.Z));
+                                definitionPoints.Add(new SMR.CV.Point3D(point.X, point.Y, point.Z));
                         }
                 }
                 else if (MainViewModel.Current.App.ReferenceAlignmentConvention == ReferenceAlignmentRadioButton.Coordinates)
                 {
                         foreach (Point3D coordinate in trackerGroupDefinition.LinkedReferenceCoords.Select((TrackerCoordinate rc) => rc.Coordinate))
                         {
-                                definitionPoints.Add(new VALMEVIO.CV.Point3D(coordinate.X, coordinate.Y, coordinate.Z));
+                                definitionPoints.Add(new SMR.CV.Point3D(coordinate.X, coordinate.Y, coordinate.Z));
                         }
                 }
                 else
@@ -2325,7 +2325,7 @@ public class Acquisition : BindableBase
                                 point.X += trackerGroupDefinition.ReferenceOffset.X;
                                 point.Y += trackerGroupDefinition.ReferenceOffset.Y;
                                 point.Z += trackerGroupDefinition.ReferenceOffset.Z;
-                                definitionPoints.Add(new VALMEVIO.CV.Point3D(point.X, point.Y, point.Z));
+                                definitionPoints.Add(new SMR.CV.Point3D(point.X, point.Y, point.Z));
                         }
                 }
                 double pixelFitError2 = 0.0;
@@ -2659,14 +2659,14 @@ public class Acquisition : BindableBase
                         Sample sample = new Sample(transform)
                         {
                                 Position = transform,
-                                ThreeDPosition = new VALMEVIO.CV.Point3D(transform.Translation.X, transform.Translation.Y, transform.Translation.Z)
+                                ThreeDPosition = new SMR.CV.Point3D(transform.Translation.X, transform.Translation.Y, transform.Translation.Z)
                         };
                         Orientation orientation;
                         // Trackers without rotation store NaN orientation and keep only the
                         // translation in the matrix.
                         if (hasNoRotation)
                         {
-                                orientation = new Orientation(new VALMEVIO.CV.Point3D(double.NaN, double.NaN, double.NaN));
+                                orientation = new Orientation(new SMR.CV.Point3D(double.NaN, double.NaN, double.NaN));
                                 sample.Position = new System.Numerics.Matrix4x4(float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, transform.M41, transform.M42, transform.M43, float.NaN);
                         }
                         else
@@ -2697,7 +2697,7 @@ public class Acquisition : BindableBase
                 Sample missedSample = new Sample(default(System.Numerics.Matrix4x4))
                 {
                         Position = new System.Numerics.Matrix4x4(float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, float.NaN),
-                        ThreeDPosition = new VALMEVIO.CV.Point3D(double.NaN, double.NaN, double.NaN),
+                        ThreeDPosition = new SMR.CV.Point3D(double.NaN, double.NaN, double.NaN),
                         ThreeDAngle = new Orientation(double.NaN, double.NaN, double.NaN)
                 };
                 to.Results.Add(missedSample);

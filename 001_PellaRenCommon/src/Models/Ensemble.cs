@@ -5,7 +5,6 @@ using System.Numerics;
 using System.Threading.Tasks;
 using PellaRen.Common.ViewModels;
 using SMR.CV;
-using SMR.CV.Collections;
 using PellaRen.Common.Extensions;
 using PellaRen.Common.Models.Utilites;
 

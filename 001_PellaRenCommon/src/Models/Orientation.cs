@@ -30,7 +30,7 @@ namespace PellaRen.Common.Models
         /// <summary>
         /// Maps the point's X, Y and Z straight to Rx, Ry and Rz with no unit conversion.
         /// </summary>
-        public Orientation(Point3D orientation)
+        public Orientation(SMR.CV.Point3D orientation)
         {
             Rx = orientation.X;
             Ry = orientation.Y;

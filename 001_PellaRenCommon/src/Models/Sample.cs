@@ -24,7 +24,7 @@ namespace PellaRen.Common.Models
         [DataMember]
         public double Error { get; set; }
 
-        public Point3D ThreeDPosition { get; set; }
+        public SMR.CV.Point3D ThreeDPosition { get; set; }
 
         public Orientation ThreeDAngle { get; set; }
 
@@ -42,7 +42,7 @@ namespace PellaRen.Common.Models
         /// </summary>
         public void GenerateThreeDVals()
         {
-            ThreeDPosition = new Point3D(Position.Translation.X, Position.Translation.Y, Position.Translation.Z);
+            ThreeDPosition = new SMR.CV.Point3D(Position.Translation.X, Position.Translation.Y, Position.Translation.Z);
             ThreeDAngle = new Orientation(
                 Position.GetEulerAngles(SMR.CV.AngleConvention.Intrinsic321)
             );

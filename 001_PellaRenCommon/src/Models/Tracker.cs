@@ -50,7 +50,7 @@ namespace PellaRen.Common.Models
         /// Gets or sets the TrackerDef definition
         /// </summary>
         [DataMember]
-        public List<Point3D> Definition { get; set; }
+        public List<SMR.CV.Point3D> Definition { get; set; }
 
         /// <summary>
         /// Gets or sets the width (in targets/columns) of the default tracker definition
@@ -98,7 +98,7 @@ namespace PellaRen.Common.Models
         /// The position of the tracker target for cal verify
         /// </summary>
         [DataMember]
-        public Point3D VerifyPosition { get; set; }
+        public SMR.CV.Point3D VerifyPosition { get; set; }
 
         /// <summary>
         /// The type of calibration target used to calibrate/ verify this tracker
@@ -174,13 +174,13 @@ namespace PellaRen.Common.Models
         public Tracker(string name)
         {
             Name = name;
-            Definition = new List<Point3D>();
+            Definition = new List<SMR.CV.Point3D>();
             Id = Guid.NewGuid();
 
             // Targets is still 0 here, so this loop never runs and Definition starts empty.
             for (int index = 0; index < Targets; index++)
             {
-                Definition.Add(new Point3D(0, 0, 0));
+                Definition.Add(new SMR.CV.Point3D(0, 0, 0));
             }
         }
 
@@ -192,14 +192,14 @@ namespace PellaRen.Common.Models
         public Tracker(string name, int targets)
         {
             Name = name;
-            Definition = new List<Point3D>();
+            Definition = new List<SMR.CV.Point3D>();
             Id = Guid.NewGuid();
             Targets = targets;
 
             // Definition starts with one origin point per target, all to be filled later.
             for (int index = 0; index < Targets; index++)
             {
-                Definition.Add(new Point3D(0, 0, 0));
+                Definition.Add(new SMR.CV.Point3D(0, 0, 0));
             }
         }
 
@@ -274,7 +274,7 @@ namespace PellaRen.Common.Models
                 IsVerified = true;
                 CalibrationDate = DateTime.Now;
                 CalibrationError = 0.0001;
-                VerifyPosition = new Point3D(0.0001, 0.0001, 0.0001);
+                VerifyPosition = new SMR.CV.Point3D(0.0001, 0.0001, 0.0001);
                 CalibrationType = TrackerCalibType.Sticker;
             }
             SyncDefinitionWithTargets();
@@ -376,7 +376,7 @@ namespace PellaRen.Common.Models
         /// Updates the position of the target used for verify
         /// </summary>
         /// <param name="verifyPos">The verify position of the calibration target</param>
-        public void UpdateVerifyPosition(Point3D verifyPos)
+        public void UpdateVerifyPosition(SMR.CV.Point3D verifyPos)
         {
             VerifyPosition = verifyPos;
             Save();
@@ -392,7 +392,7 @@ namespace PellaRen.Common.Models
             if ((NominalWidth * NominalHeight) == Targets)
             {
                 Definition.Clear();
-                Definition.Add(new Point3D(0, 0, 0));
+                Definition.Add(new SMR.CV.Point3D(0, 0, 0));
                 Uses1Nom = true;
             }
             else
@@ -407,7 +407,7 @@ namespace PellaRen.Common.Models
                     // gets one point per target.
                     while (Definition.Count < Targets)
                     {
-                        Definition.Add(new Point3D(0, 0, 0));
+                        Definition.Add(new SMR.CV.Point3D(0, 0, 0));
                     }
                 }
                 // handle where the definition has more entries than the number of targets. 
@@ -418,7 +418,7 @@ namespace PellaRen.Common.Models
                     if (Targets == 1)
                     {
                         Definition.Clear();
-                        Definition.Add(new Point3D(0, 0, 0));
+                        Definition.Add(new SMR.CV.Point3D(0, 0, 0));
                     }
                     else
                     {
@@ -442,7 +442,7 @@ namespace PellaRen.Common.Models
             Definition.Capacity = NominalHeight * NominalWidth;
             Definition.AddRange(from y in Enumerable.Range(1, NominalHeight)
                                 from x in Enumerable.Range(1, NominalWidth)
-                                select new Point3D(NominalStep * x, NominalStep * y, 0));
+                                select new SMR.CV.Point3D(NominalStep * x, NominalStep * y, 0));
         }
 
         /// <summary>

@@ -36,7 +36,7 @@ namespace PellaRen.Common.Models
         /// list when triangulation yields nothing or the tracker has one target or fewer. The first
         /// two clusters must exist.
         /// </summary>
-        public List<Point3D> ComputeTrackerDefinition()
+        public List<SMR.CV.Point3D> ComputeTrackerDefinition()
         {
             Cluster cluster1 = _trackerClusters[0];
             Cluster cluster2 = _trackerClusters[1];
@@ -44,7 +44,7 @@ namespace PellaRen.Common.Models
             Matrix4x4 matrix4x4_1 = new Matrix4x4();
             PointCollection pointCollection2 = new PointCollection();
             double num1 = 0.0;
-            List<Point3D> results = new List<Point3D>();
+            List<SMR.CV.Point3D> results = new List<SMR.CV.Point3D>();
             if (pointCollection1.Count > 0)
             {
                 // The tracker definition is cleared before the target-count check, so a
@@ -65,7 +65,7 @@ namespace PellaRen.Common.Models
                             if (pMCopy[rowIndex][colIndex] == 1)
                             {
                                 // Store the target location (row = list index, col = value index)
-                                pointCollection2.Add(new Point3D(nominalDotDistance * rowIndex, nominalDotDistance * colIndex, 0));
+                                pointCollection2.Add(new SMR.CV.Point3D(nominalDotDistance * rowIndex, nominalDotDistance * colIndex, 0));
                             }
                         }
                     }
@@ -76,10 +76,10 @@ namespace PellaRen.Common.Models
 
                     // The sphere origin is moved with the same transformation as the points so the
                     // subtraction below uses one frame.
-                    Point3D transformedSphereOrigin = matrix4x4_1.TransformPoint(_measuredSphere.Origin);
-                    foreach (Point3D point3D in transformedPoints)
+                    SMR.CV.Point3D transformedSphereOrigin = matrix4x4_1.TransformPoint(_measuredSphere.Origin);
+                    foreach (SMR.CV.Point3D point3D in transformedPoints)
                     {
-                        Point3D val2 = new Point3D(point3D.X - transformedSphereOrigin.X, point3D.Y - transformedSphereOrigin.Y, point3D.Z - transformedSphereOrigin.Z);
+                        SMR.CV.Point3D val2 = new SMR.CV.Point3D(point3D.X - transformedSphereOrigin.X, point3D.Y - transformedSphereOrigin.Y, point3D.Z - transformedSphereOrigin.Z);
                         results.Add(val2);
                     }
                 }
@@ -97,7 +97,7 @@ namespace PellaRen.Common.Models
         /// normal equations. Needs at least five points; with four or fewer it returns a zero
         /// origin, zero error and zero range.
         /// </summary>
-        public static Point3D CalculateSphereFit(PointCollection points, out double error, out Point3D range)
+        public static SMR.CV.Point3D CalculateSphereFit(PointCollection points, out double error, out SMR.CV.Point3D range)
         {
             if (points.Count > 4)
             {
@@ -123,7 +123,7 @@ namespace PellaRen.Common.Models
 
                 // The fit gives coefficients equal to twice the centre, so halving recovers it: a
                 // = 20 puts the centre at X = 10.
-                Point3D O = new Point3D(A[0, 0] / 2, A[1, 0] / 2, A[2, 0] / 2);
+                SMR.CV.Point3D O = new SMR.CV.Point3D(A[0, 0] / 2, A[1, 0] / 2, A[2, 0] / 2);
 
                 // radius = sqrt(D + xo * xo + yo * yo + zo * zo);
                 var R = A[3, 0] + (A[0, 0] * A[0, 0] + A[1, 0] * A[1, 0] + A[2, 0] * A[2, 0]) / 4;
@@ -152,11 +152,11 @@ namespace PellaRen.Common.Models
                         Math.Sqrt(MTT[0, i] * MTT[0, i] + MTT[1, i] * MTT[1, i] + MTT[2, i] * MTT[2, i]);
                     // Points are scaled to unit direction vectors, so their spread describes how
                     // much of the sphere the data covers.
-                    Points.Add(new Point3D(MTT[0, i] / normalized, MTT[1, i] / normalized, MTT[2, i] / normalized));
+                    Points.Add(new SMR.CV.Point3D(MTT[0, i] / normalized, MTT[1, i] / normalized, MTT[2, i] / normalized));
                     dist.Add(Math.Abs(normalized - R));
                 }
 
-                Point3D rangeTemp = new Point3D(
+                SMR.CV.Point3D rangeTemp = new SMR.CV.Point3D(
                     (points.Select(p => p.X).Max() - points.Select(p => p.X).Min()),
                     (points.Select(p => p.Y).Max() - points.Select(p => p.Y).Min()),
                     (points.Select(p => p.Z).Max() - points.Select(p => p.Z).Min()));
@@ -164,14 +164,14 @@ namespace PellaRen.Common.Models
                 // small to judge; range and error are reported as zero.
                 if (rangeTemp.X < 2 && rangeTemp.Y < 2 && rangeTemp.Z < 2)
                 {
-                    range = new Point3D(0, 0, 0);
+                    range = new SMR.CV.Point3D(0, 0, 0);
                     error = 0;
                 }
                 else
                 {
                     // Range is the spread of the unit directions scaled by 100, so directions
                     // spanning -1 to 1 on an axis give 200.
-                    range = new Point3D((Points.Select(p => p.X).Max() - Points.Select(p => p.X).Min()) * 100,
+                    range = new SMR.CV.Point3D((Points.Select(p => p.X).Max() - Points.Select(p => p.X).Min()) * 100,
                         (Points.Select(p => p.Y).Max() - Points.Select(p => p.Y).Min()) * 100,
                         (Points.Select(p => p.Z).Max() - Points.Select(p => p.Z).Min()) * 100);
                     // Error is twice the standard deviation of each point's deviation from the
@@ -186,8 +186,8 @@ namespace PellaRen.Common.Models
             else
             {
                 error = 0;
-                range = new Point3D();
-                return new Point3D();
+                range = new SMR.CV.Point3D();
+                return new SMR.CV.Point3D();
             }
         }
     }
@@ -202,7 +202,7 @@ namespace PellaRen.Common.Models
         [DataMember]
         public double Uncertainty { get; set; }
         [DataMember]
-        public Point3D VerifyPosition { get; set; }
+        public SMR.CV.Point3D VerifyPosition { get; set; }
     }
 
     public class WheelCalibVerifResult
@@ -210,6 +210,6 @@ namespace PellaRen.Common.Models
         public bool IsVerified { get; set; }
         public double ImageError { get; set; }
         public double CalibrationError { get; set; }
-        public Point3D VerifyPosition { get; set; }
+        public SMR.CV.Point3D VerifyPosition { get; set; }
     }
 }

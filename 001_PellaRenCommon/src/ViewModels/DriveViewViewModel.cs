@@ -689,7 +689,7 @@ namespace PellaRen.Common.ViewModels
                                     (trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.GetEulerAngles(AngleConvention.YawPitchRoll).Z)).Max(s => s.Position.GetEulerAngles(AngleConvention.YawPitchRoll).Z) - trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.GetEulerAngles(AngleConvention.YawPitchRoll).Z)).Min(s => s.Position.GetEulerAngles(AngleConvention.YawPitchRoll).Z)) * 57.32);
                             }
                             else
-                                trackerGroupResult.AngularRange = new Orientation(new VALMEVIO.CV.Point3D(double.NaN, double.NaN, double.NaN));
+                                trackerGroupResult.AngularRange = new Orientation(new SMR.CV.Point3D(double.NaN, double.NaN, double.NaN));
                         }
                         selectedMeasurement.ResultsList.Add(trackerGroupResult);
 

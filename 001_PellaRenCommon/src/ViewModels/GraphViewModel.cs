@@ -3,6 +3,7 @@ using EZMetrology.MVVM;
 using PellaRen.Common.Managers;
 using PellaRen.Common.Models;
 using SMR.CV;
+using Point3D = SMR.CV.Point3D;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

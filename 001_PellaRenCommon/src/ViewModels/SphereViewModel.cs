@@ -1,6 +1,7 @@
 using EZMetrology.MVVM;
 using PellaRen.Common.Models;
 using SMR.CV;
+using Point3D = SMR.CV.Point3D;
 using System;
 
 namespace PellaRen.Common.ViewModels

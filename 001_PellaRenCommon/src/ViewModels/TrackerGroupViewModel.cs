@@ -15,7 +15,6 @@ using System.Numerics;
 using System.Windows.Forms;
 using System.Collections.ObjectModel;
 using System.Security.Principal;
-using SMR.MathCore;
 using SMR.CV;
 
 namespace PellaRen.Common.ViewModels

@@ -12,7 +12,6 @@ using System.Windows.Threading;
 using DevExpress.Xpf.Grid;
 using System.Security.RightsManagement;
 using DevExpress.Xpf.Core;
-using SMR.MathCore;
 using System.Net.NetworkInformation;
 using SMR.CV;
 

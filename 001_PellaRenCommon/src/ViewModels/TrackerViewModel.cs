@@ -6,6 +6,7 @@ using EZMetrology.MVVM;
 
 using PellaRen.Common.Models;
 using SMR.CV;
+using Point3D = SMR.CV.Point3D;
 using System.Windows.Controls;
 using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Grid;

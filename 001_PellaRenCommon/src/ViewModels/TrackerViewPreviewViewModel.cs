@@ -1,5 +1,6 @@
 using EZMetrology.MVVM;
 using SMR.CV;
+using Point3D = SMR.CV.Point3D;
 using PellaRen.Common.Abstract;
 using PellaRen.Common.Interfaces;
 using PellaRen.Common.Models;

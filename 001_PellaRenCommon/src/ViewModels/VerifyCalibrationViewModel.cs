@@ -10,7 +10,7 @@ using PellaRen.Common.Utilities;
 using PellaRen.Common.ViewModels.Enums;
 using GalaSoft.MvvmLight.CommandWpf;
 using SMR.CV;
-using SMR.CV.Algorithms;
+using Point3D = PellaRen.Common.Models.Point3D;
 using Point = SMR.CV.Point2D;
 using Timer = System.Timers.Timer;
 using DevExpress.Xpf.Core;
