@@ -11,7 +11,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using System.Security.RightsManagement;
 using DevExpress.Xpf.Core;
-using SMR.MathCore;
 using System.Net.NetworkInformation;
 using SMR.CV;
 
