@@ -4,9 +4,9 @@ using System.Linq;
 
 namespace PellaRen.Common.Models
 {
-    class Validator
+    public static class NameUtilities
     {
-        public bool ValidateName(List<string> existingNames, string name)
+        public static bool ValidateName(List<string> existingNames, string name)
         {
             foreach (var nm in existingNames)
             {
@@ -19,7 +19,7 @@ namespace PellaRen.Common.Models
 
             return true;
         }
-        public string GetUniqueName(string prefix, List<string> existingNames, bool withSpace = true)
+        public static string GetUniqueName(string prefix, List<string> existingNames, bool withSpace = true)
         {
             if (existingNames == null || existingNames.Count == 0)
             {
@@ -57,7 +57,7 @@ namespace PellaRen.Common.Models
 
         }
       
-        public string GetNextAutoIncName(string prefix, List<string> existingNames)
+        public static string GetNextAutoIncName(string prefix, List<string> existingNames)
         {
             if (existingNames == null || existingNames.Count == 0)
             {
