@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace PellaRen.Common.Models
 {
@@ -84,6 +85,63 @@ namespace PellaRen.Common.Models
 
             }
                
+        }
+
+        // Auto naming appends " [n]" to a base name, e.g. "Test [2]".
+        static readonly Regex AutoNumber = new Regex(@"\s*\[(\d+)\]$");
+
+        public static string CleanName(string name)
+        {
+            return name == null ? null : ParseToBase(name.Trim());
+        }
+
+        public static string ParseToBase(string name)
+        {
+            return AutoNumber.Replace(name, "");
+        }
+
+        static int GetIncrement(string name)
+        {
+            int num;
+            int.TryParse(AutoNumber.Match(name).Groups[1].Value, out num);
+            return num;
+        }
+
+        public static List<string> GetListWithRecordingsFromBase(string baseName, List<string> names)
+        {
+            return names.Where(n => ParseToBase(n) == baseName).ToList();
+        }
+
+        /// <summary>
+        /// The highest-numbered name of the base, i.e. the last recording; null when there is none.
+        /// </summary>
+        public static string GetOldestFromList(string baseName, List<string> names)
+        {
+            return GetListWithRecordingsFromBase(baseName, names).OrderBy(GetIncrement).LastOrDefault();
+        }
+
+        public static string GetUniqueIncrement(string name, List<string> names)
+        {
+            string baseName = ParseToBase(name);
+            int maxNum = GetListWithRecordingsFromBase(baseName, names).Select(GetIncrement).DefaultIfEmpty(0).Max();
+            return baseName + " [" + (maxNum + 1) + "]";
+        }
+
+        /// <summary>
+        /// Item2 gives the reason when Item1 is false. The previous name is allowed back, also with
+        /// another case.
+        /// </summary>
+        public static Tuple<bool, string> ValidateNameTuple(List<string> existingNames, string name, string previousName)
+        {
+            if (string.IsNullOrWhiteSpace(name))
+            {
+                return Tuple.Create(false, "The name cannot be empty.");
+            }
+            if (!name.Equals(previousName, StringComparison.OrdinalIgnoreCase) && !ValidateName(existingNames, name))
+            {
+                return Tuple.Create(false, name + " is already in use.");
+            }
+            return Tuple.Create(true, "");
         }
     }
 }
