@@ -755,4 +755,47 @@ namespace PellaRen.Common.Models
             this.VerifyPositions = this.VerifyPositions ?? new List<TGVerifyPosition>(); // for backward serialization compatibility
         }
     }
+
+    /// <summary>
+    /// Recorded result of one tracked object of a tracker group. The samples are saved apart in a
+    /// DataModel file (matched by Id) and are not part of the measurement file.
+    /// </summary>
+    [DataContract(Namespace = "")]
+    public class TrackerGroupResult
+    {
+        [DataMember()]
+        public Guid Id { get; private set; }
+
+        [DataMember()]
+        public string Name { get; private set; }
+
+        [DataMember()]
+        public Guid TrackerGroupId { get; set; }
+
+        [DataMember()]
+        public int SampleCount { get; set; }
+
+        [DataMember()]
+        public int MissedSampleCount { get; set; }
+
+        [DataMember()]
+        public Point3D PositionRange { get; set; }
+
+        [DataMember()]
+        public Orientation AngularRange { get; set; }
+
+        public List<Sample> Results { get; set; }
+
+        /// <summary>
+        /// Ticks of the last found or counted missed sample.
+        /// </summary>
+        public double LastSampleTime { get; set; }
+
+        public TrackerGroupResult(string name)
+        {
+            this.Id = Guid.NewGuid();
+            this.Name = name;
+            this.Results = new List<Sample>();
+        }
+    }
 }
