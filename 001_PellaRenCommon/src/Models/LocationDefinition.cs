@@ -17,7 +17,6 @@ using SMR.CV;
 
 using PellaRen.Common;
 
-using CommonConstants = PellaRen.Common.Constants;
 using System.Windows.Controls;
 
 using Media = System.Windows.Media;

@@ -3,7 +3,6 @@ using System;
 
 namespace PellaRen.Common.Models
 {
-    using CommonConstants = PellaRen.Common.Constants;
 
     using Rectangle = System.Drawing.Rectangle;
     using System.Runtime.Serialization;

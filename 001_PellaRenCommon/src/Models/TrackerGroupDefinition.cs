@@ -1,4 +1,3 @@
-using PellaRen.Common.Constants;
 using PellaRen.Common.Utilities;
 using PellaRen.Common.ViewModels;
 using PellaRen.Common.ViewModels.Enums;

@@ -403,7 +403,7 @@ namespace PellaRen.Common.Reports
             // 
             // CalvoMexLogo
             // 
-            this.CalvoMexLogo.ImageSource = new DevExpress.XtraPrinting.Drawing.ImageSource((System.Drawing.Image)(PellaRen.Common.Properties.Resources.CalvoMex2022), true);
+            this.CalvoMexLogo.ImageSource = new DevExpress.XtraPrinting.Drawing.ImageSource((System.Drawing.Image)(PellaRen.Common.Properties.Resources.EZMetrology2022), true);
             this.CalvoMexLogo.LocationFloat = new DevExpress.Utils.PointFloat(0F, 0F);
             this.CalvoMexLogo.Name = "CalvoMexLogo";
             this.CalvoMexLogo.SizeF = new System.Drawing.SizeF(100F, 97.87185F);

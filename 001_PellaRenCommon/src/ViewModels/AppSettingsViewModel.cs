@@ -614,7 +614,7 @@ namespace PellaRen.Common.ViewModels
             {
                 var cam = iCam;
                 var camSettings = _hi.Cameras[iCam];
-                var newExposure = camSettings.ExposureTime;
+                double newExposure = camSettings.ExposureTime;
 
                 //If the camera's exposure exceeds the lower or upper limit, set it to the boundary
                 if (newExposure < LowerExposureLimit)

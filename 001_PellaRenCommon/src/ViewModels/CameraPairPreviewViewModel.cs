@@ -2363,11 +2363,11 @@ namespace PellaRen.Common.ViewModels
                     Tuple<double, double> refASlopeYIntercept;
                     if (refXs.Count() == 1 || refNomXs.Count() == 1)  
                         refASlopeXIntercept = new Tuple<double, double>(refXs[0], refNomXs[0]);
-                    else refASlopeXIntercept = Fit.Line(refXs, refNomXs);
+                    else refASlopeXIntercept = Fit.Line(refXs, refNomXs).ToTuple();
 
                     if (refFXs.Count() == 1 || refNomFXs.Count() == 1)
                         refASlopeYIntercept = new Tuple<double, double>(refFXs[0], refNomFXs[0]);
-                    else refASlopeYIntercept = Fit.Line(refFXs, refNomFXs);
+                    else refASlopeYIntercept = Fit.Line(refFXs, refNomFXs).ToTuple();
 
                     var refOriginXA = refASlopeXIntercept.Item2 * dynamicRefTG.CurrentTransformation.Translation.X + refASlopeXIntercept.Item1;
                     var refOriginYA = refASlopeYIntercept.Item2 * dynamicRefTG.CurrentTransformation.Translation.Y + refASlopeYIntercept.Item1;
@@ -2398,11 +2398,11 @@ namespace PellaRen.Common.ViewModels
                     Tuple<double, double> refBSlopeYIntercept;
                     if (refFXs.Count() == 1 || refNomFXs.Count() == 1) 
                         refBSlopeXIntercept = new Tuple<double, double>(refXs[0], refBomXs[0]);
-                    else refBSlopeXIntercept = Fit.Line(refXs, refBomXs);
+                    else refBSlopeXIntercept = Fit.Line(refXs, refBomXs).ToTuple();
                     
                     if (refFXs.Count() == 1 || refNomFXs.Count() == 1)
                         refBSlopeYIntercept = new Tuple<double, double>(refFXs[0], refBomFXs[0]);
-                    else refBSlopeYIntercept = Fit.Line(refFXs, refBomFXs);
+                    else refBSlopeYIntercept = Fit.Line(refFXs, refBomFXs).ToTuple();
                     
                     var refOriginXB = refBSlopeXIntercept.Item2 * dynamicRefTG.CurrentTransformation.Translation.X + refBSlopeXIntercept.Item1;
                     var refOriginYB = refBSlopeYIntercept.Item2 * dynamicRefTG.CurrentTransformation.Translation.Y + refBSlopeYIntercept.Item1;

@@ -562,10 +562,10 @@ namespace PellaRen.Common.ViewModels
                         // coordinates stored.
                         if (reconArrayX.Length != pixelArrayXA.Length || reconArrayX.Length != pixelArrayXB.Length) return;
 
-                        cameraPairWithTG.ToPxCorrBestFitLineXA = Fit.Line(reconArrayX, pixelArrayXA);
-                        cameraPairWithTG.ToPxCorrBestFitLineYA = Fit.Line(reconArrayY, pixelArrayYA);
-                        cameraPairWithTG.ToPxCorrBestFitLineXB = Fit.Line(reconArrayX, pixelArrayXB);
-                        cameraPairWithTG.ToPxCorrBestFitLineYB = Fit.Line(reconArrayY, pixelArrayYB);
+                        cameraPairWithTG.ToPxCorrBestFitLineXA = Fit.Line(reconArrayX, pixelArrayXA).ToTuple();
+                        cameraPairWithTG.ToPxCorrBestFitLineYA = Fit.Line(reconArrayY, pixelArrayYA).ToTuple();
+                        cameraPairWithTG.ToPxCorrBestFitLineXB = Fit.Line(reconArrayX, pixelArrayXB).ToTuple();
+                        cameraPairWithTG.ToPxCorrBestFitLineYB = Fit.Line(reconArrayY, pixelArrayYB).ToTuple();
 
 
                         // Fit.Line returns (intercept, slope) as Item1 and Item2, so each pixel

@@ -15,7 +15,6 @@ using System.Linq;
 using System.Numerics;
 using System.Threading.Tasks;
 using System.Timers;
-using static PellaRen.Common.Models.StaticEnums;
 using PellaRen.Common.Extensions;
 
 namespace PellaRen.Common.ViewModels

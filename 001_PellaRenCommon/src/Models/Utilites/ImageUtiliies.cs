@@ -96,7 +96,7 @@ namespace PellaRen.Common.Models.Utilites
         /// </summary>
         public static IntPtr GetCameraBufferPtr(ICameraSettings cameraSettings, HardwareInterface hardwareInterface)
         {
-            int ndx = hardwareInterface.Cameras.IndexOf(x => x.Port == cameraSettings.Port);
+            int ndx = Array.FindIndex(hardwareInterface.Cameras, x => x.Port == cameraSettings.Port);
             if (ndx < 0)
             {
                 return IntPtr.Zero;

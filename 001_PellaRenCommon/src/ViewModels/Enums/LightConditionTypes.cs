@@ -7,6 +7,8 @@ namespace PellaRen.Common.ViewModels.Enums
     {
         DC,
 
-        AC
+        AC,
+
+        Solar
     }
 }
