@@ -9,6 +9,7 @@ namespace PellaRen.Common
         Structured,
         Reference,
         Cloud,
-        StructuredStarburst
+        StructuredStarburst,
+        DualReference
     }
 }

@@ -991,7 +991,7 @@ namespace PellaRen.Common.Models
         /// Returns an empty enumeration if there is no currently-active session.
         /// </summary>
         /// <returns></returns>
-        public static IEnumerable<(Func<string>, Action<string>)> EnumerateAssignmentDelegates() {
+        public static IEnumerable<(Func<string> GetName, Action<string> SetName)> EnumerateAssignmentDelegates() {
             Session session = App.ActiveSession;
             if (session == null) return Enumerable.Empty<(Func<string>, Action<string>)>();
             return EnumerateAssignmentDelegates(session);
@@ -1002,7 +1002,7 @@ namespace PellaRen.Common.Models
         /// </summary>
         /// <param name="session"></param>
         /// <returns></returns>
-        public static IEnumerable<(Func<string>, Action<string>)> EnumerateAssignmentDelegates(Session session) {
+        public static IEnumerable<(Func<string> GetName, Action<string> SetName)> EnumerateAssignmentDelegates(Session session) {
 
             if (session == null) throw new ArgumentNullException(nameof(session));
 

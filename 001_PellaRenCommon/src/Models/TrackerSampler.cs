@@ -174,7 +174,7 @@ namespace PellaRen.Common.Models
 				/// Works like TakeNoiseMeasurement, and also records the full transform of each
 				/// marker and includes refTracker.
 				/// </summary>
-				public TakeMeasurementResult TakeMasterTrackerRefMeasurement(TimeSpan timeout,  TrackerGroup trackerGroup, Tracker refTracker, TrackerGroupDefinition tgDef, int numberOfSamples)
+				public TakeMeasurementResult TakeMasterTrackerRefMeasurement(TimeSpan timeout,  TrackerGroup trackerGroup, Tracker refTracker, TrackerGroupDefinition tgDef, int numberOfSamples = 50)
 				{
 					TakeMeasurementResult takeMeasurementResult = new TakeMeasurementResult();
 
@@ -368,7 +368,7 @@ namespace PellaRen.Common.Models
         /// Averages the group's FinalTransformation over numberOfSamples accepted frames. Rotation
         /// and translation are averaged element by element.
         /// </summary>
-        public TakeMeasurementResult TakeMeasurement(TimeSpan timeout, TrackerGroup trackerGroup, TrackerGroupDefinition tgDefinition, int numberOfSamples)
+        public TakeMeasurementResult TakeMeasurement(TimeSpan timeout, TrackerGroup trackerGroup, TrackerGroupDefinition tgDefinition, int numberOfSamples = 50)
         {
             TakeMeasurementResult takeMeasurementResult = new TakeMeasurementResult();
             List<Point3D> trackerPositions = new List<Point3D>();

@@ -224,7 +224,7 @@ public class AutoROIViewModel : BindableBase
             App.HardwareInterface.StartCapture();
             foreach (var cpViewModel in CameraPairPreviews)
             {
-                cpViewModel.RegisterSortQuality(acq);
+                cpViewModel.RegisterSortQuality(acq, false);
             }
         }
 

@@ -495,9 +495,9 @@ namespace PellaRen.Common.ViewModels
                         // A location with no reference type and an identity transform is marked
                         // identity; a typed reference with no reference tracker group is marked
                         // empty.
-                        if (locDef.ReferenceType == ReferenceType.None && locDef.ReferenceTransform == Matrix4x4.Identity)
+                        if (locDef.ReferenceType == TrackerGroupReferenceType.Static && locDef.ReferenceTransform == Matrix4x4.Identity)
                             refHolder.SetIsIdentity(true);
-                        else if (locDef.ReferenceType != ReferenceType.None && locDef.ReferenceTrackerGroupID == Guid.Empty)
+                        else if (locDef.ReferenceType != TrackerGroupReferenceType.Static && locDef.ReferenceTrackerGroupID == Guid.Empty)
                             refHolder.SetIsEmpty(true);
 
                         driveViewItem.AddNewTypeList(refHolder);

@@ -1104,11 +1104,11 @@ namespace PellaRen.Common.ViewModels
                                             // calculation. This branch already requires
                                             // MirrorDefinition to be true, so the value passed is
                                             // true either way.
-                                            wheelAlignmentResults.CalculateShimThickness(tgDefinitionVM.TrackerGroupDefinition.NumberOfLugnuts, alignHubFace: true, tgType == TrackerGroupType.DualReference ? true : tgDefinitionVM.TrackerGroupDefinition.MirrorDefinition);
+                                            wheelAlignmentResults.CalculateShimThickness(tgDefinitionVM.TrackerGroupDefinition.NumberOfLugnuts, true, tgType == TrackerGroupType.DualReference ? true : tgDefinitionVM.TrackerGroupDefinition.MirrorDefinition);
                                         }
                                         else
                                         {
-                                            wheelAlignmentResults.CalculateShimThickness(tgDefinitionVM.TrackerGroupDefinition.NumberOfLugnuts, alignHubFace: true, false);
+                                            wheelAlignmentResults.CalculateShimThickness(tgDefinitionVM.TrackerGroupDefinition.NumberOfLugnuts, true, false);
                                         }
 
                                         //computing static shims in additiona to shims, without doing these lines, static shims will be 0

@@ -178,7 +178,7 @@ namespace PellaRen.Common.ViewModels.WheelSetup
             this._calibrationCamera = null;
             this._prevSession = App.ActiveSession;
             WheelSetupTab = new TabPageViewModel<WheelTrackerGroupsViewModel>("Wheel TG Setup", wheelTGsVM);
-            PreviewTab = new TabPageViewModel<CameraPairPreviewViewModel>("Preview");
+            PreviewTab = new TabPageViewModel<CameraPairPreviewViewModel>("Preview", null);
             AppSettingsViewModel = appSettings;
         }
 
@@ -257,7 +257,7 @@ namespace PellaRen.Common.ViewModels.WheelSetup
             }
             else
             {
-                PreviewTab = new TabPageViewModel<CameraPairPreviewViewModel>("Preview");
+                PreviewTab = new TabPageViewModel<CameraPairPreviewViewModel>("Preview", null);
             }
 
             // When a connected camera pair is present, the current session is recaptured as the
