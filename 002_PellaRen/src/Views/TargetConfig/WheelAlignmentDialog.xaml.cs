@@ -5,7 +5,6 @@ using System.Windows.Media;
 
 using PellaRen.Common.ViewModels;
 using PellaRen.Common.ViewModels.WheelSetup;
-using PellaRen.Properties;
 
 using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Charts;
