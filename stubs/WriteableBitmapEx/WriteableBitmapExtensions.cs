@@ -2,6 +2,7 @@
 // the shape drawing the overlays call. Shapes are filled pixel by pixel into the bitmap's pixels;
 // lines are drawn with their thickness but without anti-aliasing.
 using System;
+using System.Windows.Media.Imaging;
 
 namespace System.Windows.Media.Imaging
 {
@@ -12,7 +13,10 @@ namespace System.Windows.Media.Imaging
             return new WriteableBitmap(Math.Max(1, pixelWidth), Math.Max(1, pixelHeight), 96, 96, PixelFormats.Pbgra32, null);
         }
     }
+}
 
+namespace System.Windows.Media
+{
     public static class WriteableBitmapExtensions
     {
         public static void Clear(this WriteableBitmap bmp)

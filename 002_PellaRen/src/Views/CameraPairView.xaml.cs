@@ -261,7 +261,7 @@ namespace PellaRen.Views
                     if (width < 0)
                         width *= -1;
 
-                    int maxROIWidth = ViewModel.CameraPair.CameraA.CameraSettings.DefaultROI.Width;
+                    int maxROIWidth = ViewModel.CameraPair.CameraA.CameraSettings.MaxImageSize.Width;
 
                     // Limits the drag width to the default ROI width of camera A. The value
                     // assigned is maxROIWidth - start.X, not start.X + maxROIWidth.
@@ -313,8 +313,8 @@ namespace PellaRen.Views
 
                 // Camera A's default ROI width is used as maxWidth, and camera B's default ROI
                 // width as maxHeight. The apply handlers below use the same pair.
-                int maxWidth = ViewModel.CameraPair.CameraA.CameraSettings.DefaultROI.Width;  //same cameras right?
-                int maxHeight = ViewModel.CameraPair.CameraB.CameraSettings.DefaultROI.Width; //same cameras right?
+                int maxWidth = ViewModel.CameraPair.CameraA.CameraSettings.MaxImageSize.Width;  //same cameras right?
+                int maxHeight = ViewModel.CameraPair.CameraB.CameraSettings.MaxImageSize.Width; //same cameras right?
 
                 var minCircRect = GetMinValidROIRect(this.startPointA.X, this.startPointA.Y,
                                                      this.currentPointA.X - this.startPointA.X, this.currentPointA.Y - this.startPointA.Y, maxWidth, maxHeight);
@@ -351,13 +351,13 @@ namespace PellaRen.Views
                 // Capture is stopped before the ROI is set on the camera. After SetCamROI, the
                 // snapped rectangle is read back from CameraSettings.Roi. The default ROI is then
                 // restored, so the full image keeps streaming until Apply is pressed.
-                await PellaRen.Common.Models.App.HardwareInterface.StopCapture();
+                PellaRen.Common.Models.App.HardwareInterface.StopCapture();
                 PellaRen.Common.Models.App.HardwareInterface.SetCamROI(ViewModel.CameraPair.CameraA.CameraSettings, minCircRect);
 
                 var cropA = ViewModel.CameraPair.CameraA.CameraSettings.Roi;
                 Rectangle correctedFrameSizeA = new Rectangle(cropA.X, cropA.Y, cropA.Width, cropA.Height);
 
-                PellaRen.Common.Models.App.HardwareInterface.SetCamROI(ViewModel.CameraPair.CameraA.CameraSettings, ViewModel.CameraPair.CameraA.CameraSettings.DefaultROI);
+                PellaRen.Common.Models.App.HardwareInterface.SetCamROI(ViewModel.CameraPair.CameraA.CameraSettings, ViewModel.CameraPair.CameraA.CameraSettings.MaxImageSize);
                 PellaRen.Common.Models.App.HardwareInterface.StartCapture();
                 // Draws a 6 px frame around the rectangle read back from the camera settings. This
                 // is drawn after the user's drag frame, so the operator sees both the requested
@@ -423,7 +423,7 @@ namespace PellaRen.Views
                     if (width < 0)
                         width *= -1;
 
-                    int maxROIWidth = ViewModel.CameraPair.CameraB.CameraSettings.DefaultROI.Width;
+                    int maxROIWidth = ViewModel.CameraPair.CameraB.CameraSettings.MaxImageSize.Width;
 
                     // Limits the drag width to the default ROI width of camera B, using the same
                     // formula as camera A.
@@ -467,8 +467,8 @@ namespace PellaRen.Views
 
                 }
 
-                int maxWidth = ViewModel.CameraPair.CameraA.CameraSettings.DefaultROI.Width; //same cameras right?
-                int maxHeight = ViewModel.CameraPair.CameraB.CameraSettings.DefaultROI.Width; //same cameras right?
+                int maxWidth = ViewModel.CameraPair.CameraA.CameraSettings.MaxImageSize.Width; //same cameras right?
+                int maxHeight = ViewModel.CameraPair.CameraB.CameraSettings.MaxImageSize.Width; //same cameras right?
                 var minCircRect = GetMinValidROIRect(this.startPointB.X, this.startPointB.Y,
                                                     this.currentPointB.X - this.startPointB.X, this.currentPointB.Y - this.startPointB.Y, maxWidth, maxHeight);
 
@@ -498,14 +498,14 @@ namespace PellaRen.Views
                 }
 
 
-                await PellaRen.Common.Models.App.HardwareInterface.StopCapture();
+                PellaRen.Common.Models.App.HardwareInterface.StopCapture();
                 PellaRen.Common.Models.App.HardwareInterface.SetCamROI(ViewModel.CameraPair.CameraB.CameraSettings, minCircRect);
 
                 var cropB = ViewModel.CameraPair.CameraB.CameraSettings.Roi;
                 Rectangle correctedFrameSizeB = new Rectangle(cropB.X, cropB.Y, cropB.Width, cropB.Height);
 
                 // Unlike camera A, the corrected frame is drawn before StartCapture runs.
-                PellaRen.Common.Models.App.HardwareInterface.SetCamROI(ViewModel.CameraPair.CameraB.CameraSettings, ViewModel.CameraPair.CameraB.CameraSettings.DefaultROI);
+                PellaRen.Common.Models.App.HardwareInterface.SetCamROI(ViewModel.CameraPair.CameraB.CameraSettings, ViewModel.CameraPair.CameraB.CameraSettings.MaxImageSize);
                 ViewModel.RoiOverlayB.FillRectangle(
                 correctedFrameSizeB.X - 6,
                 correctedFrameSizeB.Y - 6,
@@ -540,13 +540,13 @@ namespace PellaRen.Views
 
             ViewModel.Freeze = false;
             var newEZMColor = (SolidColorBrush)this.FindResource("NewEZMColor");
-            int maxWidth = ViewModel.CameraPair.CameraA.CameraSettings.DefaultROI.Width;  //same cameras right?
-            int maxHeight = ViewModel.CameraPair.CameraB.CameraSettings.DefaultROI.Width; //same cameras right?
+            int maxWidth = ViewModel.CameraPair.CameraA.CameraSettings.MaxImageSize.Width;  //same cameras right?
+            int maxHeight = ViewModel.CameraPair.CameraB.CameraSettings.MaxImageSize.Width; //same cameras right?
             // The ROI is computed again from the stored drag points. It is the same calculation
             // shown on mouse up, so the applied ROI matches the corrected frame that was
             // previewed.
             Rectangle newRoi = GetMinValidROIRect(this.startPointA.X, this.startPointA.Y, this.currentPointA.X - this.startPointA.X, this.currentPointA.Y - this.startPointA.Y, maxWidth, maxHeight);
-            await ViewModel.ApplyROI("A", newRoi, newEZMColor.Color);
+            ViewModel.ApplyUserROI("A", newRoi, newEZMColor.Color);
             adjustringROI = false;
         }
 
@@ -563,7 +563,7 @@ namespace PellaRen.Views
             // zero-size drag.
             this.startPointA = default;
             this.currentPointA = default;
-            await ViewModel.ClearROI("A");
+            ViewModel.ClearROI("A");
             adjustringROI = false;
         }
 
@@ -576,10 +576,10 @@ namespace PellaRen.Views
             ViewModel.Freeze = false;
             var newEZMColor = (SolidColorBrush)this.FindResource("NewEZMColor");
             
-            int maxWidth = ViewModel.CameraPair.CameraA.CameraSettings.DefaultROI.Width;  //same cameras right?
-            int maxHeight = ViewModel.CameraPair.CameraB.CameraSettings.DefaultROI.Width; //same cameras right?
+            int maxWidth = ViewModel.CameraPair.CameraA.CameraSettings.MaxImageSize.Width;  //same cameras right?
+            int maxHeight = ViewModel.CameraPair.CameraB.CameraSettings.MaxImageSize.Width; //same cameras right?
             Rectangle newRoi = GetMinValidROIRect(this.startPointB.X, this.startPointB.Y, this.currentPointB.X - this.startPointB.X, this.currentPointB.Y - this.startPointB.Y, maxWidth, maxHeight);
-            await ViewModel.ApplyROI("B", newRoi, newEZMColor.Color);
+            ViewModel.ApplyUserROI("B", newRoi, newEZMColor.Color);
             adjustringROI = false;
         }
 
@@ -590,7 +590,7 @@ namespace PellaRen.Views
             ViewModel.Freeze = false;
             this.startPointB = default;
             this.currentPointB = default;
-            await ViewModel.ClearROI("B");
+            ViewModel.ClearROI("B");
             adjustringROI = false;
         }
 
