@@ -197,8 +197,10 @@ namespace PellaRen.Common.Models
             Save();
         }
 
+        // Saves only on a change, so the tracker preview's unsaved temporary group stays off disk
         public void SetOrientationOffset(Matrix4x4 offset)
         {
+            if (OrientationOffset == offset) { return; }
             OrientationOffset = offset;
             Save();
         }
