@@ -513,6 +513,7 @@ namespace PellaRen.Common.ViewModels
 				WindowsBlurringEffects.Blurr();
 				DXMessageBox.Show("You are currently verifying a reference for a tracker group, please wait till it's complete", "Navigation disabled", MessageBoxButton.OK, MessageBoxImage.Information);
 				WindowsBlurringEffects.UnBlurr();
+				return;
 			}
 
 			WindowsBlurringEffects.UnBlurr();
