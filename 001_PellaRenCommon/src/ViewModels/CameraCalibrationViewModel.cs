@@ -18,14 +18,16 @@ using PellaRen.Common.Extensions;
 namespace PellaRen.Common.ViewModels
 {
     /// <summary>
-    /// Manages the camera pairs and verification tools, and builds a stereo calibration for the
-    /// selected pair from image folders or calibration files.
+    /// Manages the camera pairs and verification tools, builds a stereo calibration for the
+    /// selected pair from image folders or calibration files, and starts the capture flows that
+    /// create or verify one.
     /// </summary>
     public class CameraCalibrationViewModel : BindableBase
     {
         private ObservableCollection<CameraPairViewModel> _cameraPairs;
         private CameraPairViewModel _selectedCameraPair;
         private CameraPairPreviewViewModel _cameraPairPreview;
+        private BindableBase _runningCalibration;
         private string _calibraitonProgress;
         private bool _calibrationInProgress;
         private ObservableCollection<VerificationTool> _availableVerifications;
@@ -62,6 +64,15 @@ namespace PellaRen.Common.ViewModels
         {
             get => _cameraPairPreview;
             set => SetValue(ref _cameraPairPreview, value);
+        }
+
+        /// <summary>
+        /// The create or verify flow that "capturenew" or "verify" started; its Back sets it null.
+        /// </summary>
+        public BindableBase RunningCalibration
+        {
+            get => _runningCalibration;
+            set => SetValue(ref _runningCalibration, value);
         }
 
         public string CalibrationProgress
@@ -248,13 +259,30 @@ namespace PellaRen.Common.ViewModels
 
 
         /// <summary>
-        /// Operation keys come from the command parameter. "capturenew" does nothing here, and
-        /// unknown keys only raise the change notification.
+        /// Operation keys come from the command parameter. "capturenew" and "verify" make the
+        /// selected pair the calibration pair, build its preview and start capturing in a new
+        /// create or verify flow; unknown keys only raise the change notification.
         /// </summary>
         private async Task HandleCreateCalibrationSelection(string operation)
         {
+            if (operation == "capturenew" || operation == "verify")
+            {
+                SetSelectedCPVM(SelectedCameraPair);
+                var autoROIViewModel = new AutoROIViewModel(AppSettings);
+                CameraPairPreview = new CameraPairPreviewViewModel(App.SelectedCalibCamPair, AppSettings, autoROIViewModel);
+                autoROIViewModel.CameraPairPreviews.Add(CameraPairPreview);
+            }
             if (operation == "capturenew")
             {
+                var create = new CreateCalibrationViewModel(CameraPairPreview, SelectedVerification, this);
+                create.StartCapturing();
+                RunningCalibration = create;
+            }
+            else if (operation == "verify")
+            {
+                var verify = new VerifyCalibrationViewModel(CameraPairPreview, SelectedVerification);
+                verify.StartCapturing();
+                RunningCalibration = verify;
             }
             else if (operation == "loadimages")
             {

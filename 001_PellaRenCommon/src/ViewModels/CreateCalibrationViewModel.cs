@@ -489,6 +489,7 @@ namespace PellaRen.Common.ViewModels
 			_updateTimer.Stop();
 			_updateTimer.Dispose();
 			StopCapturing();
+			_CCVM.RunningCalibration = null;
 			await Task.Delay(100).ContinueWith(t => RestorePrevSession());
 
 		}

@@ -543,6 +543,7 @@ namespace PellaRen.Common.ViewModels
             _checkCanVerifyTimer.Dispose();
             PreVerificationInProgress = false;
             StopCapturing();
+            MainViewModel.Current.AdvancedSettingsViewModel.CameraCalibrationViewModel.RunningCalibration = null;
             // The previous session is restored only after a 100 ms delay that follows
             // StopCapturing. The delay gives any frame still being handled time to finish against
             // the temporary session.
