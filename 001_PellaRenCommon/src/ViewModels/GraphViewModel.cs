@@ -184,6 +184,9 @@ namespace PellaRen.Common.ViewModels
         {
             ClearGraphData();
             GenerateGraphData();
+            // A new dictionary is handed to the view, which cannot see changes inside the old one.
+            GraphData = new Dictionary<Guid, Collection<GraphPoint>>(GraphData);
+            OnPropertyChanged(nameof(GraphData));
         }
 
         /// <summary>

@@ -637,9 +637,22 @@ namespace PellaRen.Views
 
         #endregion
 
+        // The preview draws frames only while a view is registered in its Observers.
         private void CameraPairView_OnLoaded(object sender, RoutedEventArgs e)
         {
+            (DataContext as CameraPairPreviewViewModel)?.Observers.Add(this);
+        }
 
+        private void CameraPairView_OnUnloaded(object sender, RoutedEventArgs e)
+        {
+            (DataContext as CameraPairPreviewViewModel)?.Observers.Remove(this);
+        }
+
+        // A tab control reuses this view for each tab, so the registration follows the data context.
+        private void CameraPairView_OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            (e.OldValue as CameraPairPreviewViewModel)?.Observers.Remove(this);
+            if (IsLoaded) (e.NewValue as CameraPairPreviewViewModel)?.Observers.Add(this);
         }
 
         private void Slider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)

@@ -181,6 +181,12 @@ namespace PellaRen.Views.TargetConfig
             InstructionBox.FontSize = InstructionBox.FontSize * ydiff;
         }
 
+        private void AcceptButton_Click(object sender, RoutedEventArgs e)
+        {
+            ((WheelAlignmentDialogViewModel)DataContext).AcceptResultsCommand.Execute(null);
+            Close();
+        }
+
         private void DXWindow_Closing(object sender, CancelEventArgs e)
         {
             // WheelGrid inherits the window's DataContext, so this is the view model passed to the
