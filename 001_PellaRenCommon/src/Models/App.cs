@@ -324,9 +324,9 @@ namespace PellaRen.Common.Models
         public static readonly string SETTINGS_FILE_FULL_PATH = APP_FULL_PATH + "\\" + SETTINGS_FILE_NAME;
         /// <summary>
         /// This character joins procedure and measurement names, so a name that itself contains
-        /// '&amp;' would split ambiguously.
+        /// '_' would split ambiguously. The measure tab also joins and splits them with "_".
         /// </summary>
-        public static readonly char PROC_MEAS_NAME_SEPARATOR = '&';
+        public static readonly char PROC_MEAS_NAME_SEPARATOR = '_';
         public static readonly string REFERENCE_IMGS_FOLDER_NAME = "Reference";
         public static readonly string VERIFY_REF_IMGS_FOLDER_NAME = "Verification_Reference";
         public static readonly string VERIFY_NOM_IMGS_FOLDER_NAME = "Verification_Nominal";

@@ -282,9 +282,8 @@ namespace PellaRen.Common.ViewModels
                         var trackerGroupIds = App.ActiveSession.LocDefinitions.SelectMany(ld => ld.TrackerGroupIds).Distinct();
                         var trackerGroups = App.TrackerGroups.Where(tg => trackerGroupIds.Contains(tg.Id));
                         var contDir = Path.Combine(App.SESSIONS_PATH, App.ActiveSession.Name);
-                        // This lookup uses the literal "_" rather than PROC_MEAS_NAME_SEPARATOR,
-                        // so it finds the measurement only while the two separators are the same;
-                        // a null result would fail on the first result that is saved.
+                        // The literal "_" is PROC_MEAS_NAME_SEPARATOR; a null result would fail
+                        // on the first result that is saved.
                         var selectedMeasurement = App.ActiveSession.ActiveMeasurements.FirstOrDefault(m => m.CombinedName.Equals(SelectedMeasurement.ProcMeasTemplate.GetCombinedName("_"), StringComparison.OrdinalIgnoreCase));
 
                         foreach (var trackerGroup in trackerGroups)
