@@ -16,15 +16,15 @@ namespace PellaRen.Common.Models
     public class App
     {
         #region PRIVATE MEMBERS
-        private static ICollection<Tracker> _trackers;
-        private static ICollection<TrackerGroup> _trackerGroups;
-        private static ICollection<Tracker> _calibTrackers;
-        private static ICollection<VerificationTool> _verifTools;
-        private static ICollection<CameraPair> _cameraPairs;
-        private static ICollection<Session> _sessions;
-        private static ICollection<Procedure> _procedures;
-        private static ICollection<Measurement> _measurements;
-        private static ICollection<string> _themes;
+        private static ICollection<Tracker> _trackers = new List<Tracker>();
+        private static ICollection<TrackerGroup> _trackerGroups = new List<TrackerGroup>();
+        private static ICollection<Tracker> _calibTrackers = new List<Tracker>();
+        private static ICollection<VerificationTool> _verifTools = new List<VerificationTool>();
+        private static ICollection<CameraPair> _cameraPairs = new List<CameraPair>();
+        private static ICollection<Session> _sessions = new List<Session>();
+        private static ICollection<Procedure> _procedures = new List<Procedure>();
+        private static ICollection<Measurement> _measurements = new List<Measurement>();
+        private static ICollection<string> _themes = new List<string>();
         private static HardwareInterface _hardwareInterface;
         private static Session _activeSession;
         private const string SETTINGS_FILE_NAME = "EnvironmentSettings.xml";

@@ -1,0 +1,163 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Numerics;
+using System.Threading.Tasks;
+using PellaRen.Common.Managers;
+using PellaRen.Common.Models;
+using PellaRen.Common.Utilities;
+using PellaRen.Common.ViewModels;
+using PellaRen.Common.ViewModels.EnvironmentSetupView;
+using Xunit;
+
+namespace PellaRen.Tests
+{
+    public class MeasureAndResultsTests
+    {
+        // The session is set before its licence check, which fails behind the refusing licence.
+        private static Session Activate(Session session)
+        {
+            try { App.ActiveSession = session; } catch (NullReferenceException) { }
+            return session;
+        }
+
+        private static Session NewSession() => new Session("MeasTest_" + Guid.NewGuid().ToString("N"));
+
+        // Job 18
+        [Fact]
+        public void Job18_MeasureTabSelectsTestsShowsTheirDataAndStepsBack()
+        {
+            new App();
+            var session = Activate(NewSession());
+            foreach (var name in new[] { "A", "B", "C" })
+                session.ActiveMeasurementNames.Add(new ProcMeasTemplate("Proc", name));
+            var recorded = new Measurement("Proc&A") { RecordingTime = 75 };
+            recorded.ResultsList.Add(new TrackerGroupResult("Wheel") { SampleCount = 10 });
+            session.ActiveMeasurements.Add(recorded);
+
+            var drive = new DriveViewViewModel();
+            drive.ReloadData();
+            Assert.Equal("A", drive.SelectedMeasurement.MeasurementName);
+            Assert.True(drive.HasData);
+            Assert.Equal("01:15", drive.MeasurementDuration);
+
+            drive.NavToPreviousTestCommand.Execute(null);
+            Assert.Equal("C", drive.SelectedMeasurement.MeasurementName);
+            Assert.False(drive.HasData);
+            drive.NavToPreviousTestCommand.Execute(null);
+            Assert.Equal("B", drive.SelectedMeasurement.MeasurementName);
+
+            // Increment names the next run of the same base after the highest one recorded.
+            var names = drive.MeasRelatedToSession.Select(m => m.MeasurementName).Concat(new[] { "A [2]" }).ToList();
+            Assert.Equal("A [3]", NameUtilities.GetUniqueIncrement("A [2]", names));
+            Assert.Equal("A [2]", NameUtilities.GetOldestFromList("A", names));
+        }
+
+        // Job 19
+        [Fact]
+        public void Job19_ResultColumnsShowEachResultAndGraphsListRecordedMeasurements()
+        {
+            new App();
+            App.Current.MissedSamplesTolerance = 30;
+            var session = Activate(NewSession());
+            var recorded = new Measurement("Proc&Run") { DataPresent = true, RecordingTime = 400, RecordedAt = DateTime.Now };
+            recorded.ResultsList.Add(new TrackerGroupResult("Wheel") { SampleCount = 3, MissedSampleCount = 1, PositionRange = new Point3D(3, 4, 0) });
+            recorded.ResultsList.Add(new TrackerGroupResult("Hub") { SampleCount = 1, MissedSampleCount = 1 });
+            session.ActiveMeasurements.Add(recorded);
+            session.ActiveMeasurements.Add(new Measurement("Proc&Empty"));
+
+            var results = new ResultViewModel();
+            results.ReloadData();
+
+            var rows = results.ResultPageTab.ContentVM.MeasurementResultRows;
+            Assert.Equal(2, rows.Count);
+            var wheel = rows.Single(r => r.TrackerGroupName == "Wheel");
+            Assert.Equal(25, wheel.SamplesPercMissed);
+            Assert.Equal(75, wheel.SamplesPercGood);
+            Assert.Equal("5 mm", wheel.PositionRange);
+            Assert.Equal("PASS", wheel.RecTimeTolStatus);
+            Assert.Equal("FAIL", rows.Single(r => r.TrackerGroupName == "Hub").RecTimeTolStatus);
+            Assert.Equal("Proc&Run", results.GraphPageTab.ContentVM.ActiveMeasurements.Single().CombinedName);
+        }
+
+        // Job 22
+        [Fact]
+        public async Task Job22_EnvironmentSetupListsValidSetupsAndReportsTheSelectedOne()
+        {
+            var setup = new EnvironmentSetupViewModel { X = 2, Y = 1, Z = 1, Speed = 1 };
+            await setup.getCalculations();
+
+            Assert.True(setup.NotEmpty);
+            Assert.All(setup.EnvList, env => Assert.True(env.Valid && env.X == 2 && env.Speed == 1 && env.Framerate <= 1000));
+            var best = setup.EnvList.OrderByDescending(e => e.Framerate).First();
+            setup.SelectedItem = best;
+            setup.Title = "Bay 3";
+            setup.SelectedReportTab = true;
+            Assert.IsType<PellaRen.Common.Reports.EnvironmentReport>(setup.Report);
+        }
+
+        // Rule: a recorded result keeps its counts and ranges in the measurement file; its samples go to a DataModel file matched by Id.
+        [Fact]
+        public void TrackerGroupResultSavesItsSummaryWithTheMeasurementAndItsSamplesApart()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "MeasTest_" + Guid.NewGuid().ToString("N"));
+            var groupId = Guid.NewGuid();
+            var result = new TrackerGroupResult("Wheel") { TrackerGroupId = groupId, SampleCount = 2, MissedSampleCount = 1, PositionRange = new Point3D(1, 2, 3), AngularRange = new Orientation(4, 5, 6), LastSampleTime = 99 };
+            result.Results.Add(new Sample(Matrix4x4.CreateTranslation(1, 2, 3)));
+            result.Results.Add(new Sample(Matrix4x4.CreateTranslation(2, 4, 6)));
+            var measurement = new Measurement("Proc&Run");
+            measurement.ResultsList.Add(result);
+            try
+            {
+                var data = new DataModel(groupId, result.Id) { Samples = result.Results };
+                Assert.True(data.Save(Path.Combine(dir, measurement.CombinedName)));
+                Assert.True(measurement.Save(dir));
+
+                var fm = new FileManager();
+                var loaded = fm.LoadFromXml<Measurement>(Path.Combine(dir, "Proc&Run", "Proc&Run.xml")).ResultsList.Single();
+                Assert.Equal((result.Id, "Wheel", groupId, 2, 1), (loaded.Id, loaded.Name, loaded.TrackerGroupId, loaded.SampleCount, loaded.MissedSampleCount));
+                Assert.Equal((1.0, 2.0, 3.0), (loaded.PositionRange.X, loaded.PositionRange.Y, loaded.PositionRange.Z));
+                Assert.Equal((4.0, 5.0, 6.0), (loaded.AngularRange.Rx, loaded.AngularRange.Ry, loaded.AngularRange.Rz));
+                Assert.Null(loaded.Results);
+                Assert.Equal(0, loaded.LastSampleTime);
+
+                var samples = fm.LoadFromXml<DataModel>(Path.Combine(dir, "Proc&Run", $"{groupId};{result.Id}.xml")).Samples;
+                Assert.Equal(new[] { 2f, 4f, 6f }, new[] { samples[1].Position.M41, samples[1].Position.M42, samples[1].Position.M43 });
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        // Rule: a CSV table is as wide as its widest row; shorter rows are padded, sub-table lines repeat the row name, headers fill by index.
+        [Fact]
+        public void CsvExportPadsRowsToTheTableWidthAndLaysSubTablesBesideTheirRow()
+        {
+            var path = Path.Combine(Path.GetTempPath(), "MeasTest_" + Guid.NewGuid().ToString("N") + ".csv");
+            var csv = new CSVBuilder();
+            csv.AddRow("Session Name:,Bay 3").AddRow();
+            var table = csv.Row.AddTable().Table;
+            table.AddHeaderRow().HeaderRow.AddHeader("Target,Axis").AddHeaderAuto("Cycle {0}", i => i - 1);
+            var target = table.AddRow("T1").Row.AddTable().Table;
+            target["X"].AddValue(1.5).AddValue(null).AddValue(2.5);
+            target["Y"].AddValue("3,4");
+            target["X"].AddValue(9);
+            try
+            {
+                Assert.True(csv.WriteToFile(path));
+                Assert.Equal(new[]
+                {
+                    "Session Name:,Bay 3,,,",
+                    "Target,Axis,Cycle 1,Cycle 2,Cycle 3",
+                    "T1,X,1.5,2.5,9",
+                    "T1,Y,3,4,",
+                }, File.ReadAllLines(path));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+    }
+}
