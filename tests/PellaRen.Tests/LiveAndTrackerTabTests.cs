@@ -66,17 +66,21 @@ namespace PellaRen.Tests
             var session = Activate(new Session("LiveTest_" + Guid.NewGuid().ToString("N")));
             try
             {
-                var group = AddFreeFormGroup(new Vector3(1, 1, 1), new Vector3(4, 1, 1), new Vector3(1, 5, 1));
+                var group = AddFreeFormGroup(new Vector3(1, 1, 1), new Vector3(4, 1, 1), new Vector3(1, 5, 1), new Vector3(1, 1, 5));
                 var definition = new TrackerGroupDefinition(group);
                 session.TGDefinitions.Add(definition);
                 var column = new TGDefinitionViewModel(definition);
 
                 column.ComputeDefCoordFromOffs();
-                var coords = definition.LinkedDefinitionCoords.Select(c => (c.Coordinate.X, c.Coordinate.Y, c.Coordinate.Z)).ToList();
-                Assert.Equal((0.0, 0.0, 0.0), coords[0]);
-                Assert.Equal((3.0, 0.0, 0.0), coords[1]);
-                Assert.Equal(0.0, coords[2].X, 6);
-                Assert.Equal(4.0, coords[2].Y, 6);
+                var expected = new[] { (0.0, 0.0, 0.0), (3.0, 0.0, 0.0), (0.0, 4.0, 0.0), (0.0, 0.0, 4.0) };
+                for (int i = 0; i < 4; i++)
+                {
+                    var c = definition.LinkedDefinitionCoords[i].Coordinate;
+                    Assert.Equal(expected[i], (Math.Round(c.X, 4), Math.Round(c.Y, 4), Math.Round(c.Z, 4)));
+                }
+                column.ApplyOffsetChanges(1, 2, 3);
+                var last = definition.FinalDefinition[3];
+                Assert.Equal((-1.0, -2.0, 1.0), (Math.Round(last.X, 4), Math.Round(last.Y, 4), Math.Round(last.Z, 4)));
 
                 column.AlignmentOptionType = TrackerGroupAlignmentOptionType.Coord;
                 column.XPosOrientation = TrackerAxisRotations.YPos;
@@ -122,6 +126,53 @@ namespace PellaRen.Tests
                 var multiCam = new MultiCamAlignmentViewModel();
                 multiCam.ReloadData();
                 Assert.Contains(multiCam.TrackerGroups, tg => tg.TrackerGroup.Id == group.Id);
+            }
+            finally
+            {
+                Directory.Delete(Path.Combine(App.SESSIONS_PATH, session.Name), true);
+            }
+        }
+
+        // Rule: a location's reference group is kept only while the session still has its definition; otherwise the reference is removed.
+        [Fact]
+        public void LocationReferenceIsDroppedWhenItsGroupDefinitionIsGone()
+        {
+            new App();
+            var session = Activate(new Session("LiveTest_" + Guid.NewGuid().ToString("N")));
+            var kept = AddFreeFormGroup(new Vector3(0, 0, 0));
+            var gone = AddFreeFormGroup(new Vector3(0, 0, 0));
+            session.TGDefinitions.Add(new TrackerGroupDefinition(kept));
+            LocationDefinition Referencing(TrackerGroup group)
+            {
+                var location = new LocationDefinition { ReferenceType = TrackerGroupReferenceType.Dynamic, ReferenceTrackerGroupID = group.Id, ReferenceError = 0.4, ReferenceTransform = Matrix4x4.CreateTranslation(1, 2, 3) };
+                location.TrackerGroupIds.Add(group.Id);
+                return location;
+            }
+
+            var withDefinition = new LocationDefinitionViewModel(Referencing(kept));
+            Assert.Equal(kept.Id, withDefinition.ReferenceTrackerGroup.TrackerGroup.Id);
+            Assert.Equal(kept.Id, withDefinition.ReferenceTGDefinition.TrackerGroupDefinition.TrackerGroupId);
+            Assert.Equal(TrackerGroupReferenceType.Dynamic, withDefinition.ReferenceType);
+
+            var without = new LocationDefinitionViewModel(Referencing(gone)).LocationDefinition;
+            Assert.Equal((Guid.Empty, TrackerGroupReferenceType.Static, 0.0, Matrix4x4.Identity), (without.ReferenceTrackerGroupID, without.ReferenceType, without.ReferenceError, without.ReferenceTransform));
+            Directory.Delete(Path.Combine(App.SESSIONS_PATH, session.Name), true);
+        }
+
+        // Rule: a loaded location gets the full 1248x1082 region where none was stored and an identity reference for an unset one.
+        [Fact]
+        public void LoadedLocationRestoresDefaultRegionsAndReferenceTransform()
+        {
+            new App();
+            var session = Activate(new Session("LiveTest_" + Guid.NewGuid().ToString("N")));
+            try
+            {
+                session.AddNewLocationDefinition(new LocationDefinition(Guid.Empty, System.Drawing.Rectangle.Empty, new System.Drawing.Rectangle(10, 20, 300, 400)));
+                var loaded = LoadSaved(session).LocDefinitions.Single();
+                Assert.Equal(new System.Drawing.Rectangle(0, 0, 1248, 1082), loaded.CameraAUserROI);
+                Assert.Equal(new System.Drawing.Rectangle(10, 20, 300, 400), loaded.CameraBUserROI);
+                Assert.Equal(Matrix4x4.Identity, loaded.ReferenceTransform);
+                Assert.Empty(loaded.TrackerGroupIds);
             }
             finally
             {

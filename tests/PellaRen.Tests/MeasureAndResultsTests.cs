@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Numerics;
@@ -8,6 +9,7 @@ using PellaRen.Common.Models;
 using PellaRen.Common.Utilities;
 using PellaRen.Common.ViewModels;
 using PellaRen.Common.ViewModels.EnvironmentSetupView;
+using DevExpress.XtraReports.UI;
 using Xunit;
 
 namespace PellaRen.Tests
@@ -78,6 +80,17 @@ namespace PellaRen.Tests
             Assert.Equal("PASS", wheel.RecTimeTolStatus);
             Assert.Equal("FAIL", rows.Single(r => r.TrackerGroupName == "Hub").RecTimeTolStatus);
             Assert.Equal("Proc&Run", results.GraphPageTab.ContentVM.ActiveMeasurements.Single().CombinedName);
+
+            // Clearing the selected measurement's data (what the clear command confirms) empties its rows and graph entry.
+            var sessionDir = Path.Combine(App.SESSIONS_PATH, session.Name);
+            Assert.True(recorded.Save(sessionDir));
+            recorded.ClearAllData(sessionDir, recorded.CombinedName);
+            results.ReloadData();
+            Assert.False(Directory.Exists(Path.Combine(sessionDir, recorded.CombinedName)));
+            Assert.Equal((false, 0.0), (recorded.DataPresent, recorded.RecordingTime));
+            Assert.Empty(results.ResultPageTab.ContentVM.MeasurementResultRows);
+            Assert.Empty(results.GraphPageTab.ContentVM.ActiveMeasurements);
+            Directory.Delete(sessionDir, true);
         }
 
         // Job 22
@@ -88,12 +101,18 @@ namespace PellaRen.Tests
             await setup.getCalculations();
 
             Assert.True(setup.NotEmpty);
-            Assert.All(setup.EnvList, env => Assert.True(env.Valid && env.X == 2 && env.Speed == 1 && env.Framerate <= 1000));
+            // Exposure is one frame time, so the motion blur is speed over frame rate.
+            Assert.All(setup.EnvList, env => Assert.True(env.Valid && env.X == 2 && Math.Abs(env.MotionBlur - 1000.0 / env.Framerate) < 1e-9));
             var best = setup.EnvList.OrderByDescending(e => e.Framerate).First();
             setup.SelectedItem = best;
             setup.Title = "Bay 3";
             setup.SelectedReportTab = true;
-            Assert.IsType<PellaRen.Common.Reports.EnvironmentReport>(setup.Report);
+
+            IEnumerable<XRControl> All(XRControl c) => new[] { c }.Concat(c.Controls.SelectMany(All));
+            var labels = setup.Report.Bands.SelectMany(All).OfType<XRLabel>().ToDictionary(l => l.Name, l => l.Text);
+            Assert.Equal("Bay 3", labels["HeaderTitle"]);
+            Assert.Equal("Optimal Framerate : " + best.Framerate.ToString("###0") + " Hz", labels["InputFramerate"]);
+            Assert.Equal("Focus : " + best.Standoff.ToString("0.0") + " m", labels["InputFocus"]);
         }
 
         // Rule: a recorded result keeps its counts and ranges in the measurement file; its samples go to a DataModel file matched by Id.
