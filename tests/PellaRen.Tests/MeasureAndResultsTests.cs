@@ -33,7 +33,7 @@ namespace PellaRen.Tests
             var session = Activate(NewSession());
             foreach (var name in new[] { "A", "B", "C" })
                 session.ActiveMeasurementNames.Add(new ProcMeasTemplate("Proc", name));
-            var recorded = new Measurement("Proc&A") { RecordingTime = 75 };
+            var recorded = new Measurement("Proc_A") { RecordingTime = 75 };
             recorded.ResultsList.Add(new TrackerGroupResult("Wheel") { SampleCount = 10 });
             session.ActiveMeasurements.Add(recorded);
 
@@ -62,11 +62,11 @@ namespace PellaRen.Tests
             new App();
             App.Current.MissedSamplesTolerance = 30;
             var session = Activate(NewSession());
-            var recorded = new Measurement("Proc&Run") { DataPresent = true, RecordingTime = 400, RecordedAt = DateTime.Now };
+            var recorded = new Measurement("Proc_Run") { DataPresent = true, RecordingTime = 400, RecordedAt = DateTime.Now };
             recorded.ResultsList.Add(new TrackerGroupResult("Wheel") { SampleCount = 3, MissedSampleCount = 1, PositionRange = new Point3D(3, 4, 0) });
             recorded.ResultsList.Add(new TrackerGroupResult("Hub") { SampleCount = 1, MissedSampleCount = 1 });
             session.ActiveMeasurements.Add(recorded);
-            session.ActiveMeasurements.Add(new Measurement("Proc&Empty"));
+            session.ActiveMeasurements.Add(new Measurement("Proc_Empty"));
 
             var results = new ResultViewModel();
             results.ReloadData();
@@ -79,7 +79,7 @@ namespace PellaRen.Tests
             Assert.Equal("5 mm", wheel.PositionRange);
             Assert.Equal("PASS", wheel.RecTimeTolStatus);
             Assert.Equal("FAIL", rows.Single(r => r.TrackerGroupName == "Hub").RecTimeTolStatus);
-            Assert.Equal("Proc&Run", results.GraphPageTab.ContentVM.ActiveMeasurements.Single().CombinedName);
+            Assert.Equal("Proc_Run", results.GraphPageTab.ContentVM.ActiveMeasurements.Single().CombinedName);
 
             // Clearing the selected measurement's data (what the clear command confirms) empties its rows and graph entry.
             var sessionDir = Path.Combine(App.SESSIONS_PATH, session.Name);
@@ -124,7 +124,7 @@ namespace PellaRen.Tests
             var result = new TrackerGroupResult("Wheel") { TrackerGroupId = groupId, SampleCount = 2, MissedSampleCount = 1, PositionRange = new Point3D(1, 2, 3), AngularRange = new Orientation(4, 5, 6), LastSampleTime = 99 };
             result.Results.Add(new Sample(Matrix4x4.CreateTranslation(1, 2, 3)));
             result.Results.Add(new Sample(Matrix4x4.CreateTranslation(2, 4, 6)));
-            var measurement = new Measurement("Proc&Run");
+            var measurement = new Measurement("Proc_Run");
             measurement.ResultsList.Add(result);
             try
             {
@@ -133,14 +133,14 @@ namespace PellaRen.Tests
                 Assert.True(measurement.Save(dir));
 
                 var fm = new FileManager();
-                var loaded = fm.LoadFromXml<Measurement>(Path.Combine(dir, "Proc&Run", "Proc&Run.xml")).ResultsList.Single();
+                var loaded = fm.LoadFromXml<Measurement>(Path.Combine(dir, "Proc_Run", "Proc_Run.xml")).ResultsList.Single();
                 Assert.Equal((result.Id, "Wheel", groupId, 2, 1), (loaded.Id, loaded.Name, loaded.TrackerGroupId, loaded.SampleCount, loaded.MissedSampleCount));
                 Assert.Equal((1.0, 2.0, 3.0), (loaded.PositionRange.X, loaded.PositionRange.Y, loaded.PositionRange.Z));
                 Assert.Equal((4.0, 5.0, 6.0), (loaded.AngularRange.Rx, loaded.AngularRange.Ry, loaded.AngularRange.Rz));
                 Assert.Null(loaded.Results);
                 Assert.Equal(0, loaded.LastSampleTime);
 
-                var samples = fm.LoadFromXml<DataModel>(Path.Combine(dir, "Proc&Run", $"{groupId};{result.Id}.xml")).Samples;
+                var samples = fm.LoadFromXml<DataModel>(Path.Combine(dir, "Proc_Run", $"{groupId};{result.Id}.xml")).Samples;
                 Assert.Equal(new[] { 2f, 4f, 6f }, new[] { samples[1].Position.M41, samples[1].Position.M42, samples[1].Position.M43 });
             }
             finally
