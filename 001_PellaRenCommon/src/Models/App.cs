@@ -16,15 +16,15 @@ namespace PellaRen.Common.Models
     public class App
     {
         #region PRIVATE MEMBERS
-        private static ICollection<Tracker> _trackers;
-        private static ICollection<TrackerGroup> _trackerGroups;
-        private static ICollection<Tracker> _calibTrackers;
-        private static ICollection<VerificationTool> _verifTools;
-        private static ICollection<CameraPair> _cameraPairs;
-        private static ICollection<Session> _sessions;
-        private static ICollection<Procedure> _procedures;
-        private static ICollection<Measurement> _measurements;
-        private static ICollection<string> _themes;
+        private static ICollection<Tracker> _trackers = new List<Tracker>();
+        private static ICollection<TrackerGroup> _trackerGroups = new List<TrackerGroup>();
+        private static ICollection<Tracker> _calibTrackers = new List<Tracker>();
+        private static ICollection<VerificationTool> _verifTools = new List<VerificationTool>();
+        private static ICollection<CameraPair> _cameraPairs = new List<CameraPair>();
+        private static ICollection<Session> _sessions = new List<Session>();
+        private static ICollection<Procedure> _procedures = new List<Procedure>();
+        private static ICollection<Measurement> _measurements = new List<Measurement>();
+        private static ICollection<string> _themes = new List<string>();
         private static HardwareInterface _hardwareInterface;
         private static Session _activeSession;
         private const string SETTINGS_FILE_NAME = "EnvironmentSettings.xml";
@@ -491,10 +491,9 @@ namespace PellaRen.Common.Models
         public EnvironmentType SessionType { get; set; }
 
         /// <summary>
-        /// This is not serialized, even though SetSphere calls Save, so the sphere is lost on
-        /// reload.
+        /// Written to the settings file by SetSphere and restored by LoadAppSettings.
         /// </summary>
-        public Sphere Sphere { get; set; }
+        [DataMember] public Sphere Sphere { get; set; }
         #endregion
 
         #region CONSTRUCTOR

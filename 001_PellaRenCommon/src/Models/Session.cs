@@ -453,9 +453,9 @@ namespace PellaRen.Common.Models
                         if (listId > 1)
                         {
                             trackerGroup.ListOfTrackerID.RemoveRange(1, listId - 1);
-                            // Trims the tracker list by the same range as the id list, which
-                            // assumes both lists hold the same trackers in the same order.
-                            tgTrackers.RemoveRange(1, listId - 1);
+                            // The tracker list holds only the ids found in App.Trackers (not the
+                            // generated cloud of an earlier compile), so it keeps its leading tracker.
+                            tgTrackers = tgTrackers.Take(1).ToList();
                         }
 
                         List<Tracker> cloudTrackers = TrackerGroup.GenerateCloudTrackersFor(trackerGroup);
