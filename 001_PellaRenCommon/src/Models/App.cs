@@ -491,10 +491,9 @@ namespace PellaRen.Common.Models
         public EnvironmentType SessionType { get; set; }
 
         /// <summary>
-        /// This is not serialized, even though SetSphere calls Save, so the sphere is lost on
-        /// reload.
+        /// Written to the settings file by SetSphere and restored by LoadAppSettings.
         /// </summary>
-        public Sphere Sphere { get; set; }
+        [DataMember] public Sphere Sphere { get; set; }
         #endregion
 
         #region CONSTRUCTOR
