@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using IO.MotionCommLib;
@@ -17,7 +18,7 @@ namespace PellaRen.Tests
 {
     public class IOManagerLinkTests
     {
-        // The link as IOMessagingController.ToggleIOConnect builds it (its error path names
+        // Job 20. The link as IOMessagingController.ToggleIOConnect builds it (its error path names
         // MainViewModel, which Mono cannot load): server info from IOSettings, ports started, then
         // connected. The stand-in asks for the setup on the main port, answers the controller's
         // 5-second heartbeat there, and reads the tracking-lost abort.
@@ -47,6 +48,37 @@ namespace PellaRen.Tests
 
                 tcp.CloseConnection();
                 Assert.Equal(PortStatus.Disconnected, tcp.ServerErrorPortConStatus);
+            }
+        }
+
+        // Message handling: setup answered without channels when no session is active, stream started, only the setup's data points sent
+        [Fact]
+        public async Task AnswersSetupAndStreamStartAndStreamsOnlyTheSetupDataPoints()
+        {
+            App.ActiveSession = null;
+            int port = FreeLoopbackPort();
+            using (var server = new IOManagerServer())
+            {
+                server.Start(port);
+                var tcp = new TCPManager();
+                var io = new IOMessagingController(tcp);
+                io.SetServerInfo("127.0.0.1", port);
+                io.StartPorts();
+                await tcp.RequestConnectionAsync(CancellationToken.None);
+                // BeginListenForData's task names Application and MainViewModel (not loadable under Mono): its loop runs alone
+                var listen = typeof(TCPManager).GetMethod("ListenForData", BindingFlags.NonPublic | BindingFlags.Instance);
+                var listening = Task.Run(() => listen.Invoke(tcp, new object[] { new TCPManager.FoundMessageDel(new MessageParser().MessageLocation), CancellationToken.None }));
+
+                Assert.True(SpinWait.SpinUntil(() => server.Streaming, 5000));
+                Assert.True(io.StreamData);
+                Assert.Empty(server.Channels);
+
+                io.SendDataPoints(new IOMessagingController.IODataPointSet(), 1);
+                io.SendDataPoints(io.GetIODataPointSet(), 2);
+                Assert.True(SpinWait.SpinUntil(() => server.DataFrames > 0, 5000));
+                Assert.False(SpinWait.SpinUntil(() => server.DataFrames > 1, 300));
+                tcp.CloseConnection();
+                await listening;
             }
         }
 

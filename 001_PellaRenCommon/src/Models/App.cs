@@ -16,15 +16,15 @@ namespace PellaRen.Common.Models
     public class App
     {
         #region PRIVATE MEMBERS
-        private static ICollection<Tracker> _trackers;
-        private static ICollection<TrackerGroup> _trackerGroups;
-        private static ICollection<Tracker> _calibTrackers;
-        private static ICollection<VerificationTool> _verifTools;
-        private static ICollection<CameraPair> _cameraPairs;
-        private static ICollection<Session> _sessions;
-        private static ICollection<Procedure> _procedures;
-        private static ICollection<Measurement> _measurements;
-        private static ICollection<string> _themes;
+        private static ICollection<Tracker> _trackers = new List<Tracker>();
+        private static ICollection<TrackerGroup> _trackerGroups = new List<TrackerGroup>();
+        private static ICollection<Tracker> _calibTrackers = new List<Tracker>();
+        private static ICollection<VerificationTool> _verifTools = new List<VerificationTool>();
+        private static ICollection<CameraPair> _cameraPairs = new List<CameraPair>();
+        private static ICollection<Session> _sessions = new List<Session>();
+        private static ICollection<Procedure> _procedures = new List<Procedure>();
+        private static ICollection<Measurement> _measurements = new List<Measurement>();
+        private static ICollection<string> _themes = new List<string>();
         private static HardwareInterface _hardwareInterface;
         private static Session _activeSession;
         private const string SETTINGS_FILE_NAME = "EnvironmentSettings.xml";
@@ -307,7 +307,7 @@ namespace PellaRen.Common.Models
         public static readonly string APP_FULL_PATH = METROLOGY_FULL_PATH + "\\" + BASE_FOLDER_NAME;
         public static readonly string SESSIONS_PATH = APP_FULL_PATH + "\\Sessions";
         public static readonly string SESSIONS_ARCHIVE_PATH = APP_FULL_PATH + "\\Sessions_Archive";
-        public static readonly string SESSIONS_FILE_NAME = "Sessions.xml";
+        public static readonly string SESSIONS_FILE_NAME = "sessiondata.xml";
         public static readonly string TRACKERS_PATH = APP_FULL_PATH + "\\Trackers";
         public static readonly string CALIB_TRACKERS_PATH = APP_FULL_PATH + "\\CalibTrackers";
         public static readonly string VERIFICATION_TOOLS_PATH = APP_FULL_PATH + "\\VerifTools";

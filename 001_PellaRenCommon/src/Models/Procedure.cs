@@ -32,12 +32,10 @@ namespace PellaRen.Common.Models
         public bool? IsDefaultProcedure { get; set; }
 
         /// <summary>
-        /// Every procedure is stored as one XML file in this folder, named after the procedure, so
-        /// Name doubles as the file key and two procedures with the same name overwrite each other.
+        /// Every procedure is stored as one XML file in the folder the start loads them from, named
+        /// after the procedure, so two procedures with the same name overwrite each other.
         /// </summary>
-        private static readonly string PATH = Path.Combine(
-            Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonDocuments),
-            $"CalvoMex\\PellaRen"), "Procedures");
+        private static readonly string PATH = App.PROCEDURES_PATH;
 
         /// <summary>
         /// Initializes a new instance of the Procedure class
@@ -150,10 +148,9 @@ namespace PellaRen.Common.Models
         /// <returns>A value indicating whether the Procedure was added or not</returns>
         public bool RenameMeasurement(string newName, string oldName)
         {
-            // The renamed measurement moves to the end of the list, so its position in the run
-            // order is not kept.
-            MeasurementNames.Remove(oldName);
-            MeasurementNames.Add(newName);
+            // The renamed measurement keeps its place in the run order.
+            int index = MeasurementNames.IndexOf(oldName);
+            if (index < 0) MeasurementNames.Add(newName); else MeasurementNames[index] = newName;
 
             // update the measurement names in defined sessions
             foreach (Session session in App.Sessions)

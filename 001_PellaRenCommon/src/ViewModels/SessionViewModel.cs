@@ -332,9 +332,8 @@ namespace PellaRen.Common.ViewModels
 			{
 				case LocationEnum.Engine:
 				{
-					// Acts on the cached backing fields, which the getters keep in step with the
-					// session.
-					if (_isEngineChecked)
+					// Toggles from the session's present state, as the check box setters do.
+					if (!IsEngineChecked)
 					{
 						CreateLocationDefinition(LocationEnum.Engine);
 					}
@@ -347,7 +346,7 @@ namespace PellaRen.Common.ViewModels
 				}
 				case LocationEnum.FrontLeftWheel:
 				{
-					if (_isFrontLeftChecked)
+					if (!IsFrontLeftChecked)
 					{
 						CreateLocationDefinition(LocationEnum.FrontLeftWheel);
 					}
@@ -360,7 +359,7 @@ namespace PellaRen.Common.ViewModels
 				}
 				case LocationEnum.FrontRightWheel:
 				{
-					if (_isFrontRightChecked)
+					if (!IsFrontRightChecked)
 					{
 						CreateLocationDefinition(LocationEnum.FrontRightWheel);
 					}
@@ -373,7 +372,7 @@ namespace PellaRen.Common.ViewModels
 				}
 				case LocationEnum.RearLeftWheel:
 				{
-					if (_isRearLeftChecked)
+					if (!IsRearLeftChecked)
 					{
 						CreateLocationDefinition(LocationEnum.RearLeftWheel);
 					}
@@ -386,7 +385,7 @@ namespace PellaRen.Common.ViewModels
 				}
 				case LocationEnum.RearRightWheel:
 				{
-					if (_isRearRightChecked)
+					if (!IsRearRightChecked)
 					{
 						CreateLocationDefinition(LocationEnum.RearRightWheel);
 					}

@@ -1,0 +1,152 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization;
+using CalvoMex.DRM;
+using PellaRen.Common;
+using PellaRen.Common.Managers;
+using PellaRen.Common.Models;
+using PellaRen.Common.ViewModels;
+using Xunit;
+
+namespace PellaRen.Tests
+{
+    public class StartAndSettingsTests
+    {
+        // Job 1
+        [Fact]
+        public void Job1_StartupRoutineBuildsFoldersAndLoadsSettingsSessionsAndSequences()
+        {
+            new App().SetUnits("in");
+            var session = new Session("Job1 " + Guid.NewGuid());
+            var procedure = new Procedure("Job1 " + Guid.NewGuid());
+            Assert.True(session.Save() && procedure.AddMeasurement("Lap"));
+            App.Current.SetLastSelSessId(session.Id);
+            App.Procedures.Clear();
+            App.Sessions.Clear();
+            var app = new App();
+            var appManager = BehindTheLicence();
+            try
+            {
+                var splash = new SplashScreenViewModel();
+                splash.StartupRoutine(app, appManager);
+
+                Assert.True(Directory.Exists(App.COMMONTRACKEDOBJECTS_PATH));
+                Assert.Equal("in", app.Units);
+                Assert.Equal((7, "Launching Software..."), (splash.LoadProgress, splash.LoadMessage));
+                Assert.Equal(session.Id, App.ActiveSession.Id);
+                Assert.Equal("Default Sequence", App.Procedures.First().Name);
+                Assert.Equal(new[] { "Lap" }, App.Procedures.Single(p => p.Name == procedure.Name).MeasurementNames);
+            }
+            finally
+            {
+                Directory.Delete(Path.Combine(App.SESSIONS_PATH, session.Name), true);
+                procedure.RemoveProcedure();
+                File.Delete(App.SETTINGS_FILE_FULL_PATH);
+                LeaveTheLicence();
+            }
+        }
+
+        // Job 2: MainViewModel.ChangeView (not loadable under Mono) opens only Session and Advanced while App.ActiveSession is null; this setter is the gate
+        [Fact]
+        public void Job2_ActiveSessionGateOpensOnceRemembersTheSessionAndCloses()
+        {
+            new App();
+            BehindTheLicence();
+            App.ActiveSession = null;
+            var session = new Session("Job2");
+            int changes = 0;
+            EventHandler count = (s, e) => changes++;
+            App.ActiveSessionChanged += count;
+            try
+            {
+                App.ActiveSession = session;
+                App.ActiveSession = session;
+                Assert.Equal(1, changes);
+                Assert.Equal(session.Id, new FileManager().LoadFromXml<App>(App.SETTINGS_FILE_FULL_PATH).LastSelectedSession);
+
+                App.ActiveSession = null;
+                Assert.Equal(2, changes);
+                Assert.Null(App.ActiveSession);
+            }
+            finally
+            {
+                App.ActiveSessionChanged -= count;
+                File.Delete(App.SETTINGS_FILE_FULL_PATH);
+                LeaveTheLicence();
+            }
+        }
+
+        // Job 21 (AdvancedSettingsViewModel holds a MainViewModel field and cannot load under Mono; its settings pages can)
+        [Fact]
+        public void Job21_SettingsPagesSaveClampedTolerancesDefaultsAndDropADisconnectedCalibrationPair()
+        {
+            var app = new App();
+            if (App.HardwareInterface == null)
+                AppManager.AssignAndInitializeHardwareInterface(HardwareInterface.CreateAndReturnHWInterface(app.LastCamWidth, app.LastCamHeight), false);
+            App.CameraPairs.Clear();
+            App.CameraPairs.Add(new CameraPair());
+            App.SelectedCalibCamPair = App.CameraPairs.Single();
+            try
+            {
+                var environment = new EnvironmentSettingsViewModel(app);
+                var settings = environment.AppSettingsViewModel;
+                settings.ImageTolerance = 0.7;
+                settings.FailedRecTimeTolerance = 5000;
+                settings.MissedSamplesTolerance = -3;
+                settings.SetDefaultCommand.Execute(null);
+
+                var saved = new FileManager().LoadFromXml<App>(App.SETTINGS_FILE_FULL_PATH);
+                Assert.Equal((0.7, 3600, 0.0), (saved.ImageTol, saved.FailedRecTimeTolerance, saved.MissedSamplesTolerance));
+                Assert.Equal((0.2, 4.0, 0.012, 1.1), (saved.MinBlobScale, saved.MaxBlobScale, saved.LowerExposureLimit, saved.UncertainSortQuality));
+
+                environment.ReloadData();
+                Assert.Empty(environment.CameraPairs);
+                Assert.Equal(-1, environment.SelCalibCamPairIndex);
+                Assert.Null(App.SelectedCalibCamPair);
+            }
+            finally
+            {
+                App.CameraPairs.Clear();
+                File.Delete(App.SETTINGS_FILE_FULL_PATH);
+            }
+        }
+
+        // The licence refusal: AppManager is not built, and with no enabled feature no location is allowed
+        [Fact]
+        public void LicenceRefusalStopsTheAppManagerAndAllowsNoLocation()
+        {
+            LeaveTheLicence();
+            Assert.Throws<InvalidOperationException>(() => new AppManager(null));
+            Assert.Null(AppManager.Current);
+
+            var appManager = BehindTheLicence();
+            try
+            {
+                Assert.Equal(0, appManager.GetNumberOfAllowedLocations());
+                var session = new Session("Licence");
+                session.LocDefinitions.Add(new LocationDefinition { LocationName = LocationEnum.Engine });
+                session.LocDefinitions.Add(new LocationDefinition { LocationName = LocationEnum.RearLeftWheel });
+                session.CheckLicense();
+                Assert.Empty(session.LocDefinitions);
+                Assert.Equal(new[] { LocationEnum.RearLeftWheel, LocationEnum.Engine }, session.InactiveLocDefinitions.Select(l => l.LocationName).ToArray());
+            }
+            finally
+            {
+                LeaveTheLicence();
+            }
+        }
+
+        // Starts behind the licence check as the brief allows: the stand-in checker as AppManager builds it, no key.
+        internal static AppManager BehindTheLicence()
+        {
+            var appManager = (AppManager)FormatterServices.GetUninitializedObject(typeof(AppManager));
+            appManager.FileManager = new FileManager();
+            typeof(AppManager).GetProperty(nameof(AppManager.ProductChecker)).SetValue(appManager, new ProductChecker(Product.PellaRen, 0));
+            typeof(AppManager).GetProperty(nameof(AppManager.Current)).SetValue(null, appManager);
+            return appManager;
+        }
+
+        internal static void LeaveTheLicence() => typeof(AppManager).GetProperty(nameof(AppManager.Current)).SetValue(null, null);
+    }
+}
