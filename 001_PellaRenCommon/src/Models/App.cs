@@ -307,7 +307,7 @@ namespace PellaRen.Common.Models
         public static readonly string APP_FULL_PATH = METROLOGY_FULL_PATH + "\\" + BASE_FOLDER_NAME;
         public static readonly string SESSIONS_PATH = APP_FULL_PATH + "\\Sessions";
         public static readonly string SESSIONS_ARCHIVE_PATH = APP_FULL_PATH + "\\Sessions_Archive";
-        public static readonly string SESSIONS_FILE_NAME = "Sessions.xml";
+        public static readonly string SESSIONS_FILE_NAME = "sessiondata.xml";
         public static readonly string TRACKERS_PATH = APP_FULL_PATH + "\\Trackers";
         public static readonly string CALIB_TRACKERS_PATH = APP_FULL_PATH + "\\CalibTrackers";
         public static readonly string VERIFICATION_TOOLS_PATH = APP_FULL_PATH + "\\VerifTools";
