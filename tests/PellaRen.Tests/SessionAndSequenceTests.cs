@@ -141,8 +141,8 @@ namespace PellaRen.Tests
             try
             {
                 Assert.True(session.Save());
-                Assert.True(new Measurement("Seq&Old") { RecordedAt = new DateTime(2024, 1, 1), RecordingTime = 4 }.Save(sessionPath));
-                Assert.True(new Measurement("Seq&New") { RecordedAt = new DateTime(2025, 1, 1), Comments = "ok" }.Save(sessionPath));
+                Assert.True(new Measurement("Seq_Old") { RecordedAt = new DateTime(2024, 1, 1), RecordingTime = 4 }.Save(sessionPath));
+                Assert.True(new Measurement("Seq_New") { RecordedAt = new DateTime(2025, 1, 1), Comments = "ok" }.Save(sessionPath));
 
                 var reloaded = new FileManager().LoadFromXml<Session>(Path.Combine(sessionPath, App.SESSIONS_FILE_NAME));
                 reloaded.LoadMeasurementInfo();
