@@ -16,12 +16,6 @@ namespace PellaRen.Tests
 {
     public class LiveAndTrackerTabTests
     {
-        // The session is set before its licence check, which fails behind the refusing licence.
-        private static Session Activate(Session session)
-        {
-            try { App.ActiveSession = session; } catch (NullReferenceException) { }
-            return session;
-        }
 
         private static Session LoadSaved(Session session) =>
             new FileManager().LoadFromXml<Session>(Path.Combine(App.SESSIONS_PATH, session.Name, "sessiondata.xml"));
@@ -63,7 +57,7 @@ namespace PellaRen.Tests
         public void Job15_TrackerTabDefinesCoordinatesFromOffsetsAndSavesTheConfiguredReference()
         {
             new App();
-            var session = Activate(new Session("LiveTest_" + Guid.NewGuid().ToString("N")));
+            var session = BehindTheLicence.Activate(new Session("LiveTest_" + Guid.NewGuid().ToString("N")));
             try
             {
                 var group = AddFreeFormGroup(new Vector3(1, 1, 1), new Vector3(4, 1, 1), new Vector3(1, 5, 1), new Vector3(1, 1, 5));
@@ -99,7 +93,7 @@ namespace PellaRen.Tests
         public void Job16_ReferenceTabListsLocationsAndSavesTheReferenceOption()
         {
             new App();
-            var session = Activate(new Session("LiveTest_" + Guid.NewGuid().ToString("N")));
+            var session = BehindTheLicence.Activate(new Session("LiveTest_" + Guid.NewGuid().ToString("N")));
             try
             {
                 var group = AddFreeFormGroup(new Vector3(0, 0, 0));
@@ -138,7 +132,7 @@ namespace PellaRen.Tests
         public void LocationReferenceIsDroppedWhenItsGroupDefinitionIsGone()
         {
             new App();
-            var session = Activate(new Session("LiveTest_" + Guid.NewGuid().ToString("N")));
+            var session = BehindTheLicence.Activate(new Session("LiveTest_" + Guid.NewGuid().ToString("N")));
             var kept = AddFreeFormGroup(new Vector3(0, 0, 0));
             var gone = AddFreeFormGroup(new Vector3(0, 0, 0));
             session.TGDefinitions.Add(new TrackerGroupDefinition(kept));
@@ -164,7 +158,7 @@ namespace PellaRen.Tests
         public void LoadedLocationRestoresDefaultRegionsAndReferenceTransform()
         {
             new App();
-            var session = Activate(new Session("LiveTest_" + Guid.NewGuid().ToString("N")));
+            var session = BehindTheLicence.Activate(new Session("LiveTest_" + Guid.NewGuid().ToString("N")));
             try
             {
                 session.AddNewLocationDefinition(new LocationDefinition(Guid.Empty, System.Drawing.Rectangle.Empty, new System.Drawing.Rectangle(10, 20, 300, 400)));
@@ -185,7 +179,7 @@ namespace PellaRen.Tests
         public void Job17_NoiseTestSamplesEachTrackerOnceTheGroupPoseChanges()
         {
             new App();
-            var session = Activate(new Session("LiveTest_" + Guid.NewGuid().ToString("N")));
+            var session = BehindTheLicence.Activate(new Session("LiveTest_" + Guid.NewGuid().ToString("N")));
             var group = AddFreeFormGroup(new Vector3(0, 0, 0));
             var tracker = App.Trackers.Single(t => t.Id == group.ListOfTrackerID[0]);
             session.ActiveAcquisition.TrackerCollection.Add(tracker);

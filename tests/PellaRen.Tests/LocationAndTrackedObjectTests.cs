@@ -15,9 +15,6 @@ namespace PellaRen.Tests
 {
     public class LocationAndTrackedObjectTests
     {
-        // ActiveSession's setter counts licensed locations through AppManager.Current, which the refused licence never creates.
-        private static void Activate(Session session) =>
-            typeof(App).GetField("_activeSession", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, session);
 
         private static Session Load(Session session) =>
             new FileManager().LoadFromXml<Session>(Path.Combine(App.SESSIONS_PATH, session.Name, "sessiondata.xml"));
@@ -38,7 +35,7 @@ namespace PellaRen.Tests
             var session = new Session("Job12 " + Guid.NewGuid().ToString("N"));
             var location = new LocationDefinition { LocationName = LocationEnum.FrontRightWheel };
             session.LocDefinitions.Add(location);
-            Activate(session);
+            BehindTheLicence.Activate(session);
             var column = new HardwareColumnViewModel(location);
             Assert.Contains(column.AvailableCameraPairs, vm => vm.Pair == pair);
 
@@ -98,7 +95,7 @@ namespace PellaRen.Tests
                 session.TGDefinitions.Add(new TrackerGroupDefinition(group));
             }
             session.LocDefinitions.Add(location);
-            Activate(session);
+            BehindTheLicence.Activate(session);
             var left = new TrackedObjectViewModel("Job13 left") { RenameText = "Front axle" };
             var right = new TrackedObjectViewModel("Job13 right");
             left.RenameCommand.Execute(null);

@@ -16,12 +16,6 @@ namespace PellaRen.Tests
 {
     public class MeasureAndResultsTests
     {
-        // The session is set before its licence check, which fails behind the refusing licence.
-        private static Session Activate(Session session)
-        {
-            try { App.ActiveSession = session; } catch (NullReferenceException) { }
-            return session;
-        }
 
         private static Session NewSession() => new Session("MeasTest_" + Guid.NewGuid().ToString("N"));
 
@@ -30,7 +24,7 @@ namespace PellaRen.Tests
         public void Job18_MeasureTabSelectsTestsShowsTheirDataAndStepsBack()
         {
             new App();
-            var session = Activate(NewSession());
+            var session = BehindTheLicence.Activate(NewSession());
             foreach (var name in new[] { "A", "B", "C" })
                 session.ActiveMeasurementNames.Add(new ProcMeasTemplate("Proc", name));
             var recorded = new Measurement("Proc_A") { RecordingTime = 75 };
@@ -61,7 +55,7 @@ namespace PellaRen.Tests
         {
             new App();
             App.Current.MissedSamplesTolerance = 30;
-            var session = Activate(NewSession());
+            var session = BehindTheLicence.Activate(NewSession());
             var recorded = new Measurement("Proc_Run") { DataPresent = true, RecordingTime = 400, RecordedAt = DateTime.Now };
             recorded.ResultsList.Add(new TrackerGroupResult("Wheel") { SampleCount = 3, MissedSampleCount = 1, PositionRange = new Point3D(3, 4, 0) });
             recorded.ResultsList.Add(new TrackerGroupResult("Hub") { SampleCount = 1, MissedSampleCount = 1 });

@@ -17,7 +17,7 @@ namespace PellaRen.Tests
         [Fact]
         public void Job3_SessionIsCreatedRenamedGivenAHeaderAndDeleted()
         {
-            StartAndSettingsTests.BehindTheLicence();
+            BehindTheLicence.Start();
             App.Sessions.Clear();
             App.Sessions.Add(new Session("Job3 Taken"));
             var session = new Session(NameUtilities.GetUniqueName("Job3", App.Sessions.Select(s => s.Name).ToList(), true));
@@ -47,7 +47,7 @@ namespace PellaRen.Tests
             {
                 foreach (var dir in new[] { Path.Combine(App.SESSIONS_PATH, "Job3 2"), Path.Combine(App.SESSIONS_PATH, renamed), Path.Combine(App.SESSIONS_ARCHIVE_PATH, renamed) })
                     if (Directory.Exists(dir)) Directory.Delete(dir, true);
-                StartAndSettingsTests.LeaveTheLicence();
+                BehindTheLicence.Leave();
             }
         }
 
@@ -55,7 +55,7 @@ namespace PellaRen.Tests
         [Fact]
         public void Job4_SessionLocationIsUncheckedAndItsProcedureRemoved()
         {
-            StartAndSettingsTests.BehindTheLicence();
+            BehindTheLicence.Start();
             var session = new Session("Job4 " + Guid.NewGuid());
             var procedure = new Procedure("Job4 Sequence");
             procedure.MeasurementNames.AddRange(new[] { "A", "B" });
@@ -87,7 +87,7 @@ namespace PellaRen.Tests
             {
                 if (Directory.Exists(Path.Combine(App.SESSIONS_PATH, session.Name)))
                     Directory.Delete(Path.Combine(App.SESSIONS_PATH, session.Name), true);
-                StartAndSettingsTests.LeaveTheLicence();
+                BehindTheLicence.Leave();
             }
         }
 

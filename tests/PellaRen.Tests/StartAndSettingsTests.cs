@@ -25,7 +25,7 @@ namespace PellaRen.Tests
             App.Procedures.Clear();
             App.Sessions.Clear();
             var app = new App();
-            var appManager = BehindTheLicence();
+            var appManager = BehindTheLicence.Start();
             try
             {
                 var splash = new SplashScreenViewModel();
@@ -43,7 +43,7 @@ namespace PellaRen.Tests
                 Directory.Delete(Path.Combine(App.SESSIONS_PATH, session.Name), true);
                 procedure.RemoveProcedure();
                 File.Delete(App.SETTINGS_FILE_FULL_PATH);
-                LeaveTheLicence();
+                BehindTheLicence.Leave();
             }
         }
 
@@ -52,7 +52,7 @@ namespace PellaRen.Tests
         public void Job2_ActiveSessionGateOpensOnceRemembersTheSessionAndCloses()
         {
             new App();
-            BehindTheLicence();
+            BehindTheLicence.Start();
             App.ActiveSession = null;
             var session = new Session("Job2");
             int changes = 0;
@@ -73,7 +73,7 @@ namespace PellaRen.Tests
             {
                 App.ActiveSessionChanged -= count;
                 File.Delete(App.SETTINGS_FILE_FULL_PATH);
-                LeaveTheLicence();
+                BehindTheLicence.Leave();
             }
         }
 
@@ -116,11 +116,11 @@ namespace PellaRen.Tests
         [Fact]
         public void LicenceRefusalStopsTheAppManagerAndAllowsNoLocation()
         {
-            LeaveTheLicence();
+            BehindTheLicence.Leave();
             Assert.Throws<InvalidOperationException>(() => new AppManager(null));
             Assert.Null(AppManager.Current);
 
-            var appManager = BehindTheLicence();
+            var appManager = BehindTheLicence.Start();
             try
             {
                 Assert.Equal(0, appManager.GetNumberOfAllowedLocations());
@@ -133,20 +133,8 @@ namespace PellaRen.Tests
             }
             finally
             {
-                LeaveTheLicence();
+                BehindTheLicence.Leave();
             }
         }
-
-        // Starts behind the licence check as the brief allows: the stand-in checker as AppManager builds it, no key.
-        internal static AppManager BehindTheLicence()
-        {
-            var appManager = (AppManager)FormatterServices.GetUninitializedObject(typeof(AppManager));
-            appManager.FileManager = new FileManager();
-            typeof(AppManager).GetProperty(nameof(AppManager.ProductChecker)).SetValue(appManager, new ProductChecker(Product.PellaRen, 0));
-            typeof(AppManager).GetProperty(nameof(AppManager.Current)).SetValue(null, appManager);
-            return appManager;
-        }
-
-        internal static void LeaveTheLicence() => typeof(AppManager).GetProperty(nameof(AppManager.Current)).SetValue(null, null);
     }
 }
