@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using PellaRen.Common;
 using PellaRen.Common.Extensions;
 using PellaRen.Common.Managers;

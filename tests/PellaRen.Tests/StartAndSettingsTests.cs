@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization;
-using CalvoMex.DRM;
 using PellaRen.Common;
 using PellaRen.Common.Managers;
 using PellaRen.Common.Models;
