@@ -311,10 +311,10 @@ namespace PellaRen.Views
 
                 }
 
-                // Camera A's default ROI width is used as maxWidth, and camera B's default ROI
-                // width as maxHeight. The apply handlers below use the same pair.
+                // Camera A's sensor width is used as maxWidth, and camera B's sensor height as
+                // maxHeight. The apply handlers below use the same pair.
                 int maxWidth = ViewModel.CameraPair.CameraA.CameraSettings.MaxImageSize.Width;  //same cameras right?
-                int maxHeight = ViewModel.CameraPair.CameraB.CameraSettings.MaxImageSize.Width; //same cameras right?
+                int maxHeight = ViewModel.CameraPair.CameraB.CameraSettings.MaxImageSize.Height; //same cameras right?
 
                 var minCircRect = GetMinValidROIRect(this.startPointA.X, this.startPointA.Y,
                                                      this.currentPointA.X - this.startPointA.X, this.currentPointA.Y - this.startPointA.Y, maxWidth, maxHeight);
@@ -468,7 +468,7 @@ namespace PellaRen.Views
                 }
 
                 int maxWidth = ViewModel.CameraPair.CameraA.CameraSettings.MaxImageSize.Width; //same cameras right?
-                int maxHeight = ViewModel.CameraPair.CameraB.CameraSettings.MaxImageSize.Width; //same cameras right?
+                int maxHeight = ViewModel.CameraPair.CameraB.CameraSettings.MaxImageSize.Height; //same cameras right?
                 var minCircRect = GetMinValidROIRect(this.startPointB.X, this.startPointB.Y,
                                                     this.currentPointB.X - this.startPointB.X, this.currentPointB.Y - this.startPointB.Y, maxWidth, maxHeight);
 
@@ -541,7 +541,7 @@ namespace PellaRen.Views
             ViewModel.Freeze = false;
             var newEZMColor = (SolidColorBrush)this.FindResource("NewEZMColor");
             int maxWidth = ViewModel.CameraPair.CameraA.CameraSettings.MaxImageSize.Width;  //same cameras right?
-            int maxHeight = ViewModel.CameraPair.CameraB.CameraSettings.MaxImageSize.Width; //same cameras right?
+            int maxHeight = ViewModel.CameraPair.CameraB.CameraSettings.MaxImageSize.Height; //same cameras right?
             // The ROI is computed again from the stored drag points. It is the same calculation
             // shown on mouse up, so the applied ROI matches the corrected frame that was
             // previewed.
@@ -577,7 +577,7 @@ namespace PellaRen.Views
             var newEZMColor = (SolidColorBrush)this.FindResource("NewEZMColor");
             
             int maxWidth = ViewModel.CameraPair.CameraA.CameraSettings.MaxImageSize.Width;  //same cameras right?
-            int maxHeight = ViewModel.CameraPair.CameraB.CameraSettings.MaxImageSize.Width; //same cameras right?
+            int maxHeight = ViewModel.CameraPair.CameraB.CameraSettings.MaxImageSize.Height; //same cameras right?
             Rectangle newRoi = GetMinValidROIRect(this.startPointB.X, this.startPointB.Y, this.currentPointB.X - this.startPointB.X, this.currentPointB.Y - this.startPointB.Y, maxWidth, maxHeight);
             ViewModel.ApplyUserROI("B", newRoi, newEZMColor.Color);
             adjustringROI = false;
