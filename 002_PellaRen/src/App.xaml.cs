@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Windows;
+using System.Windows.Input;
 using DevExpress.Xpf.Core;
 using PellaRen.Common.Models;
 using PellaRen.Common.Services;
@@ -61,12 +62,12 @@ namespace PellaRen
             advanced.EnvironmentSettingsViewModel = new EnvironmentSettingsViewModel(app);
             advanced.WheelTGSetupContainerViewModel = new WheelTGSetupContainerViewModel(advanced.WheelTrackerGroupsViewModel, appSettings);
             main.EngineTrackerGroupsViewModel = advanced.EngineTrackerGroupsViewModel = new EngineTrackerGroupsViewModel();
-            main.CloudTrackerContainerViewModel = advanced.CloudTrackerContainerViewModel = new CloudTrackerContainerViewModel();
-            main.TGVerifyContainerViewModel = advanced.TGVerifyContainerViewModel = new TGVerifyContainerViewModel(verify, appSettings);
-            main.CameraRefContainerViewModel = advanced.CameraReferenceContainerViewModel = new CameraReferenceContainerViewModel(verify, appSettings);
-
+            main.CloudTrackerContainerViewModel = advanced.CloudTrackerContainerViewModel = new CloudTrackerContainerViewModel { AppSettingsViewModel = appSettings };
+            // Each step's container subscribes to the step before it: session, hardware, tracker, reference.
             main.SessionSetupViewModel = new SessionSetupViewModel();
             main.HardwareSetupViewModel = new HardwareSetupViewModel();
+            main.TGVerifyContainerViewModel = advanced.TGVerifyContainerViewModel = new TGVerifyContainerViewModel(verify, appSettings);
+            main.CameraRefContainerViewModel = advanced.CameraReferenceContainerViewModel = new CameraReferenceContainerViewModel(verify, appSettings);
             main.IdentifyViewModel = new IdentifyViewModel(new CommonTrackedObjectsViewModel());
             main.NoiseTestViewModel = new NoiseTestContainerViewModel(verify);
             main.DriveViewContainerViewModel = new DriveViewContainerViewModel(verify, recordingStatus);
@@ -84,11 +85,20 @@ namespace PellaRen
                     advancedWindow.Show();
                     mainWindow.Hide();
                 }
-                else
+                else if (advancedWindow.IsVisible)
                 {
                     advancedWindow.Close();
                 }
             };
+            // Closing the advanced window with its own X only hides it: the flag follows, so the next "Advanced" shows it again.
+            advancedWindow.IsVisibleChanged += (s, args) => advanced.AdvancedSettingsViewVisible &= advancedWindow.IsVisible;
+            // Without the board's IO trigger, Enter stands for the hardware trigger.
+            KeyEventHandler enterIsTrigger = (s, args) =>
+            {
+                if (args.Key == Key.Enter) Common.Models.App.HardwareInterface.IsTriggerPressed = true;
+            };
+            mainWindow.PreviewKeyDown += enterIsTrigger;
+            advancedWindow.PreviewKeyDown += enterIsTrigger;
             messageBoxService.AllowShowing = true;
         }
     }
