@@ -1356,6 +1356,7 @@ namespace PellaRen.Common.ViewModels
         private void SetIsTrackingText(bool isTracking) => TrackingTxt = isTracking ? "Stop Tracking" : "Start Tracking";
         private void SetIsRecordingText(bool isRecording)
         {
+            RecordingTxt = isRecording ? "Stop Recording" : "Start Recording";
         }
 
         private bool CanChangeSelectedMeasurement()

@@ -35,11 +35,13 @@ namespace PellaRen.Common.ViewModels.TrackerDetails
         #endregion
 
         /// <summary>
-        /// Raises a change for the collection property so bindings re-read flags changed in place.
+        /// Raises a change for the collection property and the status so bindings re-read flags
+        /// changed in place.
         /// </summary>
         public void RefreshTrackingStatus()
         {
             OnPropertyChanged("ConnectedOnLocation");
+            OnPropertyChanged("Status");
         }
         public CameraStatusRow()
         {

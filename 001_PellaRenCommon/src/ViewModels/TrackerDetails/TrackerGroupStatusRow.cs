@@ -33,11 +33,12 @@ namespace PellaRen.Common.ViewModels.TrackerDetails
 
 
         /// <summary>
-        /// Raises a change so bindings re-read flags changed in place.
+        /// Raises a change so bindings re-read flags changed in place, and the status they give.
         /// </summary>
         public void RefreshTrackingStatus()
         {
             OnPropertyChanged("TrackingOnLocation");
+            OnPropertyChanged("Status");
         }
         public TrackerGroupStatusRow(TrackerGroupViewModel trackerGroupVM)
         {

@@ -40,6 +40,7 @@ namespace PellaRen.Common.ViewModels.TrackerDetails
         public void RefreshTrackingStatus()
         {
             OnPropertyChanged("TrackingOnLocation");
+            OnPropertyChanged("Status");
         }
 
         /// <summary>
