@@ -229,7 +229,7 @@ namespace SMR.CV
         /// falls on its own cell, the dots are returned row by row and FoundMatrix is set.
         /// Otherwise they are sorted by Y, then X.
         /// </summary>
-        private static List<Point2D> InGridOrder(List<Point2D> dots, ImageProcessorSettings s)
+        internal static List<Point2D> InGridOrder(List<Point2D> dots, ImageProcessorSettings s)
         {
             int cols = s.NominalSize.Width, rows = s.NominalSize.Height;
             s.FoundMatrix = new List<List<int>>();
