@@ -140,7 +140,8 @@ namespace PellaRen.Common.ViewModels
         #region Interface IReloadDataVM
         public void ReloadData()
         {
-            CloudTab = new TabPageViewModel<CloudTrackerSetupViewModel>("Cloud", MainViewModel.Current.AdvancedSettingsViewModel.CloudTrackerSetupViewModel);
+            // The view selects the tab whose IsVisible is true, so the page opens on its first tab.
+            CloudTab = new TabPageViewModel<CloudTrackerSetupViewModel>("Cloud", MainViewModel.Current.AdvancedSettingsViewModel.CloudTrackerSetupViewModel) { IsVisible = true };
             // ReloadData builds a new tab each time; UnsubscribeAllEventListeners removes this
             // handler only from the current tab's view model.
             CloudTab.ContentVM.SelectedTrackerChanged += OnSelectedTrackerChanged;

@@ -30,8 +30,9 @@ namespace PellaRen.Common.ViewModels
         }
     }
     /// <summary>
-    /// Typed tab wrapper; the content must derive from BindableBase, and visibility is kept here so
-    /// a tab can be hidden without dropping its content model.
+    /// Typed tab wrapper; the content must derive from BindableBase, and IsVisible tells whether the
+    /// tab is the one on screen (the view binds it to the tab's selection), so a tab can be hidden
+    /// without dropping its content model.
     /// </summary>
     public class TabPageViewModel<T> : BindableBase where T : BindableBase
     {

@@ -153,7 +153,8 @@ namespace PellaRen.Common.ViewModels
 
         public void ReloadData()
         {
-            TrackerTab = new TabPageViewModel<TrackerSetupViewModel>("Trackers", MainViewModel.Current.AdvancedSettingsViewModel.TrackerSetupViewModel);
+            // The view selects the tab whose IsVisible is true, so the page opens on its first tab.
+            TrackerTab = new TabPageViewModel<TrackerSetupViewModel>("Trackers", MainViewModel.Current.AdvancedSettingsViewModel.TrackerSetupViewModel) { IsVisible = true };
             // ReloadData adds this handler every time it runs, on a new tab object.
             // UnsubscribeAllEventListeners removes it from the current one only.
             TrackerTab.ContentVM.SelectedTrackerChanged += OnSelectedTrackerChanged;

@@ -244,7 +244,8 @@ namespace PellaRen.Common.ViewModels.WheelSetup
 
         public void ReloadData()
         {
-            WheelSetupTab = new TabPageViewModel<WheelTrackerGroupsViewModel>("Wheel TG Setup", MainViewModel.Current.AdvancedSettingsViewModel.WheelTrackerGroupsViewModel);
+            // The view selects the tab whose IsVisible is true, so the page opens on its first tab.
+            WheelSetupTab = new TabPageViewModel<WheelTrackerGroupsViewModel>("Wheel TG Setup", MainViewModel.Current.AdvancedSettingsViewModel.WheelTrackerGroupsViewModel) { IsVisible = true };
             WheelSetupTab.ContentVM.SelectedWheelTGChanged += OnSelectedWheelTGChanged;
             WheelSetupTab.ContentVM.ReloadData();
 
