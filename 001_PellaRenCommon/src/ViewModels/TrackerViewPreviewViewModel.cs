@@ -545,6 +545,8 @@ namespace PellaRen.Common.ViewModels
                 _tempSession.LocDefinitions.First().ReferenceTransform = Matrix4x4.Identity;
 
                 IsPerfOperation = true;
+                // The wait below can be cancelled as the sphere measurement can.
+                CanCancelSphereMeas = true;
                 bool snapSuccessful = false;
                 Ensemble curEnsemble = _tempAcquisition.EnsembleCollection.First();
 
@@ -561,6 +563,7 @@ namespace PellaRen.Common.ViewModels
                         _snapCalCancelled = false;
                         ProgressBarText = "";
                         IsPerfOperation = false;
+                        CanCancelSphereMeas = false;
                         MainViewModel.Current.AdvancedSettingsViewModel.ChangeCanNavigate(true);
                         return;
                     }
@@ -569,6 +572,7 @@ namespace PellaRen.Common.ViewModels
                 // The trigger is cleared before checking whether the ensemble was found, so a
                 // press on an empty view still uses up the trigger.
                 App.HardwareInterface.IsTriggerPressed = false;
+                CanCancelSphereMeas = false;
 
                 // Uses the ensemble state at the moment of the trigger, a single snapshot with no
                 // averaging.
