@@ -404,6 +404,8 @@ namespace PellaRen.Common.ViewModels
                     CloudTrackerContainerViewModel.StopCapturing();
 
                     CameraSetupViewVisible = true;
+                    // The active calibration pair may have changed on another page.
+                    CameraSetupViewModel.RefreshActiveCameraPair();
                     _prevWindow = AdvancedSettingsWindowEnum.Setup;
                     break;
                 // Calibration is the only page that subscribes its listeners again after the

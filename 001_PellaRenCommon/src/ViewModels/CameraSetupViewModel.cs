@@ -61,6 +61,7 @@ namespace PellaRen.Common.ViewModels
         public RelayCommand DetectCameraModulesCommand { get { return new RelayCommand(DetectCameraModules); } }
         public RelayCommand CreateCameraPairCommand { get { return new RelayCommand(CreateCameraPair); } }
         public RelayCommand DeleteCameraPairCommand { get { return new RelayCommand(DeleteCameraPair); } }
+        public RelayCommand<CameraPairViewModel> SetActiveCameraPairCommand { get { return new RelayCommand<CameraPairViewModel>(SetActiveCameraPair); } }
 
         public CameraSetupViewModel()
         {
@@ -74,6 +75,10 @@ namespace PellaRen.Common.ViewModels
             CameraPairs = new ObservableCollection<CameraPairViewModel>(cameraPairs);
             SelectedCameras = new ObservableCollection<CameraViewModel>();
         }
+
+        // Every row shows whether its pair is the active calibration pair, so all are refreshed
+        // after it changes.
+        public void RefreshActiveCameraPair() => CameraPairs.ForEach(cp => cp.UpdateIsCalibrationCamera());
 
         public void UpdateCameraLensFactor()
         {
@@ -149,6 +154,12 @@ namespace PellaRen.Common.ViewModels
                 // Clearing the selection means the next pair has to be chosen from scratch.
                 SelectedCameras.Clear();
             }
+        }
+
+        private void SetActiveCameraPair(CameraPairViewModel cameraPair)
+        {
+            cameraPair.SetActiveCalibrationCamera();
+            RefreshActiveCameraPair();
         }
 
         private void DeleteCameraPair()
