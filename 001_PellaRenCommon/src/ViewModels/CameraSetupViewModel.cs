@@ -145,10 +145,12 @@ namespace PellaRen.Common.ViewModels
                 var existingCameraPairNames = CameraPairs.Select(cp => cp.Name).ToList();
                 // The name is made unique against the pairs shown in this list.
                 var cameraPairName = NameUtilities.GetUniqueName("New Camera Pair", existingCameraPairNames, true);
-                var cameraPair = new CameraPair(cameraPairName, SelectedCameras[0].CameraSettings, SelectedCameras[1].CameraSettings)
+                // This constructor does not save, so the pair is saved once its barcode is set.
+                var cameraPair = new CameraPair(cameraPairName, SelectedCameras[0].CameraSettings, SelectedCameras[1].CameraSettings, new SMR.CV.Calibration(), DateTime.Now)
                 {
                     Barcode = HelperFunctions.RandomBarcode()
                 };
+                cameraPair.Save();
                 CameraPairs.Add(new CameraPairViewModel(cameraPair));
                 App.AddCameraPair(cameraPair);
                 // Clearing the selection means the next pair has to be chosen from scratch.
