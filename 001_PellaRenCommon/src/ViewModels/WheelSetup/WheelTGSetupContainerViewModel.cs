@@ -260,6 +260,8 @@ namespace PellaRen.Common.ViewModels.WheelSetup
             {
                 PreviewTab = new TabPageViewModel<CameraPairPreviewViewModel>("Preview", null);
             }
+            // The setup tab names the camera pair the preview uses (none without a preview).
+            WheelSetupTab.ContentVM.CalibrationCameraPair = PreviewTab.ContentVM?.CameraPair;
 
             // When a connected camera pair is present, the current session is recaptured as the
             // one to restore, and the temporary acquisition and session are rebuilt for it.
