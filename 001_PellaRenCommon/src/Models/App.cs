@@ -24,7 +24,8 @@ namespace PellaRen.Common.Models
         private static ICollection<Session> _sessions = new List<Session>();
         private static ICollection<Procedure> _procedures = new List<Procedure>();
         private static ICollection<Measurement> _measurements = new List<Measurement>();
-        private static ICollection<string> _themes = new List<string>();
+        // The themes SetSelectedTheme can apply: the one the start applies.
+        private static ICollection<string> _themes = new List<string> { "EZMDark2" };
         private static HardwareInterface _hardwareInterface;
         private static Session _activeSession;
         private const string SETTINGS_FILE_NAME = "EnvironmentSettings.xml";
