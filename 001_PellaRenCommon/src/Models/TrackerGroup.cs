@@ -96,7 +96,9 @@ namespace PellaRen.Common.Models
             DateCreated = DateTime.Now;
             OrientationOffset = Matrix4x4.Identity;
             ListOfTrackerID = new List<Guid>();
-            ConeDefinition = new List<PointCollection>();
+            // Acquisition reads a starburst group's first cone before the group is calibrated: until
+            // then that cone is empty (not defined), which gives no starburst order.
+            ConeDefinition = type == TrackerGroupType.StructuredStarburst ? new List<PointCollection> { new PointCollection() } : new List<PointCollection>();
             VerifiedCones = new List<VerifiedCone>();
 
             int probeTrackers = type == TrackerGroupType.Structured ? 3 : type == TrackerGroupType.StructuredStarburst ? 9 : 0;
@@ -142,11 +144,12 @@ namespace PellaRen.Common.Models
             }).ToList();
         }
 
-        // Indices of the starburst trackers ordered by angle around the center of cone 1's layout
+        // Indices of the starburst trackers ordered by angle around the center of cone 1's layout;
+        // none while the cone is not defined (empty)
         public List<int> GetStarburstOrder()
         {
             PointCollection cone = ConeDefinition[0];
-            double x = cone.Average(p => p.X), y = cone.Average(p => p.Y);
+            double x = cone.Sum(p => p.X) / cone.Count, y = cone.Sum(p => p.Y) / cone.Count;
             return Enumerable.Range(0, cone.Count).OrderBy(i => Math.Atan2(cone[i].Y - y, cone[i].X - x)).ToList();
         }
 
