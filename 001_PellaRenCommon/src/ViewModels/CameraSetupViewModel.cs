@@ -61,6 +61,7 @@ namespace PellaRen.Common.ViewModels
         public RelayCommand DetectCameraModulesCommand { get { return new RelayCommand(DetectCameraModules); } }
         public RelayCommand CreateCameraPairCommand { get { return new RelayCommand(CreateCameraPair); } }
         public RelayCommand DeleteCameraPairCommand { get { return new RelayCommand(DeleteCameraPair); } }
+        public RelayCommand<CameraPairViewModel> SetActiveCameraPairCommand { get { return new RelayCommand<CameraPairViewModel>(SetActiveCameraPair); } }
 
         public CameraSetupViewModel()
         {
@@ -74,6 +75,10 @@ namespace PellaRen.Common.ViewModels
             CameraPairs = new ObservableCollection<CameraPairViewModel>(cameraPairs);
             SelectedCameras = new ObservableCollection<CameraViewModel>();
         }
+
+        // Every row shows whether its pair is the active calibration pair, so all are refreshed
+        // after it changes.
+        public void RefreshActiveCameraPair() => CameraPairs.ForEach(cp => cp.UpdateIsCalibrationCamera());
 
         public void UpdateCameraLensFactor()
         {
@@ -140,15 +145,23 @@ namespace PellaRen.Common.ViewModels
                 var existingCameraPairNames = CameraPairs.Select(cp => cp.Name).ToList();
                 // The name is made unique against the pairs shown in this list.
                 var cameraPairName = NameUtilities.GetUniqueName("New Camera Pair", existingCameraPairNames, true);
-                var cameraPair = new CameraPair(cameraPairName, SelectedCameras[0].CameraSettings, SelectedCameras[1].CameraSettings)
+                // This constructor does not save, so the pair is saved once its barcode is set.
+                var cameraPair = new CameraPair(cameraPairName, SelectedCameras[0].CameraSettings, SelectedCameras[1].CameraSettings, new SMR.CV.Calibration(), DateTime.Now)
                 {
                     Barcode = HelperFunctions.RandomBarcode()
                 };
+                cameraPair.Save();
                 CameraPairs.Add(new CameraPairViewModel(cameraPair));
                 App.AddCameraPair(cameraPair);
                 // Clearing the selection means the next pair has to be chosen from scratch.
                 SelectedCameras.Clear();
             }
+        }
+
+        private void SetActiveCameraPair(CameraPairViewModel cameraPair)
+        {
+            cameraPair.SetActiveCalibrationCamera();
+            RefreshActiveCameraPair();
         }
 
         private void DeleteCameraPair()

@@ -244,7 +244,8 @@ namespace PellaRen.Common.ViewModels.WheelSetup
 
         public void ReloadData()
         {
-            WheelSetupTab = new TabPageViewModel<WheelTrackerGroupsViewModel>("Wheel TG Setup", MainViewModel.Current.AdvancedSettingsViewModel.WheelTrackerGroupsViewModel);
+            // The view selects the tab whose IsVisible is true, so the page opens on its first tab.
+            WheelSetupTab = new TabPageViewModel<WheelTrackerGroupsViewModel>("Wheel TG Setup", MainViewModel.Current.AdvancedSettingsViewModel.WheelTrackerGroupsViewModel) { IsVisible = true };
             WheelSetupTab.ContentVM.SelectedWheelTGChanged += OnSelectedWheelTGChanged;
             WheelSetupTab.ContentVM.ReloadData();
 
@@ -259,6 +260,8 @@ namespace PellaRen.Common.ViewModels.WheelSetup
             {
                 PreviewTab = new TabPageViewModel<CameraPairPreviewViewModel>("Preview", null);
             }
+            // The setup tab names the camera pair the preview uses (none without a preview).
+            WheelSetupTab.ContentVM.CalibrationCameraPair = PreviewTab.ContentVM?.CameraPair;
 
             // When a connected camera pair is present, the current session is recaptured as the
             // one to restore, and the temporary acquisition and session are rebuilt for it.
