@@ -92,13 +92,15 @@ namespace PellaRen
             };
             // Closing the advanced window with its own X only hides it: the flag follows, so the next "Advanced" shows it again.
             advancedWindow.IsVisibleChanged += (s, args) => advanced.AdvancedSettingsViewVisible &= advancedWindow.IsVisible;
-            // Without the board's IO trigger, Enter stands for the hardware trigger.
+            // Without the board's IO trigger, Enter stands for it: held down it is pressed, released it is let go.
             KeyEventHandler enterIsTrigger = (s, args) =>
             {
-                if (args.Key == Key.Enter) Common.Models.App.HardwareInterface.IsTriggerPressed = true;
+                if (args.Key == Key.Enter) Common.Models.App.HardwareInterface.IsTriggerPressed = args.IsDown;
             };
             mainWindow.PreviewKeyDown += enterIsTrigger;
+            mainWindow.PreviewKeyUp += enterIsTrigger;
             advancedWindow.PreviewKeyDown += enterIsTrigger;
+            advancedWindow.PreviewKeyUp += enterIsTrigger;
             messageBoxService.AllowShowing = true;
         }
     }
