@@ -3,9 +3,12 @@
 // thresholded (the set threshold, else one midway between the dots last found and the region's
 // mean), bright blobs are labelled and their centroids taken, blobs outside the dot scales or in
 // forbidden regions are dropped, the Targets largest are kept, and they are put in grid order
-// (FoundMatrix) when the nominal grid fits them through their four corners. The original's
-// ellipse fitting and sub-pixel refinement are not rebuilt, nor its blob (cluster) scale:
-// LastScaleBlob stays NaN. The enums below are only named by the project, as known types.
+// (FoundMatrix) when the nominal grid fits them through their four corners. The dot scale is the
+// dots' mean diameter over DotDiameter; the blob (cluster) scale is the perimeter of the kept dots'
+// convex hull over the nominal grid's (NominalSize dots NominalDotDistance apart), so both are in
+// pixels per tracker unit, and one dot is its own blob. Each is held to its Min/Max (a Max of 0 sets
+// no bound). The original's ellipse fitting and sub-pixel refinement are not rebuilt. The enums
+// below are only named by the project, as known types.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -99,7 +102,7 @@ namespace SMR.CV
             var image = new Rectangle(Point.Empty, s.ImageSize.Size);
             var region = Rectangle.Intersect(searchRegion.IsEmpty ? image : searchRegion, image);
             List<Point2D> found = null;
-            double scale = double.NaN;
+            double scale = double.NaN, blobScale = double.NaN;
             int mode = 0;
             if (scan0 != IntPtr.Zero && !region.IsEmpty)
             {
@@ -107,12 +110,12 @@ namespace SMR.CV
                 s.PreviousRelevantRegionGrayscale = s.CurrentRelevantRegionGrayscale;
                 s.CurrentRelevantRegionGrayscale = gray.Average(b => (double)b);
                 var skip = forbidden.Take(forbiddenCount).ToList();
-                found = s.Threshold > 0 ? Find(gray, region, s.Threshold, s, skip, out scale) : null;
+                found = s.Threshold > 0 ? Find(gray, region, s.Threshold, s, skip, out scale, out blobScale) : null;
                 if (found == null && !s.FixThreshold)
                 {
                     var saved = _thresholdPoints.Where(p => region.Contains((int)p.X, (int)p.Y)).ToList();
                     double bright = saved.Count > 0 ? saved.Average(p => (double)gray[((int)p.Y - region.Y) * region.Width + (int)p.X - region.X]) : gray.Max();
-                    found = Find(gray, region, (int)((bright + s.CurrentRelevantRegionGrayscale) / 2), s, skip, out scale);
+                    found = Find(gray, region, (int)((bright + s.CurrentRelevantRegionGrayscale) / 2), s, skip, out scale, out blobScale);
                     mode = s.Threshold > 0 ? ThreasholdSearchMode.Doublethreshold : 0;
                 }
             }
@@ -130,6 +133,7 @@ namespace SMR.CV
             s.ThresholdAttempts = 0;
             _thresholdPoints = found;
             LastScaleDot = scale;
+            LastScaleBlob = blobScale;
             targets.AddRange(found);
             corners.AddRange(Corners(found));
             average = new Point2D(found.Average(p => p.X), found.Average(p => p.Y));
@@ -173,9 +177,10 @@ namespace SMR.CV
 
         /// <summary>
         /// The centroids of the Targets largest blobs brighter than threshold, or null if there
-        /// are fewer; scale is their mean diameter over DotDiameter.
+        /// are fewer or their cluster is outside the blob scales; scale is their mean diameter
+        /// over DotDiameter, blobScale the cluster's scale.
         /// </summary>
-        internal static List<Point2D> Find(byte[] gray, Rectangle region, int threshold, ImageProcessorSettings s, List<Rectangle> skip, out double scale)
+        internal static List<Point2D> Find(byte[] gray, Rectangle region, int threshold, ImageProcessorSettings s, List<Rectangle> skip, out double scale, out double blobScale)
         {
             int w = region.Width, h = region.Height;
             var seen = new bool[gray.Length];
@@ -214,14 +219,42 @@ namespace SMR.CV
                 }
             }
             int count = Math.Max(s.Targets, 1);
-            scale = double.NaN;
+            scale = blobScale = double.NaN;
             if (dots.Count < count)
             {
                 return null;
             }
             var kept = dots.OrderByDescending(d => d.Area).Take(count).ToList();
+            var points = kept.Select(d => d.At).ToList();
+            double nominal = 2 * s.NominalDotDistance * (Math.Max(s.NominalSize.Width - 1, 0) + Math.Max(s.NominalSize.Height - 1, 0));
+            blobScale = kept.Count == 1 ? kept[0].Size : nominal > 0 ? HullPerimeter(points) / nominal : double.NaN;
+            if (blobScale < s.ScaleBlobMin || (s.ScaleBlobMax > 0 && blobScale > s.ScaleBlobMax))
+            {
+                return null;
+            }
             scale = kept.Average(d => d.Size);
-            return InGridOrder(kept.Select(d => d.At).ToList(), s);
+            return InGridOrder(points, s);
+        }
+
+        // Perimeter of the points' convex hull (monotone chain): twice the length for points on a line.
+        private static double HullPerimeter(List<Point2D> points)
+        {
+            var sorted = points.OrderBy(p => p.X).ThenBy(p => p.Y).ToList();
+            var hull = new List<Point2D>();
+            foreach (var chain in new[] { sorted, Enumerable.Reverse(sorted).ToList() })
+            {
+                int start = hull.Count;
+                foreach (var p in chain)
+                {
+                    while (hull.Count >= start + 2 && (hull[hull.Count - 1].X - hull[hull.Count - 2].X) * (p.Y - hull[hull.Count - 2].Y) - (hull[hull.Count - 1].Y - hull[hull.Count - 2].Y) * (p.X - hull[hull.Count - 2].X) <= 0)
+                    {
+                        hull.RemoveAt(hull.Count - 1);
+                    }
+                    hull.Add(p);
+                }
+                hull.RemoveAt(hull.Count - 1);
+            }
+            return hull.Select((p, i) => Math.Sqrt(Math.Pow(hull[(i + 1) % hull.Count].X - p.X, 2) + Math.Pow(hull[(i + 1) % hull.Count].Y - p.Y, 2))).Sum();
         }
 
         /// <summary>
@@ -232,11 +265,11 @@ namespace SMR.CV
         internal static List<Point2D> InGridOrder(List<Point2D> dots, ImageProcessorSettings s)
         {
             int cols = s.NominalSize.Width, rows = s.NominalSize.Height;
-            s.FoundMatrix = new List<List<int>>();
             var sorted = dots.OrderBy(p => p.Y).ThenBy(p => p.X).ToList();
             var corners = Corners(dots);
             if (cols < 2 || rows < 2 || corners.Distinct().Count() < 4)
             {
+                s.FoundMatrix = new List<List<int>>();
                 return sorted;
             }
             var grid = new Point2D[dots.Count];
@@ -245,6 +278,7 @@ namespace SMR.CV
             var cells = grid.Select(g => (Row: (int)Math.Round(g.Y), Col: (int)Math.Round(g.X))).ToList();
             if (cells.Distinct().Count() < cells.Count || cells.Any(c => c.Row < 0 || c.Row >= rows || c.Col < 0 || c.Col >= cols))
             {
+                s.FoundMatrix = new List<List<int>>();
                 return sorted;
             }
             s.FoundMatrix = Enumerable.Range(0, rows).Select(r => Enumerable.Range(0, cols).Select(c => cells.Contains((r, c)) ? 1 : 0).ToList()).ToList();

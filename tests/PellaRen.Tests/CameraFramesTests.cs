@@ -17,24 +17,30 @@ namespace PellaRen.Tests
     {
         private static readonly int[] Serials = { 3101, 3102 };
 
-        // Pixel (x, y) of image i of camera c: every value differs, across images and cameras.
-        private static byte[] Pixels(int camera, int image) =>
-            Enumerable.Range(0, 8 * 4).Select(p => (byte)(64 * camera + 32 * image + p)).ToArray();
+        private const int Width = 64, Height = 48;
 
-        // Job 14 on the eGrabber stand-in's cameras: a folder of two cameras with two images each.
+        // Image i of camera c: a 3 x 3 target of dots 7 px wide and 12 px apart, shifted by camera and
+        // image on a ground that differs too, so every image differs.
+        private static byte[] Pixels(int camera, int image) =>
+            Enumerable.Range(0, Width * Height).Select(p => Enumerable.Range(0, 9).Any(dot =>
+                Math.Pow(p % Width - 20 - 4 * camera - 2 * image - 12 * (dot % 3), 2) + Math.Pow(p / Width - 12 - image - 12 * (dot / 3), 2) <= 10)
+                ? (byte)200 : (byte)(10 + 2 * camera + image)).ToArray();
+
+        // Job 14 on the eGrabber stand-in's cameras: a folder of two cameras with two images each, and
+        // the target in them found by the program's clusters at its blob (cluster) scale.
         [Fact]
-        public void Job14_LiveCaptureReceivesEachCamerasImagesAndSerialNumber()
+        public void Job14_LiveCaptureReceivesEachCamerasImagesAndSerialNumberAndFindsTheTarget()
         {
             var folder = Path.Combine(Path.GetTempPath(), "EGrabberFrames_" + Guid.NewGuid().ToString("N"));
             for (int camera = 0; camera < 2; camera++)
             {
                 Directory.CreateDirectory(Path.Combine(folder, Serials[camera].ToString()));
                 for (int image = 0; image < 2; image++)
-                    using (var bitmap = new Bitmap(8, 4, PixelFormat.Format24bppRgb))
+                    using (var bitmap = new Bitmap(Width, Height, PixelFormat.Format24bppRgb))
                     {
                         var pixels = Pixels(camera, image);
                         for (int p = 0; p < pixels.Length; p++)
-                            bitmap.SetPixel(p % 8, p / 8, Color.FromArgb(pixels[p], pixels[p], pixels[p]));
+                            bitmap.SetPixel(p % Width, p / Width, Color.FromArgb(pixels[p], pixels[p], pixels[p]));
                         bitmap.Save(Path.Combine(folder, Serials[camera].ToString(), $"{image}.{(camera == 0 ? "png" : "bmp")}"), camera == 0 ? ImageFormat.Png : ImageFormat.Bmp);
                     }
             }
@@ -60,11 +66,14 @@ namespace PellaRen.Tests
 
             Assert.NotEqual(AppDomain.CurrentDomain.Id, result.DomainId);
             Assert.Equal(Serials, result.Serials);
-            Assert.Equal((8, 4), (result.Width, result.Height));
+            Assert.Equal((Width, Height), (result.Width, result.Height));
             Assert.NotEmpty(result.Frames);
             foreach (var set in result.Frames)
                 for (int camera = 0; camera < 2; camera++)
                     Assert.Contains(set[camera], new[] { Pixels(camera, 0), Pixels(camera, 1) });
+            // 12 px between dots 6 units apart: 2 px a unit, inside the app's blob scale limits.
+            Assert.Equal(new double?[] { 2, 2 }, result.BlobScales);
+            Assert.All(result.BlobScales, scale => Assert.InRange(scale.Value, result.BlobLimits.Min, result.BlobLimits.Max));
         }
 
         public sealed class Capture : MarshalByRefObject
@@ -76,6 +85,8 @@ namespace PellaRen.Tests
                 public int[] Serials;
                 public int Width, Height;
                 public List<byte[][]> Frames = new List<byte[][]>();
+                public double?[] BlobScales;
+                public (double Min, double Max) BlobLimits;
             }
 
             public Result Run(string folder)
@@ -97,6 +108,10 @@ namespace PellaRen.Tests
                     result.Serials = new CameraSetupViewModel().DetectedCameras.Select(camera => camera.SerialNumber).ToArray();
                     (result.Width, result.Height) = (hardware.HorizontalResolution, hardware.VerticalResolution);
 
+                    var tracker = new Tracker("Job14 target", 9) { NominalWidth = 3, NominalHeight = 3, NominalStep = 6, DotDiameter = 3 };
+                    var ensemble = new Ensemble(tracker, new CameraPair("Job14 pair", hardware.Cameras[0], hardware.Cameras[1], new SMR.CV.Calibration(), DateTime.Now), hardware.Cameras[0], hardware.Cameras[1]);
+                    var clusters = new[] { (ensemble.ClusterA, ensemble.CameraA), (ensemble.ClusterB, ensemble.CameraB) };
+                    result.BlobLimits = (app.MinBlobScale, app.MaxBlobScale);
                     var received = new ManualResetEvent(false);
                     hardware.FrameAvailable += (sender, e) =>
                     {
@@ -104,6 +119,17 @@ namespace PellaRen.Tests
                         {
                             received.Set();
                             return;
+                        }
+                        if (result.Frames.Count == 0)
+                        {
+                            // As Acquisition.DelegateTasks searches each frame.
+                            foreach (var (cluster, camera) in clusters)
+                            {
+                                (cluster.ProcessorSettings.ScaleBlobMin, cluster.ProcessorSettings.ScaleBlobMax) = (app.MinBlobScale, app.MaxBlobScale);
+                                (cluster.ProcessorSettings.ScaleDotMin, cluster.ProcessorSettings.ScaleDotMax) = (app.MinDotScale, app.MaxDotScale);
+                                cluster.FindImagePoints(hardware.GetCameraBufferPtr(camera), camera.ROIOffset);
+                            }
+                            result.BlobScales = clusters.Select(c => c.Item1.ActualBlobScale).ToArray();
                         }
                         result.Frames.Add(hardware.Cameras.Select(camera =>
                         {
