@@ -47,27 +47,31 @@ namespace SMR.CV
     {
     }
 
+    /// <summary>
+    /// Written in name order, but Threshold is the 14th element (index 13), where the image import
+    /// reads it: the members that sort after it by name come after it.
+    /// </summary>
     [DataContract]
     public class ImageProcessorSettings
     {
         [DataMember] public Rectangle ImageSize { get; set; }
-        [DataMember] public int ROIOffset { get; set; }
-        [DataMember] public int Threshold { get; set; }
-        [DataMember] public int ThresholdSearchMode { get; set; } = 4;
-        [DataMember] public int ThresholdAttempts { get; set; }
-        [DataMember] public int RegionOfInterestTolerance { get; set; }
-        [DataMember] public int Targets { get; set; }
+        [DataMember(Order = 2)] public int ROIOffset { get; set; }
+        [DataMember(Order = 1)] public int Threshold { get; set; }
+        [DataMember(Order = 2)] public int ThresholdSearchMode { get; set; } = 4;
+        [DataMember(Order = 2)] public int ThresholdAttempts { get; set; }
+        [DataMember(Order = 2)] public int RegionOfInterestTolerance { get; set; }
+        [DataMember(Order = 2)] public int Targets { get; set; }
         [DataMember] public double DotDiameter { get; set; }
         [DataMember] public double NominalDotDistance { get; set; }
         [DataMember] public Size NominalSize { get; set; }
         [DataMember] public double NominalRatio { get; set; }
         [DataMember] public double NominalContour { get; set; }
-        [DataMember] public bool Uses1Nominal { get; set; }
+        [DataMember(Order = 2)] public bool Uses1Nominal { get; set; }
         [DataMember] public bool IsCalibration { get; set; }
-        [DataMember] public double ScaleDotMin { get; set; }
-        [DataMember] public double ScaleDotMax { get; set; }
-        [DataMember] public double ScaleBlobMin { get; set; }
-        [DataMember] public double ScaleBlobMax { get; set; }
+        [DataMember(Order = 2)] public double ScaleDotMin { get; set; }
+        [DataMember(Order = 2)] public double ScaleDotMax { get; set; }
+        [DataMember(Order = 2)] public double ScaleBlobMin { get; set; }
+        [DataMember(Order = 2)] public double ScaleBlobMax { get; set; }
         [DataMember] public bool FixThreshold { get; set; }
         [DataMember] public bool FixRoi { get; set; }
         [DataMember] public bool FixExposure { get; set; }

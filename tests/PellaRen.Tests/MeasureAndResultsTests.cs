@@ -1,9 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Numerics;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Threading.Tasks;
+using System.Xml;
+using PellaRen.Common;
 using PellaRen.Common.Managers;
 using PellaRen.Common.Models;
 using PellaRen.Common.Utilities;
@@ -47,6 +52,36 @@ namespace PellaRen.Tests
             var names = drive.MeasRelatedToSession.Select(m => m.MeasurementName).Concat(new[] { "A [2]" }).ToList();
             Assert.Equal("A [3]", NameUtilities.GetUniqueIncrement("A [2]", names));
             Assert.Equal("A [2]", NameUtilities.GetOldestFromList("A", names));
+        }
+
+        // Job 18, Import Images: a cluster file saved with an image, written as XmlDumpingObject.SaveToXml writes it (its
+        // error path names MainViewModel), gives the importer the cluster's search region, threshold and found region.
+        [Fact]
+        public void Job18_ImportReadsTheRegionsAndThresholdOfASavedClusterFile()
+        {
+            new App();
+            App.HardwareInterface ??= HardwareInterface.CreateAndReturnHWInterface(0, 0);
+            var session = BehindTheLicence.Activate(NewSession());
+            var camera = new CameraAndTrackerTests.FakeCamera(41);
+            var tracker = new Tracker("Job18 import", 9);
+            var ensemble = new Ensemble(tracker, new CameraPair("Job18 pair", camera, camera, new SMR.CV.Calibration(), DateTime.Now), camera, camera);
+            session.ActiveAcquisition.EnsembleCollection.Add(ensemble);
+            var saved = new Cluster(9) { SearchRegion = new Rectangle(10, 20, 300, 400), FoundRegion = new Rectangle(30, 40, 50, 60) };
+            saved.ProcessorSettings.Threshold = 123;
+            var dump = new XmlDumpingObject();
+            dump.ClusterASer.Add(new ClusterSerializer(saved, ensemble.LinkedCameraId, tracker.Id));
+            string file = Path.Combine(Path.GetTempPath(), "Job18 " + Guid.NewGuid().ToString("N") + ".xml");
+            using (var writer = XmlWriter.Create(file))
+                new DataContractSerializer(typeof(XmlDumpingObject), new[] { typeof(SMR.CV.AngleConvention), typeof(SMR.CV.SphereApproxMethod), typeof(SMR.CV.ContourApproximation), typeof(SMR.CV.BitDepth), typeof(SMR.CV.ContourHierarchy), typeof(SMR.CV.ThresholdMode) }).WriteObject(writer, dump);
+            try
+            {
+                typeof(DriveViewViewModel).GetMethod("InitializeImporting", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new DriveViewViewModel(), new object[] { new List<FileInfo>(), "Engine", file });
+                Assert.Equal((saved.SearchRegion, saved.FoundRegion, 123), (ensemble.ClusterA.SearchRegion, ensemble.ClusterA.FoundRegion, ensemble.ClusterA.ProcessorSettings.Threshold));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
 
         // Job 19

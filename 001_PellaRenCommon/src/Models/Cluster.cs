@@ -9,8 +9,11 @@ namespace PellaRen.Common.Models
 
     /// <summary>
     /// Holds one camera's dot-target search state between frames: the image processor, the regions
-    /// it narrows and the last found points. Dispose releases the processor.
+    /// it narrows and the last found points. Dispose releases the processor. A saved image's cluster
+    /// file holds the points, then the search region, settings and found region, where the image
+    /// import reads them by position.
     /// </summary>
+    [DataContract]
     public sealed class Cluster : IDisposable
     {
         private List<Point2D> targetLocations;
@@ -27,10 +30,13 @@ namespace PellaRen.Common.Models
 
         private ImageProcessor Processor { get; set; }
 
+        [DataMember(Order = 3)]
         public ImageProcessorSettings ProcessorSettings { get; set; }
 
+        [DataMember(Order = 0)]
         public List<Point2D> TargetLocations { get; set; }
 
+        [DataMember(Order = 1)]
         public List<Point2D> CornerLocations { get; set; }
 
         public Point2D SymAverageTargetLocation { get; set; }
@@ -55,12 +61,14 @@ namespace PellaRen.Common.Models
             set { _clusterPredictedCount = value; }
         }
 
+        [DataMember(Order = 2)]
         public Rectangle SearchRegion
         {
             get => _searchRegion;
             set => _searchRegion = value;
         }
 
+        [DataMember(Order = 4)]
         public Rectangle FoundRegion
         {
             get => _foundRegion;
