@@ -43,6 +43,8 @@ namespace PellaRen
             splash.StartupRoutine(Common.Models.App.Current, AppManager);
 
             var appSettings = new AppSettingsViewModel(app);
+            // The loaded settings go through their setters, which derive the actual nominal sort quality.
+            appSettings.LoadScaleSettings();
             var advanced = new AdvancedSettingsViewModel(appSettings);
             var main = new MainViewModel { App = app, AppManager = AppManager, AdvancedSettingsViewModel = advanced };
             advanced.MainViewModel = main;

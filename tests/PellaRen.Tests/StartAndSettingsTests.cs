@@ -11,11 +11,12 @@ namespace PellaRen.Tests
 {
     public class StartAndSettingsTests
     {
-        // Job 1
+        // Job 1; the start then loads the scale settings through the shared settings view model, which derives the sort limit.
         [Fact]
         public void Job1_StartupRoutineBuildsFoldersAndLoadsSettingsSessionsAndSequences()
         {
             new App().SetUnits("in");
+            App.Current.SetNominalSortQuality(500);
             var session = new Session("Job1 " + Guid.NewGuid());
             var procedure = new Procedure("Job1 " + Guid.NewGuid());
             Assert.True(session.Save() && procedure.AddMeasurement("Lap"));
@@ -35,6 +36,9 @@ namespace PellaRen.Tests
                 Assert.Equal(session.Id, App.ActiveSession.Id);
                 Assert.Equal("Default Sequence", App.Procedures.First().Name);
                 Assert.Equal(new[] { "Lap" }, App.Procedures.Single(p => p.Name == procedure.Name).MeasurementNames);
+
+                new AppSettingsViewModel(app).LoadScaleSettings();
+                Assert.Equal(5, app.ActualNominalSortQuality);
             }
             finally
             {

@@ -2142,6 +2142,12 @@ public class Acquisition : BindableBase
 
         public void CalculateCones(TrackerGroup tg, List<int> ensemblesToRemove)
         {
+                // A group whose cones were never calibrated is not located.
+                if (tg.ConeDefinition.All((PointCollection cone) => cone.Count == 0))
+                {
+                        tg.TrackerGroupFound = false;
+                        return;
+                }
                 PointCollection measuredPoints = new PointCollection();
                 int index = 0;
                 // The index counts trackers in TrackerCollection order, so ensemblesToRemove must
