@@ -82,7 +82,8 @@ namespace PellaRen.Tests
             Assert.DoesNotContain(new CameraSetupViewModel().CameraPairs, vm => vm.Pair == pair);
         }
 
-        // Job 7: calibration: import a tool file, create a calibration from its tracker (saved, imported, cleared), verify against its nominals.
+        // Job 7: calibration: import a tool file, create a calibration from its tracker (saved, imported, cleared), verify against its nominals
+        // and export the readings.
         [Fact]
         public void Job7_ImportToolCreateCalibrationAndVerify()
         {
@@ -118,11 +119,19 @@ namespace PellaRen.Tests
             var verification = new Verification(tool);
             var ids = Enumerable.Range(0, 4).Select(_ => Guid.NewGuid()).ToArray();
             var measured = new[] { new Models.Point3D(0.5, 0, 0), new Models.Point3D(100, 0, 0), new Models.Point3D(0, 100, 0), new Models.Point3D(0, 0, 100) };
-            verification.ComputeResults(Enumerable.Range(1, 2).ToDictionary(c => c, c => new TakeMeasurementResult
+            var cycles = Enumerable.Range(1, 2).ToDictionary(c => c, c => new TakeMeasurementResult
             {
                 TrackerTrackerPositions = Enumerable.Range(0, 4).ToDictionary(i => ids[i], i => new List<Models.Point3D> { measured[i] })
-            }));
+            });
+            // As VerifyCalibrationViewModel commits each sample: every reading under its group's name, then the results.
+            foreach (var positions in cycles.Values.SelectMany(cycle => cycle.TrackerTrackerPositions))
+                foreach (var position in positions.Value)
+                    verification.AddTargetMeasurement("Group " + Array.IndexOf(ids, positions.Key), position);
+            verification.ComputeResults(cycles);
             other.SetNewVerification(verification);
+            var rows = File.ReadAllLines(Directory.GetFiles(other.DataPath, "verif_*.csv").Single());
+            for (int i = 0; i < 4; i++)
+                Assert.Equal(new[] { measured[i].X, measured[i].Y, measured[i].Z }.Select((v, axis) => $"Location 001,Group {i},{"ABC"[axis]},{v},{v}"), rows.Where(r => r.Contains($",Group {i},")));
             var reloaded = files.LoadFromXml<CameraPair>(Path.Combine(other.DataPath, "settings.xml")).Verification;
             Assert.Equal("Job7 tool", reloaded.Name);
             Assert.Equal(0.5, reloaded.Results.Value.AveragePosition.X);

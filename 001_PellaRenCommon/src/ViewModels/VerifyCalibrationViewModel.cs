@@ -521,6 +521,10 @@ namespace PellaRen.Common.ViewModels
                 {
                     VerificationFrameCount++;
                     VerificationPoints.Add(VerificationFrameCount, measurement);
+                    // Each reading goes to the export under its tracker group's name.
+                    foreach (var positions in measurement.TrackerTrackerPositions)
+                        foreach (var position in positions.Value)
+                            _verification.AddTargetMeasurement(_tempAcquisition.TrackerGroupCollection.First(tg => tg.Id == positions.Key).Name, position);
                 }
 
                 CameraPairPreview.OverlayMode = OverlayMode.Continuous;
