@@ -5,10 +5,10 @@
 // forbidden regions are dropped, the Targets largest are kept, and they are put in grid order
 // (FoundMatrix) when the nominal grid fits them through their four corners. The dot scale is the
 // dots' mean diameter over DotDiameter; the blob (cluster) scale is the perimeter of the kept dots'
-// convex hull over the nominal grid's (NominalSize dots NominalDotDistance apart), so both are in
-// pixels per tracker unit, and one dot is its own blob. Each is held to its Min/Max (a Max of 0 sets
-// no bound). The original's ellipse fitting and sub-pixel refinement are not rebuilt. The enums
-// below are only named by the project, as known types.
+// convex hull over the nominal grid's (NominalSize dots NominalDotDistance apart), the image's size
+// of the tracker's layout, and one dot is its own blob (its dot scale). Each is held to its Min/Max
+// (a Max of 0 sets no bound). The original's ellipse fitting and sub-pixel refinement are not
+// rebuilt. The enums below are only named by the project, as known types.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
