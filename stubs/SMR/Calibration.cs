@@ -141,7 +141,7 @@ namespace SMR.CV
                 return Nominals.Select(p => new Point2D(p.X, p.Y)).ToList();
             }
             var cells = new ImageProcessorSettings { NominalSize = NominalSize };
-            ImageProcessor.InGridOrder(dots, cells);
+            ImageProcessor.InGridOrder(dots, cells, out _);
             return (from r in Enumerable.Range(0, cells.FoundMatrix.Count)
                     from c in Enumerable.Range(0, cells.FoundMatrix[r].Count)
                     where cells.FoundMatrix[r][c] == 1

@@ -2,13 +2,15 @@
 // not available). The plain part is done for real on the 8-bit frame: the search region is
 // thresholded (the set threshold, else one midway between the dots last found and the region's
 // mean), bright blobs are labelled and their centroids taken, blobs outside the dot scales or in
-// forbidden regions are dropped, the Targets largest are kept, and they are put in grid order
-// (FoundMatrix) when the nominal grid fits them through their four corners. The dot scale is the
-// dots' mean diameter over DotDiameter; the blob (cluster) scale is the perimeter of the kept dots'
-// convex hull over the nominal grid's (NominalSize dots NominalDotDistance apart), the image's size
-// of the tracker's layout, and one dot is its own blob (its dot scale). Each is held to its Min/Max
-// (a Max of 0 sets no bound). The original's ellipse fitting and sub-pixel refinement are not
-// rebuilt. The enums below are only named by the project, as known types.
+// forbidden regions are dropped, the Targets that form the tracker are kept (of the groups of
+// each dot with its nearest, the first on the nominal grid, else the most compact; for one
+// target the largest dot), and they are put in grid order (FoundMatrix) when the nominal grid
+// fits them through their four corners. The dot scale is the dots' mean diameter over DotDiameter;
+// the blob (cluster) scale is the perimeter of the kept dots' convex hull over the nominal grid's
+// (NominalSize dots NominalDotDistance apart), the image's size of the tracker's layout, and one dot
+// is its own blob (its dot scale). Each is held to its Min/Max (a Max of 0 sets no bound). The
+// original's ellipse fitting and sub-pixel refinement are not rebuilt. The enums below are only
+// named by the project, as known types.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -180,9 +182,9 @@ namespace SMR.CV
         }
 
         /// <summary>
-        /// The centroids of the Targets largest blobs brighter than threshold, or null if there
-        /// are fewer or their cluster is outside the blob scales; scale is their mean diameter
-        /// over DotDiameter, blobScale the cluster's scale.
+        /// The centroids of the Targets blobs brighter than threshold that form the tracker, or
+        /// null if there are fewer or their cluster is outside the blob scales; scale is their
+        /// mean diameter over DotDiameter, blobScale the cluster's scale.
         /// </summary>
         internal static List<Point2D> Find(byte[] gray, Rectangle region, int threshold, ImageProcessorSettings s, List<Rectangle> skip, out double scale, out double blobScale)
         {
@@ -228,7 +230,14 @@ namespace SMR.CV
             {
                 return null;
             }
-            var kept = dots.OrderByDescending(d => d.Area).Take(count).ToList();
+            // Each dot with its count - 1 nearest is a group; kept is the first that lies on the
+            // nominal grid (each dot within a quarter cell), else the first of the shortest hull
+            // (larger dots first, so one dot is the largest).
+            var largest = dots.OrderByDescending(d => d.Area).ToList();
+            var probe = new ImageProcessorSettings { NominalSize = s.NominalSize };
+            var kept = dots.Count == count ? largest : largest.Select(d => largest.OrderBy(e => Math.Pow(e.At.X - d.At.X, 2) + Math.Pow(e.At.Y - d.At.Y, 2)).Take(count).ToList())
+                .OrderBy(g => { InGridOrder(g.Select(e => e.At).ToList(), probe, out double off); return off < .25 ? 0 : 1; })
+                .ThenBy(g => HullPerimeter(g.Select(e => e.At).ToList())).First();
             var points = kept.Select(d => d.At).ToList();
             double nominal = 2 * s.NominalDotDistance * (Math.Max(s.NominalSize.Width - 1, 0) + Math.Max(s.NominalSize.Height - 1, 0));
             blobScale = kept.Count == 1 ? kept[0].Size : nominal > 0 ? HullPerimeter(points) / nominal : double.NaN;
@@ -237,7 +246,7 @@ namespace SMR.CV
                 return null;
             }
             scale = kept.Average(d => d.Size);
-            return InGridOrder(points, s);
+            return InGridOrder(points, s, out _);
         }
 
         // Perimeter of the points' convex hull (monotone chain): twice the length for points on a line.
@@ -264,10 +273,12 @@ namespace SMR.CV
         /// <summary>
         /// Maps the four corner dots onto the corners of the NominalSize grid; when every dot then
         /// falls on its own cell, the dots are returned row by row and FoundMatrix is set.
-        /// Otherwise they are sorted by Y, then X.
+        /// Otherwise they are sorted by Y, then X. off is the farthest a dot lies from its cell, in
+        /// cells (infinite when they do not fall on the grid).
         /// </summary>
-        internal static List<Point2D> InGridOrder(List<Point2D> dots, ImageProcessorSettings s)
+        internal static List<Point2D> InGridOrder(List<Point2D> dots, ImageProcessorSettings s, out double off)
         {
+            off = double.PositiveInfinity;
             int cols = s.NominalSize.Width, rows = s.NominalSize.Height;
             var sorted = dots.OrderBy(p => p.Y).ThenBy(p => p.X).ToList();
             var corners = Corners(dots);
@@ -285,6 +296,7 @@ namespace SMR.CV
                 s.FoundMatrix = new List<List<int>>();
                 return sorted;
             }
+            off = grid.Max(g => Math.Max(Math.Abs(g.X - Math.Round(g.X)), Math.Abs(g.Y - Math.Round(g.Y))));
             s.FoundMatrix = Enumerable.Range(0, rows).Select(r => Enumerable.Range(0, cols).Select(c => cells.Contains((r, c)) ? 1 : 0).ToList()).ToList();
             return dots.Select((p, i) => (p, cells[i])).OrderBy(t => t.Item2).Select(t => t.p).ToList();
         }
