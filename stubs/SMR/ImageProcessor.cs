@@ -3,9 +3,9 @@
 // thresholded (the set threshold, else one midway between the dots last found and the region's
 // mean), bright blobs are labelled and their centroids taken, blobs outside the dot scales or in
 // forbidden regions are dropped, the Targets that form the tracker are kept (of the groups of
-// each dot with its nearest, the first on the nominal grid, else the most compact; for one
-// target the largest dot), and they are put in grid order (FoundMatrix) when the nominal grid
-// fits them through their four corners. The dot scale is the dots' mean diameter over DotDiameter;
+// each dot with its nearest, larger dots first, the first on the nominal grid, else the most
+// compact; for one target the largest dot), and they are put in grid order (FoundMatrix, read as
+// a copy of the last grid) when the nominal grid fits them through their four corners. The dot scale is the dots' mean diameter over DotDiameter;
 // the blob (cluster) scale is the perimeter of the kept dots' convex hull over the nominal grid's
 // (NominalSize dots NominalDotDistance apart), the image's size of the tracker's layout, and one dot
 // is its own blob (its dot scale). Each is held to its Min/Max (a Max of 0 sets no bound). The
@@ -82,9 +82,12 @@ namespace SMR.CV
 
         /// <summary>
         /// FoundMatrix[row][column] is 1 where a dot of the nominal grid was found; empty when the
-        /// dots could not be put on the grid.
+        /// dots could not be put on the grid. Each read hands out a copy of the last grid, so a
+        /// caller that clears the list it got clears only its copy.
         /// </summary>
-        [DataMember] public List<List<int>> FoundMatrix { get; set; } = new List<List<int>>();
+        [DataMember] public List<List<int>> FoundMatrix { get => _foundMatrix.Select(row => row.ToList()).ToList(); set => _foundMatrix = value; }
+
+        private List<List<int>> _foundMatrix = new List<List<int>>();
     }
 
     public class ImageProcessor : IDisposable
@@ -230,14 +233,14 @@ namespace SMR.CV
             {
                 return null;
             }
-            // Each dot with its count - 1 nearest is a group; kept is the first that lies on the
-            // nominal grid (each dot within a quarter cell), else the first of the shortest hull
-            // (larger dots first, so one dot is the largest).
+            // Each dot with its count - 1 nearest is a group, larger dots first; kept is the first
+            // that lies on the nominal grid (each dot within a quarter cell), else the first of the
+            // shortest hull (so one dot is the largest).
             var largest = dots.OrderByDescending(d => d.Area).ToList();
             var probe = new ImageProcessorSettings { NominalSize = s.NominalSize };
-            var kept = dots.Count == count ? largest : largest.Select(d => largest.OrderBy(e => Math.Pow(e.At.X - d.At.X, 2) + Math.Pow(e.At.Y - d.At.Y, 2)).Take(count).ToList())
-                .OrderBy(g => { InGridOrder(g.Select(e => e.At).ToList(), probe, out double off); return off < .25 ? 0 : 1; })
-                .ThenBy(g => HullPerimeter(g.Select(e => e.At).ToList())).First();
+            var groups = largest.Select(d => largest.OrderBy(e => Math.Pow(e.At.X - d.At.X, 2) + Math.Pow(e.At.Y - d.At.Y, 2)).Take(count).ToList()).ToList();
+            var kept = dots.Count == count ? largest : groups.FirstOrDefault(g => { InGridOrder(g.Select(e => e.At).ToList(), probe, out double off); return off < .25; })
+                ?? groups.OrderBy(g => HullPerimeter(g.Select(e => e.At).ToList())).First();
             var points = kept.Select(d => d.At).ToList();
             double nominal = 2 * s.NominalDotDistance * (Math.Max(s.NominalSize.Width - 1, 0) + Math.Max(s.NominalSize.Height - 1, 0));
             blobScale = kept.Count == 1 ? kept[0].Size : nominal > 0 ? HullPerimeter(points) / nominal : double.NaN;

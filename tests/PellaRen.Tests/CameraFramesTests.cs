@@ -17,17 +17,23 @@ namespace PellaRen.Tests
     {
         private static readonly int[] Serials = { 3101, 3102 };
 
-        private const int Width = 64, Height = 48;
+        private const int Width = 112, Height = 48;
 
-        // Image i of camera c: a 3 x 3 target of dots 7 px wide and 12 px apart, shifted by camera and
-        // image on a ground that differs too, so every image differs.
-        private static byte[] Pixels(int camera, int image) =>
-            Enumerable.Range(0, Width * Height).Select(p => Enumerable.Range(0, 9).Any(dot =>
-                Math.Pow(p % Width - 20 - 4 * camera - 2 * image - 12 * (dot % 3), 2) + Math.Pow(p / Width - 12 - image - 12 * (dot / 3), 2) <= 10)
+        // Image i of camera c: a 3 x 3 target of dots 7 px wide and 12 px apart, and right of it a
+        // smaller 4 x 3 target of dots 5 px wide and 7 px apart, shifted by camera and image on a
+        // ground that differs too, so every image differs.
+        private static byte[] Pixels(int camera, int image)
+        {
+            var dots = Enumerable.Range(0, 9).Select(dot => (X: 20 + 12 * (dot % 3), Y: 12 + 12 * (dot / 3), R2: 10))
+                .Concat(Enumerable.Range(0, 12).Select(dot => (X: 78 + 7 * (dot % 4), Y: 16 + 7 * (dot / 4), R2: 4))).ToList();
+            return Enumerable.Range(0, Width * Height).Select(p => dots.Any(dot =>
+                Math.Pow(p % Width - dot.X - 4 * camera - 2 * image, 2) + Math.Pow(p / Width - dot.Y - image, 2) <= dot.R2)
                 ? (byte)200 : (byte)(10 + 2 * camera + image)).ToArray();
+        }
 
         // Job 14 on the eGrabber stand-in's cameras: a folder of two cameras with two images each, and
-        // the target in them found by the program's clusters at its blob (cluster) scale.
+        // the two targets in them, each found by its own tracker's clusters, the first at its blob
+        // (cluster) scale.
         [Fact]
         public void Job14_LiveCaptureReceivesEachCamerasImagesAndSerialNumberAndFindsTheTarget()
         {
@@ -71,6 +77,11 @@ namespace PellaRen.Tests
             foreach (var set in result.Frames)
                 for (int camera = 0; camera < 2; camera++)
                     Assert.Contains(set[camera], new[] { Pixels(camera, 0), Pixels(camera, 1) });
+            // Each cluster keeps its own target's dots, though a 3 x 3 corner of the smaller target
+            // lies on the first one's grid too.
+            Assert.Equal(new[] { 9, 9, 12, 12 }, result.Found.Select(points => points.Length));
+            Assert.All(result.Found.Take(2), points => Assert.All(points, x => Assert.InRange(x, 17, 55)));
+            Assert.All(result.Found.Skip(2), points => Assert.All(points, x => Assert.InRange(x, 75, 108)));
             // 12 px between dots 6 units apart: 2 px a unit, inside the app's blob scale limits.
             Assert.Equal(new double?[] { 2, 2 }, result.BlobScales);
             Assert.All(result.BlobScales, scale => Assert.InRange(scale.Value, result.BlobLimits.Min, result.BlobLimits.Max));
@@ -86,6 +97,7 @@ namespace PellaRen.Tests
                 public int Width, Height;
                 public List<byte[][]> Frames = new List<byte[][]>();
                 public double?[] BlobScales;
+                public List<double[]> Found;
                 public (double Min, double Max) BlobLimits;
             }
 
@@ -109,8 +121,10 @@ namespace PellaRen.Tests
                     (result.Width, result.Height) = (hardware.HorizontalResolution, hardware.VerticalResolution);
 
                     var tracker = new Tracker("Job14 target", 9) { NominalWidth = 3, NominalHeight = 3, NominalStep = 6, DotDiameter = 3 };
-                    var ensemble = new Ensemble(tracker, new CameraPair("Job14 pair", hardware.Cameras[0], hardware.Cameras[1], new SMR.CV.Calibration(), DateTime.Now), hardware.Cameras[0], hardware.Cameras[1]);
-                    var clusters = new[] { (ensemble.ClusterA, ensemble.CameraA), (ensemble.ClusterB, ensemble.CameraB) };
+                    var pair = new CameraPair("Job14 pair", hardware.Cameras[0], hardware.Cameras[1], new SMR.CV.Calibration(), DateTime.Now);
+                    var ensemble = new Ensemble(tracker, pair, hardware.Cameras[0], hardware.Cameras[1]);
+                    var smaller = new Ensemble(new Tracker("Job14 smaller target", 12) { NominalWidth = 4, NominalHeight = 3, NominalStep = 3.5, DotDiameter = 2 }, pair, hardware.Cameras[0], hardware.Cameras[1]);
+                    var clusters = new[] { (ensemble.ClusterA, ensemble.CameraA), (ensemble.ClusterB, ensemble.CameraB), (smaller.ClusterA, smaller.CameraA), (smaller.ClusterB, smaller.CameraB) };
                     result.BlobLimits = (app.MinBlobScale, app.MaxBlobScale);
                     var received = new ManualResetEvent(false);
                     hardware.FrameAvailable += (sender, e) =>
@@ -129,7 +143,8 @@ namespace PellaRen.Tests
                                 (cluster.ProcessorSettings.ScaleDotMin, cluster.ProcessorSettings.ScaleDotMax) = (app.MinDotScale, app.MaxDotScale);
                                 cluster.FindImagePoints(hardware.GetCameraBufferPtr(camera), camera.ROIOffset);
                             }
-                            result.BlobScales = clusters.Select(c => c.Item1.ActualBlobScale).ToArray();
+                            result.BlobScales = clusters.Take(2).Select(c => c.Item1.ActualBlobScale).ToArray();
+                            result.Found = clusters.Select(c => c.Item1.TargetLocations.Select(p => p.X).ToArray()).ToList();
                         }
                         result.Frames.Add(hardware.Cameras.Select(camera =>
                         {
