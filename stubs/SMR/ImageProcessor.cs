@@ -5,12 +5,12 @@
 // forbidden regions are dropped, the Targets that form the tracker are kept (of the groups of
 // each dot with its nearest, larger dots first, the first on the nominal grid, else the most
 // compact; for one target the largest dot), and they are put in grid order (FoundMatrix, read as
-// a copy of the last grid) when the nominal grid fits them through their four corners. The dot scale is the dots' mean diameter over DotDiameter;
-// the blob (cluster) scale is the perimeter of the kept dots' convex hull over the nominal grid's
-// (NominalSize dots NominalDotDistance apart), the image's size of the tracker's layout, and one dot
-// is its own blob (its dot scale). Each is held to its Min/Max (a Max of 0 sets no bound). The
-// original's ellipse fitting and sub-pixel refinement are not rebuilt. The enums below are only
-// named by the project, as known types.
+// a copy of the last grid) when the nominal grid fits them through their four corners. The dot
+// scale is the dots' mean diameter over DotDiameter; the blob (cluster) scale is the perimeter of
+// the kept dots' convex hull over the nominal grid's (NominalSize dots NominalDotDistance apart),
+// the image's size of the tracker's layout, and one dot is its own blob (its dot scale). Each is
+// held to its Min/Max (a Max of 0 sets no bound). The original's ellipse fitting and sub-pixel
+// refinement are not rebuilt. The enums below are only named by the project, as known types.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
