@@ -36,7 +36,6 @@ namespace PellaRen.Common.ViewModels
         private Acquisition _tempAcquisition;
         private TrackerGroup _tempTrackerGroup;
         private Tracker _selectedTracker;
-        private TrackerViewModel _watchedTracker;
         private CameraPair _calibrationCamera;
 
         private bool _calcSphereCancelled;
@@ -149,7 +148,7 @@ namespace PellaRen.Common.ViewModels
         public void UnsubscribeAllEventListeners()
         {
             TrackerTab.ContentVM.SelectedTrackerChanged -= OnSelectedTrackerChanged;
-            WatchSelectedTracker(null);
+
         }
 
         public void ReloadData()
@@ -159,7 +158,6 @@ namespace PellaRen.Common.ViewModels
             // ReloadData adds this handler every time it runs, on a new tab object.
             // UnsubscribeAllEventListeners removes it from the current one only.
             TrackerTab.ContentVM.SelectedTrackerChanged += OnSelectedTrackerChanged;
-            WatchSelectedTracker(TrackerTab.ContentVM.SelectedTracker);
 
             if (App.SelectedCalibCamPair != null && App.SelectedCalibCamPair.IsConnected)
             {
@@ -307,17 +305,6 @@ namespace PellaRen.Common.ViewModels
         public void OnSelTrackerPropChanged(object sender, EventArgs args)
         {
             OnSelectedTrackerChanged(sender, args);
-        }
-
-        // An edit of the selected tracker (rows, columns, targets, dot size) rebuilds the preview as
-        // a new selection does; the tracker selected before is no longer followed.
-        private void WatchSelectedTracker(TrackerViewModel tracker)
-        {
-            if (_watchedTracker != null)
-                _watchedTracker.PropertyChanged -= OnSelTrackerPropChanged;
-            _watchedTracker = tracker;
-            if (_watchedTracker != null)
-                _watchedTracker.PropertyChanged += OnSelTrackerPropChanged;
         }
 
         public bool IsValid()
@@ -1063,7 +1050,6 @@ namespace PellaRen.Common.ViewModels
 
         private void OnSelectedTrackerChanged(object sender, EventArgs eventArgs)
         {
-            WatchSelectedTracker(TrackerTab.ContentVM.SelectedTracker);
             OnPropertyChanged(nameof(EnableVerify), false);
             OnPropertyChanged(nameof(EnableButton), false);
             // Capture is stopped before the acquisition and session are rebuilt, because

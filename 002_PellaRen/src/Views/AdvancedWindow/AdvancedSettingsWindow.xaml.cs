@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using DevExpress.Mvvm;
@@ -118,6 +119,12 @@ namespace PellaRen.Views.AdvancedWindow {
       double currentScroll = MainScroller.VerticalOffset;
       double newScroll = currentScroll + 140;
       MainScroller.ScrollToVerticalOffset(newScroll);
+    }
+
+    // The Trackers page's layout fields (dot distance, dot diameter, targets, width, height) of the
+    // selected tracker: an edit the user makes rebuilds the tracker preview.
+    private void SelectedTracker_SourceUpdated(object sender, DataTransferEventArgs e) {
+      MainViewModel.Current.AdvancedSettingsViewModel.TrackerViewPreviewViewModel.OnSelTrackerPropChanged(sender, e);
     }
 
     private void LicensingWindowForward_Click(object sender, RoutedEventArgs e) {
