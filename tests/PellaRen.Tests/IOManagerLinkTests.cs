@@ -70,7 +70,8 @@ namespace PellaRen.Tests
                 var listening = Task.Run(() => listen.Invoke(tcp, new object[] { new TCPManager.FoundMessageDel(new MessageParser().MessageLocation), CancellationToken.None }));
 
                 Assert.True(SpinWait.SpinUntil(() => server.Streaming, 5000));
-                Assert.True(io.StreamData);
+                // The controller sends its stream start before it sets StreamData.
+                Assert.True(SpinWait.SpinUntil(() => io.StreamData, 5000));
                 Assert.Empty(server.Channels);
 
                 io.SendDataPoints(new IOMessagingController.IODataPointSet(), 1);
