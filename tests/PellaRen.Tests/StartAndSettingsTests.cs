@@ -23,6 +23,7 @@ namespace PellaRen.Tests
             App.Current.SetLastSelSessId(session.Id);
             App.Procedures.Clear();
             App.Sessions.Clear();
+            Directory.CreateDirectory(@"C:\Users\Public\Documents\CalvoMex\PellaRen".Replace('\\', Path.DirectorySeparatorChar));
             var app = new App();
             var appManager = BehindTheLicence.Start();
             try
@@ -84,6 +85,7 @@ namespace PellaRen.Tests
         public void Job21_SettingsPagesSaveClampedTolerancesDefaultsAndDropADisconnectedCalibrationPair()
         {
             var app = new App();
+            Directory.CreateDirectory(@"C:\Users\Public\Documents\CalvoMex\PellaRen".Replace('\\', Path.DirectorySeparatorChar));
             if (App.HardwareInterface == null)
                 AppManager.AssignAndInitializeHardwareInterface(HardwareInterface.CreateAndReturnHWInterface(app.LastCamWidth, app.LastCamHeight), false);
             App.CameraPairs.Clear();
