@@ -238,9 +238,13 @@ namespace SMR.CV
             // shortest hull (so one dot is the largest).
             var largest = dots.OrderByDescending(d => d.Area).ToList();
             var probe = new ImageProcessorSettings { NominalSize = s.NominalSize };
-            var groups = largest.Select(d => largest.OrderBy(e => Math.Pow(e.At.X - d.At.X, 2) + Math.Pow(e.At.Y - d.At.Y, 2)).Take(count).ToList()).ToList();
-            var kept = dots.Count == count ? largest : groups.FirstOrDefault(g => { InGridOrder(g.Select(e => e.At).ToList(), probe, out double off); return off < .25; })
-                ?? groups.OrderBy(g => HullPerimeter(g.Select(e => e.At).ToList())).First();
+            var kept = largest;
+            if (dots.Count > count)
+            {
+                var groups = largest.Select(d => largest.OrderBy(e => Math.Pow(e.At.X - d.At.X, 2) + Math.Pow(e.At.Y - d.At.Y, 2)).Take(count).ToList()).ToList();
+                kept = groups.FirstOrDefault(g => { InGridOrder(g.Select(e => e.At).ToList(), probe, out double off); return off < .25; })
+                    ?? groups.OrderBy(g => HullPerimeter(g.Select(e => e.At).ToList())).First();
+            }
             var points = kept.Select(d => d.At).ToList();
             double nominal = 2 * s.NominalDotDistance * (Math.Max(s.NominalSize.Width - 1, 0) + Math.Max(s.NominalSize.Height - 1, 0));
             blobScale = kept.Count == 1 ? kept[0].Size : nominal > 0 ? HullPerimeter(points) / nominal : double.NaN;
