@@ -201,7 +201,7 @@ namespace SMR.CV
             }
             byte[] gray = ImageProcessor.Read(scan0, Settings, image);
             int threshold = Settings.Threshold > 0 ? Settings.Threshold : (int)((gray.Max() + gray.Average(b => (double)b)) / 2);
-            var dots = ImageProcessor.Find(gray, image, threshold, Settings, new List<Rectangle>(), out _, out _);
+            var dots = ImageProcessor.Find(gray, image, threshold, Settings, new List<Rectangle>(), out _, out _, out _);
             return dots != null && Settings.FoundMatrix.Count > 0 ? dots : null;
         }
     }

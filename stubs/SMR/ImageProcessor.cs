@@ -9,7 +9,9 @@
 // scale is the dots' mean diameter over DotDiameter; the blob (cluster) scale is the perimeter of
 // the kept dots' convex hull over the nominal grid's (NominalSize dots NominalDotDistance apart),
 // the image's size of the tracker's layout, and one dot is its own blob (its dot scale). Each is
-// held to its Min/Max (a Max of 0 sets no bound). The original's ellipse fitting and sub-pixel
+// held to its Min/Max (a Max of 0 sets no bound). The found (and confirmed) region is the union
+// of the kept blobs' pixel bounding boxes; the next search region is that box widened by
+// DotDiameter plus RegionOfInterestTolerance. The original's ellipse fitting and sub-pixel
 // refinement are not rebuilt. The enums below are only named by the project, as known types.
 using System;
 using System.Collections.Generic;
@@ -112,6 +114,7 @@ namespace SMR.CV
             var region = Rectangle.Intersect(searchRegion.IsEmpty ? image : searchRegion, image);
             List<Point2D> found = null;
             double scale = double.NaN, blobScale = double.NaN;
+            var box = Rectangle.Empty;
             int mode = 0;
             if (scan0 != IntPtr.Zero && !region.IsEmpty)
             {
@@ -119,12 +122,12 @@ namespace SMR.CV
                 s.PreviousRelevantRegionGrayscale = s.CurrentRelevantRegionGrayscale;
                 s.CurrentRelevantRegionGrayscale = gray.Average(b => (double)b);
                 var skip = forbidden.Take(forbiddenCount).ToList();
-                found = s.Threshold > 0 ? Find(gray, region, s.Threshold, s, skip, out scale, out blobScale) : null;
+                found = s.Threshold > 0 ? Find(gray, region, s.Threshold, s, skip, out scale, out blobScale, out box) : null;
                 if (found == null && !s.FixThreshold)
                 {
                     var saved = _thresholdPoints.Where(p => region.Contains((int)p.X, (int)p.Y)).ToList();
                     double bright = saved.Count > 0 ? saved.Average(p => (double)gray[((int)p.Y - region.Y) * region.Width + (int)p.X - region.X]) : gray.Max();
-                    found = Find(gray, region, (int)((bright + s.CurrentRelevantRegionGrayscale) / 2), s, skip, out scale, out blobScale);
+                    found = Find(gray, region, (int)((bright + s.CurrentRelevantRegionGrayscale) / 2), s, skip, out scale, out blobScale, out box);
                     mode = s.Threshold > 0 ? ThreasholdSearchMode.Doublethreshold : 0;
                 }
             }
@@ -146,17 +149,16 @@ namespace SMR.CV
             targets.AddRange(found);
             corners.AddRange(Corners(found));
             average = new Point2D(found.Average(p => p.X), found.Average(p => p.Y));
-            int pad = Math.Max((int)Math.Ceiling(s.DotDiameter), 1);
-            var bounds = Rectangle.FromLTRB((int)found.Min(p => p.X) - pad, (int)found.Min(p => p.Y) - pad, (int)found.Max(p => p.X) + pad + 1, (int)found.Max(p => p.Y) + pad + 1);
-            foundRegion = Rectangle.Intersect(bounds, image);
+            foundRegion = Rectangle.Intersect(box, image);
             if (mode == 0)
             {
                 confirmedRegion = foundRegion;
             }
             if (!s.FixRoi)
             {
-                bounds.Inflate(s.RegionOfInterestTolerance, s.RegionOfInterestTolerance);
-                searchRegion = Rectangle.Intersect(bounds, image);
+                int margin = (int)Math.Ceiling(s.DotDiameter) + s.RegionOfInterestTolerance;
+                box.Inflate(margin, margin);
+                searchRegion = Rectangle.Intersect(box, image);
             }
             return true;
         }
@@ -187,14 +189,15 @@ namespace SMR.CV
         /// <summary>
         /// The centroids of the Targets blobs brighter than threshold that form the tracker, or
         /// null if there are fewer or their cluster is outside the blob scales; scale is their
-        /// mean diameter over DotDiameter, blobScale the cluster's scale.
+        /// mean diameter over DotDiameter, blobScale the cluster's scale, box the union of the kept
+        /// blobs' pixel bounding boxes.
         /// </summary>
-        internal static List<Point2D> Find(byte[] gray, Rectangle region, int threshold, ImageProcessorSettings s, List<Rectangle> skip, out double scale, out double blobScale)
+        internal static List<Point2D> Find(byte[] gray, Rectangle region, int threshold, ImageProcessorSettings s, List<Rectangle> skip, out double scale, out double blobScale, out Rectangle box)
         {
             int w = region.Width, h = region.Height;
             var seen = new bool[gray.Length];
             var stack = new Stack<int>();
-            var dots = new List<(Point2D At, int Area, double Size)>();
+            var dots = new List<(Point2D At, int Area, double Size, Rectangle Box)>();
             for (int start = 0; start < gray.Length; start++)
             {
                 if (seen[start] || gray[start] <= threshold)
@@ -202,7 +205,7 @@ namespace SMR.CV
                     continue;
                 }
                 long sx = 0, sy = 0;
-                int area = 0;
+                int area = 0, left = w, top = h, right = 0, bottom = 0;
                 seen[start] = true;
                 stack.Push(start);
                 while (stack.Count > 0)
@@ -211,6 +214,10 @@ namespace SMR.CV
                     sx += x;
                     sy += y;
                     area++;
+                    left = Math.Min(left, x);
+                    top = Math.Min(top, y);
+                    right = Math.Max(right, x + 1);
+                    bottom = Math.Max(bottom, y + 1);
                     foreach (int n in new[] { x > 0 ? i - 1 : -1, x < w - 1 ? i + 1 : -1, y > 0 ? i - w : -1, y < h - 1 ? i + w : -1 })
                     {
                         if (n >= 0 && !seen[n] && gray[n] > threshold)
@@ -224,11 +231,12 @@ namespace SMR.CV
                 double size = s.DotDiameter > 0 ? 2 * Math.Sqrt(area / Math.PI) / s.DotDiameter : double.NaN;
                 if (!skip.Any(r => r.Contains((int)at.X, (int)at.Y)) && !(size < s.ScaleDotMin) && !(s.ScaleDotMax > 0 && size > s.ScaleDotMax))
                 {
-                    dots.Add((at, area, size));
+                    dots.Add((at, area, size, Rectangle.FromLTRB(region.X + left, region.Y + top, region.X + right, region.Y + bottom)));
                 }
             }
             int count = Math.Max(s.Targets, 1);
             scale = blobScale = double.NaN;
+            box = Rectangle.Empty;
             if (dots.Count < count)
             {
                 return null;
@@ -253,6 +261,7 @@ namespace SMR.CV
                 return null;
             }
             scale = kept.Average(d => d.Size);
+            box = kept.Select(d => d.Box).Aggregate(Rectangle.Union);
             return InGridOrder(points, s, out _);
         }
 
