@@ -142,9 +142,10 @@ namespace SMR.CV
             }
             var cells = new ImageProcessorSettings { NominalSize = NominalSize };
             ImageProcessor.InGridOrder(dots, cells, out _);
-            return (from r in Enumerable.Range(0, cells.FoundMatrix.Count)
-                    from c in Enumerable.Range(0, cells.FoundMatrix[r].Count)
-                    where cells.FoundMatrix[r][c] == 1
+            var found = cells.FoundMatrix;
+            return (from r in Enumerable.Range(0, found.Count)
+                    from c in Enumerable.Range(0, found[r].Count)
+                    where found[r][c] == 1
                     select new Point2D(NominalDistance * (c + 1), NominalDistance * (r + 1))).ToList();
         }
 
