@@ -219,14 +219,14 @@ namespace PellaRen.Common
             /// With no devices open, board-level settings go to the interface grabber; otherwise
             /// they go to the first camera's grabber, which reaches the same interface module.
             /// </summary>
-            private Euresys.EGrabberCallbackSingleThread EGrabberBoard => (EGrabberDevices.Length == 0) ? _coaxlink._egrabberInterface : EGrabberDevices[0];
+            private Euresys.EGrabberCallbackSingleThread EGrabberBoard => ((EGrabberDevices?.Length ?? 0) == 0) ? _coaxlink._egrabberInterface : EGrabberDevices[0];
             private Euresys.EGrabberCallbackSingleThread[] EGrabberDevices => _coaxlink._egrabberDevices;
             /// <summary>
             /// Until a camera is open, the resolution falls back to 2592 by 2048, the size of the
             /// bundled default config script.
             /// </summary>
-            public int HorizontalResolution => (_coaxlink.Cameras.Length == 0) ? FIRST_ADIMEC_NORITE_CAMERA_WIDTH : _coaxlink.Cameras[0].ResolutionX;
-            public int VerticalResolution => (_coaxlink.Cameras.Length == 0) ? FIRST_ADIMENC_NORITE_CAMERA_HEIGHT : _coaxlink.Cameras[0].ResolutionY;
+            public int HorizontalResolution => ((_coaxlink.Cameras?.Length ?? 0) == 0) ? FIRST_ADIMEC_NORITE_CAMERA_WIDTH : _coaxlink.Cameras[0].ResolutionX;
+            public int VerticalResolution => ((_coaxlink.Cameras?.Length ?? 0) == 0) ? FIRST_ADIMENC_NORITE_CAMERA_HEIGHT : _coaxlink.Cameras[0].ResolutionY;
             public IFrameBuffer[] Frame => _coaxlink.Frame;
             public double Framerate
             {
@@ -1083,18 +1083,19 @@ namespace PellaRen.Common
             Frame = new IFrameBuffer[ports.Length];
             for (int i = 0; i < Frame.Length; ++i)
             {
-                if (this.ConfigScriptPath != null)
-                    _egrabberDevices[i].runScript(ConfigScriptPath);
                 // The index of the camera on the requested port is looked up, not i. Single throws
-                // if no opened camera, or more than one, uses ports[i]. The script, however, runs
-                // on device i, so the two line up only when ports come in scan order.
-                Frame[i] = new FrameBuffer(
-                    this,
-                    Cameras
+                // if no opened camera, or more than one, uses ports[i]. The script runs on that
+                // same device, before its buffers are announced.
+                var deviceIndex = Cameras
                         .Select((cam, ndx) => (cam, ndx))
                         .Where(pair => pair.cam.Port == ports[i])
                         .Select(pair => pair.ndx)
-                        .Single());
+                        .Single();
+                if (this.ConfigScriptPath != null)
+                    _egrabberDevices[deviceIndex].runScript(ConfigScriptPath);
+                Frame[i] = new FrameBuffer(
+                    this,
+                    deviceIndex);
             }
         }
 
