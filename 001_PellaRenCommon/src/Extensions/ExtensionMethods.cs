@@ -29,8 +29,7 @@ namespace PellaRen.Common.Extensions
         /// <param name="angleConvention">Angle convention.</param>
         public static Point3D GetEulerAngles(this Matrix4x4 matrix, AngleConvention angleConvention = AngleConvention.RollYawPitch)
         {
-            // The result holds two atan2 angles in radians, but Y is the raw matrix element, not
-            // an angle: for sin-type entries, asin would still be needed.
+            // The result holds two atan2 angles and one asin angle, all in radians.
             switch (angleConvention)
             {
                 // cases indicate their results/names based on Tait Bryan angle convention.
@@ -90,13 +89,13 @@ namespace PellaRen.Common.Extensions
         }
 
         /// <summary>
-        /// X = atan2(x0, x1) and Z = atan2(z0, z1); Y is passed through unchanged. NaN inputs give
+        /// X = atan2(x0, x1), Y = asin(y0) and Z = atan2(z0, z1). NaN inputs give
         /// NaN results.
         /// </summary>
         private static Point3D ComputeAngles(double x0, double x1, double y0, double z0, double z1)
         {
             double xx = double.IsNaN(x0) || double.IsNaN(x1) ? double.NaN : Math.Atan2(x0, x1);
-            double yy = double.IsNaN(y0) ? double.NaN : y0;
+            double yy = double.IsNaN(y0) ? double.NaN : Math.Asin(Math.Max(-1.0, Math.Min(1.0, y0)));
             double zz = double.IsNaN(z0) || double.IsNaN(z1) ? double.NaN : Math.Atan2(z0, z1);
 
             return new Point3D(xx, yy, zz);
@@ -274,8 +273,8 @@ namespace PellaRen.Common.Extensions
 
             double dotai = 0.0;
 
-            // Error is left at 0 when target has fewer points than nominal, which looks the same
-            // as a perfect fit.
+            // Error is set to double.MaxValue when target has fewer points than nominal, as for
+            // a failed fit.
             if (target.Count >= transformN.Count)
             {
                 for (int i = 0; i < transformN.Count; i++)
@@ -304,6 +303,10 @@ namespace PellaRen.Common.Extensions
                 // The mean Euclidean residual, in input units. For example, residuals of 0.1 and
                 // 0.3 give 0.2.
                 error = sumOfErrors / transformN.Count;
+            }
+            else
+            {
+                error = double.MaxValue;
             }
 
             return matrix4x4;
