@@ -42,9 +42,9 @@ namespace PellaRen.Common.Extensions
         public override object ProvideValue(IServiceProvider serviceProvider)
         {
             var decoder = BitmapDecoder.Create(new Uri(Source), BitmapCreateOptions.DelayCreation, BitmapCacheOption.Default);
-            // SingleOrDefault throws if two frames share this width, so the icon file must hold
-            // each size only once.
-            var bitmapFrame = decoder.Frames.SingleOrDefault(f => f.Width == Size);
+            // If several frames share this width (e.g. different colour depths), the first one is
+            // used.
+            var bitmapFrame = decoder.Frames.FirstOrDefault(f => f.Width == Size);
 
             if (bitmapFrame == null)
             {
