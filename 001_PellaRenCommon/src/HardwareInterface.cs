@@ -226,12 +226,18 @@ namespace PellaRen.Common
             if (Camera.Cameras.Length > 1 && _captureController.Capturing)
             {
                 _captureController.StopCapture();
-                _startProcSignal.Reset();
+                lock (_IMG_PTRS_LOCK)
+                {
+                    _startProcSignal.Reset();
+                }
                 // Waiting for the current iteration to finish keeps the queue from being cleared
                 // while a FrameAvailable handler still reads its pointers.
                 _frameProcIterComplete.WaitOne();
 
-                _capturedImgPointers.Clear();
+                lock (_IMG_PTRS_LOCK)
+                {
+                    _capturedImgPointers.Clear();
+                }
             }
         }
 
@@ -287,15 +293,18 @@ namespace PellaRen.Common
                 // Wait for signal to start
                 _startProcSignal.WaitOne();
 
-                if (_capturedImgPointers.Count == 0)
+                lock (_IMG_PTRS_LOCK)
                 {
-                    // Skip if there's nothing to do
-                    continue;
+                    if (_capturedImgPointers.Count == 0 || !_startProcSignal.WaitOne(0))
+                    {
+                        // Skip if there's nothing to do
+                        continue;
+                    }
+                    _frameProcIterComplete.Reset();
                 }
 
                 try
                 {
-                    _frameProcIterComplete.Reset();
                     // Sampled before the handlers run, so the timestamp getters report when
                     // processing of this frame began.
                     _elapsedAcquisitionTime = _captureController.Elapsed;
@@ -307,7 +316,7 @@ namespace PellaRen.Common
 
                     lock (_IMG_PTRS_LOCK)
                     {
-                        // StopCapture may have cleared the queue while the handlers ran; continue
+                        // The queue may be empty here; continue
                         // still runs the finally block and so still sets the completion event.
                         if (_capturedImgPointers.Count == 0)
                         {
