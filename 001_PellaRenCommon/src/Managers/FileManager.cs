@@ -40,7 +40,7 @@ namespace PellaRen.Common.Managers
             try
             {
                 // Creates the target folder first so that saving into a new folder does not fail.
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                if (!string.IsNullOrEmpty(Path.GetDirectoryName(path))) Directory.CreateDirectory(Path.GetDirectoryName(path));
                 using (XmlWriter w = XmlWriter.Create(path))
                 {
                     DataContractSerializer dcs = new DataContractSerializer(typeof(T), knownTypes);
@@ -71,7 +71,7 @@ namespace PellaRen.Common.Managers
 
             T output;
             // Populate the data from the file.
-            using (FileStream fs = new FileStream(path, FileMode.Open))
+            using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
             {
                 try
                 {
@@ -104,7 +104,7 @@ namespace PellaRen.Common.Managers
 
             T output;
             // Populate the data from the file.
-            using (System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open))
+            using (System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
             {
                 try
                 {
