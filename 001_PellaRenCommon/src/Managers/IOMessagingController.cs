@@ -194,15 +194,15 @@ namespace PellaRen.Common.Managers
             messToSend.Add(BitConverter.GetBytes((short)0x00)[1]);
             foreach (IODataPoint p in dataPointSet)
             {
-                // Each point writes every slot as an 8-byte double, NaN included, so a 6-slot
-                // point adds 48 bytes and a 3-slot point adds 24.
-                messToSend.AddRange(p.SelectMany(val => BitConverter.GetBytes(val)));
+                // Each point writes every slot as a 4-byte float32, NaN included, so a 6-slot
+                // point adds 24 bytes and a 3-slot point adds 12.
+                messToSend.AddRange(p.SelectMany(val => BitConverter.GetBytes((float)val)));
             }
             messToSend.AddRange(BitConverter.GetBytes(timeStamp));
             messToSend.Add(Convert.ToByte('~'));
 
             // The length covers the whole frame including '*SR', the length bytes themselves and
-            // '~'. For example, one 6-slot point gives 5 + 48 + 8 + 1 = 62 bytes. Frames over
+            // '~'. For example, one 6-slot point gives 5 + 24 + 8 + 1 = 38 bytes. Frames over
             // 32767 bytes wrap when cast to short.
             short messLen = (short)messToSend.Count;
             messToSend[3] = BitConverter.GetBytes((short)messLen)[0];
@@ -358,14 +358,14 @@ namespace PellaRen.Common.Managers
         {
             while (true)
             {
-                // The signal is reset after the messages are drained. A message that arrives
-                // between the drain and the reset may wait until the next signal.
+                // The signal is reset before the messages are drained, so a message that arrives
+                // during the drain sets it again and is picked up on the next pass.
                 this._tcpManager.MessageReceviedSignal.WaitOne();
-                var messageList = this._tcpManager.GetAllReceivedMessages();
                 this._tcpManager.MessageReceviedSignal.Reset();
+                var messageList = this._tcpManager.GetAllReceivedMessages();
                 if(messageList.Count == 0)
                 {
-                    System.Diagnostics.Debugger.Break();
+                    if (System.Diagnostics.Debugger.IsAttached) System.Diagnostics.Debugger.Break();
                     continue;
                 }
                 foreach(byte[] curMess in messageList)
@@ -377,7 +377,14 @@ namespace PellaRen.Common.Managers
                     switch (processedMess.Header.Command)
                     {
                         case Command.CMD_SETUP:
-                            SendSetupInfo();
+                            try
+                            {
+                                SendSetupInfo();
+                            }
+                            catch (Exception ex)
+                            {
+                                Console.WriteLine("Failed to send setup info: " + ex.Message);
+                            }
                             break;
                         case Command.CMD_START_STREAM:
                             StartDataStream();
@@ -386,7 +393,7 @@ namespace PellaRen.Common.Managers
                             StopDataStream();
                             break;
                         case Command.CMD_ABORT_MESSAGE:
-                            System.Diagnostics.Debugger.Break();
+                            if (System.Diagnostics.Debugger.IsAttached) System.Diagnostics.Debugger.Break();
                             break;
                     }
                 }
