@@ -30,7 +30,7 @@ namespace PellaRen.Common.Managers
 
         /// <summary>
         /// Set each time a message is queued and never reset here, so a waiter must reset it itself
-        /// after draining the queue.
+        /// before draining the queue.
         /// </summary>
         public ManualResetEvent MessageReceviedSignal { get; private set; } = new ManualResetEvent(false);
 
@@ -307,12 +307,13 @@ namespace PellaRen.Common.Managers
                 return 0;
             }
 
+            int carry = 0;
             while (true)
             {
-                Tuple<int, int> msgLoc = new Tuple<int, int>(-1, -1);
+                Tuple<int, int> msgLoc = carry > 0 ? msgLocCallback(_dataBuffer) : new Tuple<int, int>(-1, -1);
                 int nBytesRead = 0;
-                int nBytesTotal = 0;
-                int nBytesAvailable = _dataBuffer.Length;
+                int nBytesTotal = carry;
+                int nBytesAvailable = _dataBuffer.Length - carry;
                 bool workWithData = true;
 
                 // Keeps appending reads after the bytes already held until the callback reports
@@ -365,8 +366,8 @@ namespace PellaRen.Common.Managers
                 if (!workWithData)
                 {
                     Array.Clear(_dataBuffer, 0, _dataBuffer.Length);
-                    // Any bytes that followed a found message in the same read are cleared here
-                    // and lost, since each pass starts at offset 0.
+                    // The buffer filled without a complete message, so all held bytes are dropped.
+                    carry = 0;
                     continue;
                 }
 
@@ -387,7 +388,9 @@ namespace PellaRen.Common.Managers
                 }
                 MessageReceviedSignal.Set();
 
-                Array.Clear(_dataBuffer, 0, _dataBuffer.Length);
+                carry = Math.Max(0, nBytesTotal - (msgLoc.Item2 + 1));
+                Buffer.BlockCopy(_dataBuffer, msgLoc.Item2 + 1, _dataBuffer, 0, carry);
+                Array.Clear(_dataBuffer, carry, _dataBuffer.Length - carry);
 
                 if (ct.IsCancellationRequested)
                 {
