@@ -69,6 +69,8 @@ public class Acquisition : BindableBase
 
         private bool SortedThisFrame = false;
 
+        private readonly HashSet<TrackerGroup> groupsSortedThisFrame = new HashSet<TrackerGroup>();
+
         private List<Task> setOfTasks = new List<Task>();
 
         private readonly ManualResetEventSlim delegateTasksNotRunning = new ManualResetEventSlim(true);
@@ -347,6 +349,7 @@ public class Acquisition : BindableBase
                         }
                         bool LogPredictive = false;
                         SortedThisFrame = false;
+                        groupsSortedThisFrame.Clear();
                         // FreezeRegion already includes Frozen, so this condition is the same as
                         // !FreezeRegion. Sorting is skipped only while the region is frozen.
                         if (!Frozen || (Frozen && !FreezeRegion))
@@ -408,6 +411,10 @@ public class Acquisition : BindableBase
                                                         {
                                                                 SortStarBurstEnsembles(starburstEnsembles);
                                                                 SortedThisFrame = true;
+                                                                lock (groupsSortedThisFrame)
+                                                                {
+                                                                        groupsSortedThisFrame.Add(starburstGroup);
+                                                                }
                                                                 starburstGroup.PredictionTimedOut = false;
                                                                 starburstGroup.IsSorted = true;
                                                                 foreach (Ensemble sortedEnsemble in starburstEnsembles)
@@ -605,11 +612,11 @@ public class Acquisition : BindableBase
                                         // across all camera pairs is sorted, not just those in
                                         // this group.
                                         bool cloudValid = source.All((Ensemble e) => !IsInvalidCurrentPosition(e)) && cloudEnsembles.All((Ensemble e) => e.IsCloudSorted);
+                                        tg.TrackerGroupFound = cloudValid;
                                         if (cloudValid)
                                         {
                                                 CalculateTrackerGroup(tg);
                                         }
-                                        tg.TrackerGroupFound = cloudValid;
                                         return;
                                 }
                                 if (ensembleList.Any((Ensemble x) => !x.EnsembleFound))
@@ -2128,13 +2135,20 @@ public class Acquisition : BindableBase
                 }
                 try
                 {
-                        // If the fit does not converge, the default all-zero matrix and an error
-                        // of 0 are used for the rest of this method.
+                        // If the fit fails, the group is marked not found and keeps its previous
+                        // pose.
                         matrix4x = matrix4x.FindTransformation(measuredPoints, nominalPoints, out pixelFitError);
                 }
                 catch (MathNet.Numerics.NonConvergenceException)
                 {
+                        pixelFitError = double.MaxValue;
+                }
+                // FindTransformation reports a failed fit as an error of double.MaxValue.
+                if (pixelFitError == double.MaxValue)
+                {
                         Console.WriteLine("Cannot find tracker group transformation. Framerate will be lower than usual!");
+                        tg.TrackerGroupFound = false;
+                        return;
                 }
                 tg.CurrentTransformation = tg.OrientationOffset.TransformNoInvert(matrix4x);
                 tg.TransformationError = pixelFitError;
@@ -2186,14 +2200,15 @@ public class Acquisition : BindableBase
                 List<Ensemble> ensList = new List<Ensemble>();
                 if (tg.Type == TrackerGroupType.StructuredStarburst)
                 {
-                        // For starburst groups, the first N entries of EnsembleCollection are
-                        // taken, where N is the number of the group's ensembles. The indices are
+                        // For starburst groups, the group's ensembles are taken in
+                        // EnsembleCollection order. The indices are
                         // skipped the same way as the measured points.
-                        for (int i = 0; i < EnsembleCollection.Where((Ensemble ens) => tg.ListOfTrackerID.Contains(ens.LinkedTrackerId)).ToList().Count(); i++)
+                        List<Ensemble> starburstGroupEnsembles = EnsembleCollection.Where((Ensemble ens) => tg.ListOfTrackerID.Contains(ens.LinkedTrackerId)).ToList();
+                        for (int i = 0; i < starburstGroupEnsembles.Count(); i++)
                         {
                                 if (!ensemblesToRemove.Any((int x) => x == i))
                                 {
-                                        ensList.Add(EnsembleCollection[i]);
+                                        ensList.Add(starburstGroupEnsembles[i]);
                                 }
                         }
                 }
@@ -2220,7 +2235,7 @@ public class Acquisition : BindableBase
                         // found. The fit is abandoned for this frame.
                         if (percentErrorList.Any((double x) => x > threashold))
                         {
-                                if (SortedThisFrame)
+                                if (groupsSortedThisFrame.Contains(tg))
                                 {
                                         tg.IsSorted = false;
                                         tg.TrackerGroupFound = false;
@@ -2265,6 +2280,7 @@ public class Acquisition : BindableBase
                                 ensList[most].ClusterA.ClusterFound = false;
                                 ensList[most].ClusterB.ClusterFound = false;
                                 measuredPoints.RemoveAt(most);
+                                ensList.RemoveAt(most);
                                 coneDefinitions.ForEach(delegate (PointCollection x)
                                 {
                                         x.RemoveAt(most);
