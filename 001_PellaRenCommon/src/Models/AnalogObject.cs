@@ -84,8 +84,9 @@ namespace PellaRen.Common.Models
                 using (xmlFileReader)
                 {
                     AnalogObject readObj = (AnalogObject)deserializer.Deserialize(xmlFileReader);
-                    // The channels read from the file are appended rather than replacing the
-                    // current ones, so calling this twice duplicates them.
+                    BoardNum = readObj.BoardNum;
+                    // The channels read from the file replace the current ones.
+                    Channels.Clear();
                     foreach(Channel channelObj in readObj.Channels)
                     {
                         Channels.Add(channelObj);
