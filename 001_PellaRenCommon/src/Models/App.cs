@@ -880,6 +880,20 @@ namespace PellaRen.Common.Models
             ROIPaddingWidth = 50;
             NominalSortQuality = 999.9;
             UncertainSortQuality = 110;
+            StarBurstNominalDefinitions = new List<Point3D>
+            {
+                new Point3D(0, 67.16, -40.89),
+                new Point3D(-106, 67.16, -2.68),
+                new Point3D(37.15, 167.87, -2.68),
+                new Point3D(106, 67.16, -2.68)
+            };
+            DefaultWheelProbeNominalDefinitions = new List<Point3D>
+            {
+                new Point3D(14, -115, -45),
+                new Point3D(86, -56.1, 75),
+                new Point3D(-86, -56.1, 75),
+                new Point3D(-14, -115, -45)
+            };
         }
         #endregion
 
