@@ -487,6 +487,8 @@ namespace PellaRen.Common.Models
             foreach (var proc in procNames)
             {
                 List<string> procFolders = new List<string>();
+                if (!System.IO.Directory.Exists(Path.Combine(sessDir, proc)))
+                    continue;
                 // GetDirectories returns full paths, and Path.Combine returns its last argument
                 // unchanged when that argument is rooted. So the combine on the next file lookup
                 // resolves to fold itself.
@@ -567,11 +569,6 @@ namespace PellaRen.Common.Models
             App.CameraPairs.Clear();
             App.AddCameraPairs(camPairs);
 
-            //Load sessions
-            var sessions = LoadSessions(App.SESSIONS_PATH, App.SESSIONS_FILE_NAME);
-            App.Sessions.Clear();
-            App.AddSessions(sessions);
-
             //Load trackers
             var Trackers = LoadTrackers(App.TRACKERS_PATH);
             App.Trackers.Clear();
@@ -595,6 +592,20 @@ namespace PellaRen.Common.Models
             // Load common Tracked Objects
             var cmnTOs = CommonTrackedObjects.LoadTrackedObjects();
             App.ReplaceCommonTrackedObjects(cmnTOs);
+
+            //Load sessions
+            // As at start-up, sessions are compiled once the trackers and tracker groups they
+            // link to are loaded; the active session then moves to its reloaded instance.
+            var sessions = LoadSessions(App.SESSIONS_PATH, App.SESSIONS_FILE_NAME);
+            foreach (var item in sessions)
+            {
+                item.LoadMeasurementInfo();
+                item.CompileActiveData();
+            }
+            App.Sessions.Clear();
+            App.AddSessions(sessions);
+            if (App.ActiveSession != null)
+                App.ActiveSession = sessions.FirstOrDefault(s => s.Id == App.ActiveSession.Id);
         }
     }
 
