@@ -316,7 +316,7 @@ namespace PellaRen.Common.Models
 
         public void Dispose()
         {
-            Calibration.Dispose();
+            Calibration?.Dispose();
         }
 
         /// <summary>
