@@ -301,7 +301,10 @@ namespace PellaRen.Common.Models
                 Capturing = false;
                 _manuallyStopped = isConsumerCall;
 
-                _startCaptureSignal.Reset();
+                lock (_TRIGGER_LOCK)
+                {
+                    _startCaptureSignal.Reset();
+                }
                 // If the control thread called this, it has already set this signal, so the wait
                 // returns at once and cannot deadlock.
                 _captureIterCompleteSignal.WaitOne();
@@ -313,7 +316,7 @@ namespace PellaRen.Common.Models
                 // Busy-waits up to _MAX_WAIT_THREAD_TIME (500 ms) for the buffering thread to
                 // reach the last trigger. Each trigger becomes one sequence number, and sequences
                 // start at 1 after PreStart resets them to 0.
-                while (_prevBufferingState.SequenceNumber + 1 != _finalTriggCnt)
+                while (_prevBufferingState.SequenceNumber < _finalTriggCnt)
                 {
                     if (_captureTimer.Elapsed.TotalMilliseconds - prwt > _MAX_WAIT_THREAD_TIME)
                     {
@@ -440,7 +443,12 @@ namespace PellaRen.Common.Models
             {
                 _startCaptureSignal.WaitOne();
 
-                _captureIterCompleteSignal.Reset();
+                lock (_TRIGGER_LOCK)
+                {
+                    if (!_startCaptureSignal.WaitOne(0))
+                        continue;
+                    _captureIterCompleteSignal.Reset();
+                }
 
                 List<ExposureApplyState> _toApplyExposures = new List<ExposureApplyState>();
                 lock (_TRIGGER_LOCK)
@@ -484,8 +492,9 @@ namespace PellaRen.Common.Models
                         _captureStates[0].ExposureApplyStates[i].Applied = false;
                     }
 
-                    // Once a new exposure is set, the larger of the old and new values counts for
-                    // this frame, because the camera may still be using the old value.
+                    // Once a new exposure is set, the smaller of the old and new values counts for
+                    // this frame: the camera may still be using the old value, and the shorter
+                    // exposure needs the longer trigger delay.
                     if (_captureStates[0].ExposureApplyStates[i].Applied)
                     {
                         if (_captureStates[1].ActualExposureTimes[i] > _captureStates[0].ReadExposureTimes[i])
@@ -846,7 +855,7 @@ namespace PellaRen.Common.Models
             _prevCamExposures.Clear();
 
             // Every corrected index starts at -1, so the first frames start from index 0.
-            _prevBufferingState = new FrameBufferingState(_framegrabber.Frame[0].FramePtrs.Length, 0);
+            _prevBufferingState = new FrameBufferingState(_imageCapturedEvents.Length, 0);
             _triggCnt = 0;
             _finalTriggCnt = -1;
 
