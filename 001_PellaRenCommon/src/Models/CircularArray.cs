@@ -51,14 +51,14 @@ namespace PellaRen.Common.Models
         }
 
         /// <summary>
-        /// Returns the valid items in order. This is oldest first only once the buffer is full.
+        /// Returns the valid items in order, oldest first.
         /// </summary>
         public List<T> AsList()
         {
             List<T> lst = new List<T>();
             for(int i = 0; i < _len; i++)
             {
-                lst.Add(Buffer[((_ndx + i) % Buffer.Length)]);
+                lst.Add(Buffer[((_ndx - _len + i + Buffer.Length) % Buffer.Length)]);
             }
             return lst;
         }
