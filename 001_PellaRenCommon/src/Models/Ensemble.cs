@@ -218,6 +218,9 @@ namespace PellaRen.Common.Models
                 catch (Exception)
                 {
                     Console.Write("Cannot not find transformation of ensemble. Framerate will be lower than usual!");
+                    EnsembleFound = false;
+                    CurrentPosition = new Matrix4x4();
+                    CurrentTransformationError = 0;
                 }
             }
             else
