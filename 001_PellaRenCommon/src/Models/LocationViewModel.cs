@@ -8,8 +8,8 @@ namespace PellaRen.Common.Models
         private LocationEnum _name;
         public Location Location { get; set; }
         /// <summary>
-        /// Reads from Location but compares against the cached _name, so the type change is only
-        /// pushed when the value differs from the last one set here.
+        /// Reads from Location and compares against Location.Name, so the type change is only
+        /// pushed when the value differs from the current location type.
         /// </summary>
         public LocationEnum Name
         {
@@ -20,7 +20,7 @@ namespace PellaRen.Common.Models
 
             set
             {
-                if (value != _name)
+                if (value != Location.Name)
                 {
                     SetValue(ref _name, value);
                     Location.ChangeType(value);
