@@ -121,12 +121,16 @@ namespace PellaRen.Common.Models
         /// <returns>A value indicating whether the Procedure was added or not</returns>
         public bool RenameProcedure(string newName, string oldName)
         {
-            // The old file is deleted before the new one is written, so if the save fails the
-            // procedure exists on disk under neither name.
-            File.Delete(System.IO.Path.Combine(PATH, oldName + ".xml"));
+            // The new file is written first and the old one is deleted only after the save
+            // succeeds, so a failed save leaves the procedure on disk under its old name.
             Name = newName;
 
-            return SaveProcedure();
+            bool saved = SaveProcedure();
+            if (saved && !string.Equals(newName, oldName, System.StringComparison.OrdinalIgnoreCase))
+            {
+                File.Delete(System.IO.Path.Combine(PATH, oldName + ".xml"));
+            }
+            return saved;
         }
 
         /// <summary>
@@ -196,7 +200,10 @@ namespace PellaRen.Common.Models
                 // A new list replaces the old one, so any outside reference to the previous list
                 // still sees the partly changed order.
                 MeasurementNames = new List<string>(originalMeasurements);
-                System.Diagnostics.Debugger.Break();
+                if (System.Diagnostics.Debugger.IsAttached)
+                {
+                    System.Diagnostics.Debugger.Break();
+                }
             }
             return false;
         }
