@@ -212,9 +212,14 @@ namespace PellaRen.Common.Models
         {
             // The old file must go first, since the file name is the tracker name; if deleting
             // fails nothing is renamed.
+            string oldName = Name;
             if (!Delete()) { return false; }
             Name = newName;
-            return Save();
+            if (Save()) { return true; }
+            // If the new file cannot be written, the old name and file are restored.
+            Name = oldName;
+            Save();
+            return false;
         }
 
         /// <summary>
@@ -224,9 +229,9 @@ namespace PellaRen.Common.Models
         public bool Save()
         {
             FileManager fileMan = new FileManager();
-            string path = System.IO.Path.Combine(PATH, Name + ".xml");
             try
             {
+                string path = System.IO.Path.Combine(PATH, Name + ".xml");
                 fileMan.SaveToXml(this, path);
             }
             catch (Exception ex)
