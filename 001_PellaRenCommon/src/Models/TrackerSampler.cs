@@ -124,10 +124,10 @@ namespace PellaRen.Common.Models
                         trackerGroup.RefApplied = false;
                     }
 
-									// The timer restarts when more ensembles are found than the
-									// number stored last time. The stored list counts only
-									// ensembles in which neither cluster was predicted.
-									if (Acquisition.EnsembleCollection.Where(x => x.EnsembleFound).Count() > lastEnsembleCollectionGuids.Count())
+									// The timer restarts when more ensembles without a predicted
+									// cluster are found than the number stored last time. The
+									// stored list counts only those ensembles as well.
+									if (Acquisition.EnsembleCollection.Where(x => x.EnsembleFound && !x.ClusterA.ClusterPredicted && !x.ClusterB.ClusterPredicted).Count() > lastEnsembleCollectionGuids.Count())
 									{
 										lastEnsembleCollectionGuids = Acquisition.EnsembleCollection.Where(x => x.EnsembleFound && !x.ClusterA.ClusterPredicted && !x.ClusterB.ClusterPredicted).Select(x => x.LinkedTrackerId).ToList();
 										timer.Restart();
@@ -231,7 +231,7 @@ namespace PellaRen.Common.Models
 							trackerGroup.RefApplied = false;
 						}
 
-						if (Acquisition.EnsembleCollection.Where(x => x.EnsembleFound).Count() > lastEnsembleCollectionGuids.Count())
+						if (Acquisition.EnsembleCollection.Where(x => x.EnsembleFound && !x.ClusterA.ClusterPredicted && !x.ClusterB.ClusterPredicted).Count() > lastEnsembleCollectionGuids.Count())
 						{
 							lastEnsembleCollectionGuids = Acquisition.EnsembleCollection.Where(x => x.EnsembleFound && !x.ClusterA.ClusterPredicted && !x.ClusterB.ClusterPredicted).Select(x => x.LinkedTrackerId).ToList();
 							timer.Restart();
@@ -313,7 +313,7 @@ namespace PellaRen.Common.Models
             while (timer.Elapsed < timeout && trackerTrackerPositions.Any(x => x.Value.Count() < numberOfSamples))
             {
                 App.ActiveSession.ActiveAcquisition.WaitUntilDelegateTasksCompletes();
-		            if (Acquisition.EnsembleCollection.Where(x => x.EnsembleFound).Count() > lastEnsembleCollectionGuids.Count())
+		            if (Acquisition.EnsembleCollection.Where(x => x.EnsembleFound && !x.ClusterA.ClusterPredicted && !x.ClusterB.ClusterPredicted).Count() > lastEnsembleCollectionGuids.Count())
 			          {
 				          lastEnsembleCollectionGuids = Acquisition.EnsembleCollection.Where(x => x.EnsembleFound && !x.ClusterA.ClusterPredicted && !x.ClusterB.ClusterPredicted).Select(x => x.LinkedTrackerId).ToList();
 				          timer.Restart();
@@ -400,7 +400,7 @@ namespace PellaRen.Common.Models
             while (timer.Elapsed < timeout && counter < numberOfSamples)
             {
                 App.ActiveSession.ActiveAcquisition.WaitUntilDelegateTasksCompletes();
-			          if (Acquisition.EnsembleCollection.Where(x => x.EnsembleFound).Count() > lastEnsembleCollectionGuids.Count())
+			          if (Acquisition.EnsembleCollection.Where(x => x.EnsembleFound && !x.ClusterA.ClusterPredicted && !x.ClusterB.ClusterPredicted).Count() > lastEnsembleCollectionGuids.Count())
 			          {
 				          lastEnsembleCollectionGuids = Acquisition.EnsembleCollection.Where(x => x.EnsembleFound && !x.ClusterA.ClusterPredicted && !x.ClusterB.ClusterPredicted).Select(x => x.LinkedTrackerId).ToList();
 				          timer.Restart();
