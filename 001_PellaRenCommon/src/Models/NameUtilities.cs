@@ -70,7 +70,12 @@ namespace PellaRen.Common.Models
                 foreach (var nm in existingNames)
                 {
                     // The number is taken as everything after the last occurrence of prefix.
-                    var nms = nm.Substring(nm.LastIndexOf(prefix) + prefix.Length);
+                    var idx = nm.LastIndexOf(prefix);
+                    if (idx < 0)
+                    {
+                        continue;
+                    }
+                    var nms = nm.Substring(idx + prefix.Length);
                     int integVal;
                     int.TryParse(nms, out integVal);
 
