@@ -30,11 +30,11 @@ namespace PellaRen.Common.Services
             lock (_requestHistory)
             {
                 var match = _emptyRequest;
-                // A shared request (ID below 0) takes the newest entry of any ID; an exclusive
+                // A shared request (ID below 0) takes the newest shared entry; an exclusive
                 // request takes only the newest entry with the same ID.
                 foreach (var candidate in _requestHistory)
                 {
-                    if ((requestID >= 0) && (requestID != candidate.ID)) continue;
+                    if ((requestID >= 0) ? (requestID != candidate.ID) : candidate.IsExclusive) continue;
                     match = candidate;
                     break;
                 }
