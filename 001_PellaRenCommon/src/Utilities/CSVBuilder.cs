@@ -36,7 +36,7 @@ namespace PellaRen.Common.Utilities
             public int LineCount {
                 get
                 {
-                    int count = 0;
+                    int count = Name == null ? 0 : 1;
                     foreach (object row in valueList)
                     {
                         if (!(row is CSVTable table))
@@ -128,7 +128,11 @@ namespace PellaRen.Common.Utilities
                 {
                     List<string> objLines = null;
                     if (obj is CSVTable table) // obj refers to a table
+                    {
                         objLines = new List<string>(table.CompileToLines());
+                        while (objLines.Count < totalLines)
+                            objLines.Add(new string(',', Math.Max(0, table.ValueCount - 1)));
+                    }
                     else // obj refers to an object
                         objLines = new List<string>() { obj.ToString() };
                     storage.Add(objLines);
@@ -286,7 +290,7 @@ namespace PellaRen.Common.Utilities
                 {
                     // Gets the first row with this name, or adds one. A null name matches the
                     // first unnamed row.
-                    CSVRow row = (CSVRow)rowList.FirstOrDefault(obj => (obj as CSVRow)?.Name == name);
+                    CSVRow row = rowList.OfType<CSVRow>().FirstOrDefault(obj => obj.Name == name);
                     if (row == null)
                     {
                         row = AddRow(name).Row;
@@ -383,7 +387,8 @@ namespace PellaRen.Common.Utilities
             catch (Exception e)
             {
                 Logger.Log("Failed to write CSV to file.", LogType.Error, e);
-                Debugger.Break();
+                if (Debugger.IsAttached)
+                    Debugger.Break();
                 return false;
             }
             return true;
