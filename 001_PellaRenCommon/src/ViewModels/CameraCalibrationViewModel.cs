@@ -126,12 +126,14 @@ namespace PellaRen.Common.ViewModels
             // Clearing the selection first forces the setter to run, so the verification tool is
             // reselected even when the same pair comes back.
             SelectedCameraPair = null;
-            SelectedCameraPair = cpViewModels.FirstOrDefault(x => x.IsCurrentCalibrationCamera);
+            SelectedCameraPair = CameraPairs.FirstOrDefault(x => x.IsCurrentCalibrationCamera);
             AvailableVerifications = new ObservableCollection<VerificationTool>(App.VerifTools);
             UpdateSelectedVerifTool();
         }
         public void OnCalibChanged()
         {
+            if (SelectedCameraPair == null)
+                return;
             RefreshGridDataSources();
             if (SelectedCameraPair != null)
                 SelectedCameraPair.RefreshCalibrationValues();
@@ -310,13 +312,23 @@ namespace PellaRen.Common.ViewModels
 
                 CalibrationInProgress = true;
                 CalibrationProgress = "Processing photos to create new calibration...";
-                await CreateCalibrationFromImages(dlg.SelectedPath);
-                SelectedCameraPair.Pair.Save();
-                OnPropertyChanged(nameof(CameraPairs));
-                OnPropertyChanged(nameof(SelectedCameraPair));
-                RefreshGridDataSources();
-                CalibrationInProgress = false;
-                CalibrationProgress = null;
+                try
+                {
+                    await CreateCalibrationFromImages(dlg.SelectedPath);
+                    SelectedCameraPair.Pair.Save();
+                    OnPropertyChanged(nameof(CameraPairs));
+                    OnPropertyChanged(nameof(SelectedCameraPair));
+                    RefreshGridDataSources();
+                }
+                catch (Exception ex)
+                {
+                    DXMessageBox.Show("Unable to create calibration from images: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                }
+                finally
+                {
+                    CalibrationInProgress = false;
+                    CalibrationProgress = null;
+                }
             }
         }
 
