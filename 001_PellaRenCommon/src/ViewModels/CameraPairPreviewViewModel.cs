@@ -142,7 +142,8 @@ namespace PellaRen.Common.ViewModels
                 // The handler is attached to each new collection and never detached. Replacing
                 // TrackerGroups leaves the old collection still raising HasMultipleTrackerGroups
                 // on this object.
-                _trackerGroups.CollectionChanged += (sender, e) => OnPropertyChanged(nameof(HasMultipleTrackerGroups));
+                if (_trackerGroups != null)
+                    _trackerGroups.CollectionChanged += (sender, e) => OnPropertyChanged(nameof(HasMultipleTrackerGroups));
                 OnPropertyChanged(nameof(HasMultipleTrackerGroups));
             }
         }
@@ -1165,9 +1166,9 @@ namespace PellaRen.Common.ViewModels
                     break;
             }
             App.HardwareInterface.StartCapture();
-            // Throws if there is no active session, since it reads ActiveAcquisition after the
-            // switch.
-            RegisterSortQuality(App.ActiveSession.ActiveAcquisition, false);
+            // Reads ActiveAcquisition after the switch; with no active session, null is
+            // passed.
+            RegisterSortQuality(App.ActiveSession?.ActiveAcquisition, false);
         }
 
         public void UnsubscribeAllEventListeners()
@@ -1323,7 +1324,7 @@ namespace PellaRen.Common.ViewModels
                     break;
             }
             App.HardwareInterface.StartCapture();
-            RegisterSortQuality(App.ActiveSession.ActiveAcquisition, false);
+            RegisterSortQuality(App.ActiveSession?.ActiveAcquisition, false);
         }
 
         public Rectangle AttemptROIChangeCameraA(Rectangle targetROI) => AttemptROIChange(targetROI, CameraPair.CameraA.CameraSettings, size => FrameSizeA = size, ens => ens.CameraA, ens => ens.ClusterA);
@@ -1792,7 +1793,7 @@ namespace PellaRen.Common.ViewModels
                             // Running angle difference used for the warning test. It starts at the
                             // first absolute angle plus 3 and then takes each ensemble's
                             // difference to the next one.
-                            var currentAngle = (CloudEnsemblesAngle[0].Item2 - NEGATIVE_ALLOWANCE);
+                            var currentAngle = CloudEnsemblesAngle.Length > 0 ? (CloudEnsemblesAngle[0].Item2 - NEGATIVE_ALLOWANCE) : 0;
 
                             for(var i = 0; i < CloudEnsemblesAngle.Length; i++) {
                                 (Rectangle rect, double absoluteAngle) = CloudEnsemblesAngle[i];
