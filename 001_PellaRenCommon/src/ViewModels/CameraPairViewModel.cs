@@ -398,6 +398,8 @@ namespace PellaRen.Common.ViewModels
             OnPropertyChanged("NominalDistance");
             OnPropertyChanged("DateCalibrated");
             OnPropertyChanged("DateCalibCreated");
+            OnPropertyChanged("DateCalibratedString");
+            OnPropertyChanged("DateCalibCreatedString");
             OnPropertyChanged("CalibNominalSize");
         }
 
