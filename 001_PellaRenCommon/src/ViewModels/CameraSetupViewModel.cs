@@ -178,10 +178,9 @@ namespace PellaRen.Common.ViewModels
                 var result = DevExpress.Xpf.Core.DXMessageBox.Show("Remove Camera Pair: " + SelectedCameraPair.Name + "? It will be removed from all sessions.", "Exit", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning);
                 if (result == System.Windows.MessageBoxResult.Yes)
                 {
-                    // Deleting the folder removes the pair's configuration files. A null name
-                    // falls back to an empty segment, which points at the configuration root
-                    // itself.
-                    if (Directory.Exists(Path.Combine(App.CAMERA_CONFIG_PATH, SelectedCameraPair.Pair.Name ?? "")))
+                    // Deleting the folder removes the pair's configuration files. A pair without
+                    // a name has no folder of its own, so nothing is deleted for it.
+                    if (!string.IsNullOrWhiteSpace(SelectedCameraPair.Pair.Name) && Directory.Exists(Path.Combine(App.CAMERA_CONFIG_PATH, SelectedCameraPair.Pair.Name ?? "")))
                     {
                         Directory.Delete(Path.Combine(App.CAMERA_CONFIG_PATH, SelectedCameraPair.Pair.Name ?? ""), true);
                     }
