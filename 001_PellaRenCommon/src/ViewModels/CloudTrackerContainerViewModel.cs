@@ -144,6 +144,7 @@ namespace PellaRen.Common.ViewModels
             CloudTab = new TabPageViewModel<CloudTrackerSetupViewModel>("Cloud", MainViewModel.Current.AdvancedSettingsViewModel.CloudTrackerSetupViewModel) { IsVisible = true };
             // ReloadData builds a new tab each time; UnsubscribeAllEventListeners removes this
             // handler only from the current tab's view model.
+            CloudTab.ContentVM.SelectedTrackerChanged -= OnSelectedTrackerChanged;
             CloudTab.ContentVM.SelectedTrackerChanged += OnSelectedTrackerChanged;
             CloudTab.ContentVM.ReloadData();
 
@@ -253,6 +254,10 @@ namespace PellaRen.Common.ViewModels
             TrackerGroup calibTrackerGroup = new TrackerGroup("testTracker", TrackerGroupType.Cloud);
             _tempAcquisition = InitializeTempAcquisition();
             _tempSession = InitializeTempSession();
+            if (IsCapturing)
+            {
+                App.ActiveSession = _tempSession;
+            }
             // Just register the temporary acquisition to the camera pair proxies that we have
             // Don't touch any other acquisitions that are part of the session.
             if (CameraViewTab.ContentVM != null)
@@ -297,7 +302,7 @@ namespace PellaRen.Common.ViewModels
                 return;
 
             // Waits for running frame tasks before detaching handlers and stopping the hardware.
-            App.ActiveSession.ActiveAcquisition.WaitUntilDelegateTasksNotRunning();
+            App.ActiveSession.ActiveAcquisition?.WaitUntilDelegateTasksNotRunning();
             CameraViewTab.ContentVM.IsPairCapturing = false;
             _updateTimer.Elapsed -= CameraViewTab.ContentVM.BufferTimerOnElapsed;
             App.HardwareInterface.FrameAvailable -= ProcessAvailableFrame;
