@@ -53,9 +53,10 @@ namespace PellaRen.Common.ViewModels
                     {
                         foreach (var td in sess.TGDefinitions)
                         {
-                            // This compares a tracker-group definition id against a tracker id, so
-                            // it only matches where the two ids coincide.
-                            if (td.TrackerGroupId == _centerPointTracker.Tracker.Id)
+                            // Only definitions belonging to this tracker group that do not hold
+                            // the center tracker yet are updated, so rebuilding this view model
+                            // adds nothing.
+                            if (td.TrackerGroupId == TrackerGroup.Id && !td.LinkedDefinitionCoords.Any(c => c.TrackerId == _centerPointTracker.Tracker.Id))
                             {
                                 td.AddReferenceCoord(_centerPointTracker.Tracker.Id);
                                 td.AddDefinitionCoord(_centerPointTracker.Tracker.Id);
