@@ -270,6 +270,12 @@ namespace PellaRen.Common.ViewModels
             if (operation == "capturenew" || operation == "verify")
             {
                 SetSelectedCPVM(SelectedCameraPair);
+                // The preview and the capture flows need both cameras of the pair.
+                if (!App.SelectedCalibCamPair.IsConnected)
+                {
+                    DXMessageBox.Show("Both cameras of the pair must be connected.", "Error", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    return;
+                }
                 var autoROIViewModel = new AutoROIViewModel(AppSettings);
                 CameraPairPreview = new CameraPairPreviewViewModel(App.SelectedCalibCamPair, AppSettings, autoROIViewModel);
                 autoROIViewModel.CameraPairPreviews.Add(CameraPairPreview);

@@ -169,7 +169,7 @@ namespace PellaRen.Common.ViewModels
 		/// <summary>
 		/// Runs on a worker thread and resolves to true only when both clusters of every ensemble
 		/// linked to this pair found the target and the image pair was written to disk. It resolves
-		/// to false when cancelled, when both camera buffers are missing, or when the pattern is
+		/// to false when cancelled, when either camera buffer is missing, or when the pattern is
 		/// not found.
 		/// </summary>
 		public Task<bool> TakeCalibrationImage(int samplesTrigg, int failedSamplesTrigg)
@@ -209,7 +209,7 @@ namespace PellaRen.Common.ViewModels
 					IntPtr srcPtrB = ImageUtiliies.GetCameraBufferPtr(cameraB, App.HardwareInterface);
 
 					// return false if buffers do not exist
-					if (srcPtrA == IntPtr.Zero && srcPtrB == IntPtr.Zero)
+					if (srcPtrA == IntPtr.Zero || srcPtrB == IntPtr.Zero)
 					{
 						return false;
 					}
@@ -462,7 +462,18 @@ namespace PellaRen.Common.ViewModels
 
 			string imagePath = CameraPairPreview.CameraPair.Pair.CalibrationImagesPath;
 
-			await _CCVM.CreateCalibrationFromImages(imagePath);
+			try
+			{
+				await _CCVM.CreateCalibrationFromImages(imagePath);
+			}
+			catch (Exception ex)
+			{
+				CalibrationProgress = null;
+				CalibrationInProgress = false;
+				IsLoading = false;
+				DXMessageBox.Show("Unable to create calibration from images: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+				return;
+			}
 			
 			CalibrationProgress = "Processing Completed";
 			CalibrationInProgress = false;
