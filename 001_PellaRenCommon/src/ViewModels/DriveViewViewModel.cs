@@ -288,27 +288,32 @@ namespace PellaRen.Common.ViewModels
 
                         foreach (var trackerGroup in trackerGroups)
                         {
-                            // Tracker groups with no samples at all are skipped. Unlike the
-                            // recording path, no NaN check is done here, so a result whose samples
-                            // are all NaN on one axis makes Max throw.
-                            if (trackerGroup.Results == null || trackerGroup.Results.SelectMany(r => r.Results).Count() == 0) { continue; }
+                            // Tracker groups with no samples at all are skipped, as are results
+                            // without samples; each range is computed only when all three of its
+                            // axes have real values.
+                            if (trackerGroup.Results == null || !trackerGroup.Results.Any(r => r.Results != null && r.Results.Any())) { continue; }
                             foreach (var trackerGroupResult in trackerGroup.Results)
                             {
+                                if (trackerGroupResult.Results == null || trackerGroupResult.Results.Count() == 0) { continue; }
                                 // Recording time is taken from the first and last sample of each
                                 // result, so the last result processed sets the stored duration.
                                 var totalSec = (trackerGroupResult.Results.LastOrDefault().Time - trackerGroupResult.Results.FirstOrDefault().Time).TotalSeconds;
                                 selectedMeasurement.RecordingTime = totalSec;
-                                trackerGroupResult.PositionRange = new Models.Point3D(
+                                if (trackerGroupResult.Results.Any(x => !double.IsNaN(x.Position.Translation.X)) && trackerGroupResult.Results.Any(x => !double.IsNaN(x.Position.Translation.Y)) && trackerGroupResult.Results.Any(x => !double.IsNaN(x.Position.Translation.Z)))
+                                    trackerGroupResult.PositionRange = new Models.Point3D(
                                         trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.Translation.X)).Max(s => s.Position.Translation.X) - trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.Translation.X)).Min(s => s.Position.Translation.X),
                                         trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.Translation.Y)).Max(s => s.Position.Translation.Y) - trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.Translation.Y)).Min(s => s.Position.Translation.Y),
                                         (double)(trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.Translation.Z)).Max(s => s.Position.Translation.Z) - trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.Translation.Z)).Min(s => s.Position.Translation.Z)));
                                 // The Euler-angle ranges are turned from radians into degrees with
                                 // the factor 57.32. For example, a 0.1 rad span is stored as
                                 // 5.732.
-                                trackerGroupResult.AngularRange = new Orientation(
+                                if (trackerGroupResult.Results.Any(x => !double.IsNaN(x.Position.GetEulerAngles(AngleConvention.YawPitchRoll).X)) && trackerGroupResult.Results.Any(x => !double.IsNaN(x.Position.GetEulerAngles(AngleConvention.YawPitchRoll).Y)) && trackerGroupResult.Results.Any(x => !double.IsNaN(x.Position.GetEulerAngles(AngleConvention.YawPitchRoll).Z)))
+                                    trackerGroupResult.AngularRange = new Orientation(
                                     (trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.GetEulerAngles(AngleConvention.YawPitchRoll).X)).Max(s => s.Position.GetEulerAngles(AngleConvention.YawPitchRoll).X) - trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.GetEulerAngles(AngleConvention.YawPitchRoll).X)).Min(s => s.Position.GetEulerAngles(AngleConvention.YawPitchRoll).X)) * 57.32,
                                     (trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.GetEulerAngles(AngleConvention.YawPitchRoll).Y)).Max(s => s.Position.GetEulerAngles(AngleConvention.YawPitchRoll).Y) - trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.GetEulerAngles(AngleConvention.YawPitchRoll).Y)).Min(s => s.Position.GetEulerAngles(AngleConvention.YawPitchRoll).Y)) * 57.32,
                                     (trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.GetEulerAngles(AngleConvention.YawPitchRoll).Z)).Max(s => s.Position.GetEulerAngles(AngleConvention.YawPitchRoll).Z) - trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.GetEulerAngles(AngleConvention.YawPitchRoll).Z)).Min(s => s.Position.GetEulerAngles(AngleConvention.YawPitchRoll).Z)) * 57.32);
+                                else
+                                    trackerGroupResult.AngularRange = new Orientation(new SMR.CV.Point3D(double.NaN, double.NaN, double.NaN));
                                 selectedMeasurement.ResultsList.Add(trackerGroupResult);
 
                                 var dataModel = new DataModel(trackerGroup.Id, trackerGroupResult.Id);
@@ -553,9 +558,8 @@ namespace PellaRen.Common.ViewModels
 
             if (!RecordingStatusViewModel.IsRecording)
             {
-                // Confirming the overwrite clears this measurement's data and also empties the
-                // whole measurement image folder of the session, not only this measurement's
-                // images.
+                // Confirming the overwrite clears this measurement's data and also empties this
+                // measurement's image folder.
                 if (selectedMeasurement.DataPresent)
                 {
                     WindowsBlurringEffects.Blurr();
@@ -569,7 +573,7 @@ namespace PellaRen.Common.ViewModels
                     {
                         var contDir = Path.Combine(App.SESSIONS_PATH, App.ActiveSession.Name);
                         selectedMeasurement.ClearAllData(contDir, selMeasCombName);
-                        var imgDir = Path.Combine(App.SESSIONS_PATH, App.ActiveSession.Name, App.MEASUREMENT_IMAGES_FOLDER_NAME);
+                        var imgDir = Path.Combine(App.SESSIONS_PATH, App.ActiveSession.Name, App.MEASUREMENT_IMAGES_FOLDER_NAME, selMeasCombName);
                         FileManager.EmptyDirectory(imgDir);
                     }
                     WindowsBlurringEffects.UnBlurr();
@@ -662,8 +666,8 @@ namespace PellaRen.Common.ViewModels
                         selectedMeasurement.RecordingTime = totalSec;
 
                         // calculate the ranges   
-                        if (trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.Translation.X)).Count() > 0 ||
-                            trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.Translation.Y)).Count() > 0 ||
+                        if (trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.Translation.X)).Count() > 0 &&
+                            trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.Translation.Y)).Count() > 0 &&
                             trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.Translation.Z)).Count() > 0)
                         {
                             trackerGroupResult.PositionRange = new Models.Point3D(
@@ -671,10 +675,9 @@ namespace PellaRen.Common.ViewModels
                                 trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.Translation.Y)).Max(s => s.Position.Translation.Y) - trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.Translation.Y)).Min(s => s.Position.Translation.Y),
                                 (double)(trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.Translation.Z)).Max(s => s.Position.Translation.Z) - trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.Translation.Z)).Min(s => s.Position.Translation.Z)));
 
-                            // Only the yaw component is checked for real values; if yaw has some
-                            // but pitch or roll has none, Max throws. With no real yaw, all three
-                            // angular ranges are set to NaN.
-                            if (trackerGroupResult.Results.Any(x => !double.IsNaN(x.Position.GetEulerAngles(AngleConvention.YawPitchRoll).X)))
+                            // The angular ranges are computed only when yaw, pitch and roll all
+                            // have real values; otherwise all three are set to NaN.
+                            if (trackerGroupResult.Results.Any(x => !double.IsNaN(x.Position.GetEulerAngles(AngleConvention.YawPitchRoll).X)) && trackerGroupResult.Results.Any(x => !double.IsNaN(x.Position.GetEulerAngles(AngleConvention.YawPitchRoll).Y)) && trackerGroupResult.Results.Any(x => !double.IsNaN(x.Position.GetEulerAngles(AngleConvention.YawPitchRoll).Z)))
                             {
                                 trackerGroupResult.AngularRange = new Orientation(
                                     (trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.GetEulerAngles(AngleConvention.YawPitchRoll).X)).Max(s => s.Position.GetEulerAngles(AngleConvention.YawPitchRoll).X) - trackerGroupResult.Results.Where(x => !double.IsNaN(x.Position.GetEulerAngles(AngleConvention.YawPitchRoll).X)).Min(s => s.Position.GetEulerAngles(AngleConvention.YawPitchRoll).X)) * 57.32,
@@ -833,7 +836,7 @@ namespace PellaRen.Common.ViewModels
                 {
                     var contDir = Path.Combine(App.SESSIONS_PATH, App.ActiveSession.Name);
                     m.ClearAllData(contDir, selMeasCombName);
-                    var imgDir = Path.Combine(App.SESSIONS_PATH, App.ActiveSession.Name, App.MEASUREMENT_IMAGES_FOLDER_NAME);
+                    var imgDir = Path.Combine(App.SESSIONS_PATH, App.ActiveSession.Name, App.MEASUREMENT_IMAGES_FOLDER_NAME, selMeasCombName);
                     FileManager.EmptyDirectory(imgDir);
                 }
                 WindowsBlurringEffects.UnBlurr();
@@ -1000,10 +1003,10 @@ namespace PellaRen.Common.ViewModels
             foreach (var dir in dirlist)
             {
                 var dirLoc = dir.Split('\\');
-                // The directory path is split on backslashes and segment 10 is taken as the
-                // location folder name, so this match depends on how deep the sessions folder sits
-                // on disk; only folders named after an active location add their files.
-                if (App.ActiveSession.ActiveLocations.Any(l => l.Name.ToString() == dirLoc[10]))
+                // The directory path is split on backslashes and the last segment is taken as the
+                // location folder name; only folders named after an active location add their
+                // files.
+                if (App.ActiveSession.ActiveLocations.Any(l => l.Name.ToString() == dirLoc[dirLoc.Length - 1]))
                     sortedFiles.AddRange(new DirectoryInfo(dir).GetFiles().ToList());
             }
 
@@ -1056,18 +1059,18 @@ namespace PellaRen.Common.ViewModels
 
             if (App.ActiveSession.ActiveAcquisition.CameraPairCollection.Count() > 0)
             {
-                for (int i = 0; i < sortedFiles.Count; i++)
+                for (int i = 0; i + 1 < sortedFiles.Count; i++)
                 {
-                    // Segment 10 of the file path is read as the location name here as well; the
-                    // camera pair, its preview tab and the progress count are all looked up by
-                    // that segment.
+                    // The parent folder segment of the file path is read as the location name here
+                    // as well; the camera pair, its preview tab and the progress count are all
+                    // looked up by that segment.
                     var stringsplit = sortedFiles[i].FullName.Split('\\');
 
                     var cp = App.CameraPairs.First(pair => pair.Id ==
-                            App.ActiveSession.LocDefinitions.First(ld => ld.LocationName.ToString() == stringsplit[10]).CameraPairId);
+                            App.ActiveSession.LocDefinitions.First(ld => ld.LocationName.ToString() == stringsplit[stringsplit.Length - 2]).CameraPairId);
 
                     FileInfo filename = sortedFiles[i];
-                    var preview = (CameraPairPreviewViewModel)MainViewModel.Current.VerifyViewModel.CameraPairPreviewTab.First(t => t.TabText.Replace(" ", "") == stringsplit[10]).Content;
+                    var preview = (CameraPairPreviewViewModel)MainViewModel.Current.VerifyViewModel.CameraPairPreviewTab.First(t => t.TabText.Replace(" ", "") == stringsplit[stringsplit.Length - 2]).Content;
 
                     ICameraSettings camA = App.HardwareInterface.Cameras.First(c => c.SerialNumber == cp.CameraASerialNumber);
                     ICameraSettings camB = App.HardwareInterface.Cameras.First(c => c.SerialNumber == cp.CameraBSerialNumber);
@@ -1084,8 +1087,8 @@ namespace PellaRen.Common.ViewModels
 
                     // Files are consumed in pairs: the file at i is used as camera A and the next
                     // one as camera B. This relies on the creation-time ordering placing each
-                    // camera A image directly before its camera B partner, and an odd file count
-                    // makes sortedFiles[i] run past the end.
+                    // camera A image directly before its camera B partner; with an odd file count
+                    // the last, unpaired file is skipped.
                     i++;
                     filename = sortedFiles[i];
                     var bitmapB = new BitmapImage(new Uri(filename.FullName, UriKind.Relative));
@@ -1126,7 +1129,7 @@ namespace PellaRen.Common.ViewModels
                     }
 
                     //Processing
-                    preview.ImportProgressText = Math.Round((double)(i / App.ActiveSession.ActiveAcquisition.CameraPairCollection.Count()) / (double)sortedFiles.Where(l => l.FullName.Contains(stringsplit[10])).Count() * 100, 2).ToString() + "%";
+                    preview.ImportProgressText = Math.Round((double)(i / App.ActiveSession.ActiveAcquisition.CameraPairCollection.Count()) / (double)sortedFiles.Where(l => l.FullName.Contains(stringsplit[stringsplit.Length - 2])).Count() * 100, 2).ToString() + "%";
 
                     foreach (var e in App.ActiveSession.ActiveAcquisition.EnsembleCollection.Where(e => e.LinkedCameraId == cp.Id))
                     {
@@ -1135,9 +1138,9 @@ namespace PellaRen.Common.ViewModels
                     }
                     // The offset dictionaries are filled only by InitializeImporting; a camera
                     // pair with no entry in either one makes this indexer throw
-                    // KeyNotFoundException. Index i + 1 equals the file count on the last pair,
-                    // and that ends the import inside ProcessFrames.
-                    ProcessFrames(i + 1, sortedFiles.Count, filename.Name.Split('_').First().PadLeft(4, '0') + "_Processing", cp, writeableBitmapA.BackBuffer, writeableBitmapB.BackBuffer, offsetdictA[cp.Id], offsetdictB[cp.Id]);
+                    // KeyNotFoundException. Index i + 1 equals the paired file count on the last
+                    // pair, and that ends the import inside ProcessFrames.
+                    ProcessFrames(i + 1, sortedFiles.Count - sortedFiles.Count % 2, filename.Name.Split('_').First().PadLeft(4, '0') + "_Processing", cp, writeableBitmapA.BackBuffer, writeableBitmapB.BackBuffer, offsetdictA[cp.Id], offsetdictB[cp.Id]);
                     OnPropertyChanged("CameraABitmap");
                     OnPropertyChanged("CameraBBitmap");
 
