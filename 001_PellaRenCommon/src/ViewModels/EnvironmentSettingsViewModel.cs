@@ -16,7 +16,7 @@ namespace PellaRen.Common.ViewModels
     {
         private ObservableCollection<CameraPairViewModel> _cameraPairs;
         private AppSettingsViewModel _appSettingsViewModel;
-        private int _selCalibCamPairIndex;
+        private int _selCalibCamPairIndex = -1;
 
         #region Getters & Setters
 
@@ -41,8 +41,8 @@ namespace PellaRen.Common.ViewModels
             set
             {
                 // The equality check keeps reassigning the same index from starting the hardware
-                // again.
-                if (value != _selCalibCamPairIndex)
+                // again; -1 always clears the app-wide calibration pair.
+                if (value != _selCalibCamPairIndex || value < 0)
                 {
                     _selCalibCamPairIndex = value;
                     OnPropertyChanged("SelCalibCamPairIndex", false);
@@ -69,8 +69,8 @@ namespace PellaRen.Common.ViewModels
             var query = App.CameraPairs.Select(cp => new CameraPairViewModel(cp));
             CameraPairs = new ObservableCollection<CameraPairViewModel>(query.Where(x => x.IsConnected));
 
-            // If no calibration pair was set, the index stays at its default 0, which is not a
-            // selection change, so no hardware starts here.
+            // If no calibration pair was set, the index stays at its default -1 (no selection),
+            // so no hardware starts here.
             if (null != App.SelectedCalibCamPair)
                 if (CameraPairs.Count() > 0)
                     if (CameraPairs.Any(x => x.Pair.Id == Models.App.SelectedCalibCamPair.Id))
@@ -111,11 +111,13 @@ namespace PellaRen.Common.ViewModels
 
             var CalibCamera = App.SelectedCalibCamPair;
             // A stored pair that is connected re-selects its index, keeping it current after
-            // additions or removals; a stored pair no longer listed leaves the index unchanged.
+            // additions or removals; a stored pair no longer listed clears the selection.
             if (CalibCamera != null && CameraPairs.Count() > 0)
             {
                 if (CameraPairs.Any(x => x.Pair.Id == CalibCamera.Id))
                     SelCalibCamPairIndex = CameraPairs.IndexOf(CameraPairs.FirstOrDefault(x => x.Pair.Id == CalibCamera.Id));
+                else
+                    SelCalibCamPairIndex = -1;
             }
             else
                 SelCalibCamPairIndex = -1;
