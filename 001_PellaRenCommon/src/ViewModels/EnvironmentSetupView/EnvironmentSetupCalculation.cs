@@ -161,8 +161,8 @@ namespace PellaRen.Common.ViewModels.EnvironmentSetupView
 			// Focus is set midway between front and back standoff; a circle of confusion above
 			// _MaxCOC at either end invalidates the setup.
 			var focal_length = lens / (universal_focal * 1000 - lens);
-			var diameter = aperture * Math.Abs(universal_focal - standoff) / standoff;
-			var diameter_back = aperture * Math.Abs(universal_focal - standoff_z) / standoff_z;
+			var diameter = (lens / aperture) * Math.Abs(universal_focal - standoff) / standoff;
+			var diameter_back = (lens / aperture) * Math.Abs(universal_focal - standoff_z) / standoff_z;
 			var confusion_of_circle = diameter * focal_length;
 			var confusion_of_circle_back = diameter_back * focal_length;
 
