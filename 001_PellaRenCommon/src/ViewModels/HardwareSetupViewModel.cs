@@ -189,12 +189,12 @@ namespace PellaRen.Common.ViewModels
                                                            .SelectMany(ld => ld.TrackerGroupIds.Any()
                                                                              ? ld.TrackerGroupIds
                                                                              : new List<Guid>() { Guid.Empty } );
-                // Despite the name, these are the groups holding at least one tracker calibrated
-                // less than a day ago; a group with a null tracker list is left out.
+                // These are the groups holding at least one tracker whose calibration is a day
+                // old or more; a group with a null tracker list is left out.
                 badIds = App.TrackerGroups.Where(tg => tg?.ListOfTrackerID?.Any(ti => App.Trackers.Any(t =>
                                                                  t != null
                                                                  && t.Id == ti
-                                                                 && (DateTime.Now - t.CalibrationDate).TotalDays < 1)) ?? false)
+                                                                 && (DateTime.Now - t.CalibrationDate).TotalDays >= 1)) ?? false)
                                                              .Select(tg => tg?.Id ?? Guid.Empty);
                 completed &= !tgIds.Where(tgi => tgi == Guid.Empty || badIds.Contains(tgi)).Any();
 
@@ -205,8 +205,9 @@ namespace PellaRen.Common.ViewModels
             }
             catch (Exception)
             {
-                // Any other exception stops in the debugger when one is attached; otherwise
-                // completed keeps whatever value it had reached.
+                // Any other exception stops in the debugger when one is attached and reads as an
+                // incomplete sequence.
+                completed = false;
                 Debugger.Break();
             }
 
@@ -243,8 +244,8 @@ namespace PellaRen.Common.ViewModels
             else if (sender == null)
             {
                 // With no active session there is nothing further to wire; a later
-                // ActiveSessionChanged call arrives with a non-null sender and never reaches this
-                // branch.
+                // ActiveSessionChanged call, raised with a null sender, reaches this branch
+                // again.
                 if (App.ActiveSession == null)
                     return;
 
