@@ -284,6 +284,7 @@ namespace PellaRen.Common.ViewModels
             ClearReferenceResults();
             // ClearReference also returns the type to Static, on top of clearing the results.
             LocationDefinition.ReferenceType = TrackerGroupReferenceType.Static;
+            OnPropertyChanged(nameof(ReferenceType));
             LocationDefinition.ReferenceTrackerGroupID = Guid.Empty;
         }
 
@@ -457,8 +458,8 @@ namespace PellaRen.Common.ViewModels
             ClearReferenceResults();
 
             // The definition's ReferenceOffset is copied here before it may be zeroed for the
-            // Coordinates convention. The copy is written back only in the success branch further
-            // down.
+            // Coordinates convention. The copy is written back once the measurement task has
+            // finished.
             var actualoffset = new Models.Point3D();
             actualoffset.X = ReferenceTGDefinition.TrackerGroupDefinition.ReferenceOffset.X;
             actualoffset.Y = ReferenceTGDefinition.TrackerGroupDefinition.ReferenceOffset.Y;
@@ -599,7 +600,7 @@ namespace PellaRen.Common.ViewModels
                         ReferenceVerifyResults refVerifyResult = new ReferenceVerifyResults(0, 0, 0, 0, 0, 0, LocationDefinition.ReferenceError, true);
                         SetReferenceResult(new ReferenceResultsViewModel(refVerifyResult));
 
-                        // The offset that was saved before the possible zeroing is put back only
+                        // The offset that was saved before the possible zeroing is put back
                         // in this success branch.
                         ReferenceTGDefinition.TrackerGroupDefinition.ReferenceOffset.X = actualoffset.X;
                         ReferenceTGDefinition.TrackerGroupDefinition.ReferenceOffset.Y = actualoffset.Y;
@@ -607,6 +608,9 @@ namespace PellaRen.Common.ViewModels
                     }
                 }
             );
+            ReferenceTGDefinition.TrackerGroupDefinition.ReferenceOffset.X = actualoffset.X;
+            ReferenceTGDefinition.TrackerGroupDefinition.ReferenceOffset.Y = actualoffset.Y;
+            ReferenceTGDefinition.TrackerGroupDefinition.ReferenceOffset.Z = actualoffset.Z;
             // Restore Verification Tab
             MainViewModel.Current.VerifyViewModel.StopCapturing();
             // Going through null before reassigning existingAcq means the property always receives
