@@ -115,11 +115,18 @@ namespace PellaRen.Common.ViewModels
         }
 
         /// <summary>
-        /// Assumes a sequence is selected; the copy's name comes from
+        /// Needs a sequence selected; the copy's name comes from
         /// ProcedureViewModel.CopyProcedure, which prefixes "Copy of ".
         /// </summary>
         public void CopyProcedure_VM()
         {
+            if (SelectedProcedure is null)
+            {
+                WindowsBlurringEffects.Blurr();
+                MainViewModel.ShowMessage("Copy Sequence Failed.", "Must have a procedure selected to copy it.");
+                WindowsBlurringEffects.UnBlurr();
+                return;
+            }
             ProcedureViewModel newProcedureVM = new ProcedureViewModel(new Procedure("", false), this);
             newProcedureVM.CopyProcedure(SelectedProcedure);
             SelectedProcedure = newProcedureVM;
@@ -130,6 +137,13 @@ namespace PellaRen.Common.ViewModels
 
         public void RemoveProcedure_VM()
         {
+            if (SelectedProcedure is null)
+            {
+                WindowsBlurringEffects.Blurr();
+                MainViewModel.ShowMessage("Delete Sequence Failed.", "Must have a procedure selected to delete it.");
+                WindowsBlurringEffects.UnBlurr();
+                return;
+            }
             // A null flag counts as not default, so such a sequence can be deleted.
             if (selectedProcedure.IsDefaultProcedure != null)
                 if(SelectedProcedure.IsDefaultProcedure == true)
@@ -184,6 +198,13 @@ namespace PellaRen.Common.ViewModels
 
         public void RemoveMeasurement_VM()
         {
+            if (SelectedProcedure is null)
+            {
+                WindowsBlurringEffects.Blurr();
+                MainViewModel.ShowMessage("Remove Measurement Failed.", "Must have a procedure selected to remove a measurement.");
+                WindowsBlurringEffects.UnBlurr();
+                return;
+            }
             // The default sequence must keep at least one measurement, so removing its last one is
             // refused; other sequences may become empty.
             if( SelectedProcedure.IsDefaultProcedure == true)
@@ -248,6 +269,8 @@ namespace PellaRen.Common.ViewModels
         /// </summary>
         public void MoveMeasurement_VM(ProcedureViewModel.MoveMeasurementDirection direction)
         {
+            if (SelectedProcedure is null)
+                return;
             selectedProcedure.MoveMeasurement(selectedMeasurementName, direction);
             RefreshProcedureInSessions(selectedProcedure);
         }
@@ -270,7 +293,7 @@ namespace PellaRen.Common.ViewModels
             }
 
             T obj;
-            using (FileStream stream = new FileStream(path, FileMode.Open))
+            using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read))
             {
                 try
                 {
