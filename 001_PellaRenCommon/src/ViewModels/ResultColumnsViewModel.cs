@@ -122,7 +122,7 @@ namespace PellaRen.Common.ViewModels
             MeasurementResultRows = new ObservableCollection<MeasurementResultRowViewModel>(tempMeaResultRow);
 
             //Update selectedMeasResultRow after ResultRows property has changed
-            if (MeasurementResultRows.Any() && prevSelMeaResultRow != null)
+            if (prevSelMeaResultRow != null)
                 SelectedMeasResultRow = MeasurementResultRows.FirstOrDefault(m =>
                     m.MeasProcCombinedName.Equals(prevSelMeaResultRow.MeasProcCombinedName));
 
