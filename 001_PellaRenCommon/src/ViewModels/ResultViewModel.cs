@@ -244,6 +244,7 @@ namespace PellaRen.Common.ViewModels
                                     // a sample at 12:01:03.000 minus a first sample at
                                     // 12:01:02.500 gives 500.
                                     elapsed_millis =
+                                        ((sampleTime - initial_sample_time_h + 24) % 24) * 3600000 +
                                         (sample.Time.Minute * 60000 + sample.Time.Second * 1000 +
                                          sample.Time.Millisecond) - initial_sample_time_ms;
 
