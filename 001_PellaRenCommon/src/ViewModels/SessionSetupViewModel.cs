@@ -145,7 +145,7 @@ namespace PellaRen.Common.ViewModels
 		/// <returns>
 		/// true if the active session contains active locations, otherwise false.
 		/// </returns>
-		public bool Validate() => SelectedSession.Session?.ActiveLocations.Count > 0;
+		public bool Validate() => SelectedSession?.Session?.ActiveLocations.Count > 0;
 
 
 		public void CreateSession()
@@ -246,11 +246,11 @@ namespace PellaRen.Common.ViewModels
 				SelectedSession = null;
 			}
 
-			// The hardware interface is rebuilt only when both the width and the height differ
+			// The hardware interface is rebuilt when either the width or the height differs
 			// from the last used camera size.
 			if (SelectedSession is not null &&
-				App.HardwareInterface.HorizontalResolution != App.Current.LastCamWidth &&
-				App.HardwareInterface.VerticalResolution != App.Current.LastCamHeight)
+				(App.HardwareInterface.HorizontalResolution != App.Current.LastCamWidth ||
+				App.HardwareInterface.VerticalResolution != App.Current.LastCamHeight))
 			{
 				HardwareInterface hardwareInterface = HardwareInterface.CreateAndReturnHWInterface(
 					App.Current.LastCamWidth, App.Current.LastCamHeight);
