@@ -313,8 +313,7 @@ namespace PellaRen.Common.ViewModels
             }
         }
         /// <summary>
-        /// The comparison uses the local field rather than the model, so the first assignment after
-        /// construction goes through even if it matches the model value. Any change discards the
+        /// The comparison uses the model value, so assigning the current value does nothing. Any change discards the
         /// wheel alignment result, which in turn saves, and then this setter saves again.
         /// </summary>
         public int NumberOfLugnuts
@@ -322,7 +321,7 @@ namespace PellaRen.Common.ViewModels
             get => TrackerGroupDefinition.NumberOfLugnuts;
             set
             {
-                if (_numberOfLugNuts != value)
+                if (TrackerGroupDefinition.NumberOfLugnuts != value)
                 {
                     SetValue(ref _numberOfLugNuts, value);
                     TrackerGroupDefinition.SetNumberOfLugNuts(value);
@@ -337,7 +336,7 @@ namespace PellaRen.Common.ViewModels
             get => TrackerGroupDefinition.BoltPattern;
             set
             {
-                if (_boltPattern != value)
+                if (TrackerGroupDefinition.BoltPattern != value)
                 {
                     SetValue(ref _boltPattern, value);
                     TrackerGroupDefinition.SetBoltPattern(value);
@@ -445,6 +444,7 @@ namespace PellaRen.Common.ViewModels
             TrackerGroupDefinition.ReferenceOffset = new Point3D(0.0, 0.0, 0.0);
             TrackerGroupDefinition.ResetAllReferenceCoords();
             ReferenceCoords = new ObservableCollection<TrackerCoordinateViewModel>(TrackerGroupDefinition.LinkedReferenceCoords.Select(lrc => new TrackerCoordinateViewModel(lrc)));
+            SubscribeAllEventListeners();
             OnPropertyChanged("ReferenceOffsX");
             OnPropertyChanged("ReferenceOffsY");
             OnPropertyChanged("ReferenceOffsZ");
@@ -490,12 +490,12 @@ namespace PellaRen.Common.ViewModels
             ZPosOrientation = zAxis;
         }
         /// <summary>
-        /// Only the backing field changes here; the model and its getter stay as they were, and no
-        /// notice or save is issued.
+        /// The change goes through the property setter, which updates the model, notifies and
+        /// saves when the ID differs.
         /// </summary>
         public void ApplyMasterReferenceTrackerGroupChange(Tracker master)
         {
-            masterReferenceTrackerID = master.Id;
+            MasterReferenceTrackerID = master.Id;
         }
         #endregion
 
