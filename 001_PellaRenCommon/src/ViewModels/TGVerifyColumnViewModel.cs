@@ -319,6 +319,8 @@ namespace PellaRen.Common.ViewModels
 
         public void ApplyMasterRefChanges()
         {
+            if (SelectedMasterReference == null)
+                return;
             TrackerGroupDefinition.ApplyMasterReferenceTrackerGroupChange(SelectedMasterReference.Tracker);
         }
         public void UnsubscribeAllEventListeners()
