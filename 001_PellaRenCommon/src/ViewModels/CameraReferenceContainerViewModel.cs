@@ -169,8 +169,9 @@ namespace PellaRen.Common.ViewModels
             }
             catch (Exception)
             {
-                // Any other exception only breaks into an attached debugger; seqComplete keeps
-                // whatever value it had when the exception was thrown.
+                // Any other exception breaks into an attached debugger and reads as an
+                // incomplete sequence.
+                seqComplete = false;
                 System.Diagnostics.Debugger.Break();
             }
 

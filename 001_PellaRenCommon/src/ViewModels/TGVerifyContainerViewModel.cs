@@ -125,12 +125,13 @@ namespace PellaRen.Common.ViewModels
             }
             catch (Exception)
             {
+                complete = false;
                 System.Diagnostics.Debugger.Break();
             }
             finally
             {
-                // This runs on every path, so an unexpected exception still stores the value of
-                // complete reached before the failure.
+                // This runs on every path, so an unexpected exception still stores a value, which
+                // is then not complete.
                 SequenceComplete = complete;
             }
         }

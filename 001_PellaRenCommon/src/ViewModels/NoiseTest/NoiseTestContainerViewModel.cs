@@ -124,6 +124,7 @@ namespace PellaRen.Common.ViewModels.NoiseTest
             }
             catch (Exception ex)
             {
+                sequenceComplete = false;
                 Debugger.Break();
             }
             finally
