@@ -441,6 +441,7 @@ namespace PellaRen.Common.ViewModels
                 WindowsBlurringEffects.Blurr(); // blurr
                 MainViewModel.ShowMessage("Verify Tracker Group", "Verification failed, could not locate tracker group data.");
                 WindowsBlurringEffects.UnBlurr(); // un-blurr
+                MainViewModel.Current.VerifyViewModel.IgnoreFrames = false;
                 CanVerifyTrackerGroup = true;
                 return;
             }
@@ -607,7 +608,7 @@ namespace PellaRen.Common.ViewModels
                             {
                                 // For other types, the default definition is this fixed set of
                                 // four nominal points, compared index by index. More than four
-                                // definition coordinates would index past the list.
+                                // definition coordinates means the definition is not the default.
                                 List<Point3D> preferredNominals = new List<Point3D>() {
                                 new Point3D(14,  -115, -45),
                                 new Point3D(86,  -56.1, 75),
@@ -617,7 +618,7 @@ namespace PellaRen.Common.ViewModels
 
                                 for (int i = 0; i < tgDefinitionVM.DefinitionCoords.Count; i++)
                                 {
-                                    if (tgDefinitionVM.DefinitionCoords[i].Coordinate.X != preferredNominals[i].X || tgDefinitionVM.DefinitionCoords[i].Coordinate.Y != preferredNominals[i].Y
+                                    if (i >= preferredNominals.Count || tgDefinitionVM.DefinitionCoords[i].Coordinate.X != preferredNominals[i].X || tgDefinitionVM.DefinitionCoords[i].Coordinate.Y != preferredNominals[i].Y
                                         || tgDefinitionVM.DefinitionCoords[i].Coordinate.Z != preferredNominals[i].Z)
                                     {
                                         definitionIsDefault = false;
@@ -652,7 +653,7 @@ namespace PellaRen.Common.ViewModels
                                         }
                                         else if (trackerGroup.Type == TrackerGroupType.Structured)
                                         {
-                                            for (int i = 0; i < tgDefinitionVM.DefinitionCoords.Count; ++i)
+                                            for (int i = 0; i < tgDefinitionVM.DefinitionCoords.Count && i < App.Current.DefaultWheelProbeNominalDefinitions.Count; ++i)
                                             {
                                                 // Structured and StructuredStarburst groups are
                                                 // reset to their application-level default nominal
@@ -663,7 +664,7 @@ namespace PellaRen.Common.ViewModels
                                         }
                                         else if (trackerGroup.Type == TrackerGroupType.StructuredStarburst)
                                         {
-                                            for (int i = 0; i < tgDefinitionVM.DefinitionCoords.Count; ++i)
+                                            for (int i = 0; i < tgDefinitionVM.DefinitionCoords.Count && i < App.Current.StarBurstNominalDefinitions.Count; ++i)
                                             {
                                                 tgDefinitionVM.DefinitionCoords[i].Coordinate = App.Current.StarBurstNominalDefinitions[i];
                                             }
@@ -710,12 +711,17 @@ namespace PellaRen.Common.ViewModels
                     if (trackerGroup.Type == TrackerGroupType.Cloud)
                     {
                         // Cloud groups need one of their trackers to have more than 4 targets and
-                        // not use a single nominal. Without such a tracker the run stops with no
-                        // message, and the progress flags stay set.
+                        // not use a single nominal. Without such a tracker the run stops with a
+                        // message, and the progress flags are cleared.
                         Tracker tgCloudTracker = App.Trackers.FirstOrDefault(t => trackerGroup.ListOfTrackerID.Contains(t.Id) && t.Targets > 4 && t.Uses1Nom == false);
 
                         if (tgCloudTracker == null)
                         {
+                            WindowsBlurringEffects.Blurr(); //blurr
+                            MainViewModel.ShowMessage("Verify Tracker Group", "Verification failed, no suitable tracker found in the cloud tracker group.");
+                            WindowsBlurringEffects.UnBlurr(); //un-blurr
+                            VerifyProgressText = null;
+                            VerifyInProgress = false;
                             CanVerifyTrackerGroup = true;
                             return;
                         }
@@ -821,6 +827,9 @@ namespace PellaRen.Common.ViewModels
                 finally
                 {
                     MainViewModel.Current.VerifyViewModel.IgnoreFrames = false;
+                    VerifyProgressText = null;
+                    VerifyInProgress = false;
+                    CanVerifyTrackerGroup = true;
                 }
             }
             #endregion Measurements
