@@ -268,11 +268,14 @@ namespace PellaRen.Common.ViewModels
                 return;
             }
 
-            // This check is case-sensitive, unlike the one in CreateTracker. It throws rather than
-            // showing a message.
+            // This check is case-sensitive, unlike the one in CreateTracker. It shows a message
+            // and stops.
             if (SelectedTracker.Name.StartsWith("3-dot tracker"))
             {
-                throw new ArgumentException("Cannot manually delete a wheel probe tracker.");
+                WindowsBlurringEffects.Blurr();
+                MainViewModel.ShowMessage("Tracker", "Cannot manually delete a wheel probe tracker.");
+                WindowsBlurringEffects.UnBlurr();
+                return;
             }
             
             // Cleanup continues even when deleting the file fails.
