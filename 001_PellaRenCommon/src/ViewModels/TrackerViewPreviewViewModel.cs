@@ -240,7 +240,7 @@ namespace PellaRen.Common.ViewModels
 
             // Waits for in-flight frame processing before detaching, so no task runs against a
             // session that is being swapped.
-            App.ActiveSession.ActiveAcquisition.WaitUntilDelegateTasksNotRunning();
+            App.ActiveSession.ActiveAcquisition?.WaitUntilDelegateTasksNotRunning();
             CameraViewTab.ContentVM.IsPairCapturing = false;
             _updateTimer.Elapsed -= CameraViewTab.ContentVM.BufferTimerOnElapsed;
             App.HardwareInterface.FrameAvailable -= ProcessAvailableFrame;
@@ -610,8 +610,9 @@ namespace PellaRen.Common.ViewModels
                     // definition is kept because Clear comes after this check.
                     if (trackerDepths.Count > 0)
                     {
-                        // From here on the old definition is gone. If the fit fails, the tracker
-                        // is left with an empty definition in memory, but it is not saved.
+                        // A copy of the old definition is kept. If the fit fails, the tracker
+                        // gets that definition back.
+                        List<Point3D> previousDefinition = _selectedTracker.Definition.ToList();
                         _selectedTracker.Definition.Clear();
 
                         if (_selectedTracker.Targets > 1)
@@ -661,6 +662,7 @@ namespace PellaRen.Common.ViewModels
                             // A fit error of double.MaxValue is treated as a failed fit.
                             if (fitError >= double.MaxValue)
                             {
+                                _selectedTracker.Definition = previousDefinition;
                                 snapSuccessful = false;
                             }
                             else
@@ -718,8 +720,8 @@ namespace PellaRen.Common.ViewModels
                     WindowsBlurringEffects.Blurr();
                     MainViewModel.ShowMessage("Tracker Calibration", "Tracker Calibration successful.");
                     WindowsBlurringEffects.UnBlurr();
-                    // CalibrationType and IsVerified are set after Save, so these two values are
-                    // not saved by this method.
+                    // CalibrationType and IsVerified are set after the first Save, so the tracker
+                    // is saved again here.
                     if (selection == "Sticker")
                     {
                         _selectedTracker.CalibrationType = TrackerCalibType.Sticker;
@@ -729,6 +731,7 @@ namespace PellaRen.Common.ViewModels
                     {
                         _selectedTracker.CalibrationType = TrackerCalibType.Cone;
                     }
+                    _selectedTracker.Save();
                 }
                 else
                 {
