@@ -308,8 +308,8 @@ namespace PellaRen.Common.ViewModels
             VerificationPoints = new Dictionary<int, TakeMeasurementResult>();
 
             // The current alignment convention is saved before it is forced to Offset, because the
-            // definition coordinates below are computed from offsets. It is restored only on the
-            // normal exit path. The cancel return leaves Offset in place.
+            // definition coordinates below are computed from offsets. It is restored on the
+            // normal exit path and on the cancel return.
             var _CurrentSessionAlignmentconvention = App.Current.ReferenceAlignmentConvention;
             App.Current.ReferenceAlignmentConvention = ReferenceAlignmentRadioButton.Offset;
 
@@ -374,6 +374,7 @@ namespace PellaRen.Common.ViewModels
                             CanCancelVerification = false;
 
                             App.HardwareInterface.EndListenHardwareTrigger();
+                            App.Current.ReferenceAlignmentConvention = _CurrentSessionAlignmentconvention;
                             return;
                         }
                     }
