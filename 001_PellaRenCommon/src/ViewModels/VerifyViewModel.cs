@@ -154,12 +154,10 @@ namespace PellaRen.Common.ViewModels
                 //get mutiple loc definitions
                 foreach (var tuple in locationPairs)
                 {
-                    // A tab counts as present only if its pair Id matches and the pair is
-                    // connected, so a disconnected pair also gets a new tab built here. Item2 is
-                    // dereferenced without a null check, so a location whose CameraPairId matches
-                    // no pair in App.CameraPairs throws here.
-                    if (!CameraPairPreviewTab.Any(x => ((CameraPairPreviewViewModel)x.Content).CameraPair.Pair.Id == tuple.Item1.CameraPairId &&
-                                                      tuple.Item2.IsConnected))
+                    // A tab is built only for a known, connected pair that has no tab yet;
+                    // locations whose pair is unknown or disconnected are skipped.
+                    if (tuple.Item2 != null && tuple.Item2.IsConnected &&
+                        !CameraPairPreviewTab.Any(x => ((CameraPairPreviewViewModel)x.Content).CameraPair.Pair.Id == tuple.Item1.CameraPairId))
                     {
                         AutoROIViewModel curAutoROIViewModel = new AutoROIViewModel(AppSettingsViewModel);
                         CameraPairPreviewViewModel camPairPrev = new CameraPairPreviewViewModel(tuple.Item2, AppSettingsViewModel, curAutoROIViewModel, RecordingStatusViewModel);
@@ -226,9 +224,9 @@ namespace PellaRen.Common.ViewModels
                     }
                 }
 
-                // Tabs whose pair no longer backs any location are dropped; Item2.Id throws if a
-                // location's pair lookup returned null.
-                List<Guid> locationPairIds = locationPairs.Select(x => x.Item2.Id).ToList();
+                // Tabs whose pair no longer backs any location are dropped; locations whose pair
+                // lookup returned null are ignored.
+                List<Guid> locationPairIds = locationPairs.Where(x => x.Item2 != null).Select(x => x.Item2.Id).ToList();
                 // Collected first and removed afterwards, since CameraPairPreviewTab cannot change
                 // while it is being enumerated.
                 List<TabPageViewModel> remPairs = new List<TabPageViewModel>();
@@ -452,8 +450,8 @@ namespace PellaRen.Common.ViewModels
         }
 
         /// <summary>
-        /// Reports true when some located camera pair lacks a tab or is disconnected, using the
-        /// same test as RebuildAvailableTrackers, so a true result means a rebuild would add tabs.
+        /// Reports true when some located camera pair lacks a tab or is disconnected, so a true
+        /// result means a rebuild may be needed.
         /// Returns false when there is no session or no tabs yet.
         /// </summary>
         public bool LocationAdded()
@@ -477,7 +475,7 @@ namespace PellaRen.Common.ViewModels
                 foreach (var tuple in locationPairs)
                 {
                     if (!CameraPairPreviewTab.Any(x => ((CameraPairPreviewViewModel)x.Content).CameraPair.Pair.Id == tuple.Item1.CameraPairId &&
-                                                      tuple.Item2.IsConnected))
+                                                      tuple.Item2 != null && tuple.Item2.IsConnected))
                     {
                         NewLocation = true;
                     }
