@@ -301,6 +301,8 @@ namespace PellaRen.Common.ViewModels.WheelSetup
                 // Disposal happens on every exit path, so this source cannot be reused and the
                 // next call has to create a new one.
                 _correctImbalanceCTS.Dispose();
+                // A fresh source keeps the Accept and Cancel commands usable after the loop has ended.
+                _correctImbalanceCTS = new CancellationTokenSource();
 
                 //Reapply the original transform to allow for recalculation
                 _locationDefinition.ReferenceTransform = originaltransform;
