@@ -225,7 +225,7 @@ namespace PellaRen.Common.ViewModels.WheelSetup
 
             // Waits for in-flight frame processing on the active temporary acquisition before
             // unhooking. It then restores _prevSession after a short settle delay.
-            App.ActiveSession.ActiveAcquisition.WaitUntilDelegateTasksNotRunning();
+            App.ActiveSession.ActiveAcquisition?.WaitUntilDelegateTasksNotRunning();
             PreviewTab.ContentVM.IsPairCapturing = false;
             this._updateTimer.Elapsed -= PreviewTab.ContentVM.BufferTimerOnElapsed;
             App.HardwareInterface.FrameAvailable -= ProcessAvailableFrame;
@@ -327,13 +327,15 @@ namespace PellaRen.Common.ViewModels.WheelSetup
 
         /// <summary>
         /// Changing the wheel group rebuilds the temporary acquisition and session so their
-        /// ensembles match the new group's trackers, and makes the new session active at once.
+        /// ensembles match the new group's trackers, and makes the new session active at once
+        /// while capturing.
         /// </summary>
         private void OnSelectedWheelTGChanged(object sender, EventArgs eventArgs)
         {
             this._tempAcquisition = this.InitializeTempAcquisition();
             this._tempSession = this.InitializeTempSession();
-            App.ActiveSession = this._tempSession;
+            if (this.IsCapturing)
+                App.ActiveSession = this._tempSession;
 
             if (this.PreviewTab.ContentVM != null)
             {
@@ -455,6 +457,14 @@ namespace PellaRen.Common.ViewModels.WheelSetup
             {
                 WindowsBlurringEffects.Blurr();
                 MainViewModel.ShowMessage("Wheel Probe Calibration", "Wheel probe calibration not performed. A Sphere measurement is required in order to proceed.");
+                WindowsBlurringEffects.UnBlurr();
+                return;
+            }
+
+            if (PreviewTab.ContentVM == null || _tempAcquisition == null)
+            {
+                WindowsBlurringEffects.Blurr();
+                MainViewModel.ShowMessage("Wheel Probe Calibration", "Wheel probe calibration not performed. Please connect the calibration camera in order to proceed. ");
                 WindowsBlurringEffects.UnBlurr();
                 return;
             }
