@@ -232,6 +232,7 @@ namespace PellaRen.Views
                 this.isMouseDown = true;
                 this.startPointA = e.GetPosition(RoiOverlayA);
                 this.startPointA = new Point(this.startPointA.X * ratioA, this.startPointA.Y * ratioYA);
+                this.currentPointA = this.startPointA;
                 // The popup is opened here and closed on mouse up only when the drag ended inside
                 // the positive quadrant.
                 CoordsPopup.IsOpen = true;
@@ -398,6 +399,7 @@ namespace PellaRen.Views
                 // overlay is drawn at a time.
                 this.startPointB = e.GetPosition(RoiOverlayB);
                 this.startPointB = new Point(this.startPointB.X * ratio, this.startPointB.Y * ratioY);
+                this.currentPointB = this.startPointB;
                 CoordsPopup.IsOpen = true;
                 this.timer.Start();
                 this.RoiOverlayB.ReleaseMouseCapture();
