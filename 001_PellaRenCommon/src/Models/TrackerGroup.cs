@@ -232,9 +232,14 @@ namespace PellaRen.Common.Models
         public bool Rename(string newName)
         {
             // The file name is the group name, so the old file goes first.
+            string oldName = Name;
             if (!Delete()) { return false; }
             Name = newName;
-            return Save();
+            if (Save()) { return true; }
+            // If the new file cannot be written, the old name and file are restored.
+            Name = oldName;
+            Save();
+            return false;
         }
 
         /// <summary>
@@ -243,9 +248,9 @@ namespace PellaRen.Common.Models
         public bool Save()
         {
             FileManager fileMan = new FileManager();
-            string path = System.IO.Path.Combine(PATH, Name + ".xml");
             try
             {
+                string path = System.IO.Path.Combine(PATH, Name + ".xml");
                 fileMan.SaveToXml(this, path);
             }
             catch (Exception ex)
