@@ -187,5 +187,35 @@ namespace PellaRen.Tests
             App.CameraPairs.Remove(pair);
             App.Current.SetSphere(null);
         }
+
+        // Rule: a rename whose new file cannot be written keeps the tracker on disk under its old name.
+        [Fact]
+        public void TrackerRenameThatCannotSaveKeepsTheOldFile()
+        {
+            var tracker = new Tracker("Rename keep " + Guid.NewGuid().ToString("N"), 4);
+            string oldName = tracker.Name, oldPath = Path.Combine(App.TRACKERS_PATH, oldName + ".xml");
+            string blocked = Path.Combine(App.TRACKERS_PATH, oldName + " new.xml");
+            Directory.CreateDirectory(blocked);
+            try
+            {
+                Assert.True(tracker.Save());
+                Assert.False(tracker.Rename(oldName + " new"));
+                Assert.True(File.Exists(oldPath));
+                Assert.Equal(oldName, tracker.Name);
+            }
+            finally
+            {
+                Directory.Delete(blocked);
+                File.Delete(oldPath);
+            }
+        }
+
+        // Rule: Euler angles are radians; a 1 rad turn about Y gives a Y angle of -1 rad, not its sine.
+        [Fact]
+        public void EulerAnglesGiveTheYAngleInRadians()
+        {
+            var angles = Matrix4x4.CreateRotationY(1f).GetEulerAngles(AngleConvention.Intrinsic);
+            Assert.Equal((0.0, -1.0, 0.0), (Math.Round(angles.X, 4), Math.Round(angles.Y, 4), Math.Round(angles.Z, 4)));
+        }
     }
 }

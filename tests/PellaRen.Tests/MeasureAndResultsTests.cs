@@ -144,6 +144,19 @@ namespace PellaRen.Tests
             Assert.Equal("Focus : " + best.Standoff.ToString("0.0") + " m", labels["InputFocus"]);
         }
 
+        // Rule: the depth of field grows with the f-number, so f/8 keeps a blur circle that f/1.4 exceeds.
+        [Fact]
+        public void CircleOfConfusionShrinksAsTheFNumberGrows()
+        {
+            var calc = new EnvironmentSetupCalculation();
+            double front = 1, back = 1.2, lens = 12.5, wide = 1.4, narrow = 8;
+            bool wideValid = true, narrowValid = true;
+            calc.CalcCircleOfConfusion(ref front, ref back, ref lens, ref narrow, ref narrowValid);
+            calc.CalcCircleOfConfusion(ref front, ref back, ref lens, ref wide, ref wideValid);
+            Assert.True(narrowValid);
+            Assert.False(wideValid);
+        }
+
         // Rule: a recorded result keeps its counts and ranges in the measurement file; its samples go to a DataModel file matched by Id.
         [Fact]
         public void TrackerGroupResultSavesItsSummaryWithTheMeasurementAndItsSamplesApart()
