@@ -83,6 +83,38 @@ namespace PellaRen.Tests
             }
         }
 
+        // Rule: two frames that arrive in one read are both queued.
+        [Fact]
+        public async Task QueuesBothMessagesThatArriveInOneRead()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                var tcp = new TCPManager { Server = new TcpClient() };
+                await tcp.Server.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                using (TcpClient peer = await listener.AcceptTcpClientAsync())
+                {
+                    var parser = new MessageParser();
+                    byte[] Frame(Command c) => new MotionMessage { Header = new MessageHeader { Command = c,
+                        StartCharSeq = "*", EndCharSeq = "~", MessageLength = MessageParser.MIN_MESSAGE_LENGTH } }.ToBytes();
+                    byte[] both = Frame(Command.CMD_SETUP).Concat(Frame(Command.CMD_START_STREAM)).ToArray();
+                    // Written before the loop listens, so one read takes both.
+                    peer.GetStream().Write(both, 0, both.Length);
+                    var cts = new CancellationTokenSource();
+                    var listen = typeof(TCPManager).GetMethod("ListenForData", BindingFlags.NonPublic | BindingFlags.Instance);
+                    var listening = Task.Run(() => listen.Invoke(tcp, new object[] { new TCPManager.FoundMessageDel(parser.MessageLocation), cts.Token }));
+                    var got = new System.Collections.Generic.List<byte[]>();
+                    Assert.True(SpinWait.SpinUntil(() => { got.AddRange(tcp.GetAllReceivedMessages()); return got.Count >= 2; }, 5000));
+                    Assert.Equal(new[] { Command.CMD_SETUP, Command.CMD_START_STREAM }, got.Select(m => parser.ParseMessage(m).Header.Command).ToArray());
+                    cts.Cancel();
+                    tcp.CloseConnection();
+                    await listening;
+                }
+            }
+            finally { listener.Stop(); }
+        }
+
         private static int FreeLoopbackPort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
