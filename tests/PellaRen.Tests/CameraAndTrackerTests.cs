@@ -49,9 +49,9 @@ namespace PellaRen.Tests
             public void SetManualTriggerMode() { }
         }
 
-        // Job 6: camera pairs: detect modules (offline: none), create, set active, delete; create and delete name MainViewModel, so their model calls run.
+        // Camera pairs: detect modules (offline: none), create, set active, delete; create and delete name MainViewModel, so their model calls run.
         [Fact]
-        public void Job6_CameraPairsDetectCreateSetActiveDelete()
+        public void CameraPairsDetectCreateSetActiveDelete()
         {
             new App();
             App.ActiveSession = null;
@@ -82,10 +82,10 @@ namespace PellaRen.Tests
             Assert.DoesNotContain(new CameraSetupViewModel().CameraPairs, vm => vm.Pair == pair);
         }
 
-        // Job 7: calibration: import a tool file, create a calibration from its tracker (saved, imported, cleared), verify against its nominals
+        // Calibration: import a tool file, create a calibration from its tracker (saved, imported, cleared), verify against its nominals
         // and export the readings.
         [Fact]
-        public void Job7_ImportToolCreateCalibrationAndVerify()
+        public void ImportToolCreateCalibrationAndVerify()
         {
             new App();
             var files = new FileManager();
@@ -142,9 +142,9 @@ namespace PellaRen.Tests
             App.VerifTools.Remove(tool);
         }
 
-        // Job 8: trackers: create, measure sphere (fit, saved, shown), snap and calibrate (sticker fit about the grid's middle), delete.
+        // Trackers: create, measure sphere (fit, saved, shown), snap and calibrate (sticker fit about the grid's middle), delete.
         [Fact]
-        public void Job8_TrackerCreateMeasureSphereCalibrateDelete()
+        public void TrackerCreateMeasureSphereCalibrateDelete()
         {
             new App();
             App.ActiveSession = null;

@@ -31,11 +31,11 @@ namespace PellaRen.Tests
                 ? (byte)200 : (byte)(10 + 2 * camera + image)).ToArray();
         }
 
-        // Job 14 on the eGrabber stand-in's cameras: a folder of two cameras with two images each, and
+        // On the eGrabber stand-in's cameras: a folder of two cameras with two images each, and
         // the two targets in them, each found by its own tracker's clusters, the first at its blob
         // (cluster) scale.
         [Fact]
-        public void Job14_LiveCaptureReceivesEachCamerasImagesAndSerialNumberAndFindsTheTarget()
+        public void LiveCaptureReceivesEachCamerasImagesAndSerialNumberAndFindsTheTarget()
         {
             var folder = Path.Combine(Path.GetTempPath(), "EGrabberFrames_" + Guid.NewGuid().ToString("N"));
             for (int camera = 0; camera < 2; camera++)

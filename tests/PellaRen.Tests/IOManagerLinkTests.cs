@@ -18,7 +18,7 @@ namespace PellaRen.Tests
 {
     public class IOManagerLinkTests
     {
-        // Job 20. The link as IOMessagingController.ToggleIOConnect builds it (its error path names
+        // The link as IOMessagingController.ToggleIOConnect builds it (its error path names
         // MainViewModel, which Mono cannot load): server info from IOSettings, ports started, then
         // connected. The stand-in asks for the setup on the main port, answers the controller's
         // 5-second heartbeat there, and reads the tracking-lost abort.

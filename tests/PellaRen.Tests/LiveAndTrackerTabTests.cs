@@ -33,9 +33,8 @@ namespace PellaRen.Tests
             return group;
         }
 
-        // Job 14
         [Fact]
-        public void Job14_LiveViewStatesCycleAndImageProcessingSettingsReachTheApp()
+        public void LiveViewStatesCycleAndImageProcessingSettingsReachTheApp()
         {
             new App();
             var settings = new ImageProcessingViewModel(new AppSettingsViewModel(App.Current)).AppSettingsViewModel;
@@ -52,9 +51,8 @@ namespace PellaRen.Tests
             Assert.Equal(UISettingsState.ROI, UISettingsState.Processing.Next());
         }
 
-        // Job 15
         [Fact]
-        public void Job15_TrackerTabDefinesCoordinatesFromOffsetsAndSavesTheConfiguredReference()
+        public void TrackerTabDefinesCoordinatesFromOffsetsAndSavesTheConfiguredReference()
         {
             new App();
             var session = BehindTheLicence.Activate(new Session("LiveTest_" + Guid.NewGuid().ToString("N")));
@@ -88,9 +86,8 @@ namespace PellaRen.Tests
             }
         }
 
-        // Job 16
         [Fact]
-        public void Job16_ReferenceTabListsLocationsAndSavesTheReferenceOption()
+        public void ReferenceTabListsLocationsAndSavesTheReferenceOption()
         {
             new App();
             var session = BehindTheLicence.Activate(new Session("LiveTest_" + Guid.NewGuid().ToString("N")));
@@ -174,9 +171,8 @@ namespace PellaRen.Tests
             }
         }
 
-        // Job 17
         [Fact]
-        public void Job17_NoiseTestSamplesEachTrackerOnceTheGroupPoseChanges()
+        public void NoiseTestSamplesEachTrackerOnceTheGroupPoseChanges()
         {
             new App();
             var session = BehindTheLicence.Activate(new Session("LiveTest_" + Guid.NewGuid().ToString("N")));

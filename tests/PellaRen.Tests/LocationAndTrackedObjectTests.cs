@@ -18,9 +18,9 @@ namespace PellaRen.Tests
         private static Session Load(Session session) =>
             new FileManager().LoadFromXml<Session>(Path.Combine(App.SESSIONS_PATH, session.Name, "sessiondata.xml"));
 
-        // Job 12: hardware columns: add a tracker group and a camera pair to a location, remove them; the saved session follows.
+        // Hardware columns: add a tracker group and a camera pair to a location, remove them; the saved session follows.
         [Fact]
-        public void Job12_HardwareColumnAddsAndRemovesTrackerGroupAndCameraPair()
+        public void HardwareColumnAddsAndRemovesTrackerGroupAndCameraPair()
         {
             new App();
             App.HardwareInterface ??= HardwareInterface.CreateAndReturnHWInterface(0, 0);
@@ -68,9 +68,9 @@ namespace PellaRen.Tests
             App.CameraPairs.Remove(pair);
         }
 
-        // Job 13: common tracked objects add, rename, delete; on the active session, rename, exchange and reset a location's names.
+        // Common tracked objects add, rename, delete; on the active session, rename, exchange and reset a location's names.
         [Fact]
-        public void Job13_CommonTrackedObjectsAndTrackedObjectNames()
+        public void CommonTrackedObjectsAndTrackedObjectNames()
         {
             new App();
             App.ReplaceCommonTrackedObjects(CommonTrackedObjects.LoadTrackedObjects());

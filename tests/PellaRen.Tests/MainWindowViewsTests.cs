@@ -10,9 +10,9 @@ namespace PellaRen.Tests
 {
     public class MainWindowViewsTests
     {
-        // Job 18: the Details tab's status box follows the flags its refresh re-reads: the group is found on its location.
+        // The Details tab's status box follows the flags its refresh re-reads: the group is found on its location.
         [Fact]
-        public void Job18_DetailsTabAnnouncesAGroupsStatusWhenItIsFound()
+        public void DetailsTabAnnouncesAGroupsStatusWhenItIsFound()
         {
             new App();
             var group = new TrackerGroup("Details group", TrackerGroupType.FreeForm);

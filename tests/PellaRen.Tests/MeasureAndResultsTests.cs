@@ -24,9 +24,8 @@ namespace PellaRen.Tests
 
         private static Session NewSession() => new Session("MeasTest_" + Guid.NewGuid().ToString("N"));
 
-        // Job 18
         [Fact]
-        public void Job18_MeasureTabSelectsTestsShowsTheirDataAndStepsBack()
+        public void MeasureTabSelectsTestsShowsTheirDataAndStepsBack()
         {
             new App();
             var session = BehindTheLicence.Activate(NewSession());
@@ -54,10 +53,10 @@ namespace PellaRen.Tests
             Assert.Equal("A [2]", NameUtilities.GetOldestFromList("A", names));
         }
 
-        // Job 18, Import Images: a cluster file saved with an image, written as XmlDumpingObject.SaveToXml writes it (its
+        // Import Images: a cluster file saved with an image, written as XmlDumpingObject.SaveToXml writes it (its
         // error path names MainViewModel), gives the importer the cluster's search region, threshold and found region.
         [Fact]
-        public void Job18_ImportReadsTheRegionsAndThresholdOfASavedClusterFile()
+        public void ImportReadsTheRegionsAndThresholdOfASavedClusterFile()
         {
             new App();
             App.HardwareInterface ??= HardwareInterface.CreateAndReturnHWInterface(0, 0);
@@ -84,9 +83,8 @@ namespace PellaRen.Tests
             }
         }
 
-        // Job 19
         [Fact]
-        public void Job19_ResultColumnsShowEachResultAndGraphsListRecordedMeasurements()
+        public void ResultColumnsShowEachResultAndGraphsListRecordedMeasurements()
         {
             new App();
             App.Current.MissedSamplesTolerance = 30;
@@ -122,9 +120,8 @@ namespace PellaRen.Tests
             Directory.Delete(sessionDir, true);
         }
 
-        // Job 22
         [Fact]
-        public async Task Job22_EnvironmentSetupListsValidSetupsAndReportsTheSelectedOne()
+        public async Task EnvironmentSetupListsValidSetupsAndReportsTheSelectedOne()
         {
             var setup = new EnvironmentSetupViewModel { X = 2, Y = 1, Z = 1, Speed = 1 };
             await setup.getCalculations();

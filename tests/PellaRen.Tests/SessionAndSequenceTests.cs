@@ -13,9 +13,9 @@ namespace PellaRen.Tests
 {
     public class SessionAndSequenceTests
     {
-        // Job 3 (SessionSetupViewModel's commands name MainViewModel or DXMessageBox, so its steps run here as it calls them)
+        // SessionSetupViewModel's commands name MainViewModel or DXMessageBox, so its steps run here as it calls them
         [Fact]
-        public void Job3_SessionIsCreatedRenamedGivenAHeaderAndDeleted()
+        public void SessionIsCreatedRenamedGivenAHeaderAndDeleted()
         {
             BehindTheLicence.Start();
             App.Sessions.Clear();
@@ -51,9 +51,9 @@ namespace PellaRen.Tests
             }
         }
 
-        // Job 4 (adding a location or a procedure is refused by the licence or names MainViewModel, so those steps run as the view model calls them)
+        // Adding a location or a procedure is refused by the licence or names MainViewModel, so those steps run as the view model calls them
         [Fact]
-        public void Job4_SessionLocationIsUncheckedAndItsProcedureRemoved()
+        public void SessionLocationIsUncheckedAndItsProcedureRemoved()
         {
             BehindTheLicence.Start();
             var session = new Session("Job4 " + Guid.NewGuid());
@@ -91,9 +91,9 @@ namespace PellaRen.Tests
             }
         }
 
-        // Job 5 (the add, remove and rename commands name DXMessageBox, so they run as the commands call ProcedureViewModel)
+        // The add, remove and rename commands name DXMessageBox, so they run as the commands call ProcedureViewModel
         [Fact]
-        public void Job5_SequenceMeasurementsAreAddedMovedRenamedRemovedAndTheSequenceCopiedAndRemoved()
+        public void SequenceMeasurementsAreAddedMovedRenamedRemovedAndTheSequenceCopiedAndRemoved()
         {
             App.Procedures.Clear();
             App.Sessions.Clear();

@@ -11,9 +11,9 @@ namespace PellaRen.Tests
 {
     public class StartAndSettingsTests
     {
-        // Job 1; the start then loads the scale settings through the shared settings view model, which derives the sort limit.
+        // The start loads the scale settings through the shared settings view model, which derives the sort limit.
         [Fact]
-        public void Job1_StartupRoutineBuildsFoldersAndLoadsSettingsSessionsAndSequences()
+        public void StartupRoutineBuildsFoldersAndLoadsSettingsSessionsAndSequences()
         {
             new App().SetUnits("in");
             App.Current.SetNominalSortQuality(500);
@@ -50,9 +50,9 @@ namespace PellaRen.Tests
             }
         }
 
-        // Job 2: MainViewModel.ChangeView (not loadable under Mono) opens only Session and Advanced while App.ActiveSession is null; this setter is the gate
+        // MainViewModel.ChangeView (not loadable under Mono) opens only Session and Advanced while App.ActiveSession is null; this setter is the gate
         [Fact]
-        public void Job2_ActiveSessionGateOpensOnceRemembersTheSessionAndCloses()
+        public void ActiveSessionGateOpensOnceRemembersTheSessionAndCloses()
         {
             new App();
             BehindTheLicence.Start();
@@ -80,9 +80,9 @@ namespace PellaRen.Tests
             }
         }
 
-        // Job 21 (AdvancedSettingsViewModel holds a MainViewModel field and cannot load under Mono; its settings pages can)
+        // AdvancedSettingsViewModel holds a MainViewModel field and cannot load under Mono; its settings pages can
         [Fact]
-        public void Job21_SettingsPagesSaveClampedTolerancesDefaultsAndDropADisconnectedCalibrationPair()
+        public void SettingsPagesSaveClampedTolerancesDefaultsAndDropADisconnectedCalibrationPair()
         {
             var app = new App();
             Directory.CreateDirectory(@"C:\Users\Public\Documents\CalvoMex\PellaRen".Replace('\\', Path.DirectorySeparatorChar));

@@ -27,11 +27,11 @@ namespace PellaRen.Tests
             return new Point2D(x[0] / x[2], x[1] / x[2]);
         }
 
-        // Job 7: create a calibration: the snaps' dot lists as ExtractPair keeps them (the calibration tracker's
+        // Create a calibration: the snaps' dot lists as ExtractPair keeps them (the calibration tracker's
         // 51 x 4 grid in grid order, one dot short) seen by two known pinhole cameras, solved as
         // CreateCalibrationFromImages does, saved and imported; triangulation gives the grid back in camera A's frame.
         [Fact]
-        public void Job7_StereoCalibrationSolvesTheSnapsAndTriangulatesTheGrid()
+        public void StereoCalibrationSolvesTheSnapsAndTriangulatesTheGrid()
         {
             new App();
             var tracker = new Tracker("Job7 stereo", 203) { NominalWidth = 51, NominalHeight = 4, NominalStep = 16.67, DotDiameter = 10 };

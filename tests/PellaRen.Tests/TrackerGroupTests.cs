@@ -127,9 +127,9 @@ namespace PellaRen.Tests
             App.Trackers.Remove(center);
         }
 
-        // Job 9: cloud groups: create, pick cloud and centre trackers, verify (generated cloud, definition), delete; create and delete name MainViewModel.
+        // Cloud groups: create, pick cloud and centre trackers, verify (generated cloud, definition), delete; create and delete name MainViewModel.
         [Fact]
-        public void Job9_CloudTrackerGroupCreateVerifyDelete()
+        public void CloudTrackerGroupCreateVerifyDelete()
         {
             new App();
             App.ActiveSession = null;
@@ -165,9 +165,9 @@ namespace PellaRen.Tests
             App.Trackers.Remove(center);
         }
 
-        // Job 10: engine groups: create, add and remove a tracker, delete; EngineTrackerGroupsViewModel's setters call WPF's dispatcher.
+        // Engine groups: create, add and remove a tracker, delete; EngineTrackerGroupsViewModel's setters call WPF's dispatcher.
         [Fact]
-        public void Job10_EngineTrackerGroupCreateAddRemoveDelete()
+        public void EngineTrackerGroupCreateAddRemoveDelete()
         {
             new App();
             App.ActiveSession = null;
@@ -200,9 +200,9 @@ namespace PellaRen.Tests
             App.Trackers.Remove(tracker);
         }
 
-        // Job 11: wheel groups: create (three 3-dot trackers), calibrate (nominal cones in, measured cones saved), verify (result saved, shown), delete.
+        // Wheel groups: create (three 3-dot trackers), calibrate (nominal cones in, measured cones saved), verify (result saved, shown), delete.
         [Fact]
-        public void Job11_WheelTrackerGroupCreateCalibrateVerifyDelete()
+        public void WheelTrackerGroupCreateCalibrateVerifyDelete()
         {
             new App();
             App.ActiveSession = null;
