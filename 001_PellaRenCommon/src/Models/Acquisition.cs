@@ -218,22 +218,22 @@ public class Acquisition : BindableBase
                                         }
                                 }
                         }
-                        IEnumerable<(Cluster Cluster, IntPtr ImageBuffer, int RoiOffset)> collection;
+                        IEnumerable<(Cluster Cluster, IntPtr ImageBuffer, int RoiOffset)> clusterSearches;
                         // When importing, every A cluster reads the single image passed in for A
                         // and every B cluster the one for B. Port buffers are not fetched at all.
                         if (MainViewModel.Current.AppManager.AppIsImporting)
                         {
-                                collection = (from ens in EnsembleCollection
+                                clusterSearches = (from ens in EnsembleCollection
                                               select (ens.ClusterA, imageAPtr, ens.CameraA.ROIOffset)).Concat(from ens in EnsembleCollection
                                                                                                              select (ens.ClusterB, imageBPtr, ens.CameraB.ROIOffset));
                         }
                         else
                         {
-                                collection = (from ens in EnsembleCollection
+                                clusterSearches = (from ens in EnsembleCollection
                                               select (ens.ClusterA, portToFrameBuffer[ens.CameraA.Port], ens.CameraA.ROIOffset)).Concat(from ens in EnsembleCollection
                                                                                                                                        select (ens.ClusterB, portToFrameBuffer[ens.CameraB.Port], ens.CameraB.ROIOffset));
                         }
-                        Parallel.ForEach(collection, delegate ((Cluster Cluster, IntPtr ImageBuffer, int RoiOffset) work)
+                        Parallel.ForEach(clusterSearches, delegate ((Cluster Cluster, IntPtr ImageBuffer, int RoiOffset) work)
                         {
                                 // A zero buffer pointer skips the search and leaves that cluster's
                                 // previous state in place.
@@ -280,12 +280,12 @@ public class Acquisition : BindableBase
                                                                 // marker. The other ensemble's cluster is reset to a
                                                                 // full-image search with mode 4, so only one
                                                                 // ensemble keeps it.
-                                                                if (AreTheSameROI(foundRegion, otherFoundRegion, 1))
+                                                                if (AreTheSameROI(foundRegion, otherFoundRegion, SAME_ROI_TOL))
                                                                 {
                                                                         other.ClusterA.ClusterFound = false;
                                                                         otherFoundRegion = (other.ClusterA.FoundRegion = current.ClusterA.ProcessorSettings.ImageSize);
                                                                         other.ClusterA.SearchRegion = current.ClusterA.ProcessorSettings.ImageSize;
-                                                                        other.ClusterA.ProcessorSettings.ThresholdSearchMode = 4;
+                                                                        other.ClusterA.ProcessorSettings.ThresholdSearchMode = CLUSTER_NOT_FOUND_INDEX;
                                                                         other.ClusterA.ProcessorSettings.ThresholdAttempts = 0;
                                                                 }
                                                                 // If the current region lies inside the other's and
@@ -300,7 +300,7 @@ public class Acquisition : BindableBase
                                                                         current.ClusterA.ClusterFound = false;
                                                                         current.ClusterA.FoundRegion = current.ClusterA.ProcessorSettings.ImageSize;
                                                                         current.ClusterA.SearchRegion = current.ClusterA.ProcessorSettings.ImageSize;
-                                                                        current.ClusterA.ProcessorSettings.ThresholdSearchMode = 4;
+                                                                        current.ClusterA.ProcessorSettings.ThresholdSearchMode = CLUSTER_NOT_FOUND_INDEX;
                                                                         current.ClusterA.ProcessorSettings.ThresholdAttempts = 0;
                                                                 }
                                                                 else
@@ -321,12 +321,12 @@ public class Acquisition : BindableBase
                                                         Rectangle foundRegion = current.ClusterB.FoundRegion;
                                                         Rectangle otherFoundRegion = other.ClusterB.FoundRegion;
                                                         Rectangle roi = current.CameraB.Roi;
-                                                        if (AreTheSameROI(foundRegion, otherFoundRegion, 1))
+                                                        if (AreTheSameROI(foundRegion, otherFoundRegion, SAME_ROI_TOL))
                                                         {
                                                                 other.ClusterB.ClusterFound = false;
                                                                 otherFoundRegion = (other.ClusterB.FoundRegion = current.ClusterB.ProcessorSettings.ImageSize);
                                                                 other.ClusterB.SearchRegion = current.ClusterB.ProcessorSettings.ImageSize;
-                                                                other.ClusterB.ProcessorSettings.ThresholdSearchMode = 4;
+                                                                other.ClusterB.ProcessorSettings.ThresholdSearchMode = CLUSTER_NOT_FOUND_INDEX;
                                                                 other.ClusterB.ProcessorSettings.ThresholdAttempts = 0;
                                                         }
                                                         bool contained = otherFoundRegion.Contains(foundRegion);
@@ -336,7 +336,7 @@ public class Acquisition : BindableBase
                                                                 current.ClusterB.ClusterFound = false;
                                                                 current.ClusterB.FoundRegion = current.ClusterB.ProcessorSettings.ImageSize;
                                                                 current.ClusterB.SearchRegion = current.ClusterB.ProcessorSettings.ImageSize;
-                                                                current.ClusterB.ProcessorSettings.ThresholdSearchMode = 4;
+                                                                current.ClusterB.ProcessorSettings.ThresholdSearchMode = CLUSTER_NOT_FOUND_INDEX;
                                                                 current.ClusterB.ProcessorSettings.ThresholdAttempts = 0;
                                                         }
                                                         else
@@ -431,7 +431,7 @@ public class Acquisition : BindableBase
                                                         // four ensembles still have a mode below 4 in both
                                                         // cameras. Fewer than that marks the group and its
                                                         // ensembles unsorted.
-                                                        int searchingCount = starburstEnsembles.Count((Ensemble x) => x.ClusterA.ProcessorSettings.ThresholdSearchMode < 4 && x.ClusterB.ProcessorSettings.ThresholdSearchMode < 4);
+                                                        int searchingCount = starburstEnsembles.Count((Ensemble x) => x.ClusterA.ProcessorSettings.ThresholdSearchMode < CLUSTER_NOT_FOUND_INDEX && x.ClusterB.ProcessorSettings.ThresholdSearchMode < CLUSTER_NOT_FOUND_INDEX);
                                                         if (searchingCount < 4)
                                                         {
                                                                 starburstGroup.IsSorted = false;
@@ -505,8 +505,8 @@ public class Acquisition : BindableBase
                                         // Mode 0 on both cameras is required for the ensemble to
                                         // count as found. An ensemble that is calculated but not
                                         // confirmed is neither found nor lost.
-                                        bool confirmedA = es.ClusterA.ProcessorSettings.ThresholdSearchMode == 0;
-                                        bool confirmedB = es.ClusterB.ProcessorSettings.ThresholdSearchMode == 0;
+                                        bool confirmedA = es.ClusterA.ProcessorSettings.ThresholdSearchMode == CLUSTER_CONFIRMED_INDEX;
+                                        bool confirmedB = es.ClusterB.ProcessorSettings.ThresholdSearchMode == CLUSTER_CONFIRMED_INDEX;
                                         // First throws if the ensemble's camera pair or tracker is
                                         // not in the collections.
                                         bool calculated = es.CalculateEnsemble(CameraPairCollection.First((CameraPair cp) => cp.Id == es.LinkedCameraId), TrackerCollection.First((Tracker t) => t.Id == es.LinkedTrackerId), offsetA, offsetB);
@@ -516,8 +516,8 @@ public class Acquisition : BindableBase
                                 }
                                 else
                                 {
-                                        bool notFoundA = es.ClusterA.ProcessorSettings.ThresholdSearchMode == 4;
-                                        bool notFoundB = es.ClusterB.ProcessorSettings.ThresholdSearchMode == 4;
+                                        bool notFoundA = es.ClusterA.ProcessorSettings.ThresholdSearchMode == CLUSTER_NOT_FOUND_INDEX;
+                                        bool notFoundB = es.ClusterB.ProcessorSettings.ThresholdSearchMode == CLUSTER_NOT_FOUND_INDEX;
                                         // An ensemble is lost when either camera's cluster is in
                                         // mode 4.
                                         es.EnsembleLost = notFoundA || notFoundB;
@@ -606,12 +606,12 @@ public class Acquisition : BindableBase
                                         // The first ID of a cloud group is its center tracker;
                                         // only the other trackers' positions are checked.
                                         Guid centerTrackerId = tg.ListOfTrackerID.FirstOrDefault();
-                                        IEnumerable<Ensemble> source = ensembleList.Where((Ensemble ens) => ens.LinkedTrackerId != centerTrackerId);
+                                        IEnumerable<Ensemble> satelliteEnsembles = ensembleList.Where((Ensemble ens) => ens.LinkedTrackerId != centerTrackerId);
                                         IEnumerable<Ensemble> cloudEnsembles = GetCloudEnsembles();
                                         // A cloud counts as found only when every cloud ensemble
                                         // across all camera pairs is sorted, not just those in
                                         // this group.
-                                        bool cloudValid = source.All((Ensemble e) => !IsInvalidCurrentPosition(e)) && cloudEnsembles.All((Ensemble e) => e.IsCloudSorted);
+                                        bool cloudValid = satelliteEnsembles.All((Ensemble e) => !IsInvalidCurrentPosition(e)) && cloudEnsembles.All((Ensemble e) => e.IsCloudSorted);
                                         tg.TrackerGroupFound = cloudValid;
                                         if (cloudValid)
                                         {
@@ -700,7 +700,7 @@ public class Acquisition : BindableBase
                                                 // cluster in mode 4 and at least four found. Four
                                                 // correspondences are the minimum for a perspective
                                                 // transform.
-                                                if (!starburstGroup.PredictionTimedOut && starburstGroup.IsSorted && groupEnsembles.Any((Ensemble x) => x.ClusterA.ProcessorSettings.ThresholdSearchMode == 4) && groupEnsembles.Count((Ensemble x) => x.ClusterA.ClusterFound) >= 4)
+                                                if (!starburstGroup.PredictionTimedOut && starburstGroup.IsSorted && groupEnsembles.Any((Ensemble x) => x.ClusterA.ProcessorSettings.ThresholdSearchMode == CLUSTER_NOT_FOUND_INDEX) && groupEnsembles.Count((Ensemble x) => x.ClusterA.ClusterFound) >= 4)
                                                 {
                                                         List<Point2D> foundActualA = new List<Point2D>();
                                                         List<Point2D> foundNomA = new List<Point2D>();
@@ -727,7 +727,7 @@ public class Acquisition : BindableBase
                                                                         foundNomA.Add(new Point2D(coneDef[starburstOrder[j]].X, coneDef[starburstOrder[j]].Y));
                                                                         foundIndexA.Add(starburstOrder[j]);
                                                                 }
-                                                                else if (!starburstGroup.PredictionTimedOut && clusterA.ProcessorSettings.ThresholdSearchMode == 4)
+                                                                else if (!starburstGroup.PredictionTimedOut && clusterA.ProcessorSettings.ThresholdSearchMode == CLUSTER_NOT_FOUND_INDEX)
                                                                 {
                                                                         lostNomA.Add(new Point2D(coneDef[starburstOrder[j]].X, coneDef[starburstOrder[j]].Y));
                                                                         lostClustersA.Add(clusterA);
@@ -749,7 +749,7 @@ public class Acquisition : BindableBase
                                                 {
                                                         predictedA = false;
                                                 }
-                                                if (!starburstGroup.PredictionTimedOut && starburstGroup.IsSorted && groupEnsembles.Any((Ensemble x) => x.ClusterB.ProcessorSettings.ThresholdSearchMode == 4) && groupEnsembles.Count((Ensemble x) => x.ClusterB.ClusterFound) >= 4)
+                                                if (!starburstGroup.PredictionTimedOut && starburstGroup.IsSorted && groupEnsembles.Any((Ensemble x) => x.ClusterB.ProcessorSettings.ThresholdSearchMode == CLUSTER_NOT_FOUND_INDEX) && groupEnsembles.Count((Ensemble x) => x.ClusterB.ClusterFound) >= 4)
                                                 {
                                                         List<Point2D> foundActualB = new List<Point2D>();
                                                         List<Point2D> foundNomB = new List<Point2D>();
@@ -757,31 +757,31 @@ public class Acquisition : BindableBase
                                                         List<Cluster> lostClustersB = new List<Cluster>();
                                                         List<int> foundIndexB = new List<int>();
                                                         List<int> lostIndexB = new List<int>();
-                                                        PointCollection coneDef2 = starburstGroup.ConeDefinition[0];
-                                                        List<int> starburstOrder2 = starburstGroup.GetStarburstOrder();
-                                                        for (int k = 0; k < starburstOrder2.Count(); k++)
+                                                        PointCollection coneDef = starburstGroup.ConeDefinition[0];
+                                                        List<int> starburstOrder = starburstGroup.GetStarburstOrder();
+                                                        for (int k = 0; k < starburstOrder.Count(); k++)
                                                         {
-                                                                Cluster clusterB = groupEnsembles[starburstOrder2[k]].ClusterB;
+                                                                Cluster clusterB = groupEnsembles[starburstOrder[k]].ClusterB;
                                                                 if (clusterB.ClusterFound)
                                                                 {
                                                                         int centerX = clusterB.SearchRegion.X + clusterB.SearchRegion.Width / 2;
                                                                         int centerY = clusterB.SearchRegion.Y + clusterB.SearchRegion.Height / 2;
                                                                         foundActualB.Add(new Point2D(centerX, centerY));
-                                                                        foundNomB.Add(new Point2D(coneDef2[starburstOrder2[k]].X, coneDef2[starburstOrder2[k]].Y));
-                                                                        foundIndexB.Add(starburstOrder2[k]);
+                                                                        foundNomB.Add(new Point2D(coneDef[starburstOrder[k]].X, coneDef[starburstOrder[k]].Y));
+                                                                        foundIndexB.Add(starburstOrder[k]);
                                                                 }
-                                                                else if (!starburstGroup.PredictionTimedOut && clusterB.ProcessorSettings.ThresholdSearchMode == 4)
+                                                                else if (!starburstGroup.PredictionTimedOut && clusterB.ProcessorSettings.ThresholdSearchMode == CLUSTER_NOT_FOUND_INDEX)
                                                                 {
-                                                                        lostNomB.Add(new Point2D(coneDef2[starburstOrder2[k]].X, coneDef2[starburstOrder2[k]].Y));
+                                                                        lostNomB.Add(new Point2D(coneDef[starburstOrder[k]].X, coneDef[starburstOrder[k]].Y));
                                                                         lostClustersB.Add(clusterB);
-                                                                        lostIndexB.Add(starburstOrder2[k]);
+                                                                        lostIndexB.Add(starburstOrder[k]);
                                                                 }
                                                         }
                                                         if (foundActualB.Count >= 4)
                                                         {
-                                                                int width2 = groupEnsembles.Where((Ensemble x) => x.ClusterB.ClusterFound).Max((Ensemble x) => x.ClusterB.SearchRegion.Width);
-                                                                int height2 = groupEnsembles.Where((Ensemble x) => x.ClusterB.ClusterFound).Max((Ensemble x) => x.ClusterB.SearchRegion.Height);
-                                                                ApplyTransformAndSetROI("B", foundIndexB, lostIndexB, foundNomB, foundActualB, lostClustersB, lostNomB, width2, height2, LogPredictive);
+                                                                int width = groupEnsembles.Where((Ensemble x) => x.ClusterB.ClusterFound).Max((Ensemble x) => x.ClusterB.SearchRegion.Width);
+                                                                int height = groupEnsembles.Where((Ensemble x) => x.ClusterB.ClusterFound).Max((Ensemble x) => x.ClusterB.SearchRegion.Height);
+                                                                ApplyTransformAndSetROI("B", foundIndexB, lostIndexB, foundNomB, foundActualB, lostClustersB, lostNomB, width, height, LogPredictive);
                                                                 predictedB = true;
                                                         }
                                                 }
@@ -995,12 +995,12 @@ public class Acquisition : BindableBase
                 // When every cluster on this camera has search mode 0, the search state is reset
                 // to its coarsest, downward starting point. The next time a search is needed, it
                 // begins from scratch.
-                if (clustersOnCamera.All((Cluster c) => c.ProcessorSettings.ThresholdSearchMode == 0))
+                if (clustersOnCamera.All((Cluster c) => c.ProcessorSettings.ThresholdSearchMode == CLUSTER_CONFIRMED_INDEX))
                 {
                         camera.SearchPrecision = 0;
                         camera.SearchDirection = -1;
                 }
-                if (clustersOnCamera.All((Cluster c) => c.ProcessorSettings.ThresholdSearchMode == 4))
+                if (clustersOnCamera.All((Cluster c) => c.ProcessorSettings.ThresholdSearchMode == CLUSTER_NOT_FOUND_INDEX))
                 {
                         algorithm = ExposureModes.Searching;
                 }
@@ -1067,10 +1067,10 @@ public class Acquisition : BindableBase
                                 currentExposure *= Math.Pow(2.0, exp);
                                 currentExposure = Math.Min(currentExposure, App.Current.UpperExposureLimit);
                                 currentExposure = Math.Max(currentExposure, App.Current.LowerExposureLimit);
-                                // This value matches FRAME_TIMEOUT_EXPOSURECHANGE. After any
-                                // exposure write, the next 8 frames pass before another change is
-                                // allowed, giving the camera time to apply it.
-                                camera.FramesUntilNextExposureChange = 8;
+                                // After any exposure write, the next FRAME_TIMEOUT_EXPOSURECHANGE
+                                // (8) frames pass before another change is allowed, giving the
+                                // camera time to apply it.
+                                camera.FramesUntilNextExposureChange = FRAME_TIMEOUT_EXPOSURECHANGE;
                                 camera.SearchCounter = 0;
                                 hardwareInterface.SetCamExposure(camPort, (float)currentExposure);
                         }
@@ -1111,7 +1111,7 @@ public class Acquisition : BindableBase
                         }
                         currentExposure = Math.Min(currentExposure, App.Current.UpperExposureLimit);
                         currentExposure = Math.Max(currentExposure, App.Current.LowerExposureLimit);
-                        camera.FramesUntilNextExposureChange = 8;
+                        camera.FramesUntilNextExposureChange = FRAME_TIMEOUT_EXPOSURECHANGE;
                         camera.SearchCounter = 0;
                         hardwareInterface.SetCamExposure(camPort, (float)currentExposure);
                 }
@@ -1199,17 +1199,17 @@ public class Acquisition : BindableBase
                         // Both cameras get their own projection from the same center tracker.
                         // Cloud points then become comparable across cameras in a common square
                         // frame centred on the origin.
-                        Matrix3x3 projectionMatrix = FindProjectionToSquare(ensemble.ClusterA);
-                        Matrix3x3 projectionMatrix2 = FindProjectionToSquare(ensemble.ClusterB);
+                        Matrix3x3 projectionMatrixA = FindProjectionToSquare(ensemble.ClusterA);
+                        Matrix3x3 projectionMatrixB = FindProjectionToSquare(ensemble.ClusterB);
                         List<Cluster> clusterToSortA = ensemblesToSort.Select((Ensemble ens) => ens.ClusterA).ToList();
-                        List<Point2D> projectedClusterA = ProjectClusters(clusterToSortA, projectionMatrix);
+                        List<Point2D> projectedClusterA = ProjectClusters(clusterToSortA, projectionMatrixA);
                         Dictionary<Cluster, Point2D> projectedDictA = new Dictionary<Cluster, Point2D>();
                         for (int k = 0; k < projectedClusterA.Count; k++)
                         {
                                 projectedDictA[clusterToSortA[k]] = projectedClusterA[k];
                         }
                         List<Cluster> clusterToSortB = ensemblesToSort.Select((Ensemble ens) => ens.ClusterB).ToList();
-                        List<Point2D> projectedClusterB = ProjectClusters(clusterToSortB, projectionMatrix2);
+                        List<Point2D> projectedClusterB = ProjectClusters(clusterToSortB, projectionMatrixB);
                         Dictionary<Cluster, Point2D> projectedDictB = new Dictionary<Cluster, Point2D>();
                         for (int l = 0; l < projectedClusterB.Count; l++)
                         {
@@ -1217,8 +1217,8 @@ public class Acquisition : BindableBase
                         }
                         projectedA[cloud] = projectedDictA;
                         projectedB[cloud] = projectedDictB;
-                        projectionsA[cloud] = projectionMatrix;
-                        projectionsB[cloud] = projectionMatrix2;
+                        projectionsA[cloud] = projectionMatrixA;
+                        projectionsB[cloud] = projectionMatrixB;
                         // Every A cluster is paired with every B cluster, so n ensembles produce
                         // n² candidates per cloud.
                         List<MatchCandidate> candidates = new List<MatchCandidate>(ensemblesToSort.Count * ensemblesToSort.Count);
@@ -1416,39 +1416,39 @@ public class Acquisition : BindableBase
         {
                 double sumX = pointList.Sum((Point2D targ) => targ.X);
                 double sumY = pointList.Sum((Point2D targ) => targ.Y);
-                double avgX = sumX / (double)pointList.Count;
-                double avgY = sumY / (double)pointList.Count;
+                double avgX = sumX / pointList.Count;
+                double avgY = sumY / pointList.Count;
                 average = new Point2D(avgX, avgY);
                 return pointList.Select((Point2D pt) => new Point2D(pt.X - avgX, pt.Y - avgY)).ToList();
         }
 
         private Point2D[] ProjectClusterCorners(Cluster cluster, Matrix3x3 projectionMatrix)
         {
-                Point2D[] array = cluster.CornerLocations.ToArray();
-                Point2D[] array2 = cluster.CornerLocations.ToArray();
-                NETFunctionWrappers.PerspectiveTransform(array, array2, projectionMatrix);
-                return array2;
+                Point2D[] corners = cluster.CornerLocations.ToArray();
+                Point2D[] projectedCorners = cluster.CornerLocations.ToArray();
+                NETFunctionWrappers.PerspectiveTransform(corners, projectedCorners, projectionMatrix);
+                return projectedCorners;
         }
 
         private List<Point2D> ProjectClusters(List<Cluster> clusterList, Matrix3x3 projectionMatrix)
         {
                 // Each cluster is projected by the centroid of its targets.
                 IEnumerable<Point2D> centroids = clusterList.Select((Cluster c) => GetClusterCentroid(c));
-                Point2D[] source = centroids.ToArray();
-                Point2D[] array = centroids.ToArray();
-                NETFunctionWrappers.PerspectiveTransform(source, array, projectionMatrix);
-                return array.ToList();
+                Point2D[] centroidPoints = centroids.ToArray();
+                Point2D[] projectedCentroids = centroids.ToArray();
+                NETFunctionWrappers.PerspectiveTransform(centroidPoints, projectedCentroids, projectionMatrix);
+                return projectedCentroids.ToList();
         }
 
         private Matrix3x3 FindProjectionToSquare(Cluster cluster)
         {
-                Point2D[] array = cluster.CornerLocations.ToArray();
+                Point2D[] corners = cluster.CornerLocations.ToArray();
                 // Each corner is sent to (±1, ±1) according to which side of the corner centroid
                 // it lies on. This yields a homography that maps the center tracker's corners onto
                 // a unit square around the origin. Two corners on the same side in both axes would
                 // map to the same target.
-                Point2D[] array2 = CalculateOffsetFromAverage(array.ToList(), out var _).Select((Point2D pt) => new Point2D((pt.X >= 0.0) ? 1 : (-1), (pt.Y >= 0.0) ? 1 : (-1))).ToArray();
-                return NETFunctionWrappers.GetPerspectiveTransform(array, array2);
+                Point2D[] squareCorners = CalculateOffsetFromAverage(corners.ToList(), out var _).Select((Point2D pt) => new Point2D((pt.X >= 0.0) ? 1 : (-1), (pt.Y >= 0.0) ? 1 : (-1))).ToArray();
+                return NETFunctionWrappers.GetPerspectiveTransform(corners, squareCorners);
         }
 
         public void SortStructuredEnsembles(List<Ensemble> ensemblesToSort)
@@ -1482,12 +1482,12 @@ public class Acquisition : BindableBase
                 clustersB.AddRange(ensemblesToSort.Select((Ensemble ens) => ens.ClusterB).ToList());
                 // The pre-sort state is saved so CalculateCones can restore it if the fit that
                 // follows a sort made on this frame is out of tolerance.
-                foreach (Ensemble item in ensemblesToSort)
+                foreach (Ensemble ensemble in ensemblesToSort)
                 {
-                        item.PreviousKnownClusterA = item.ClusterA;
-                        item.PreviousKnownClusterB = item.ClusterB;
-                        item.PreviouslyFound = item.EnsembleFound;
-                        item.PreviouslySorted = item.EnsembleSorted;
+                        ensemble.PreviousKnownClusterA = ensemble.ClusterA;
+                        ensemble.PreviousKnownClusterB = ensemble.ClusterB;
+                        ensemble.PreviouslyFound = ensemble.EnsembleFound;
+                        ensemble.PreviouslySorted = ensemble.EnsembleSorted;
                 }
                 List<int> orderA = SortingWheelProbe(clustersA);
                 List<int> orderB = SortingWheelProbe(clustersB);
@@ -1517,49 +1517,48 @@ public class Acquisition : BindableBase
 
         private void ApplyTransformAndSetROI(string clusterString, List<int> foundEnsembleIndex, List<int> lostEnsembleIndex, List<Point2D> foundNom, List<Point2D> foundActual, List<Cluster> lostClusters, List<Point2D> lostNoms, int width, int height, bool logPredictive = false)
         {
-                Point2D[] array = lostNoms.ToArray();
-                Point2D[] array2 = lostNoms.ToArray();
-                Point2D[] points = foundNom.ToArray();
-                Point2D[] points2 = foundActual.ToArray();
-                Point2D[] array3 = points2.ToArray();
-                int[] array4 = foundEnsembleIndex.ToArray();
+                Point2D[] lostNominals = lostNoms.ToArray();
+                Point2D[] predictedPoints = lostNoms.ToArray();
+                Point2D[] foundNominals = foundNom.ToArray();
+                Point2D[] foundActuals = foundActual.ToArray();
+                Point2D[] usedPoints = foundActuals.ToArray();
+                int[] usedIndices = foundEnsembleIndex.ToArray();
                 bool hasChange = false;
                 // The transform maps the nominal layout onto the found image positions, and is
                 // then applied to the nominal positions of lost clusters. The last good transform,
                 // points and indices are read only from the first lost cluster, but are written
                 // back to all of them below.
-                double[][] array5 = NETFunctionWrappers.GetAndApplyPerspectiveTransformUsingCV2Eigen(points, points2, array, array2, array3, lostClusters[0].LastGoodUsedPoints, array4, lostClusters[0].LastGoodPredictedPointsIndex, lostClusters[0].LastGoodPredictedPerspectiveTransform, ref hasChange);
+                double[][] perspectiveTransform = NETFunctionWrappers.GetAndApplyPerspectiveTransformUsingCV2Eigen(foundNominals, foundActuals, lostNominals, predictedPoints, usedPoints, lostClusters[0].LastGoodUsedPoints, usedIndices, lostClusters[0].LastGoodPredictedPointsIndex, lostClusters[0].LastGoodPredictedPerspectiveTransform, ref hasChange);
                 foreach (Cluster lostCluster in lostClusters)
                 {
-                        if (lostCluster.LastGoodPredictedPerspectiveTransform == null || !lostCluster.TransformsAreSame(array5))
+                        if (lostCluster.LastGoodPredictedPerspectiveTransform == null || !lostCluster.TransformsAreSame(perspectiveTransform))
                         {
-                                lostCluster.LastGoodPredictedPerspectiveTransform = array5;
+                                lostCluster.LastGoodPredictedPerspectiveTransform = perspectiveTransform;
                         }
-                        if (lostCluster.LastGoodUsedPoints == null || !lostCluster.LastGoodUsedPoints.SequenceEqual(array3))
+                        if (lostCluster.LastGoodUsedPoints == null || !lostCluster.LastGoodUsedPoints.SequenceEqual(usedPoints))
                         {
-                                lostCluster.LastGoodUsedPoints = array3;
+                                lostCluster.LastGoodUsedPoints = usedPoints;
                         }
-                        if (lostCluster.LastGoodPredictedPointsIndex == null || !lostCluster.LastGoodPredictedPointsIndex.SequenceEqual(array4))
+                        if (lostCluster.LastGoodPredictedPointsIndex == null || !lostCluster.LastGoodPredictedPointsIndex.SequenceEqual(usedIndices))
                         {
-                                lostCluster.LastGoodPredictedPointsIndex = array4;
+                                lostCluster.LastGoodPredictedPointsIndex = usedIndices;
                         }
                 }
                 // The loop index also selects lostClusters, so the predicted point j belongs to
                 // lost cluster j, in the order they were collected.
-                for (int j = 0; j < array2.Count(); j++)
+                for (int j = 0; j < predictedPoints.Count(); j++)
                 {
                         // The predicted point becomes the centre of a box of the largest found
                         // search size. A box that runs off the left or top edge is cut back, not
                         // shifted. For example, width 40 at X 10 gives left -10, which becomes
                         // left 0 with width 30, never below 1.
-                        int left = Convert.ToInt32(array2[j].X - (double)(width / 2));
-                        int top = Convert.ToInt32(array2[j].Y - (double)(height / 2));
+                        int left = Convert.ToInt32(predictedPoints[j].X - (double)(width / 2));
+                        int top = Convert.ToInt32(predictedPoints[j].Y - (double)(height / 2));
                         int regionWidth = width;
                         int regionHeight = height;
                         int imageWidth = lostClusters[j].ProcessorSettings.ImageSize.Width;
                         int imageHeight = lostClusters[j].ProcessorSettings.ImageSize.Height;
                         int regionOfInterestTolerance = lostClusters[j].ProcessorSettings.RegionOfInterestTolerance;
-                        int regionOfInterestTolerance2 = lostClusters[j].ProcessorSettings.RegionOfInterestTolerance;
                         if (left < 0)
                         {
                                 regionWidth = Math.Max(width - Math.Abs(left), 1);
@@ -1592,9 +1591,9 @@ public class Acquisition : BindableBase
                         {
                                 int overflowX = left + regionWidth - imageWidth;
                                 regionWidth -= overflowX;
-                                if (regionWidth - regionOfInterestTolerance2 <= 1)
+                                if (regionWidth - regionOfInterestTolerance <= 1)
                                 {
-                                        left = imageWidth - regionOfInterestTolerance2 - 1;
+                                        left = imageWidth - regionOfInterestTolerance - 1;
                                 }
                         }
                         lostClusters[j].ClusterPredicted = true;
@@ -1607,26 +1606,26 @@ public class Acquisition : BindableBase
                         // The search box is at least one tolerance in each dimension. The found
                         // box is the search box inset by the tolerance and at least 1 pixel in
                         // size.
-                        lostClusters[j].SearchRegion = new Rectangle(left, top, Math.Max(regionWidth, regionOfInterestTolerance2), Math.Max(regionHeight, regionOfInterestTolerance));
-                        lostClusters[j].FoundRegion = new Rectangle(left + regionOfInterestTolerance, top + regionOfInterestTolerance2, Math.Max(regionWidth - regionOfInterestTolerance2, 1), Math.Max(regionHeight - regionOfInterestTolerance, 1));
+                        lostClusters[j].SearchRegion = new Rectangle(left, top, Math.Max(regionWidth, regionOfInterestTolerance), Math.Max(regionHeight, regionOfInterestTolerance));
+                        lostClusters[j].FoundRegion = new Rectangle(left + regionOfInterestTolerance, top + regionOfInterestTolerance, Math.Max(regionWidth - regionOfInterestTolerance, 1), Math.Max(regionHeight - regionOfInterestTolerance, 1));
                 }
         }
 
         private void ApplyTransformAndDrawLargeROI(int ensembleNum, string clusterString, Cluster lostCluster, SMR.CV.Point3D lostNom, Matrix3x3 transform, int width, int height, bool logPredictive = false)
         {
-                Point2D[] array = new Point2D[1]
+                Point2D[] lostNominals = new Point2D[1]
                 {
                         new Point2D(lostNom.X, lostNom.Y)
                 };
-                Point2D[] array2 = new Point2D[1]
+                Point2D[] predictedPoints = new Point2D[1]
                 {
                         new Point2D(lostNom.X, lostNom.Y)
                 };
-                NETFunctionWrappers.PerspectiveTransform(array, array2, transform);
+                NETFunctionWrappers.PerspectiveTransform(lostNominals, predictedPoints, transform);
                 // This computes a clamped full-image fallback, but the method writes nothing back
                 // to the cluster.
-                int left = (int)(array2[0].X - (double)(width / 2));
-                int top = (int)(array2[0].Y - (double)(height / 2));
+                int left = (int)(predictedPoints[0].X - (double)(width / 2));
+                int top = (int)(predictedPoints[0].Y - (double)(height / 2));
                 int imageWidth = lostCluster.ProcessorSettings.ImageSize.Width;
                 int imageHeight = lostCluster.ProcessorSettings.ImageSize.Height;
                 if (left < 0 || top < 0 || left + width > imageWidth || top + height > imageHeight)
@@ -1694,7 +1693,7 @@ public class Acquisition : BindableBase
                 sensePointList.Add(new SMR.CV.Point3D(pnSensePoint.X, pnSensePoint.Y, 100.0));
                 sensePointList.Add(new SMR.CV.Point3D(wheelEndA.X, wheelEndA.Y, 0.0));
                 sensePointList.Add(new SMR.CV.Point3D(wheelEndB.X, wheelEndB.Y, 0.0));
-                PointCollection namePnts = new PointCollection(sensePointList);
+                PointCollection measuredSensePoints = new PointCollection(sensePointList);
                 List<SMR.CV.Point3D> nominalPointList = new List<SMR.CV.Point3D>();
                 nominalPointList.Add(new SMR.CV.Point3D(0.0, 0.0, 0.0));
                 nominalPointList.Add(new SMR.CV.Point3D(0.0, 0.0, 100.0));
@@ -1703,15 +1702,15 @@ public class Acquisition : BindableBase
                 // which end is which.
                 nominalPointList.Add(new SMR.CV.Point3D(wheelLength / 2.0, 1.0, 0.0));
                 nominalPointList.Add(new SMR.CV.Point3D((-1.0 * wheelLength) / 2.0, -1.0, 0.0));
-                PointCollection pnts = new PointCollection(nominalPointList);
-                System.Numerics.Matrix4x4 mat = default(System.Numerics.Matrix4x4);
-                mat = mat.FindTransformation(pnts, namePnts, out var _);
-                PointCollection pointCollection = new PointCollection();
-                foreach (Point2D item in centerPoints)
+                PointCollection nominalSensePoints = new PointCollection(nominalPointList);
+                System.Numerics.Matrix4x4 wheelTransform = default(System.Numerics.Matrix4x4);
+                wheelTransform = wheelTransform.FindTransformation(nominalSensePoints, measuredSensePoints, out var _);
+                PointCollection centerPointCollection = new PointCollection();
+                foreach (Point2D centerPoint in centerPoints)
                 {
-                        pointCollection.Add(new SMR.CV.Point3D(item.X, item.Y, 0.0));
+                        centerPointCollection.Add(new SMR.CV.Point3D(centerPoint.X, centerPoint.Y, 0.0));
                 }
-                PointCollection transformedPoints = mat.TransformPoints(pointCollection);
+                PointCollection transformedPoints = wheelTransform.TransformPoints(centerPointCollection);
                 double averageY = transformedPoints.Average((SMR.CV.Point3D x) => x.Y);
                 // If the targets lie mostly at negative Y in the wheel frame, the frame is turned
                 // 180 degrees about Z. The layout then always sits on the positive-Y side before
@@ -1724,12 +1723,12 @@ public class Acquisition : BindableBase
                                 double flippedX = transformedPoints[j].X * -1.0;
                                 double flippedY = transformedPoints[j].Y * -1.0;
                                 double z = transformedPoints[j].Z;
-                                SMR.CV.Point3D point3D = new SMR.CV.Point3D(flippedX, flippedY, z);
-                                flippedPoints.Add(point3D);
+                                SMR.CV.Point3D flippedPoint = new SMR.CV.Point3D(flippedX, flippedY, z);
+                                flippedPoints.Add(flippedPoint);
                         }
                         transformedPoints = flippedPoints;
                 }
-                Dictionary<SMR.CV.Point3D, double> dictionary = new Dictionary<SMR.CV.Point3D, double>();
+                Dictionary<SMR.CV.Point3D, double> angleByPoint = new Dictionary<SMR.CV.Point3D, double>();
                 for (int k = 0; k < transformedPoints.Count(); k++)
                 {
                         double radius = Math.Sqrt(Math.Pow(transformedPoints[k].X, 2.0) + Math.Pow(transformedPoints[k].Y, 2.0));
@@ -1763,7 +1762,7 @@ public class Acquisition : BindableBase
                         // order unchanged".
                         try
                         {
-                                dictionary.Add(transformedPoints[k], angle);
+                                angleByPoint.Add(transformedPoints[k], angle);
                         }
                         catch (Exception)
                         {
@@ -1772,7 +1771,7 @@ public class Acquisition : BindableBase
                 }
                 // The result lists the original indices ordered by increasing angle. Each index is
                 // found by matching X and Y back into transformedPoints.
-                return (from key in dictionary.OrderBy((KeyValuePair<SMR.CV.Point3D, double> key) => key.Value).ToDictionary((KeyValuePair<SMR.CV.Point3D, double> key) => key.Key, (KeyValuePair<SMR.CV.Point3D, double> item) => item.Value).Keys
+                return (from key in angleByPoint.OrderBy((KeyValuePair<SMR.CV.Point3D, double> key) => key.Value).ToDictionary((KeyValuePair<SMR.CV.Point3D, double> key) => key.Key, (KeyValuePair<SMR.CV.Point3D, double> item) => item.Value).Keys
                         select transformedPoints.IndexOf(transformedPoints.FirstOrDefault((SMR.CV.Point3D p3d) => p3d.X == key.X && p3d.Y == key.Y && p3d.Y == key.Y))).ToList();
         }
 
@@ -1844,50 +1843,50 @@ public class Acquisition : BindableBase
         {
                 // The center is the mean of the three middle targets.
                 Point2D center = new Point2D((ClusterList[0].TargetLocations[1].X + ClusterList[1].TargetLocations[1].X + ClusterList[2].TargetLocations[1].X) / 3.0, (ClusterList[0].TargetLocations[1].Y + ClusterList[1].TargetLocations[1].Y + ClusterList[2].TargetLocations[1].Y) / 3.0);
-                List<int> list = new List<int>();
-                list.Add(OffPlaneClusterIndex);
-                double value = 0.0;
-                double value2 = 0.0;
-                double value3 = 0.0;
+                List<int> order = new List<int>();
+                order.Add(OffPlaneClusterIndex);
+                double offPlaneAngle = 0.0;
+                double leftAngle = 0.0;
+                double rightAngle = 0.0;
                 Cluster offPlaneCluster = ClusterList[OffPlaneClusterIndex];
                 List<Cluster> onPlaneClusters = new List<Cluster>();
                 onPlaneClusters.AddRange(ClusterList.Where((Cluster cl) => cl != offPlaneCluster));
                 // "Left" is the on-plane cluster whose middle target has the smaller X.
                 Cluster onPlaneClusterLeft = onPlaneClusters.MinBy((Cluster cl) => cl.TargetLocations[1].X);
                 Cluster onPlaneClusterRight = onPlaneClusters.First((Cluster cl) => cl != onPlaneClusterLeft);
-                value = Math.Atan2(Math.Abs(offPlaneCluster.TargetLocations[1].Y - center.Y), Math.Abs(offPlaneCluster.TargetLocations[1].X - center.X)) * 180.0 / Math.PI;
-                value2 = Math.Atan2(Math.Abs(onPlaneClusterLeft.TargetLocations[1].Y - center.Y), Math.Abs(onPlaneClusterLeft.TargetLocations[1].X - center.X)) * 180.0 / Math.PI;
-                value3 = Math.Atan2(Math.Abs(onPlaneClusterRight.TargetLocations[1].Y - center.Y), Math.Abs(onPlaneClusterRight.TargetLocations[1].X - center.X)) * 180.0 / Math.PI;
-                int quadrantOne = FindQuadrant(offPlaneCluster.TargetLocations[1], center);
-                int quadrantTwo = FindQuadrant(onPlaneClusterLeft.TargetLocations[1], center);
-                int quadrantThree = FindQuadrant(onPlaneClusterRight.TargetLocations[1], center);
-                ChangeAngle(ref value, quadrantOne);
-                ChangeAngle(ref value2, quadrantTwo);
-                ChangeAngle(ref value3, quadrantThree);
+                offPlaneAngle = Math.Atan2(Math.Abs(offPlaneCluster.TargetLocations[1].Y - center.Y), Math.Abs(offPlaneCluster.TargetLocations[1].X - center.X)) * 180.0 / Math.PI;
+                leftAngle = Math.Atan2(Math.Abs(onPlaneClusterLeft.TargetLocations[1].Y - center.Y), Math.Abs(onPlaneClusterLeft.TargetLocations[1].X - center.X)) * 180.0 / Math.PI;
+                rightAngle = Math.Atan2(Math.Abs(onPlaneClusterRight.TargetLocations[1].Y - center.Y), Math.Abs(onPlaneClusterRight.TargetLocations[1].X - center.X)) * 180.0 / Math.PI;
+                int offPlaneQuadrant = FindQuadrant(offPlaneCluster.TargetLocations[1], center);
+                int leftQuadrant = FindQuadrant(onPlaneClusterLeft.TargetLocations[1], center);
+                int rightQuadrant = FindQuadrant(onPlaneClusterRight.TargetLocations[1], center);
+                ChangeAngle(ref offPlaneAngle, offPlaneQuadrant);
+                ChangeAngle(ref leftAngle, leftQuadrant);
+                ChangeAngle(ref rightAngle, rightQuadrant);
                 // The on-plane angles are taken relative to the off-plane cluster's angle and
                 // wrapped into 0..360. The one reached first comes second in the order, and on a
                 // tie the left cluster comes first.
-                value2 -= value;
-                value3 -= value;
-                if (value2 < 0.0)
+                leftAngle -= offPlaneAngle;
+                rightAngle -= offPlaneAngle;
+                if (leftAngle < 0.0)
                 {
-                        value2 = 360.0 + value2;
+                        leftAngle = 360.0 + leftAngle;
                 }
-                if (value3 < 0.0)
+                if (rightAngle < 0.0)
                 {
-                        value3 = 360.0 + value3;
+                        rightAngle = 360.0 + rightAngle;
                 }
-                if (value2 <= value3)
+                if (leftAngle <= rightAngle)
                 {
-                        list.Add(ClusterList.IndexOf(onPlaneClusterLeft));
-                        list.Add(ClusterList.IndexOf(onPlaneClusterRight));
+                        order.Add(ClusterList.IndexOf(onPlaneClusterLeft));
+                        order.Add(ClusterList.IndexOf(onPlaneClusterRight));
                 }
                 else
                 {
-                        list.Add(ClusterList.IndexOf(onPlaneClusterRight));
-                        list.Add(ClusterList.IndexOf(onPlaneClusterLeft));
+                        order.Add(ClusterList.IndexOf(onPlaneClusterRight));
+                        order.Add(ClusterList.IndexOf(onPlaneClusterLeft));
                 }
-                return list;
+                return order;
         }
 
         private List<Cluster> RotateClusters(List<Cluster> cList)
@@ -1960,7 +1959,7 @@ public class Acquisition : BindableBase
 
         public void ApplyLocationReferenceToTGs(LocationDefinition locationDefinition)
         {
-                System.Numerics.Matrix4x4 matrix4x = default(System.Numerics.Matrix4x4);
+                System.Numerics.Matrix4x4 referenceTransform = default(System.Numerics.Matrix4x4);
                 float offsetX = 0f;
                 float offsetY = 0f;
                 float offsetZ = 0f;
@@ -2016,10 +2015,10 @@ public class Acquisition : BindableBase
                                                 continue;
                                         }
                                         Point3D coordinate = trackerCoordinate.Coordinate;
-                                        SMR.CV.Point3D point3D = locationDefinition.ReferenceTransform.TransformPoint(new SMR.CV.Point3D(coordinate.X, coordinate.Y, coordinate.Z));
-                                        double deltaX = point3D.X - ensemble.CurrentPosition.Translation.X;
-                                        double deltaY = point3D.Y - ensemble.CurrentPosition.Translation.Y;
-                                        double deltaZ = point3D.Z - ensemble.CurrentPosition.Translation.Z;
+                                        SMR.CV.Point3D expectedPosition = locationDefinition.ReferenceTransform.TransformPoint(new SMR.CV.Point3D(coordinate.X, coordinate.Y, coordinate.Z));
+                                        double deltaX = expectedPosition.X - ensemble.CurrentPosition.Translation.X;
+                                        double deltaY = expectedPosition.Y - ensemble.CurrentPosition.Translation.Y;
+                                        double deltaZ = expectedPosition.Z - ensemble.CurrentPosition.Translation.Z;
                                         if (Math.Abs(deltaX) >= App.Current.DefTol || Math.Abs(deltaY) >= App.Current.DefTol || Math.Abs(deltaZ) >= App.Current.DefTol)
                                         {
                                                 outOfTolerance = true;
@@ -2042,36 +2041,35 @@ public class Acquisition : BindableBase
                 }
                 foreach (Guid tgId in locationDefinition.TrackerGroupIds)
                 {
-                        TrackerGroup trackerGroup2 = TrackerGroupCollection.FirstOrDefault((TrackerGroup tg) => tg.Id == tgId);
+                        TrackerGroup locatedGroup = TrackerGroupCollection.FirstOrDefault((TrackerGroup tg) => tg.Id == tgId);
                         // Only found groups receive a final transform. Lost groups keep the last
                         // one they had.
-                        if (trackerGroup2 == null || !trackerGroup2.TrackerGroupFound)
+                        if (locatedGroup == null || !locatedGroup.TrackerGroupFound)
                         {
                                 continue;
                         }
-                        matrix4x = default(System.Numerics.Matrix4x4);
-                        matrix4x = locationDefinition.ReferenceTransform;
+                        referenceTransform = locationDefinition.ReferenceTransform;
                         if (locationDefinition.ReferenceType == TrackerGroupReferenceType.Differential)
                         {
-                                matrix4x.M41 = offsetX;
-                                matrix4x.M42 = offsetY;
-                                matrix4x.M43 = offsetZ;
+                                referenceTransform.M41 = offsetX;
+                                referenceTransform.M42 = offsetY;
+                                referenceTransform.M43 = offsetZ;
                         }
-                        trackerGroup2.FinalTransformation = trackerGroup2.CurrentTransformation.TransformMatrix(matrix4x);
-                        if (trackerGroup2.Type != TrackerGroupType.Cloud)
+                        locatedGroup.FinalTransformation = locatedGroup.CurrentTransformation.TransformMatrix(referenceTransform);
+                        if (locatedGroup.Type != TrackerGroupType.Cloud)
                         {
                                 continue;
                         }
-                        IEnumerable<Tracker> enumerable = from tracker in (from tid in trackerGroup2.ListOfTrackerID
+                        IEnumerable<Tracker> cloudTrackers = from tracker in (from tid in locatedGroup.ListOfTrackerID
                                                                            select TrackerCollection.FirstOrDefault((Tracker t) => t.Id == tid))
                                                           where tracker != null
                                                           select tracker;
-                        foreach (Tracker item in enumerable)
+                        foreach (Tracker cloudTracker in cloudTrackers)
                         {
                                 // Cloud trackers receive the same reference transform so that
                                 // per-tracker output is in the same frame as the group.
-                                item.CurrentTransformation = item.CurrentTransformation.TransformMatrix(matrix4x);
-                                item.SampleTransform = item.CurrentTransformation;
+                                cloudTracker.CurrentTransformation = cloudTracker.CurrentTransformation.TransformMatrix(referenceTransform);
+                                cloudTracker.SampleTransform = cloudTracker.CurrentTransformation;
                         }
                 }
         }
@@ -2085,7 +2083,7 @@ public class Acquisition : BindableBase
                 }
                 PointCollection nominalPoints = (MainViewModel.Current.CameraRefContainerViewModel.SetupReferenceTab.ContentVM.ReferenceInProgress ? trackerGroupDefinition.FinalReference : trackerGroupDefinition.FinalDefinition);
                 PointCollection measuredPoints = new PointCollection();
-                System.Numerics.Matrix4x4 matrix4x = default(System.Numerics.Matrix4x4);
+                System.Numerics.Matrix4x4 groupTransform = default(System.Numerics.Matrix4x4);
                 double pixelFitError = 0.0;
                 // Multi-tracker groups, and single trackers with one definition point, are fitted
                 // from tracker positions. Everything else, including clouds, is fitted from the
@@ -2101,12 +2099,12 @@ public class Acquisition : BindableBase
                 }
                 else
                 {
-                        IEnumerable<Ensemble> source = EnsembleCollection.Where((Ensemble ens) => ens.LinkedTrackerId == tg.ListOfTrackerID[0]);
-                        if (!source.Any())
+                        IEnumerable<Ensemble> trackerEnsembles = EnsembleCollection.Where((Ensemble ens) => ens.LinkedTrackerId == tg.ListOfTrackerID[0]);
+                        if (!trackerEnsembles.Any())
                         {
                                 return;
                         }
-                        List<PointCollection> reconstructions = source.Select((Ensemble e) => e.Recon).ToList();
+                        List<PointCollection> reconstructions = trackerEnsembles.Select((Ensemble e) => e.Recon).ToList();
                         if (reconstructions.Any((PointCollection x) => x == null))
                         {
                                 return;
@@ -2130,14 +2128,14 @@ public class Acquisition : BindableBase
                                                 count++;
                                         }
                                 }
-                                measuredPoints[index] = new SMR.CV.Point3D(sumX / (double)count, sumY / (double)count, sumZ / (double)count);
+                                measuredPoints[index] = new SMR.CV.Point3D(sumX / count, sumY / count, sumZ / count);
                         }
                 }
                 try
                 {
                         // If the fit fails, the group is marked not found and keeps its previous
                         // pose.
-                        matrix4x = matrix4x.FindTransformation(measuredPoints, nominalPoints, out pixelFitError);
+                        groupTransform = groupTransform.FindTransformation(measuredPoints, nominalPoints, out pixelFitError);
                 }
                 catch (MathNet.Numerics.NonConvergenceException)
                 {
@@ -2150,7 +2148,7 @@ public class Acquisition : BindableBase
                         tg.TrackerGroupFound = false;
                         return;
                 }
-                tg.CurrentTransformation = tg.OrientationOffset.TransformNoInvert(matrix4x);
+                tg.CurrentTransformation = tg.OrientationOffset.TransformNoInvert(groupTransform);
                 tg.TransformationError = pixelFitError;
         }
 
@@ -2174,7 +2172,7 @@ public class Acquisition : BindableBase
                         }
                         index++;
                 }
-                List<double> percentErrorList = new List<double>();
+                List<double> coneFitErrors = new List<double>();
                 List<System.Numerics.Matrix4x4> transforms = new List<System.Numerics.Matrix4x4>();
                 bool retry = false;
                 TrackerGroupDefinition trackerGroupDefinition = App.ActiveSession.TGDefinitions.FirstOrDefault((TrackerGroupDefinition tgd) => tgd.TrackerGroupId == tg.Id);
@@ -2225,15 +2223,15 @@ public class Acquisition : BindableBase
                 {
                         foreach (PointCollection coneDefinition in coneDefinitions)
                         {
-                                System.Numerics.Matrix4x4 matrix4x = default(System.Numerics.Matrix4x4);
-                                matrix4x = matrix4x.FindTransformation(measuredPoints, coneDefinition, out var pixelFitError);
-                                percentErrorList.Add(pixelFitError);
-                                transforms.Add(matrix4x);
+                                System.Numerics.Matrix4x4 coneTransform = default(System.Numerics.Matrix4x4);
+                                coneTransform = coneTransform.FindTransformation(measuredPoints, coneDefinition, out var pixelFitError);
+                                coneFitErrors.Add(pixelFitError);
+                                transforms.Add(coneTransform);
                         }
                         // If any cone fit exceeds DefTol and the group was sorted on this frame,
                         // that sort is rolled back to the saved state and the group is marked not
                         // found. The fit is abandoned for this frame.
-                        if (percentErrorList.Any((double x) => x > threashold))
+                        if (coneFitErrors.Any((double x) => x > threashold))
                         {
                                 if (groupsSortedThisFrame.Contains(tg))
                                 {
@@ -2264,8 +2262,8 @@ public class Acquisition : BindableBase
                                         PointCollection coneDefinition = coneDefinitions[k];
                                         for (int l = 0; l < measuredPoints.Count(); l++)
                                         {
-                                                SMR.CV.Point3D point3D = transforms[k].TransformPoint(coneDefinition[l]);
-                                                double distance = Math.Sqrt(Math.Pow(point3D.X - measuredPoints[l].X, 2.0) + Math.Pow(point3D.Y - measuredPoints[l].Y, 2.0) + Math.Pow(point3D.Z - measuredPoints[l].Z, 2.0));
+                                                SMR.CV.Point3D predictedPoint = transforms[k].TransformPoint(coneDefinition[l]);
+                                                double distance = Math.Sqrt(Math.Pow(predictedPoint.X - measuredPoints[l].X, 2.0) + Math.Pow(predictedPoint.Y - measuredPoints[l].Y, 2.0) + Math.Pow(predictedPoint.Z - measuredPoints[l].Z, 2.0));
                                                 if (worstDistance < distance)
                                                 {
                                                         worstDistance = distance;
@@ -2274,16 +2272,16 @@ public class Acquisition : BindableBase
                                         }
                                         worstIndices.Add(worstIndex);
                                 }
-                                int most = worstIndices.GroupBy((int i) => i).OrderByDescending((IGrouping<int, int> grp) => grp.Count()).Select((IGrouping<int, int> grp) => grp.Key)
+                                int worstPointIndex = worstIndices.GroupBy((int i) => i).OrderByDescending((IGrouping<int, int> grp) => grp.Count()).Select((IGrouping<int, int> grp) => grp.Key)
                                         .First();
-                                ensList[most].EnsembleFound = false;
-                                ensList[most].ClusterA.ClusterFound = false;
-                                ensList[most].ClusterB.ClusterFound = false;
-                                measuredPoints.RemoveAt(most);
-                                ensList.RemoveAt(most);
+                                ensList[worstPointIndex].EnsembleFound = false;
+                                ensList[worstPointIndex].ClusterA.ClusterFound = false;
+                                ensList[worstPointIndex].ClusterB.ClusterFound = false;
+                                measuredPoints.RemoveAt(worstPointIndex);
+                                ensList.RemoveAt(worstPointIndex);
                                 coneDefinitions.ForEach(delegate (PointCollection x)
                                 {
-                                        x.RemoveAt(most);
+                                        x.RemoveAt(worstPointIndex);
                                 });
                                 IEnumerable<Ensemble> lostEnsembles = EnsembleCollection.Where((Ensemble x) => !x.ClusterA.ClusterFound || !x.ClusterB.ClusterFound);
                                 // More than four lost ensembles across the whole collection
@@ -2293,7 +2291,7 @@ public class Acquisition : BindableBase
                                         EnsembleCollection.Where((Ensemble x) => !x.EnsembleFound).ForEach((Ensemble ens) => ens.EnsembleSorted = false);
                                         tg.IsSorted = false;
                                 }
-                                percentErrorList.Clear();
+                                coneFitErrors.Clear();
                                 transforms.Clear();
                         }
                         else
@@ -2306,7 +2304,7 @@ public class Acquisition : BindableBase
                 // mean cone error is kept as a quality figure.
                 List<double> coneErrors = new List<double>();
                 PointCollection coneOrigins = new PointCollection();
-                foreach (double error in percentErrorList)
+                foreach (double error in coneFitErrors)
                 {
                         coneErrors.Add(error);
                 }
@@ -2342,7 +2340,7 @@ public class Acquisition : BindableBase
                 {
                         foreach (Point3D coordinate in trackerGroupDefinition.LinkedDefinitionCoords.Select((TrackerCoordinate dc) => dc.Coordinate))
                         {
-                                Point3D point = new Point3D();
+                                Point3D point;
                                 point = ((!trackerGroupDefinition.MirrorDefinition) ? new Point3D(coordinate.X, coordinate.Y + trackerGroupDefinition.DefinitionOffset.Y, coordinate.Z) : new Point3D(0.0 - coordinate.X, 0.0 - coordinate.Y - trackerGroupDefinition.DefinitionOffset.Y, coordinate.Z));
                                 point.X += trackerGroupDefinition.ReferenceOffset.X;
                                 point.Y += trackerGroupDefinition.ReferenceOffset.Y;
@@ -2350,21 +2348,21 @@ public class Acquisition : BindableBase
                                 definitionPoints.Add(new SMR.CV.Point3D(point.X, point.Y, point.Z));
                         }
                 }
-                double pixelFitError2 = 0.0;
-                System.Numerics.Matrix4x4 matrix4x2 = default(System.Numerics.Matrix4x4);
-                matrix4x2 = matrix4x2.FindTransformation(coneOrigins, definitionPoints, out pixelFitError2);
-                tg.CurrentTransformation = matrix4x2;
-                tg.TransformationError = pixelFitError2;
+                double groupFitError;
+                System.Numerics.Matrix4x4 groupTransform = default(System.Numerics.Matrix4x4);
+                groupTransform = groupTransform.FindTransformation(coneOrigins, definitionPoints, out groupFitError);
+                tg.CurrentTransformation = groupTransform;
+                tg.TransformationError = groupFitError;
                 tg.WheelConeError = coneErrors.Average();
         }
 
         private void AddToMeasurements(List<TrackerGroup> trackerGroups)
         {
-                var source = from trackerGroup in trackerGroups
+                var groupDefinitionPairs = from trackerGroup in trackerGroups
                              join definition in App.ActiveSession.TGDefinitions on trackerGroup.Id equals definition.TrackerGroupId into definitions
                              select (trackerGroup, definitions.FirstOrDefault());
                 double samplePeriod = 999999999999.0;
-                foreach (var pair in source)
+                foreach (var pair in groupDefinitionPairs)
                 {
                         TrackerGroup trackerGroup = pair.Item1;
                         TrackerGroupDefinition trackerGroupDefinition = pair.Item2;
@@ -2408,10 +2406,10 @@ public class Acquisition : BindableBase
                                 {
                                         // Non-cloud groups have one result, named after the first
                                         // tracked object name or else the group.
-                                        string name2 = ((trackerGroupDefinition == null) ? null : trackerGroupDefinition.TrackedObjectNames.Values.FirstOrDefault()) ?? trackerGroup.Name;
+                                        string resultName = ((trackerGroupDefinition == null) ? null : trackerGroupDefinition.TrackedObjectNames.Values.FirstOrDefault()) ?? trackerGroup.Name;
                                         trackerGroup.Results = new List<TrackerGroupResult>
                                         {
-                                                new TrackerGroupResult(name2)
+                                                new TrackerGroupResult(resultName)
                                                 {
                                                         TrackerGroupId = trackerGroup.Id
                                                 }
@@ -2430,40 +2428,40 @@ public class Acquisition : BindableBase
                         {
                                 continue;
                         }
-                        string text = "";
-                        string text2 = App.ActiveSession.LocDefinitions.First((LocationDefinition ld) => ld.CameraPairId == linkedCamera.Id).LocationName.ToString();
-                        text = Path.Combine(App.SESSIONS_PATH, App.ActiveSession.Name, App.MEASUREMENT_IMAGES_FOLDER_NAME, MainViewModel.Current.DriveViewContainerViewModel.DriveTab.ContentVM.SelectedMeasurement.ProcMeasTemplate.GetCombinedName("_"), text2);
-                        if (!Directory.Exists(text))
+                        string imageDir;
+                        string locationName = App.ActiveSession.LocDefinitions.First((LocationDefinition ld) => ld.CameraPairId == linkedCamera.Id).LocationName.ToString();
+                        imageDir = Path.Combine(App.SESSIONS_PATH, App.ActiveSession.Name, App.MEASUREMENT_IMAGES_FOLDER_NAME, MainViewModel.Current.DriveViewContainerViewModel.DriveTab.ContentVM.SelectedMeasurement.ProcMeasTemplate.GetCombinedName("_"), locationName);
+                        if (!Directory.Exists(imageDir))
                         {
-                                Directory.CreateDirectory(text);
+                                Directory.CreateDirectory(imageDir);
                         }
                         // Two images are written per frame, so half the file count gives the next
                         // index.
-                        int num = Directory.GetFiles(text).Length / 2;
-                        ICameraSettings settings = App.HardwareInterface.Cameras.First((ICameraSettings cA) => cA.SerialNumber == linkedCamera.CameraASerialNumber);
-                        ICameraSettings settings2 = App.HardwareInterface.Cameras.First((ICameraSettings cB) => cB.SerialNumber == linkedCamera.CameraBSerialNumber);
-                        WriteableBitmap writeableBitmap = ImageUtiliies.PtrToWriteableBitmap(ImageUtiliies.GetCameraBufferPtr(settings, App.HardwareInterface), settings.Roi, settings.ROIOffset);
-                        WriteableBitmap writeableBitmap2 = ImageUtiliies.PtrToWriteableBitmap(ImageUtiliies.GetCameraBufferPtr(settings2, App.HardwareInterface), settings2.Roi, settings2.ROIOffset);
-                        using (FileStream stream = new FileStream(Path.Combine(text, num + "_CameraA.png"), FileMode.Create))
+                        int frameIndex = Directory.GetFiles(imageDir).Length / 2;
+                        ICameraSettings cameraASettings = App.HardwareInterface.Cameras.First((ICameraSettings cA) => cA.SerialNumber == linkedCamera.CameraASerialNumber);
+                        ICameraSettings cameraBSettings = App.HardwareInterface.Cameras.First((ICameraSettings cB) => cB.SerialNumber == linkedCamera.CameraBSerialNumber);
+                        WriteableBitmap imageA = ImageUtiliies.PtrToWriteableBitmap(ImageUtiliies.GetCameraBufferPtr(cameraASettings, App.HardwareInterface), cameraASettings.Roi, cameraASettings.ROIOffset);
+                        WriteableBitmap imageB = ImageUtiliies.PtrToWriteableBitmap(ImageUtiliies.GetCameraBufferPtr(cameraBSettings, App.HardwareInterface), cameraBSettings.Roi, cameraBSettings.ROIOffset);
+                        using (FileStream streamA = new FileStream(Path.Combine(imageDir, frameIndex + "_CameraA.png"), FileMode.Create))
                         {
-                                PngBitmapEncoder pngBitmapEncoder = new PngBitmapEncoder();
-                                pngBitmapEncoder.Frames.Add(BitmapFrame.Create(writeableBitmap));
-                                pngBitmapEncoder.Save(stream);
+                                PngBitmapEncoder encoderA = new PngBitmapEncoder();
+                                encoderA.Frames.Add(BitmapFrame.Create(imageA));
+                                encoderA.Save(streamA);
                         }
-                        using (FileStream stream2 = new FileStream(Path.Combine(text, num + "_CameraB.png"), FileMode.Create))
+                        using (FileStream streamB = new FileStream(Path.Combine(imageDir, frameIndex + "_CameraB.png"), FileMode.Create))
                         {
-                                PngBitmapEncoder pngBitmapEncoder2 = new PngBitmapEncoder();
-                                pngBitmapEncoder2.Frames.Add(BitmapFrame.Create(writeableBitmap2));
-                                pngBitmapEncoder2.Save(stream2);
+                                PngBitmapEncoder encoderB = new PngBitmapEncoder();
+                                encoderB.Frames.Add(BitmapFrame.Create(imageB));
+                                encoderB.Save(streamB);
                         }
-                        string text3 = Path.Combine(App.APP_FULL_PATH, "MeasuredXMLs", App.ActiveSession.Name, MainViewModel.Current.DriveViewContainerViewModel.DriveTab.ContentVM.SelectedMeasurement.ProcMeasTemplate.GetCombinedName("_"));
-                        if (!Directory.Exists(text3))
+                        string xmlDir = Path.Combine(App.APP_FULL_PATH, "MeasuredXMLs", App.ActiveSession.Name, MainViewModel.Current.DriveViewContainerViewModel.DriveTab.ContentVM.SelectedMeasurement.ProcMeasTemplate.GetCombinedName("_"));
+                        if (!Directory.Exists(xmlDir))
                         {
-                                Directory.CreateDirectory(text3);
+                                Directory.CreateDirectory(xmlDir);
                         }
                         LocationDefinition locationDefinition = App.ActiveSession.LocDefinitions.First((LocationDefinition ld) => ld.CameraPairId == linkedCamera.Id);
                         bool saveToCheck = EnsembleCollection.Where((Ensemble ens) => ens.LinkedCameraId == linkedCamera.Id).All((Ensemble ens) => ens.EnsembleFound);
-                        locationDefinition.SaveProcessedStatus(text3, num.ToString().PadLeft(4, '0') + "_" + text2 + "_" + saveToCheck + ".xml", linkedCamera);
+                        locationDefinition.SaveProcessedStatus(xmlDir, frameIndex.ToString().PadLeft(4, '0') + "_" + locationName + "_" + saveToCheck + ".xml", linkedCamera);
                 }
         }
 
@@ -2481,22 +2479,22 @@ public class Acquisition : BindableBase
                 }
                 foreach (CameraPair cameraPair in CameraPairCollection)
                 {
-                        int num = Directory.GetFiles(SaveImagesDir, "*.png").Length / 2;
-                        ICameraSettings settings = App.HardwareInterface.Cameras.First((ICameraSettings cA) => cA.SerialNumber == cameraPair.CameraASerialNumber);
-                        ICameraSettings settings2 = App.HardwareInterface.Cameras.First((ICameraSettings cB) => cB.SerialNumber == cameraPair.CameraBSerialNumber);
-                        WriteableBitmap writeableBitmap = ImageUtiliies.PtrToWriteableBitmap(ImageUtiliies.GetCameraBufferPtr(settings, App.HardwareInterface), settings.Roi, settings.ROIOffset);
-                        WriteableBitmap writeableBitmap2 = ImageUtiliies.PtrToWriteableBitmap(ImageUtiliies.GetCameraBufferPtr(settings2, App.HardwareInterface), settings2.Roi, settings2.ROIOffset);
-                        using (FileStream stream = new FileStream(Path.Combine(SaveImagesDir, num + "_CameraA.png"), FileMode.Create))
+                        int frameIndex = Directory.GetFiles(SaveImagesDir, "*.png").Length / 2;
+                        ICameraSettings cameraASettings = App.HardwareInterface.Cameras.First((ICameraSettings cA) => cA.SerialNumber == cameraPair.CameraASerialNumber);
+                        ICameraSettings cameraBSettings = App.HardwareInterface.Cameras.First((ICameraSettings cB) => cB.SerialNumber == cameraPair.CameraBSerialNumber);
+                        WriteableBitmap imageA = ImageUtiliies.PtrToWriteableBitmap(ImageUtiliies.GetCameraBufferPtr(cameraASettings, App.HardwareInterface), cameraASettings.Roi, cameraASettings.ROIOffset);
+                        WriteableBitmap imageB = ImageUtiliies.PtrToWriteableBitmap(ImageUtiliies.GetCameraBufferPtr(cameraBSettings, App.HardwareInterface), cameraBSettings.Roi, cameraBSettings.ROIOffset);
+                        using (FileStream streamA = new FileStream(Path.Combine(SaveImagesDir, frameIndex + "_CameraA.png"), FileMode.Create))
                         {
-                                PngBitmapEncoder pngBitmapEncoder = new PngBitmapEncoder();
-                                pngBitmapEncoder.Frames.Add(BitmapFrame.Create(writeableBitmap));
-                                pngBitmapEncoder.Save(stream);
+                                PngBitmapEncoder encoderA = new PngBitmapEncoder();
+                                encoderA.Frames.Add(BitmapFrame.Create(imageA));
+                                encoderA.Save(streamA);
                         }
-                        using (FileStream stream2 = new FileStream(Path.Combine(SaveImagesDir, num + "_CameraB.png"), FileMode.Create))
+                        using (FileStream streamB = new FileStream(Path.Combine(SaveImagesDir, frameIndex + "_CameraB.png"), FileMode.Create))
                         {
-                                PngBitmapEncoder pngBitmapEncoder2 = new PngBitmapEncoder();
-                                pngBitmapEncoder2.Frames.Add(BitmapFrame.Create(writeableBitmap2));
-                                pngBitmapEncoder2.Save(stream2);
+                                PngBitmapEncoder encoderB = new PngBitmapEncoder();
+                                encoderB.Frames.Add(BitmapFrame.Create(imageB));
+                                encoderB.Save(streamB);
                         }
                 }
                 SaveImagesCnt--;
@@ -2508,40 +2506,40 @@ public class Acquisition : BindableBase
                 {
                         Directory.CreateDirectory(dir);
                 }
-                int num = Directory.GetFiles(dir, "*.png").Length / 2;
-                ICameraSettings settings = App.HardwareInterface.Cameras.First((ICameraSettings cA) => cA.SerialNumber == cameraPair.CameraASerialNumber);
-                ICameraSettings settings2 = App.HardwareInterface.Cameras.First((ICameraSettings cB) => cB.SerialNumber == cameraPair.CameraBSerialNumber);
-                WriteableBitmap writeableBitmap = ImageUtiliies.PtrToWriteableBitmap(ImageUtiliies.GetCameraBufferPtr(settings, App.HardwareInterface), settings.Roi, settings.ROIOffset);
-                WriteableBitmap writeableBitmap2 = ImageUtiliies.PtrToWriteableBitmap(ImageUtiliies.GetCameraBufferPtr(settings2, App.HardwareInterface), settings2.Roi, settings2.ROIOffset);
-                using (FileStream stream = new FileStream(Path.Combine(dir, num + "_CameraA.png"), FileMode.Create))
+                int frameIndex = Directory.GetFiles(dir, "*.png").Length / 2;
+                ICameraSettings cameraASettings = App.HardwareInterface.Cameras.First((ICameraSettings cA) => cA.SerialNumber == cameraPair.CameraASerialNumber);
+                ICameraSettings cameraBSettings = App.HardwareInterface.Cameras.First((ICameraSettings cB) => cB.SerialNumber == cameraPair.CameraBSerialNumber);
+                WriteableBitmap imageA = ImageUtiliies.PtrToWriteableBitmap(ImageUtiliies.GetCameraBufferPtr(cameraASettings, App.HardwareInterface), cameraASettings.Roi, cameraASettings.ROIOffset);
+                WriteableBitmap imageB = ImageUtiliies.PtrToWriteableBitmap(ImageUtiliies.GetCameraBufferPtr(cameraBSettings, App.HardwareInterface), cameraBSettings.Roi, cameraBSettings.ROIOffset);
+                using (FileStream streamA = new FileStream(Path.Combine(dir, frameIndex + "_CameraA.png"), FileMode.Create))
                 {
-                        PngBitmapEncoder pngBitmapEncoder = new PngBitmapEncoder();
-                        pngBitmapEncoder.Frames.Add(BitmapFrame.Create(writeableBitmap));
-                        pngBitmapEncoder.Save(stream);
+                        PngBitmapEncoder encoderA = new PngBitmapEncoder();
+                        encoderA.Frames.Add(BitmapFrame.Create(imageA));
+                        encoderA.Save(streamA);
                 }
-                using (FileStream stream2 = new FileStream(Path.Combine(dir, num + "_CameraB.png"), FileMode.Create))
+                using (FileStream streamB = new FileStream(Path.Combine(dir, frameIndex + "_CameraB.png"), FileMode.Create))
                 {
-                        PngBitmapEncoder pngBitmapEncoder2 = new PngBitmapEncoder();
-                        pngBitmapEncoder2.Frames.Add(BitmapFrame.Create(writeableBitmap2));
-                        pngBitmapEncoder2.Save(stream2);
+                        PngBitmapEncoder encoderB = new PngBitmapEncoder();
+                        encoderB.Frames.Add(BitmapFrame.Create(imageB));
+                        encoderB.Save(streamB);
                 }
         }
 
         private void LogPredictiveOldA(string predictive)
         {
-                string text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "PredictiveROI", "PredictiveOldAROIFile.csv");
+                string logFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "PredictiveROI", "PredictiveOldAROIFile.csv");
                 try
                 {
                         // The lock waits up to 500 ms and throws if it is not acquired.
                         oldLocker.AcquireWriterLock(500);
-                        if (!File.Exists(text))
+                        if (!File.Exists(logFilePath))
                         {
-                                File.Create(text).Dispose();
-                                File.AppendAllText(text, "Ensemble,Cluster,X,Y,W,H");
-                                File.AppendAllText(text, Environment.NewLine);
+                                File.Create(logFilePath).Dispose();
+                                File.AppendAllText(logFilePath, "Ensemble,Cluster,X,Y,W,H");
+                                File.AppendAllText(logFilePath, Environment.NewLine);
                         }
-                        File.AppendAllText(text, predictive);
-                        File.AppendAllText(text, Environment.NewLine);
+                        File.AppendAllText(logFilePath, predictive);
+                        File.AppendAllText(logFilePath, Environment.NewLine);
                 }
                 finally
                 {
@@ -2551,18 +2549,18 @@ public class Acquisition : BindableBase
 
         private void LogPredictiveNewA(string predictive)
         {
-                string text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "PredictiveROI", "PredictiveNewAROIFile.csv");
+                string logFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "PredictiveROI", "PredictiveNewAROIFile.csv");
                 try
                 {
                         newLocker.AcquireWriterLock(500);
-                        if (!File.Exists(text))
+                        if (!File.Exists(logFilePath))
                         {
-                                File.Create(text).Dispose();
-                                File.AppendAllText(text, "Ensemble,Cluster,X,Y,W,H");
-                                File.AppendAllText(text, Environment.NewLine);
+                                File.Create(logFilePath).Dispose();
+                                File.AppendAllText(logFilePath, "Ensemble,Cluster,X,Y,W,H");
+                                File.AppendAllText(logFilePath, Environment.NewLine);
                         }
-                        File.AppendAllText(text, predictive);
-                        File.AppendAllText(text, Environment.NewLine);
+                        File.AppendAllText(logFilePath, predictive);
+                        File.AppendAllText(logFilePath, Environment.NewLine);
                 }
                 finally
                 {
@@ -2596,7 +2594,7 @@ public class Acquisition : BindableBase
         private static bool IsCloudSortable(Ensemble ensemble)
         {
                 // Sortable means found in both cameras and in mode 0 on both.
-                return ensemble.ClusterA.ClusterFound && ensemble.ClusterB.ClusterFound && ensemble.ClusterA.ProcessorSettings.ThresholdSearchMode == 0 && ensemble.ClusterB.ProcessorSettings.ThresholdSearchMode == 0;
+                return ensemble.ClusterA.ClusterFound && ensemble.ClusterB.ClusterFound && ensemble.ClusterA.ProcessorSettings.ThresholdSearchMode == CLUSTER_CONFIRMED_INDEX && ensemble.ClusterB.ProcessorSettings.ThresholdSearchMode == CLUSTER_CONFIRMED_INDEX;
         }
 
         private static bool IsInvalidCurrentPosition(Ensemble ensemble)
@@ -2635,8 +2633,8 @@ public class Acquisition : BindableBase
 
         private static Point2D GetClusterCornerCentroid(Cluster centerCluster)
         {
-                double x = centerCluster.CornerLocations.Sum((Point2D pt) => pt.X) / (double)centerCluster.CornerLocations.Count;
-                double y = centerCluster.CornerLocations.Sum((Point2D pt) => pt.Y) / (double)centerCluster.CornerLocations.Count;
+                double x = centerCluster.CornerLocations.Sum((Point2D pt) => pt.X) / centerCluster.CornerLocations.Count;
+                double y = centerCluster.CornerLocations.Sum((Point2D pt) => pt.Y) / centerCluster.CornerLocations.Count;
                 return new Point2D(x, y);
         }
 
@@ -2667,8 +2665,8 @@ public class Acquisition : BindableBase
 
         private static Point2D GetClusterCentroid(Cluster cluster)
         {
-                double x = cluster.TargetLocations.Sum((Point2D pt) => pt.X) / (double)cluster.TargetLocations.Count;
-                double y = cluster.TargetLocations.Sum((Point2D pt) => pt.Y) / (double)cluster.TargetLocations.Count;
+                double x = cluster.TargetLocations.Sum((Point2D pt) => pt.X) / cluster.TargetLocations.Count;
+                double y = cluster.TargetLocations.Sum((Point2D pt) => pt.Y) / cluster.TargetLocations.Count;
                 return new Point2D(x, y);
         }
 
@@ -2708,13 +2706,13 @@ public class Acquisition : BindableBase
                         to.LastSampleTime = ticks;
                         return;
                 }
-                double ticks2 = HiResDateTime.UtcNow.Ticks;
+                double missTicks = HiResDateTime.UtcNow.Ticks;
                 // A miss is counted only while samplePeriod is non-zero. Either way a NaN sample
                 // is added, so the result list keeps one entry per frame.
                 if (!(samplePeriod == 0.0))
                 {
                         to.MissedSampleCount++;
-                        to.LastSampleTime = ticks2;
+                        to.LastSampleTime = missTicks;
                 }
                 Sample missedSample = new Sample(default(System.Numerics.Matrix4x4))
                 {
@@ -2769,9 +2767,9 @@ public class Acquisition : BindableBase
                 {
                         get
                         {
-                                IEnumerable<double> enumerable = Candidates.Select((MatchCandidate c) => c.Score);
+                                IEnumerable<double> scores = Candidates.Select((MatchCandidate c) => c.Score);
                                 // Min and Max throw on an empty candidate list.
-                                return (enumerable != null) ? (enumerable.Max() - enumerable.Min()) : 0.0;
+                                return (scores != null) ? (scores.Max() - scores.Min()) : 0.0;
                         }
                 }
 
