@@ -204,13 +204,13 @@ namespace PellaRen.Common.Extensions
                 error = double.MaxValue;
                 return matrix;
             }
-            Matrix<double> v_T = svd.VT.Transpose();
+            Matrix<double> v = svd.VT.Transpose();
 
             // The second column is negated in both U and V. The two sign changes cancel in U·Vᵀ,
             // so the rotation itself is unchanged.
-            v_T[0, 1] *= -1;
-            v_T[1, 1] *= -1;
-            v_T[2, 1] *= -1;
+            v[0, 1] *= -1;
+            v[1, 1] *= -1;
+            v[2, 1] *= -1;
 
             svd.U[0, 1] *= -1;
             svd.U[1, 1] *= -1;
@@ -231,26 +231,23 @@ namespace PellaRen.Common.Extensions
                     svd.U[2, 2] *= -1;
                 }
 
-                if (v_T.Determinant() < 0)
+                if (v.Determinant() < 0)
                 {
-                    v_T[0, 2] *= -1;
-                    v_T[1, 2] *= -1;
-                    v_T[2, 2] *= -1;
+                    v[0, 2] *= -1;
+                    v[1, 2] *= -1;
+                    v[2, 2] *= -1;
                 }
             }
 
             // 3)
-            Matrix<double> r = svd.U.Multiply(v_T.Transpose());
+            Matrix<double> r = svd.U.Multiply(v.Transpose());
             Matrix<double> t1 = Matrix<double>.Build.DenseOfArray(new double[,] { { nominalMean.X, nominalMean.Y, nominalMean.Z } });
             Matrix<double> t2 = Matrix<double>.Build.DenseOfArray(new double[,] { { targetMean.X, targetMean.Y, targetMean.Z } });
-            Matrix<double> t3 = r.Transpose().Negate().Multiply(t1.Transpose()).Add(t2.Transpose());
-            Matrix<double> t4 = r.Transpose().Negate().Multiply(t2.Transpose()).Add(t1.Transpose());
-            Matrix<double> t5 = r.Negate().Multiply(t2.Transpose()).Add(t1.Transpose());
-            // The translation is t = targetMean − r·nominalMean. t3, t4 and t5 are not used.
-            Matrix<double> t6 = r.Negate().Multiply(t1.Transpose()).Add(t2.Transpose());
+            // The translation is t = targetMean − r·nominalMean.
+            Matrix<double> translation = r.Negate().Multiply(t1.Transpose()).Add(t2.Transpose());
 
             Matrix4x4 matrix4x4 = new Matrix4x4();
-            matrix4x4.Translation = new Vector3(Convert.ToSingle(t6[0, 0]), Convert.ToSingle(t6[1, 0]), Convert.ToSingle(t6[2, 0]));
+            matrix4x4.Translation = new Vector3(Convert.ToSingle(translation[0, 0]), Convert.ToSingle(translation[1, 0]), Convert.ToSingle(translation[2, 0]));
             matrix4x4.M11 = Convert.ToSingle(r[0, 0]);
             matrix4x4.M21 = Convert.ToSingle(r[0, 1]);
             matrix4x4.M31 = Convert.ToSingle(r[0, 2]);
@@ -268,10 +265,6 @@ namespace PellaRen.Common.Extensions
              * Mean of the Euclidean distances between the transformed nominals and the targets.
              */
             double sumOfErrors = 0.0;
-            double dotA1 = 0.0;
-            double dotA76 = 0.0;
-
-            double dotai = 0.0;
 
             // Error is set to double.MaxValue when target has fewer points than nominal, as for
             // a failed fit.
@@ -281,21 +274,6 @@ namespace PellaRen.Common.Extensions
                 {
                     double dist = Math.Sqrt(Math.Pow(transformN[i].X - target[i].X, 2) +
                         Math.Pow(transformN[i].Y - target[i].Y, 2) + Math.Pow(transformN[i].Z - target[i].Z, 2));
-
-                    // The X offsets of points 0, 75 and the last point are computed but do not
-                    // affect the result.
-                    if (i == 0)
-                    {
-                        dotA1 = transformN[i].X - target[i].X;
-                    }
-                    else if (i == 75)
-                    {
-                        dotA76 = transformN[i].X - target[i].X;
-                    }
-                    else if (i == transformN.Count - 1)
-                    {
-                        dotai = transformN[i].X - target[i].X;
-                    }
 
                     sumOfErrors += dist;
                 }

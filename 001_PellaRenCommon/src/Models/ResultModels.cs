@@ -390,10 +390,6 @@ namespace PellaRen.Common.Models
         {
             this.Twister = new TwisterValues("", "", "");
             var tol = MainViewModel.Current.App.OriginTol; //Lateral Tolerance within Tol can Not Twist
-            // delt, roome and twists are not read anywhere below.
-            var delt = 0.4; //Adjustment Per Twister Rotation
-            var roome = 1.21; //Allowable TwisterGap
-            var twists = roome / delt; //Total Allowable Twister Corner and Center * 2
             // X bands against tol: below tol/2 is centre, above 2*tol red, above tol yellow,
             // otherwise green. With tol = 1, X = 1.5 gives yellow.
             if (Math.Abs(X) < tol / 2)
