@@ -436,7 +436,7 @@ namespace PellaRen.Common
         {
             private const int MICRO_PER_SEC = 1_000_000;
             private const int MILLI_PER_SEC = 1_000;
-            private const int MILLI_PER_MICRO = 1_000;
+            private const int MICRO_PER_MILLI = 1_000;
 
             private readonly Coaxlink _coaxlink;
             private readonly int _index;
@@ -614,7 +614,7 @@ namespace PellaRen.Common
                     if (IsPortOpen)
                     {
                         // in ms
-                        _exposureTime = (float)EGrabber.getFloatRemoteModule("ExposureTime") / MILLI_PER_MICRO;
+                        _exposureTime = (float)EGrabber.getFloatRemoteModule("ExposureTime") / MICRO_PER_MILLI;
                     }
                     return _exposureTime;
                 }
@@ -632,7 +632,7 @@ namespace PellaRen.Common
                          * 4) ExposureTime (to set the final desired exposure time)
                          */
                         // exposure time in us, originally in ms
-                        var requestedMicro = (int)Math.Round(value * MILLI_PER_MICRO);
+                        var requestedMicro = (int)Math.Round(value * MICRO_PER_MILLI);
 
                         // raise the maximum ceiling of the exposure time
                         FrameTimeRaw = requestedMicro;

@@ -38,22 +38,22 @@ namespace PellaRen.Common.Models
         /// </summary>
         public List<SMR.CV.Point3D> ComputeTrackerDefinition()
         {
-            Cluster cluster1 = _trackerClusters[0];
-            Cluster cluster2 = _trackerClusters[1];
-            PointCollection pointCollection1 = _calibrationCamera.Calibration.Triangulate(cluster1.TargetLocations, cluster2.TargetLocations);
-            Matrix4x4 matrix4x4_1 = new Matrix4x4();
-            PointCollection pointCollection2 = new PointCollection();
-            double num1 = 0.0;
+            Cluster clusterA = _trackerClusters[0];
+            Cluster clusterB = _trackerClusters[1];
+            PointCollection triangulatedPoints = _calibrationCamera.Calibration.Triangulate(clusterA.TargetLocations, clusterB.TargetLocations);
+            Matrix4x4 measuredToNominal = new Matrix4x4();
+            PointCollection nominalPoints = new PointCollection();
+            double fitError = 0.0;
             List<SMR.CV.Point3D> results = new List<SMR.CV.Point3D>();
-            if (pointCollection1.Count > 0)
+            if (triangulatedPoints.Count > 0)
             {
                 // The tracker definition is cleared before the target-count check, so a
                 // single-target tracker still has its definition emptied.
                 this._tracker.Definition.Clear();
                 if (_tracker.Targets > 1)
                 {
-                    List<List<int>> pMCopy = cluster1.ProcessorSettings.FoundMatrix.ToList();
-                    double nominalDotDistance = cluster1.ProcessorSettings.NominalDotDistance;
+                    List<List<int>> pMCopy = clusterA.ProcessorSettings.FoundMatrix.ToList();
+                    double nominalDotDistance = clusterA.ProcessorSettings.NominalDotDistance;
 
                     for (int rowIndex = 0; rowIndex < pMCopy.Count; rowIndex++)
                     {
@@ -65,22 +65,22 @@ namespace PellaRen.Common.Models
                             if (pMCopy[rowIndex][colIndex] == 1)
                             {
                                 // Store the target location (row = list index, col = value index)
-                                pointCollection2.Add(new SMR.CV.Point3D(nominalDotDistance * rowIndex, nominalDotDistance * colIndex, 0));
+                                nominalPoints.Add(new SMR.CV.Point3D(nominalDotDistance * rowIndex, nominalDotDistance * colIndex, 0));
                             }
                         }
                     }
 
-                    matrix4x4_1 = matrix4x4_1.FindTransformation(pointCollection2, pointCollection1, out num1);
-                    var transformedPoints = pointCollection1.TransformPoints(matrix4x4_1);
+                    measuredToNominal = measuredToNominal.FindTransformation(nominalPoints, triangulatedPoints, out fitError);
+                    var transformedPoints = triangulatedPoints.TransformPoints(measuredToNominal);
 
 
                     // The sphere origin is moved with the same transformation as the points so the
                     // subtraction below uses one frame.
-                    SMR.CV.Point3D transformedSphereOrigin = matrix4x4_1.TransformPoint(_measuredSphere.Origin);
+                    SMR.CV.Point3D transformedSphereOrigin = measuredToNominal.TransformPoint(_measuredSphere.Origin);
                     foreach (SMR.CV.Point3D point3D in transformedPoints)
                     {
-                        SMR.CV.Point3D val2 = new SMR.CV.Point3D(point3D.X - transformedSphereOrigin.X, point3D.Y - transformedSphereOrigin.Y, point3D.Z - transformedSphereOrigin.Z);
-                        results.Add(val2);
+                        SMR.CV.Point3D relativePoint = new SMR.CV.Point3D(point3D.X - transformedSphereOrigin.X, point3D.Y - transformedSphereOrigin.Y, point3D.Z - transformedSphereOrigin.Z);
+                        results.Add(relativePoint);
                     }
                 }
             }
@@ -144,7 +144,7 @@ namespace PellaRen.Common.Models
                 var MTT = MT * (A1.Transpose());
 
                 List<double> dist = new List<double>();
-                PointCollection Points = new PointCollection();
+                PointCollection unitDirections = new PointCollection();
 
                 for (int i = 0; i < points.Count; i++)
                 {
@@ -152,7 +152,7 @@ namespace PellaRen.Common.Models
                         Math.Sqrt(MTT[0, i] * MTT[0, i] + MTT[1, i] * MTT[1, i] + MTT[2, i] * MTT[2, i]);
                     // Points are scaled to unit direction vectors, so their spread describes how
                     // much of the sphere the data covers.
-                    Points.Add(new SMR.CV.Point3D(MTT[0, i] / normalized, MTT[1, i] / normalized, MTT[2, i] / normalized));
+                    unitDirections.Add(new SMR.CV.Point3D(MTT[0, i] / normalized, MTT[1, i] / normalized, MTT[2, i] / normalized));
                     dist.Add(Math.Abs(normalized - R));
                 }
 
@@ -171,9 +171,9 @@ namespace PellaRen.Common.Models
                 {
                     // Range is the spread of the unit directions scaled by 100, so directions
                     // spanning -1 to 1 on an axis give 200.
-                    range = new SMR.CV.Point3D((Points.Select(p => p.X).Max() - Points.Select(p => p.X).Min()) * 100,
-                        (Points.Select(p => p.Y).Max() - Points.Select(p => p.Y).Min()) * 100,
-                        (Points.Select(p => p.Z).Max() - Points.Select(p => p.Z).Min()) * 100);
+                    range = new SMR.CV.Point3D((unitDirections.Select(p => p.X).Max() - unitDirections.Select(p => p.X).Min()) * 100,
+                        (unitDirections.Select(p => p.Y).Max() - unitDirections.Select(p => p.Y).Min()) * 100,
+                        (unitDirections.Select(p => p.Z).Max() - unitDirections.Select(p => p.Z).Min()) * 100);
                     // Error is twice the standard deviation of each point's deviation from the
                     // fitted radius.
                     error = dist.StandardDeviation() * 2;

@@ -1590,17 +1590,17 @@ namespace PellaRen.Common.ViewModels
             var dotBorder = System.Windows.Media.Colors.Orange;
             // Requires the "CloseEZMColor" brush resource. Its alpha is forced to 0.85 so the
             // image stays visible under the dots.
-            var dotInterior = (System.Windows.Media.Color)((SolidColorBrush)Application.Current.FindResource("CloseEZMColor")).Color;
+            var dotInterior = ((SolidColorBrush)Application.Current.FindResource("CloseEZMColor")).Color;
             
             dotInterior.ScA = .85F;
             var shapeType = ShapeType.Circle;
 
             var imgWidth = CameraPair.CameraA.CameraSettings.MaxImageSize.Width;
-            var dotSize = (double)15;
+            var dotSize = 15.0;
             // Dot size scales with the square root of overlay width over camera A's full sensor
             // width. For example, a 15 px dot on an overlay one quarter as wide becomes 7.5 px.
             // Camera A's width is used for both overlays.
-            dotSize = dotSize * Math.Sqrt((double)wb.Width / (double)imgWidth);
+            dotSize = dotSize * Math.Sqrt(wb.Width / (double)imgWidth);
 
             var dotRadius = dotSize / 2;
 
@@ -1810,7 +1810,7 @@ namespace PellaRen.Common.ViewModels
                                 // neighbour.
                                 if(i == CloudEnsemblesAngle.Length - 1) {
                                         angleDifference = 357-absoluteAngle;
-                                        if((currentAngle > MIN_WARN_ANGLE && currentAngle < MAX_WARN_ANGLE) || angleDifference >= 0 && angleDifference < 0.5 ) {
+                                        if((currentAngle > MIN_WARN_ANGLE && currentAngle < MAX_WARN_ANGLE) || angleDifference >= 0 && angleDifference < WARNING_RADIUS ) {
                                             warningLineColor = Colors.Red;
                                         }
                                 }
@@ -2167,34 +2167,34 @@ namespace PellaRen.Common.ViewModels
                 foundEnsList = ensembles.Where(x=> x.EnsembleFound).ToList();
                 if(foundEnsList.Count == 0) return;
             }
-            var foundNomsA = new List<Point2D>();
-            var foundNomsB = new List<Point2D>();
+            var imagePointsA = new List<Point2D>();
+            var imagePointsB = new List<Point2D>();
             foreach (var ens in foundEnsList)
             {
                 // A cluster using one nominal contributes its symmetric average instead of each
                 // target. This keeps the 2D counts matched to the reconstructed points.
                 if (ens.ClusterA.ProcessorSettings.Uses1Nominal && ens.ClusterA.TargetLocations.Count > 0) 
-                    foundNomsA.Add(ens.ClusterA.SymAverageTargetLocation);
-                else foundNomsA.AddRange(ens.ClusterA.TargetLocations);
+                    imagePointsA.Add(ens.ClusterA.SymAverageTargetLocation);
+                else imagePointsA.AddRange(ens.ClusterA.TargetLocations);
                 
                 if (ens.ClusterB.ProcessorSettings.Uses1Nominal && ens.ClusterB.TargetLocations.Count > 0)
-                    foundNomsB.Add(ens.ClusterB.SymAverageTargetLocation);
-                else foundNomsB.AddRange(ens.ClusterB.TargetLocations);
+                    imagePointsB.Add(ens.ClusterB.SymAverageTargetLocation);
+                else imagePointsB.AddRange(ens.ClusterB.TargetLocations);
             }
             var triangulatedTGXYs = foundEnsList.SelectMany(ens => ens.Recon.AsEnumerable()).ToList();
-            var namd = triangulatedTGXYs.Select(pt => pt.X).ToArray();
-            var nambF = triangulatedTGXYs.Select(pt => pt.Y).ToArray();
+            var triangulatedX = triangulatedTGXYs.Select(pt => pt.X).ToArray();
+            var triangulatedY = triangulatedTGXYs.Select(pt => pt.Y).ToArray();
 
-               var camNomX = foundNomsA.Select(pt => pt.X).ToArray();
-               var camNomY = foundNomsA.Select(pt => pt.Y).ToArray();
-               var camBomX = foundNomsB.Select(pt => pt.X).ToArray();
-               var camBomY = foundNomsB.Select(pt => pt.Y).ToArray();
+               var imageXA = imagePointsA.Select(pt => pt.X).ToArray();
+               var imageYA = imagePointsA.Select(pt => pt.Y).ToArray();
+               var imageXB = imagePointsB.Select(pt => pt.X).ToArray();
+               var imageYB = imagePointsB.Select(pt => pt.Y).ToArray();
 
                
                // A fit is done only when the 3D and 2D point counts match and there is more than
                // one point. Otherwise the previous coordinates are reused while the countdown
                // lasts.
-               if (namd.Length != camNomY.Length || namd.Length != camBomX.Length || namd.Length == 1)
+               if (triangulatedX.Length != imageYA.Length || triangulatedX.Length != imageXB.Length || triangulatedX.Length == 1)
                 {
                     if(_tgOriginDrawFramesNum <= 0) return;
                 } //checks if no points. Or if Points are Valid. --- Mostly for safety incase of Race Conditions.
@@ -2204,10 +2204,10 @@ namespace PellaRen.Common.ViewModels
                     // straight line of the matching 3D coordinate. The group's current translation
                     // is then pushed through it. For example, slope 2, intercept 100 and
                     // translation X = 50 give pixel X = 200.
-                    var aSlopeXIntercept = Fit.Line(namd, camNomX);
-                    var aSlopeYIntercept = Fit.Line(nambF, camNomY);
-                    var bSlopeXIntercept = Fit.Line(namd, camBomX);
-                    var bSlopeYIntercept = Fit.Line(nambF, camBomY);
+                    var aSlopeXIntercept = Fit.Line(triangulatedX, imageXA);
+                    var aSlopeYIntercept = Fit.Line(triangulatedY, imageYA);
+                    var bSlopeXIntercept = Fit.Line(triangulatedX, imageXB);
+                    var bSlopeYIntercept = Fit.Line(triangulatedY, imageYB);
                     _xCoordA = aSlopeXIntercept.Item2 * ActiveTrackerGroup.TrackerGroup.CurrentTransformation.Translation.X +
                         aSlopeXIntercept.Item1;
                     _yCoordA = aSlopeYIntercept.Item2 * ActiveTrackerGroup.TrackerGroup.CurrentTransformation.Translation.Y +

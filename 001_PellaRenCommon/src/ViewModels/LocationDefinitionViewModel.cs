@@ -731,9 +731,9 @@ namespace PellaRen.Common.ViewModels
                         if (ReferencesOrientation && tgVM.TrackerGroup.Id != ReferenceTrackerGroup.TrackerGroup.Id)
                         {
                             tgVM.CalculateAndSetOrientationOffSet(measurementResult.AverageTransform);
-                            Matrix4x4 OOXy = new Matrix4x4();
-                            OOXy = tgVM.OrientationOffset.TransformNoInvert(measurementResult.AverageTransform);
-                            verifyPositions.Add(new TGVerifyPosition(tgVM.TrackerGroup, OOXy));
+                            Matrix4x4 offsetTransform;
+                            offsetTransform = tgVM.OrientationOffset.TransformNoInvert(measurementResult.AverageTransform);
+                            verifyPositions.Add(new TGVerifyPosition(tgVM.TrackerGroup, offsetTransform));
                         }
                         else
                         {

@@ -129,17 +129,17 @@ namespace PellaRen.Common.ViewModels.EnvironmentSetupView
 			}
 			var lowerBound = LowerBound(distanceFunctionX, standoff);
 			var x = 0.0;
-			var x_1 = 0.0;
+			var xNext = 0.0;
 			var y = 0.0;
-			var y_1 = 0.0;
+			var yNext = 0.0;
 			x = distanceFunctionX[lowerBound];
 			// Needs lowerBound + 1 to exist, which holds because values at or past the last point
 			// returned above for both materials.
-			x_1 = distanceFunctionX[lowerBound + 1];
+			xNext = distanceFunctionX[lowerBound + 1];
 			y = distanceFunctionY[lowerBound];
-			y_1 = distanceFunctionY[lowerBound + 1];
-			var y_var = (y * (x_1 - standoff) + y_1 * (standoff - x)) / (x_1 - x);
-			return y_var;
+			yNext = distanceFunctionY[lowerBound + 1];
+			var interpolated = (y * (xNext - standoff) + yNext * (standoff - x)) / (xNext - x);
+			return interpolated;
 		}
 
 		public double RoiToFramerate(double roi)
@@ -355,38 +355,38 @@ namespace PellaRen.Common.ViewModels.EnvironmentSetupView
 				if (standoff < 0.5)
 					isValid = false;
 
-			EnvironmentModel tester = new EnvironmentModel();
-			tester.X = X;
-			tester.Y = Y;
-			tester.Z = Z;
-			tester.Speed = Speed;
-			tester.Valid = isValid;
-			tester.Framerate = frameRate;
-			tester.Standoff = standoff;
-			tester.AvgTilt = avgTilt;
-			tester.BarLength = bar;
-			tester.Lens = lens;
-			tester.Proportion = proportion;
-			tester.TrackerDotSize = trackerDotSize;
-			tester.Aperture = aperture;
-			tester.Padding = padding;
-			tester.Material = material.ToString();
-			tester.Lux = lux;
-			tester.Lumens = lumens;
-			tester.Light = light;
-			tester.AmountOfLight = amountOfLight;
-			tester.MotionBlur = motionBlurMm;
-			tester.Height = height;
-			tester.Offset = offset;
+			EnvironmentModel model = new EnvironmentModel();
+			model.X = X;
+			model.Y = Y;
+			model.Z = Z;
+			model.Speed = Speed;
+			model.Valid = isValid;
+			model.Framerate = frameRate;
+			model.Standoff = standoff;
+			model.AvgTilt = avgTilt;
+			model.BarLength = bar;
+			model.Lens = lens;
+			model.Proportion = proportion;
+			model.TrackerDotSize = trackerDotSize;
+			model.Aperture = aperture;
+			model.Padding = padding;
+			model.Material = material.ToString();
+			model.Lux = lux;
+			model.Lumens = lumens;
+			model.Light = light;
+			model.AmountOfLight = amountOfLight;
+			model.MotionBlur = motionBlurMm;
+			model.Height = height;
+			model.Offset = offset;
 
-			tester.Pitch = Pitch;
-			tester.PitchRange = PitchRange;
-			tester.Yaw = Yaw;
-			tester.YawRange = YawRange;
+			model.Pitch = Pitch;
+			model.PitchRange = PitchRange;
+			model.Yaw = Yaw;
+			model.YawRange = YawRange;
 
-			tester.StandoffZ = standoffZ;
+			model.StandoffZ = standoffZ;
 
-			return tester;
+			return model;
 		}
 
 		public void CreateValidList()
@@ -421,11 +421,11 @@ namespace PellaRen.Common.ViewModels.EnvironmentSetupView
 										{
 											foreach (var light in this.lightList)
 											{
-												var tester = CalculateModel(d, l,
+												var model = CalculateModel(d, l,
 													b, t, f, material, light, h, o);
 
-												if (tester.Valid)
-													modelList.Add(tester);
+												if (model.Valid)
+													modelList.Add(model);
 											}
 										}
 									}

@@ -191,8 +191,8 @@ namespace PellaRen.Views.TargetConfig
         {
             // WheelGrid inherits the window's DataContext, so this is the view model passed to the
             // constructor; any other BindableBase type leaves it null.
-            var wada = WheelGrid.DataContext as WheelAlignmentDialogViewModel;
-            if (wada == null)
+            var viewModel = WheelGrid.DataContext as WheelAlignmentDialogViewModel;
+            if (viewModel == null)
             {
                 // Only stops when a debugger is attached; without one the window closes and no
                 // results are cancelled.
@@ -202,13 +202,13 @@ namespace PellaRen.Views.TargetConfig
             {
                 // Closing without accepting runs the cancel command, so measured results are
                 // discarded; accepting must set Accepted before the window closes.
-                if (wada.Accepted == false)
+                if (viewModel.Accepted == false)
                 {
                     // CanExecute is checked first so a command that is disabled is never run
                     // during close.
-                    if (wada.CancelResultsCommand.CanExecute(null))
+                    if (viewModel.CancelResultsCommand.CanExecute(null))
                     {
-                        wada.CancelResultsCommand.Execute(null);
+                        viewModel.CancelResultsCommand.Execute(null);
                     }
                 }
             }
