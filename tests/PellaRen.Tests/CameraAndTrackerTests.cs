@@ -128,6 +128,7 @@ namespace PellaRen.Tests
                 foreach (var position in positions.Value)
                     verification.AddTargetMeasurement("Group " + Array.IndexOf(ids, positions.Key), position);
             verification.ComputeResults(cycles);
+            Assert.Single(cycles[1].TrackerTrackerPositions[ids[0]]);
             other.SetNewVerification(verification);
             var rows = File.ReadAllLines(Directory.GetFiles(other.DataPath, "verif_*.csv").Single());
             for (int i = 0; i < 4; i++)
@@ -135,7 +136,7 @@ namespace PellaRen.Tests
             var reloaded = files.LoadFromXml<CameraPair>(Path.Combine(other.DataPath, "settings.xml")).Verification;
             Assert.Equal("Job7 tool", reloaded.Name);
             Assert.Equal(0.5, reloaded.Results.Value.AveragePosition.X);
-            Assert.Equal((0.5 + 2 * (Math.Sqrt(10000.25) - 100)) / 5, reloaded.Results.Value.Accuracy, 9);
+            Assert.Equal((0.5 + 2 * (Math.Sqrt(10000.25) - 100)) / 6, reloaded.Results.Value.Accuracy, 9);
             Assert.True(other.IsVerified);
             Directory.Delete(pair.DataPath, true);
             Directory.Delete(other.DataPath, true);

@@ -72,10 +72,9 @@ namespace PellaRen.Common.Models
                 foreach (Guid tg in verificationMeasurments[cycleNummer].TrackerTrackerPositions.Keys)
                 {
 
-                    // The first cycle's list is stored by reference and later cycles append to it,
-                    // so the caller's list in that cycle grows too.
+                    // The first cycle's list is copied, so later cycles leave the caller's list as it is.
                     if (!allCycleMeasurements.ContainsKey(tg))
-                        allCycleMeasurements[tg] = verificationMeasurments[cycleNummer].TrackerTrackerPositions[tg];
+                        allCycleMeasurements[tg] = new List<Point3D>(verificationMeasurments[cycleNummer].TrackerTrackerPositions[tg]);
                     else
                         allCycleMeasurements[tg].AddRange(verificationMeasurments[cycleNummer].TrackerTrackerPositions[tg]);
                 }
@@ -88,9 +87,9 @@ namespace PellaRen.Common.Models
                 double averageTruckX = allCycleMeasurements.ElementAt(0).Value.Average(x => x.X);
                 double averageTruckY = allCycleMeasurements.ElementAt(0).Value.Average(x => x.Y);
                 double averageTruckZ = allCycleMeasurements.ElementAt(0).Value.Average(x => x.Z);
-                // Pairs are (0,1), (0,2), (0,3), (1,2), (1,3): five pairs, which needs at least
-                // four tracker groups and four nominal positions, in matching order.
-                for (int i = 0; i < 2; i++)
+                // Pairs are (0,1), (0,2), (0,3), (1,2), (1,3), (2,3): six pairs, which needs at
+                // least four tracker groups and four nominal positions, in matching order.
+                for (int i = 0; i < 3; i++)
                 {
                     if(!tgDistances.ContainsKey(allCycleMeasurements.ElementAt(i).Key))
                     {
