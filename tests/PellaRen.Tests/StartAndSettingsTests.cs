@@ -95,6 +95,10 @@ namespace PellaRen.Tests
             {
                 var environment = new EnvironmentSettingsViewModel(app);
                 var settings = environment.AppSettingsViewModel;
+                string shownUnits = null;
+                settings.PropertyChanged += (sender, e) => { if (e.PropertyName == nameof(settings.Units)) shownUnits = settings.Units; };
+                settings.Units = "in";
+                Assert.Equal("in", shownUnits);
                 settings.ImageTolerance = 0.7;
                 settings.FailedRecTimeTolerance = 5000;
                 settings.MissedSamplesTolerance = -3;

@@ -60,8 +60,8 @@ namespace PellaRen.Common.ViewModels
                 // any value after construction always reaches App.SetUnits.
                 if (_units != value)
                 {
-                    SetValue(ref _units, value);
                     App.SetUnits(value);
+                    SetValue(ref _units, value);
                 }
             }
         }
