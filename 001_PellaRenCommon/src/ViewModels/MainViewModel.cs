@@ -431,12 +431,12 @@ namespace PellaRen.Common.ViewModels
 				MessageBoxImage.Exclamation
 			);
 
-			// Only a Yes answer closes the application.
+			// Only a Yes answer closes the application; either answer clears the blur.
 			if (messageReturn == MessageBoxResult.Yes)
 			{
 				AppManager.CloseApplication();
-				WindowsBlurringEffects.UnBlurr();
 			}
+			WindowsBlurringEffects.UnBlurr();
 		}
 
 		private void OpenManual()
@@ -650,6 +650,7 @@ namespace PellaRen.Common.ViewModels
 					{
 						VerifyViewModel.StopCapturing();
 						VerifyViewModel.ReloadData();
+						TGVerifyContainerViewModel.ReloadData();
 						VerifyViewModel.StartCapturing();
 					}
 					else
@@ -724,6 +725,7 @@ namespace PellaRen.Common.ViewModels
 					{
 						VerifyViewModel.StopCapturing();
 						VerifyViewModel.ReloadData();
+						DriveViewContainerViewModel.ReloadData();
 						VerifyViewModel.StartCapturing();
 					}
 					else
@@ -797,7 +799,7 @@ namespace PellaRen.Common.ViewModels
 					}
 					break;
 				case DefaultWindow.Noise:
-					while (NoiseTestViewModel.SequenceComplete != true)
+					if (NoiseTestViewModel.SequenceComplete != true)
 					{
 						_prevWindow = DefaultWindow.Noise;
 					}
