@@ -796,6 +796,8 @@ namespace PellaRen.Common.ViewModels
                 var sampler = new Sampler(_tempAcquisition, folderForImages, App.Current.SaveImagesAuto);
                 _tempSession.LocDefinitions.First().ReferenceTransform = Matrix4x4.Identity;
                 IsPerfOperation = true;
+                // The wait below can be cancelled as the calibration's can.
+                CanCancelSphereMeas = true;
                 ProgressBarText = $"Verifying Tracker Calibration...";
                 
                 Ensemble curEnsemble = _tempAcquisition.EnsembleCollection.First();
@@ -803,14 +805,23 @@ namespace PellaRen.Common.ViewModels
                 ProgressBarText = $"Waiting for hardware trigger...";
 
                 App.HardwareInterface.BeginListenHardwareTrigger();
-                // Unlike the other modes, this wait has no cancel check. It returns only on a
-                // hardware trigger.
+                // As in calibration, only _snapCalCancelled ends the wait without a trigger.
                 while (!App.HardwareInterface.IsTriggerPressed)
                 {
-
+                    if (_snapCalCancelled)
+                    {
+                        App.HardwareInterface.EndListenHardwareTrigger();
+                        App.HardwareInterface.IsTriggerPressed = false;
+                        _snapCalCancelled = false;
+                        ProgressBarText = "";
+                        IsPerfOperation = false;
+                        CanCancelSphereMeas = false;
+                        return;
+                    }
                 }
 
                 App.HardwareInterface.IsTriggerPressed = false;
+                CanCancelSphereMeas = false;
 
                 if (curEnsemble.EnsembleFound)
                 {

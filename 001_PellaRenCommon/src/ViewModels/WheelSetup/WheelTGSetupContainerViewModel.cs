@@ -669,16 +669,29 @@ namespace PellaRen.Common.ViewModels.WheelSetup
             ShowProgressPanel = true;
             IsPerfOperation = true;
 
-            // Unlike calibration, this wait has no cancel check and only ends on a trigger press.
+            // As in calibration, a cancel ends the wait as well as a trigger press.
             Task.Run(() =>
             {
                 ProgressText = "Waiting for hardware trigger...";
+                CanCancelWheelCalibration = true;
                 App.HardwareInterface.BeginListenHardwareTrigger();
                 // stall until hardware trigger pressed
                 while (!App.HardwareInterface.IsTriggerPressed)
                 {
+                    if (_calibrateWheelCancelled)
+                    {
+                        _calibrateWheelCancelled = false;
+                        ShowProgressPanel = false;
+                        ProgressText = "";
+                        IsPerfOperation = false;
+                        CanCancelWheelCalibration = false;
+                        App.HardwareInterface.EndListenHardwareTrigger();
+                        App.HardwareInterface.IsTriggerPressed = false;
+                        return;
+                    }
                 }
                 App.HardwareInterface.IsTriggerPressed = false;
+                CanCancelWheelCalibration = false;
                 // On a failed detection, verification ends with a message instead of retrying.
                 if (!_tempAcquisition.EnsembleCollection.All(ens => ens.EnsembleFound))
                 {
