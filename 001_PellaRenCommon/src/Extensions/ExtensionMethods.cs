@@ -331,8 +331,8 @@ namespace PellaRen.Common.Extensions
         }
 
         /// <summary>
-        /// Multiplies by newReference itself, not by its inverse; reference is computed but not
-        /// used. The fourth row of the original is then restored.
+        /// Returns original · newReference⁻¹, as TransformMatrix does, with the fourth row of the
+        /// original restored, so only the rotation is re-referenced.
         /// </summary>
         public static Matrix4x4 TransformRotation(this Matrix4x4 original, Matrix4x4 newReference)
         {
@@ -343,7 +343,7 @@ namespace PellaRen.Common.Extensions
 
             Matrix4x4 reference = new Matrix4x4();
             Matrix4x4.Invert(newReference, out reference);
-            var newMatrix = Matrix4x4.Multiply(original, newReference);
+            var newMatrix = Matrix4x4.Multiply(original, reference);
 
             newMatrix.M41 = origXtransCoord;
             newMatrix.M42 = origYtransCoord;

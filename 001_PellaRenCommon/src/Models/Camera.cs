@@ -127,9 +127,8 @@ namespace PellaRen.Common.Models
         public void LoadSettingsFromXML(string path)
         {
             Camera temp = LoadFromXML(path);
-            // Reads the region from the loaded object's Settings, which the XML does not carry, so
-            // it needs Settings to exist after loading.
-            SetRoi(new Rectangle(temp.Settings.X, temp.Settings.Y, temp.Settings.Width, temp.Settings.Height));
+            // The XML carries the region as DefaultROI; the loaded object has no Settings.
+            SetRoi(temp.DefaultROI);
             Name = temp.Name;
             SerialNumber = temp.SerialNumber;            
         }     

@@ -540,13 +540,12 @@ namespace PellaRen.Common.Models
                 if(List.Any(a=>a>0 && a < MIN_SHIM_THICKNES))
                   distToNormal = MIN_SHIM_THICKNES - (List.Min());
                 
-                // The offset is joined as text onto the image path strings, not added numerically.
-                // Lines 496 to 498 then append it a second time.
-                StaticShims = new ShimValues(Shims.ShimTop + distToNormal.ToString(), Shims.ShimLeft + distToNormal.ToString(), Shims.ShimRight + distToNormal.ToString());
+                // The static shims take the current values, each raised by the offset.
+                StaticShims = new ShimValues(Shims.ShimTopValue, Shims.ShimLeftValue, Shims.ShimRightValue);
                 
-                StaticShims.ShimTop += distToNormal.ToString();
-                StaticShims.ShimLeft += distToNormal.ToString();
-                StaticShims.ShimRight += distToNormal.ToString();
+                StaticShims.ShimTopValue += distToNormal;
+                StaticShims.ShimLeftValue += distToNormal;
+                StaticShims.ShimRightValue += distToNormal;
             }
         }
     }

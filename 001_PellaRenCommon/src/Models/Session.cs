@@ -445,7 +445,8 @@ namespace PellaRen.Common.Models
                     {
                         while (trackerGroup.ListOfTrackerID.Count > 0 && (App.Trackers.FirstOrDefault(t => t.Id == trackerGroup.ListOfTrackerID[0])?.Uses1Nom ?? false))
                         {
-                            System.Diagnostics.Debugger.Break();
+                            if (System.Diagnostics.Debugger.IsAttached)
+                                System.Diagnostics.Debugger.Break();
                             trackerGroup.ListOfTrackerID.RemoveAt(0);
                         }
 

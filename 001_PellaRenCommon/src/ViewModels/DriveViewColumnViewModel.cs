@@ -112,9 +112,8 @@ namespace PellaRen.Common.ViewModels
                     Measurement activeMeasurement = App.ActiveSession.ActiveMeasurements
                        .FirstOrDefault(m => m.CombinedName.Equals(combinedName, StringComparison.OrdinalIgnoreCase));
 
-                    // Unlike SampleCount, session results are combined with Max, not Sum. Missed
-                    // counts of 3 and 5 give 5, where SampleCount would give 8.
-                    return activeMeasurement.ResultsList.Where(res => res.TrackerGroupId == TrackerGroup.TrackerGroup.Id).Max(r => r.MissedSampleCount);
+                    // As in SampleCount, session results are summed: missed counts of 3 and 5 give 8.
+                    return activeMeasurement.ResultsList.Where(res => res.TrackerGroupId == TrackerGroup.TrackerGroup.Id).Sum(r => r.MissedSampleCount);
                 }
             }
         }

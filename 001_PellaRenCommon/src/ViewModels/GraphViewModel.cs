@@ -163,6 +163,7 @@ namespace PellaRen.Common.ViewModels
                 ActiveMeasurements = new ObservableCollection<MeasurementViewModel>();
             else
             {
+                _activeSession = App.ActiveSession;
                 var prevSelMeasurement = SelectedMeasurement;
                 // Only measurements with data present are listed.
                 var vm = App.ActiveSession.ActiveMeasurements.Where(m => m.DataPresent == true).Select(m => new MeasurementViewModel(m));
@@ -172,8 +173,6 @@ namespace PellaRen.Common.ViewModels
                 // rebuilt, so the old instance never matches.
                 if (prevSelMeasurement != null)
                     SelectedMeasurement = ActiveMeasurements.FirstOrDefault(m => m.Measurement.CombinedName.Equals(prevSelMeasurement.CombinedName));
-
-                _activeSession = App.ActiveSession;
             }
         }
 

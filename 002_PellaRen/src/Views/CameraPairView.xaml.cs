@@ -715,13 +715,17 @@ namespace PellaRen.Views
             // becomes 896, and top stays 100 because 896 - 480 = 416.
             right = Math.Max(right, maxWidth - 384);
             top = Math.Min(top, right - 480);
-            // X is aligned from top, but the width is measured from the unaligned top. In the
-            // example, x = 96 and width = 896 - 100 = 796, which rounds up to 864.
+            // X is aligned down from top, and the width is measured from the aligned x. In the
+            // example, x = 96 and width = 896 - 96 = 800, which rounds up to 864.
             x = top / 32 * 32;
-            width = right - top;
+            width = right - x;
             // Integer division rounds down, and one more step of 96 is added when there is a
-            // remainder. For example, 796 gives 8 * 96 + 96 = 864.
+            // remainder. For example, 800 gives 8 * 96 + 96 = 864.
             width = width / 96 * 96 + (width % 96 != 0 ? 96 : 0);
+            // Rounding up can pass the sensor edge: the width is then held to the sensor and x
+            // moved left on the 32 grid, so the window ends inside the image.
+            width = Math.Min(width, maxWidth / 96 * 96);
+            x = Math.Min(x, (maxWidth - width) / 32 * 32);
             if (height <= 1)
             {
                 height = 2;
